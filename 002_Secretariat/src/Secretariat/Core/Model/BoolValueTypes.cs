@@ -1,0 +1,10 @@
+namespace Secretariat.Core.Model
+{
+    public enum BoolValueTypes
+    {
+        /// <summary>
+        /// The only presentation for Bool traits.
+        /// </summary>
+        Default
+    }
+}

@@ -1,0 +1,11 @@
+namespace Secretariat.Core.Model
+{
+    public enum DecimalValueTypes
+    {
+        /// <summary>
+        /// Decimal traits are entered either directly or picked from a list.
+        /// </summary>
+        Default,
+        List
+    }
+}

@@ -1,0 +1,13 @@
+namespace Secretariat.Core.Model
+{
+    public enum NumberValueTypes
+    {
+        /// <summary>
+        /// Members number from 0 in declaration order.
+        /// </summary>
+        Default,
+        List,
+        Rating,
+        Slider
+    }
+}
