@@ -32,12 +32,12 @@ namespace ELBELIA.Alta.Views.Converters
 			{
 				// Icons returned straight from the switch skip the brush step below and keep their
 				// own colours.
-				case ButtonIcons.OkIcon:
+				case ButtonIcons.OK:
 					return new VectorImages.OkIcon();
-				case ButtonIcons.QuestionMark:
+				case ButtonIcons.Question:
 					newIcon = new VectorImages.QuestionMark();
 					break;
-				case ButtonIcons.Trash:
+				case ButtonIcons.Delete:
 					newIcon = new VectorImages.Trash();
 					break;
 				case ButtonIcons.Plug:
@@ -49,10 +49,10 @@ namespace ELBELIA.Alta.Views.Converters
 				case ButtonIcons.Export:
 					newIcon = new VectorImages.Export();
 					break;
-				case ButtonIcons.Wifi:
+				case ButtonIcons.Internet:
 					newIcon = new VectorImages.Internet();
 					break;
-				case ButtonIcons.Cell:
+				case ButtonIcons.Phone:
 					newIcon = new VectorImages.Phone();
 					break;
 				case ButtonIcons.Success:
@@ -64,11 +64,11 @@ namespace ELBELIA.Alta.Views.Converters
 				case ButtonIcons.Wrench:
 					newIcon = new VectorImages.Wrench();
 					break;
-				case ButtonIcons.NextArrow:
+				case ButtonIcons.Next:
 					return new VectorImages.NextIcon();
-				case ButtonIcons.HmLogo:
+				case ButtonIcons.CompanyLogo:
 					return new VectorImages.HMLogo();
-				case ButtonIcons.Diagnostic:
+				case ButtonIcons.Diagnostics:
 					newIcon = new VectorImages.Diagnostics();
 					break;
 				case ButtonIcons.Save:
@@ -89,28 +89,28 @@ namespace ELBELIA.Alta.Views.Converters
 				case ButtonIcons.Add:
 					newIcon = new VectorImages.Add();
 					break;
-				case ButtonIcons.HarvestOptions:
+				case ButtonIcons.Harvest3D:
 					// Picture icons are Image elements, which have no Foreground, so they are
 					// never recoloured. The pack URI loads the file from the application's
 					// resources.
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Harvest.png")), Stretch = Stretch.Uniform };
-				case ButtonIcons.Notebook:
+				case ButtonIcons.NoteTaking3D:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Note-Taking-m.png")), Stretch = Stretch.Uniform };
 				case ButtonIcons.Resume:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Resume.png")), Stretch = Stretch.Uniform };
-				case ButtonIcons.Satellite:
+				case ButtonIcons.Satellite3D:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Satellite.png")), Stretch = Stretch.Uniform };
-				// Diagnostics (picture) and Diagnostic (drawn) are separate values. Likewise
-				// Satellite is the picture and Satellite2 the drawn icon.
-				case ButtonIcons.Diagnostics:
+				// Diagnostics3D (picture) and Diagnostics (drawn) are separate values. Likewise
+				// Satellite3D is the picture and Satellite the drawn icon.
+				case ButtonIcons.Diagnostics3D:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Diagnostics.png")), Stretch = Stretch.Uniform };
-				case ButtonIcons.LabelPrinter:
+				case ButtonIcons.Printer3D:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Label-Printer.png")), Stretch = Stretch.Uniform };
-				case ButtonIcons.Setup:
+				case ButtonIcons.Setup3D:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Setup.png")), Stretch = Stretch.Uniform };
-				case ButtonIcons.Maps:
+				case ButtonIcons.Maps3D:
 					return new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Icons/Maps.png")), Stretch = Stretch.Uniform };
-				case ButtonIcons.ProgressWheel:
+				case ButtonIcons.Busy:
 					newIcon = new VectorImages.CircularProgressWheel();
 					break;
 				case ButtonIcons.Weight:
@@ -176,16 +176,16 @@ namespace ELBELIA.Alta.Views.Converters
 				case ButtonIcons.Cycle:
 					newIcon = new VectorImages.Cycle();
 					break;
-				case ButtonIcons.BackArrow:
+				case ButtonIcons.Back:
 					newIcon = new VectorImages.BackArrow();
 					break;
 				case ButtonIcons.Quad:
 					newIcon = new VectorImages.Quad();
 					break;
-				case ButtonIcons.QuickNote:
+				case ButtonIcons.Pencil:
 					newIcon = new VectorImages.QuickNote();
 					break;
-				case ButtonIcons.Satellite2:
+				case ButtonIcons.Satellite:
 					newIcon = new VectorImages.Satellite();
 					break;
 				case ButtonIcons.Printer:
@@ -224,7 +224,7 @@ namespace ELBELIA.Alta.Views.Converters
 				case ButtonIcons.Forest:
 					newIcon = new VectorImages.Forest();
 					break;
-				case ButtonIcons.Custom:
+				case ButtonIcons.Settings:
 					newIcon = new VectorImages.Custom();
 					break;
 				case ButtonIcons.Gear:
@@ -245,7 +245,7 @@ namespace ELBELIA.Alta.Views.Converters
 				case ButtonIcons.Pedestrian:
 					newIcon = new VectorImages.Pedestrian();
 					break;
-				case ButtonIcons.Preferences:
+				case ButtonIcons.Check:
 					newIcon = new VectorImages.Preferences();
 					break;
 				default:

@@ -91,7 +91,7 @@ namespace Secretariat.Core.ViewModel
             // This relies on Zero through Nine being consecutive in NumPadKey, so the cast value
             // is the digit itself.
             int value = (int)key;
-            if (value >= (int)NumPadKey.Zero && value <= (int)NumPadKey.Nine )
+            if (value >= (int)NumPadKey.Num0 && value <= (int)NumPadKey.Num9 )
             {
                 DisplayValue += value;
                 return true;

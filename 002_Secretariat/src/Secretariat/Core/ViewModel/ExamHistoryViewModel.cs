@@ -460,7 +460,7 @@ namespace Secretariat.Core.ViewModel
 			FormName = selected.Key.Name;
 
 			// find all exams for this animal
-			var previousExams = await Storage.SearchFormData(FormData, sortBy: SortOption.Created, forms: new[] { selected.Key });
+			var previousExams = await Storage.SearchFormData(FormData, sortOption: SortOption.Created, forms: new[] { selected.Key });
 
             if (previousExams == null || previousExams.Count == 0)
 			{

@@ -363,7 +363,7 @@ namespace Secretariat.Core.ViewModel
             {
                 return ReportGenerationPath.CreateDefaultReport(selectedReportType);
             }
-            return selectedReportType.GetIxriVanReportPaths();
+            return IxriVanHelpers.GetIxriVanReportPaths(selectedReportType);
         }
 
         public static async Task<(Trait trait, FormDataSearchResult relatedData)[]> GetRelatedData(ICollection<FormDataSearchResult> reportItems)

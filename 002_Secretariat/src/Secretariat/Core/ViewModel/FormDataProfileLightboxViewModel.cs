@@ -373,7 +373,7 @@ namespace Secretariat.Core.ViewModel
                 var m = Message;
                 if (m == null)
                     return true;
-                return m.Type == MessageType.Modal;
+                return m.Type == Mvvm.Core.ScreenRequestType.Modal;
             }
         }
 

@@ -314,7 +314,7 @@ namespace Secretariat.Core.ViewModel
         private async void ConfirmDelete()
         {
             var msg = ProgressMessage.Show();
-            var relatedDataResult = await Task.Run(async () => await FormDataMultiSelectViewModel.DeleteFormData(FormData, Storage));
+            (bool complete, ICollection<FormDataSearchResult> relatedData) relatedDataResult = await Task.Run(async () => await FormDataMultiSelectViewModel.DeleteFormData(FormData, Storage));
             msg.Hide();
 
             if (relatedDataResult.complete)
@@ -468,7 +468,7 @@ namespace Secretariat.Core.ViewModel
             // otherwise the next toggle searches.
             if (ShowRelationships)
             {
-                await Search.InvalidateSearchAsync(pageToFirst: true);
+                await Search.InvalidateSearchAsync(force: true);
             }
 
             // Show the relationships toggle if we actually have related data.

@@ -10,6 +10,7 @@ using Mvvm.Core;
 using Mvvm.Core.Notification;
 using Mvvm.Core.ViewModel;
 using Secretariat.Core.Model;
+using JetBrains.Annotations;
 
 namespace Secretariat.Core.ViewModel
 {

@@ -152,10 +152,10 @@ namespace Secretariat.Core.ViewModel
                         {
                             FormDataSelectorViewModel = new TraitDataHost
                             (
-                                traitData: new FormTrait { Trait = dta },
+                                formTrait: new FormTrait { Trait = dta },
                                 formData: new FormData(),
                                 app: App,
-                                allowDataChildren: true
+                                loadDisplayValueOnly: true
                             );
                         }
                         var vm = (FormDataTraitDataViewModel)TraitDataViewModel.Create(FormDataSelectorViewModel, dta);
@@ -297,7 +297,7 @@ namespace Secretariat.Core.ViewModel
             // single-record report with its related data; two or more give a combined report.
             if (ReportItems == null || ReportItems.Length == 0)
             {
-                reportGenerationGenerator = new ReportDataGenerator(Path, Storage, IncludeImages);
+                reportGenerationGenerator = new ReportDataGenerator(Path, Storage, IncludeImages, default);
                 if (Path.SearchForm != null)
                 {
                     reportGenerationGenerator.ReportName = Path.SearchForm.Name + " Report";

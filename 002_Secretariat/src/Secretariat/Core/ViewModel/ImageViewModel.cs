@@ -22,6 +22,12 @@ namespace Secretariat.Core.ViewModel
         private Exception _loadException;
         private string _tempPath;
 
+        public ImageViewModel(Secretariat.Core.Zenbevia.ImageReceivedEventArgs key, StringTraitData traitData, Action<ImageViewModel> additionalAction) : base(null, key, null)
+        {
+            TraitData = traitData;
+            _additionalAction = additionalAction;
+        }
+
         public Action<ImageViewModel> AdditionalAction
         {
             get => _additionalAction;

@@ -258,7 +258,7 @@ namespace Secretariat.Core.ViewModel
 
                     // Only importable traits get a mapping row. Each row offers every header
                     // column.
-                    TraitMappingViewModels = _traits.Where(t => t.Trait.IsImportable())
+                    TraitMappingViewModels = _traits.Where(t => CsvImporter.IsImportable(t.Trait))
                                                     .Select(trait => new TraitMappingViewModel(_header, trait, trait.Required, App))
                                                     .ToArray();
 
@@ -496,7 +496,7 @@ namespace Secretariat.Core.ViewModel
 
                 // One required trait that cannot be imported disqualifies the form itself, and its
                 // children are not examined.
-                if (formTrait.Required && !formTrait.Trait.IsImportable())
+                if (formTrait.Required && !formTraiCsvImporter.IsImportable(t.Trait))
                 {
                     isImportable = false;
                     break;
@@ -550,7 +550,7 @@ namespace Secretariat.Core.ViewModel
                             localRef.Trait = await _dataStorage.LookupAsync<Trait>(formTrait.TraitId);
                         }
 
-                        var isImportable = formTrait.Trait.IsImportable();
+                        var isImportable = formTraiCsvImporter.IsImportable(t.Trait);
                         if (formTrait.Required && !isImportable)
                         {
                             // A required trait that cannot be imported makes the form unusable, so

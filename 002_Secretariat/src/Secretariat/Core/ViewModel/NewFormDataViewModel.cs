@@ -1130,7 +1130,7 @@ namespace Secretariat.Core.ViewModel
             {
                 var name = Message.PrepopulatedName;
                 if (!string.IsNullOrEmpty(vm.Trait?.Name) && vm.Trait.Name.Contains(ReservedTraits.NameResource) &&
-                    vm.TraitData.DisplayValue == null && vm.Trait.DataType == TraitDataType.String)
+                    vm.TraitData.DisplayValue == null && vm.Trait.DataType == DataType.String)
                 {
                     vm.TraitData.DisplayValue = name;
                     // The name is used once, for the first empty string trait whose name contains

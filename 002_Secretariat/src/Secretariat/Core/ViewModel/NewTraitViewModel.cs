@@ -433,7 +433,7 @@ namespace Secretariat.Core.ViewModel
                     {
                         Description = "A field that allows uploading attachments"
                     };
-                case BlobValueTypes.Unknown:
+                case BlobValueTypes.Default:
                     return null;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(arg), arg, null);
@@ -505,7 +505,7 @@ namespace Secretariat.Core.ViewModel
         {
             switch (arg)
             {
-                case BoolValueTypes.Boolean:
+                case BoolValueTypes.Default:
                     return new TraitDataTypeViewModel(DataType.Bool, ReservedTraits.ToDisplayTypeName(arg), (int)arg, true,
                         TraitDataTypeFilters.Text, TraitDataTypeFilters.Standard)
                     {
@@ -741,7 +741,7 @@ namespace Secretariat.Core.ViewModel
                 // forms are processed, so that slower step runs with no progress shown.
                 msg.Hide();
                 //save to child forms as well
-                var forms = await Storage.GetChildForms(Message.Form, deep: true);
+                var forms = await Storage.GetChildForms(Message.Form, recurse: true);
                 if (forms.Count > 0)
                 {
                     Logger.Info($"Adding '{TraitName}' to all {forms.Count} '{FormName}' forms");

@@ -181,7 +181,7 @@ namespace Secretariat.Core.ViewModel
                 case ViewState.SendEmail:
                     try
                     {
-                        var result = await _authenticationController.GeneratePasswordResetToken(Username);
+                        (bool Success, string Hint) result = await _authenticationController.GeneratePasswordResetToken(Username);
                         if (result.Success)
                         {
                             State = ViewState.ValidateToken;

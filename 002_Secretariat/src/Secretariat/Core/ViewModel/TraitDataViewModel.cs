@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Secretariat.Core.Model;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using JS.Mobile.Configuration;
+using JetBrains.Annotations;
 
 namespace Secretariat.Core.ViewModel
 {

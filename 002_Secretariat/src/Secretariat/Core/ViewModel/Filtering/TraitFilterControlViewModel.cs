@@ -128,7 +128,7 @@ namespace Secretariat.Core.ViewModel.Filtering
             {
                 displayName = string.Format("{0} {1} {2}", trait,
                     comparison?.ToDisplayName() ?? Comparison.Equal.ToDisplayName(),
-                    Host.Trait.DataType != FieldType.Text
+                    Host.Trait.DataType != DataType.String
                         ? value
                         : (comparison == Comparison.IsNullOrEmpty ||
                            comparison == Comparison.IsNotNullOrEmpty)

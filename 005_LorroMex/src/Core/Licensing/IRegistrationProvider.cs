@@ -1,0 +1,9 @@
+namespace LorroMex.Core.Licensing
+{
+	public interface IRegistrationProvider
+	{
+		string GetRegistrationNumber();
+
+		bool IsUnlockCodeValid(ILicense license);
+	}
+}

@@ -1,0 +1,6 @@
+namespace LorroMex.Core.Licensing
+{
+	public class LicenseDevice
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace LorroMex.Units
+{
+	public class Unit
+	{
+	}
+}
