@@ -7,7 +7,7 @@ using GalaSoft.MvvmLight;
     /// <summary>
     /// Typed message that records the view model handed over when the screen is shown.
     /// </summary>
-    public class ScreenChangeMessage<T> : ScreenChangeMessage
+    public partial class ScreenChangeMessage<T> : ScreenChangeMessage
         where T : ViewModelBase, IScreenViewModel
     {
         #region Constructors and Destructors

@@ -10,7 +10,7 @@ namespace Mvvm.Core
     /// Base of every show or hide request; the view is held both strongly and weakly so it can
     /// still be reached after OnHidden drops the strong reference.
     /// </summary>
-    public abstract class ScreenChangeMessage
+    public abstract partial class ScreenChangeMessage
     {
         #region Fields
 

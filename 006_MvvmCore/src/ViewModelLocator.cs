@@ -74,14 +74,14 @@ namespace Mvvm.Core
             _mappings.Add(typeof(T), typeof(T1));
         }
 
-        public T GetFromKernel<T>(ViewContext context, bool newInstance = true, Func<T, ViewContext> onCreateAction = null) 
+        public T GetFromKernel<T>(ViewContext context = null, bool newInstance = true, Func<T, ViewContext> onCreateAction = null) 
                         where T :  ICleanup
         {
             Func<ICleanup, ViewContext> func = null;
             if (onCreateAction != null)
                 func = vm => onCreateAction((T) vm); 
 
-            return (T) GetFromKernel(typeof (T), context, newInstance, func);
+            return (T) GetFromKernel(typeof (T), context ?? ViewContext.Application, newInstance, func);
         }
 
         /// <summary>

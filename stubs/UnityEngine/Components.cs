@@ -51,7 +51,10 @@ namespace UnityEngine
 
     public sealed class Sprite : Object { }
     public sealed class Material : Object { }
-    public sealed class Camera : Behaviour { }
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None) is { Length: > 0 } all ? all[0] : null;
+    }
 
     public sealed class Canvas : Behaviour
     {
@@ -90,4 +93,9 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
     }
+}
+
+namespace UnityEngine.UI
+{
+    public class RawImage : Graphic { }
 }

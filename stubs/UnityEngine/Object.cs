@@ -145,7 +145,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         static readonly List<MonoBehaviour> behaviours = new();
-        readonly Dictionary<string, float> invokes = new();
+        readonly Dictionary<string, (float due, float rate)> invokes = new();
         bool awake, started;
 
         internal void Wake()
@@ -173,7 +173,8 @@ namespace UnityEngine
             if (awake) Call("OnDestroy");
         }
 
-        public void Invoke(string methodName, float time) => invokes[methodName] = Time.time + time;
+        public void Invoke(string methodName, float time) => invokes[methodName] = (Time.time + time, 0f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes[methodName] = (Time.time + time, repeatRate);
         public bool IsInvoking(string methodName) => invokes.ContainsKey(methodName);
         public void CancelInvoke(string methodName) => invokes.Remove(methodName);
 
@@ -183,9 +184,9 @@ namespace UnityEngine
             foreach (var b in behaviours.ToArray())
             {
                 if (b.destroyed || !b.enabled || !b.gameObject.activeInHierarchy) continue;
-                foreach (var due in b.invokes.Where(p => p.Value <= Time.time).Select(p => p.Key).ToArray())
+                foreach (var (due, rate) in b.invokes.Where(p => p.Value.due <= Time.time).Select(p => (p.Key, p.Value.rate)).ToArray())
                 {
-                    b.invokes.Remove(due);
+                    if (rate > 0f) b.invokes[due] = (Time.time + rate, rate); else b.invokes.Remove(due);
                     b.Call(due);
                 }
                 if (!b.started) { b.started = true; b.Call("Start"); }

@@ -68,5 +68,14 @@ namespace Secretariat.Core
         Close,
         BackSpace,
         Link,
+        Checked,
+        Unchecked,
+        User,
+        PetrolStation,
+        Camel,
+        Horse2,
+        Calendar,
+        Preview,
+        RemoveNumpad,
     }
 }

@@ -3,12 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.Azure.Mobile.Client;
 using Secretariat.Core.Auth;
 using Secretariat.Core.Model;
 using LorroMex;
 using LorroMex.Logging;
-using Microsoft.Azure.Mobile.Client.SQLiteStore;
 using SQLite;
 
 namespace Secretariat.Core.Data

@@ -18,6 +18,7 @@ using Secretariat.Core.Utilities;
 using Secretariat.Shared.Messaging;
 using Secretariat.Shared.Model;
 using Secretariat.Core.Messages;
+using GalaSoft.MvvmLight.Messaging;
 using SimpleInjector;
 using Environment = System.Environment;
 
@@ -417,9 +418,9 @@ namespace Secretariat.Core.Model
         {
             if (reinitialize)
                 MobileServiceClient.CreateTableDefinition<TraitDataString>();
-            var path = App.VersionPath(SyncLocalDbName);
+            var path = System.IO.Path.Combine(Locations.LocalUserAppDataRoot, OfflineDbName + DbExtension);
 
-            var store = new MobileServiceSQLiteStore(path);  
+            var store = _sqlitestore = new MobileServiceSQLiteStore(path);  
             // The store tracks local and server operations only when the sync context was already
             // initialized. A first-time initialization uses the default tracking options.
             if (Client.SyncContext.IsInitialized)
@@ -465,16 +466,6 @@ namespace Secretariat.Core.Model
             return summaryTraits;
         }
 
-        public async Task<bool> EnsureInit()
-        {
-            // Returns true only when this call performed the initialization.
-            if (Client?.SyncContext?.IsInitialized == true)
-                return false;
-
-            await InitLocalStoreAsync();
-            return true;
-        }
-
         public Task<IEnumerable<T>> FetchAllAsync<T>()
             where T : DataObject
         {
@@ -488,7 +479,7 @@ namespace Secretariat.Core.Model
             return PullTableAsync<T>();
         }
 
-        public async Task PullTableAsync<T>()
+        public async Task PullTableAsync<T>() where T : DataObject
         {
             Logger.PlatformLogger.Log(LogLevel.Info, $"pulling from remote table: {typeof(T).Name})");
 

@@ -234,6 +234,7 @@ namespace Secretariat.Core.Model
             return formTraits;
         }
 
+#if MULTI_DATABASE
         /// <summary>
         /// Retrieve all child forms of the provided form
         /// </summary>
@@ -338,6 +339,7 @@ namespace Secretariat.Core.Model
             return formList;
         }
 
+#endif
         /// <summary>
         /// Lookup a list of TraitData for the provided FormData
         /// </summary>

@@ -17,7 +17,7 @@ namespace Secretariat.Core.Model
         /// Access to the app from storage; kept but marked obsolete.
         /// </summary>
         [Obsolete("Find a better way to get access to app services...i.e dependency injection")]
-        LorroMex.Core.IApplication App { get; }
+        System.IApplication App { get; }
 
         Task<IEnumerable<Form>> GetRootForms();
 

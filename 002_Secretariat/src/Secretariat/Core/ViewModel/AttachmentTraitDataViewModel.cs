@@ -102,7 +102,7 @@ namespace Secretariat.Core.ViewModel
 
 			// A null text is passed when the blob is already cached locally.
 			ProgressMessage msg = new ProgressMessage(IsDownloadedLocal == null || IsDownloadedLocal == false ? "Downloading" : null, true);
-			App.BeginInvokeOnUI(() => msg.Show());
+			App.BeginInvokeOnUI(() => ((ScreenChangeMessage)msg).Show());
 
 			try
 			{

@@ -14,9 +14,9 @@ namespace Secretariat.Core.ViewModel
 	public class FormDataColumnHeader : MenuItem<Trait>, IEquatable<FormDataColumnHeader>
 	{
 		bool _isToggled;
-		public FormDataColumnHeader(FormDataColumnHeaderType type, Trait trait, string displayName,
-			AppIcon? icon, FormDataColumnPath relatedTraitPath = null) : base(trait: trait,
-																				text: displayName ??
+		public FormDataColumnHeader(FormDataColumnHeaderType type, Trait trait = null, string displayName = null,
+			AppIcon? icon = null, FormDataColumnPath relatedTraitPath = null) : base(action: null, key: trait,
+																				displayName: displayName ??
 																						GetDisplayName(type: type, trait: trait, relatedTraitPath: relatedTraitPath))
 		{
 			Type = type;

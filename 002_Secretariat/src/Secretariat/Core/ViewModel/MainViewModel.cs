@@ -797,7 +797,7 @@ namespace Secretariat.Core.ViewModel
                 {
                     msg = new ProgressMessage("Synchronizing Data", true);
                     _logger.Debug("Initialization is taking longer than expected, DB is probably not seeded.");
-                    _application.BeginInvokeOnUI(() => { msg.Show(); });
+                    _application.BeginInvokeOnUI(() => { ((ScreenChangeMessage)msg).Show(); });
                 }
                 await checkTask;
 

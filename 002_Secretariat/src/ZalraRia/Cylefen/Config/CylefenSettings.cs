@@ -89,10 +89,10 @@ namespace ZalraRia.Cylefen.Config
             /// the description for everyone.
             /// </summary>
             public static readonly CylefenSetting<SettingsPreset> Preset =
-                CylefenSetting.Choice<SettingsPreset>(Section, "Preset", SettingsPreset.MeadWorksDefault,
+                CylefenSetting.Choice<SettingsPreset>(Section, "Preset", SettingsPreset.CyriBexDefault,
                     SettingScope.ServerAuthoritative,
                     "Host or server: applies sleep window, partial boost, both rate factors, fade "
-                    + "and morning wake rules live. MeadWorksDefault: noon start, 0.6 x 20 rate, "
+                    + "and morning wake rules live. CyriBexDefault: noon start, 0.6 x 20 rate, "
                     + "3-second fade. Vanilla: native sleep window and no partial boost. Relaxed: "
                     + "noon start, 1 x 30 rate, 5-second fade. Custom keeps individual values; editing "
                     + "a member selects Custom. Saved values are preserved on load.");
@@ -383,10 +383,10 @@ namespace ZalraRia.Cylefen.Config
             /// locks still override it through LockList.
             /// </summary>
             public static readonly CylefenSetting<SettingsPreset> Preset =
-                CylefenSetting.Choice<SettingsPreset>(Section, "Preset", SettingsPreset.MeadWorksDefault,
+                CylefenSetting.Choice<SettingsPreset>(Section, "Preset", SettingsPreset.CyriBexDefault,
                     SettingScope.Local,
                     "Each player: applies automatic-door enable and all per-kind open/close distances "
-                    + "live. MeadWorksDefault: enabled, doors 1.5/2.25 m and drawbridges 3/4 m. Vanilla: "
+                    + "live. CyriBexDefault: enabled, doors 1.5/2.25 m and drawbridges 3/4 m. Vanilla: "
                     + "automatic doors off. Relaxed: enabled, doors 3/4.5 m and drawbridges 6/8 m. "
                     + "Mechanics and key checks stay as configured. Custom keeps individual values; "
                     + "editing a member selects Custom. Server locks take priority; saved values are "

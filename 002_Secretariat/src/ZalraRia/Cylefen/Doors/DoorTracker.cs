@@ -2,13 +2,6 @@ using System;
 
 namespace ZalraRia.Cylefen.Doors;
 
-public enum DoorAction
-{
-    None,
-    Open,
-    Close,
-}
-
 public readonly struct DoorTick
 {
     public DoorTick(double distance, float openDistance, float closeDistance, bool automationEnabled,

@@ -8,5 +8,6 @@ namespace ZalraRia.Cylefen.Integration
         Sleep,
         Torches,
         Doors,
+        Seasons,
     }
 }

@@ -1,0 +1,6 @@
+namespace Secretariat.Core.Messages
+{
+    public class DataSyncFailure
+    {
+    }
+}

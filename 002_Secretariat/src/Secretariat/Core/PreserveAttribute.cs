@@ -1,0 +1,9 @@
+using System;
+
+namespace Secretariat.Core
+{
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class PreserveAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace LorroMex.Core
+{
+	public static class CollectionExtensions
+	{
+		public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
+		{
+			foreach (var item in items) collection.Add(item);
+		}
+	}
+}

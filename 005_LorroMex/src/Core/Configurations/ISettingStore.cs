@@ -1,0 +1,13 @@
+namespace LorroMex.Core.Configurations
+{
+	public interface ISettingStore
+	{
+		void Save(string setting, string value);
+
+		void Save(string setting, object value);
+
+		string Get(string setting);
+
+		T Get<T>(string setting);
+	}
+}

@@ -1,0 +1,9 @@
+namespace Mvvm.Core.Messages
+{
+    public enum MessageResult
+    {
+        None,
+        OK,
+        Cancel
+    }
+}
