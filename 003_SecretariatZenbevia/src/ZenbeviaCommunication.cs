@@ -429,7 +429,7 @@ namespace Secretariat.Zenbevia
         {
             if (IsUltrasoundPresent == true)
             {
-                type = ZenbeviaStatusType.Ok;
+                type = ZenbeviaStatusType.UltrasoundDetected;
                 return "Ultrasound detected on the network";
             }
 
@@ -452,11 +452,11 @@ namespace Secretariat.Zenbevia
             if (result.Contains(": Not started"))
             {
                 sb.AppendLine("Wifi\t\t: Not Started");
-                type = ZenbeviaStatusType.Fail;
+                type = ZenbeviaStatusType.WiFiStopped;
             }
             else
             {
-                type = ZenbeviaStatusType.Warning;
+                type = ZenbeviaStatusType.WiFiStarted;
                 ssidIndex = result.IndexOf("Hosted network st", StringComparison.Ordinal);
                 if (ssidIndex > 0)
                     sb.AppendLine(result.Substring(ssidIndex, result.Length - ssidIndex - 1));

@@ -190,10 +190,10 @@ namespace LorroMex
       /// <typeparam name="T">The type from which to return an enumerable.</typeparam>
       /// <param name="values">The values with which the enumerable should be constructed.</param>
       /// <returns>The enumerable from which the specified values can be enumerated.</returns>
-      public static IEnumerable<T> CreateEnumerable<T>(params T[] values)
+      public static IEnumerable<T> CreateEnumerable<T>(this T[] values)
       {
-         // Returns the params array itself, not a copy, so changes made through an array the
-         // caller passed in show up in the result.
+         // Returns the array itself, not a copy, so changes made through the caller's array show
+         // up in the result.
          return values;
       }
 

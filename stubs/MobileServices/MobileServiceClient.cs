@@ -39,15 +39,12 @@ namespace Microsoft.WindowsAzure.MobileServices
     /// <summary>A table request the server answered with a non-success status.</summary>
     public class MobileServiceInvalidOperationException : InvalidOperationException
     {
-        public MobileServiceInvalidOperationException(string message, HttpRequestMessage request, HttpResponseMessage response, string value)
+        public MobileServiceInvalidOperationException(string message, HttpResponseMessage response, string value)
             : base(message)
         {
-            Request = request;
             Response = response;
             Value = value;
         }
-
-        public HttpRequestMessage Request { get; }
 
         public HttpResponseMessage Response { get; }
 
@@ -154,7 +151,7 @@ namespace Microsoft.WindowsAzure.MobileServices
             var text = response.Content == null ? null : await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
                 throw new MobileServiceInvalidOperationException(
-                    $"The request could not be completed. ({(int)response.StatusCode} {response.ReasonPhrase})", request, response, text);
+                    $"The request could not be completed. ({(int)response.StatusCode} {response.ReasonPhrase})", response, text);
             return string.IsNullOrWhiteSpace(text) ? null : MobileServiceSQLiteStore.ParseJson(text);
         }
     }

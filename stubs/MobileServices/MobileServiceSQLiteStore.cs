@@ -39,7 +39,7 @@ namespace Microsoft.WindowsAzure.MobileServices.SQLiteStore
             FileName = fileName ?? throw new ArgumentNullException(nameof(fileName));
         }
 
-        public string FileName { get; }
+        internal string FileName { get; }
 
         /// <summary>Raised when opening the store or creating one of its tables fails.</summary>
         public event EventHandler<ErrorEventArgs> InitializationFailed;
@@ -562,15 +562,7 @@ namespace Microsoft.WindowsAzure.MobileServices.SQLiteStore
                 case DateTimeOffset _:
                     raw.sqlite3_bind_double(stmt, index, (double)ToUnixSeconds(value));
                     break;
-                case Enum _:
-                case long _:
-                case int _:
-                case short _:
-                case byte _:
-                case sbyte _:
-                case uint _:
-                case ushort _:
-                case ulong _:
+                case IConvertible _: // enums and integers
                     raw.sqlite3_bind_int64(stmt, index, Convert.ToInt64(value, CultureInfo.InvariantCulture));
                     break;
                 default:

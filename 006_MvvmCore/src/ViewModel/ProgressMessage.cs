@@ -10,7 +10,7 @@ namespace Mvvm.Core.ViewModel
     /// A dialog message that shows a ProgressViewModel. Back navigation is prevented and no
     /// animation is used.
     /// </summary>
-    public class ProgressMessage : ScreenChangeMessage<ProgressViewModel>
+    public class ProgressMessage : ScreenChangeMessage<ProgressViewModel>, IDisposable
     {
         private int _progress;
         private string _status;
@@ -133,6 +133,11 @@ namespace Mvvm.Core.ViewModel
             // Cancelled is set before hiding, so hide handling can read it. Hide(false) resets it
             // to false.
             Cancelled = isCancel;
+            Hide();
+        }
+
+        public void Dispose()
+        {
             Hide();
         }
 

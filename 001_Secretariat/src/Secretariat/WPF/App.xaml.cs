@@ -68,7 +68,7 @@ namespace Secretariat.WPF
             }
         }
 
-        public string Title => Properties.Resources.AppName;
+        public string Title => Secretariat.WPF.Properties.Resources.AppName;
 
         public string Product
         {
@@ -118,8 +118,8 @@ namespace Secretariat.WPF
             // appears after the dispatcher loop ends.
             Run(mainWindow);
             if (IsAdditionalInstance)
-                MessageBox.Show(mainWindow, $"Only one instance of {Properties.Resources.AppName} can be running at a time. " +
-                                            $"This may be caused by an instance of {Properties.Resources.AppName} left " +
+                MessageBox.Show(mainWindow, $"Only one instance of {Secretariat.WPF.Properties.Resources.AppName} can be running at a time. " +
+                                            $"This may be caused by an instance of {Secretariat.WPF.Properties.Resources.AppName} left " +
                                             "open by a different user. To remedy this restart Windows.");
         }
 
@@ -136,7 +136,7 @@ namespace Secretariat.WPF
                 // Opening the configuration and reading one setting forces the per-user settings
                 // file to load. A corrupt file then throws here instead of later.
                 ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
-                Trace.WriteLine(Properties.Settings.Default.WifiAccessPointName);
+                Trace.WriteLine(Secretariat.WPF.Properties.Settings.Default.WifiAccessPointName);
             }
             catch (ConfigurationErrorsException configurationErrorsException)
             {
@@ -167,7 +167,7 @@ namespace Secretariat.WPF
                 System.IO.File.Delete(filename);
                 // Deleting the file and resetting drops the corrupted values, so settings fall
                 // back to their defaults.
-                Properties.Settings.Default.Reset();
+                Secretariat.WPF.Properties.Settings.Default.Reset();
             }
         }
 
@@ -233,7 +233,7 @@ namespace Secretariat.WPF
             MessageBox.Show(
                 string.Format(
                  System.Globalization.CultureInfo.CurrentCulture,
-                 "{0} has encountered an unknown error and will now close", Properties.Resources.AppName));
+                 "{0} has encountered an unknown error and will now close", Secretariat.WPF.Properties.Resources.AppName));
             Shutdown();
         }
 
@@ -307,7 +307,7 @@ namespace Secretariat.WPF
             MainModule.Container.Register<global::Mvvm.Core.ICommandManager, WpfCommandManager>(Lifestyle.Singleton);
             MainModule.Container.Register<IAppSettings, WpfAppSettings>(Lifestyle.Singleton);
             MainModule.Container.Register<IInputSimulator, WpfInputSimulator>(Lifestyle.Singleton);
-            MainModule.Container.Register<LorroMex.Core.Licensing.IRegistrationProvider>(() => new UniqueIdRegistrationProvider(Properties.Resources.ProductID), Lifestyle.Singleton);
+            MainModule.Container.Register<LorroMex.Core.Licensing.IRegistrationProvider>(() => new UniqueIdRegistrationProvider(Secretariat.WPF.Properties.Resources.ProductID), Lifestyle.Singleton);
             // Application must exist before System.Mvvm is built from it.
             Application = new AppWrapper(this);
             System.Mvvm mvvm = new System.Mvvm(Application);

@@ -227,8 +227,8 @@ namespace Secretariat.WPF
 				actions.Add(UserNotificationAction.NoOp("Cancel"));
 			}
 			UserNotification.SendSuccess(
-				$"{Resources.AppName} {args.CurrentVersion} is now available.\nYou have version {App.Application.Version} installed.  Would you like to download it now?",
-				$"New Version of {Resources.AppName} is Available", actions.ToArray());
+				$"{Secretariat.WPF.Properties.Resources.AppName} {args.CurrentVersion} is now available.\nYou have version {App.Application.Version} installed.  Would you like to download it now?",
+				$"New Version of {Secretariat.WPF.Properties.Resources.AppName} is Available", actions.ToArray());
 		}
 
 		void ShowChanges(UpdateInfoEventArgs args)
@@ -731,7 +731,7 @@ namespace Secretariat.WPF
 				}
 			}
 			UserNotification.SendNormal("Are you sure you want to exit the application?",
-				$"Close {Resources.AppName}",
+				$"Close {Secretariat.WPF.Properties.Resources.AppName}",
 				UserNotificationAction.ForAction(ConfirmClose, "Close"),
 				UserNotificationAction.NoOp("Cancel"));
 		}
@@ -861,7 +861,7 @@ namespace Secretariat.WPF
 			InvalidateWirelessState();
 			// Both branches offer the same restart actions. Only the notification severity follows
 			// the scanner status.
-			if (zenbeviaStatus == ZenbeviaStatusType.Error)
+			if (zenbeviaStatus == ZenbeviaStatusType.UltrasoundDetected)
 			{
 				UserNotification.SendSuccess(status, "WiFi status",
 					ZenbeviaUltrasoundTraitDataViewModel.GetRestartWifiAction(_communication, App.Logger),

@@ -29,6 +29,10 @@ namespace Secretariat.WPF
             Locations.ChangeCommonDirectoryPermissions();
             string applicationLocation = typeof(Program).Assembly.Location;
             File.Copy(applicationLocation, Locations.InstallFilepath, true);
+            if (File.Exists(applicationLocation + ".config"))
+            {
+                File.Copy(applicationLocation + ".config", Locations.InstallFilepath + ".config", true);
+            }
             foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(applicationLocation), "*.dll"))
             {
                 foreach (var dllLocation in Locations.DllLocations)

@@ -2,5 +2,6 @@ namespace LorroMex.Core.Licensing
 {
 	public class LicenseDevice
 	{
+		public string RegistrationNumber { get; set; }
 	}
 }

@@ -7,6 +7,6 @@ namespace Secretariat.WPF.Properties
         public const string CompanyNameCombined = "ELBELIA";
         public const string CompanyWebsite = "https://elbelia.example/";
         public const string ProductID = "Cylefen";
-        public const string LicenseServerUrl = "http://127.0.0.1:5081/";
+        public const string LicenseServerUrl = "http://127.0.0.1:5090";
     }
 }

@@ -22,11 +22,11 @@ namespace Secretariat.WPF.Views
                     case NewTraitViewModel.TraitDataTypeFilters.Numeric: 
                         return "Numeric";
 
-                    case NewTraitViewModel.TraitDataTypeFilters.DateTime: 
+                    case NewTraitViewModel.TraitDataTypeFilters.Date: 
                         // DateTime is labelled "Date".
                         return "Date";
 
-                    case NewTraitViewModel.TraitDataTypeFilters.Enum: 
+                    case NewTraitViewModel.TraitDataTypeFilters.Advanced: 
                         // The Enum filter is shown to users as "Advanced".
                         return "Advanced";
 

@@ -89,7 +89,7 @@ namespace Secretariat.WPF.Views {
 
                 // Minus and numpad keys are only intercepted for numeric traits. Minus negates a
                 // decimal value and goes no further.
-                if (_vm.Trait.DataType is DataType.Float or DataType.Integer) {
+                if (_vm.Trait.DataType is DataType.Decimal or DataType.Number) {
                     if (e.Key is Key.Subtract or Key.OemMinus) {
                         if (tb.DataContext is TraitDataDisplayValue { TraitData: DecimalTraitDataViewModel value2 }) {
                             value2.HandleNegateKey();

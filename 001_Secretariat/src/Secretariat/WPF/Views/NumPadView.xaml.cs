@@ -128,7 +128,7 @@ namespace Secretariat.WPF.Views
 
         /// <summary>
         /// Keypad digits and top-row digits map to the same key. Unmapped keys return null. Yes,
-        /// No, Subtract, Divide, Custom1 and Custom2 have no keyboard mapping and come only from
+        /// No, Remove, Skip, Custom1 and Custom2 have no keyboard mapping and come only from
         /// buttons.
         /// </summary>
         public static NumPadKey? ToNumPadKey(KeyEventArgs e)
@@ -138,58 +138,58 @@ namespace Secretariat.WPF.Views
             {
                 case Key.NumPad0:
                 case Key.D0:
-                    key = NumPadKey.NumPad0;
+                    key = NumPadKey.Num0;
 
                     break;
 
                 case Key.NumPad1:
                 case Key.D1:
-                    key = NumPadKey.NumPad1;
+                    key = NumPadKey.Num1;
                     break;
 
                 case Key.NumPad2:
                 case Key.D2:
-                    key = NumPadKey.NumPad2;
+                    key = NumPadKey.Num2;
                     break;
 
                 case Key.NumPad3:
                 case Key.D3:
-                    key = NumPadKey.NumPad3;
+                    key = NumPadKey.Num3;
                     break;
 
                 case Key.NumPad4:
                 case Key.D4:
-                    key = NumPadKey.NumPad4;
+                    key = NumPadKey.Num4;
                     break;
 
                 case Key.NumPad5:
                 case Key.D5:
-                    key = NumPadKey.NumPad5;
+                    key = NumPadKey.Num5;
                     break;
 
                 case Key.NumPad6:
                 case Key.D6:
-                    key = NumPadKey.NumPad6;
+                    key = NumPadKey.Num6;
                     break;
 
                 case Key.NumPad7:
                 case Key.D7:
-                    key = NumPadKey.NumPad7;
+                    key = NumPadKey.Num7;
                     break;
 
                 case Key.NumPad8:
                 case Key.D8:
-                    key = NumPadKey.NumPad8;
+                    key = NumPadKey.Num8;
                     break;
 
                 case Key.NumPad9:
                 case Key.D9:
-                    key = NumPadKey.NumPad9;
+                    key = NumPadKey.Num9;
                     break;
 
                 case Key.PageUp:
                 case Key.Left:
-                    key = NumPadKey.Multiply;
+                    key = NumPadKey.Prev;
                     break;
 
                 case Key.Add:
@@ -216,7 +216,7 @@ namespace Secretariat.WPF.Views
                     break;
 
                 case Key.Back:
-                    key = NumPadKey.Backspace;
+                    key = NumPadKey.BackSpace;
                     break;
 
                 case Key.Decimal:
@@ -268,9 +268,9 @@ namespace Secretariat.WPF.Views
                 {
                     var isEnabled = true;
                     var isKeyButton = button.CommandParameter is NumPadKey;
-                    // The NumPad0 fallback is never used, because key is read only when
+                    // The Num0 fallback is never used, because key is read only when
                     // isKeyButton is true.
-                    var key = button.CommandParameter as NumPadKey? ?? NumPadKey.NumPad0;
+                    var key = button.CommandParameter as NumPadKey? ?? NumPadKey.Num0;
                     // Only buttons whose CommandParameter is a NumPadKey can be disabled. Other
                     // buttons are set enabled on every pass. A Yes or No entry disables a custom
                     // button only while it shows its default text. Its own Custom1 or Custom2
@@ -358,46 +358,46 @@ namespace Secretariat.WPF.Views
         {
             switch (key)
             {
-                case NumPadKey.NumPad0:
+                case NumPadKey.Num0:
                     return VirtualKeyCode.NUMPAD0;
 
-                case NumPadKey.NumPad1:
+                case NumPadKey.Num1:
                     return VirtualKeyCode.NUMPAD1;
 
-                case NumPadKey.NumPad2:
+                case NumPadKey.Num2:
                     return VirtualKeyCode.NUMPAD2;
 
-                case NumPadKey.NumPad3:
+                case NumPadKey.Num3:
                     return VirtualKeyCode.NUMPAD3;
 
-                case NumPadKey.NumPad4:
+                case NumPadKey.Num4:
                     return VirtualKeyCode.NUMPAD4;
 
-                case NumPadKey.NumPad5:
+                case NumPadKey.Num5:
                     return VirtualKeyCode.NUMPAD5;
 
-                case NumPadKey.NumPad6:
+                case NumPadKey.Num6:
                     return VirtualKeyCode.NUMPAD6;
 
-                case NumPadKey.NumPad7:
+                case NumPadKey.Num7:
                     return VirtualKeyCode.NUMPAD7;
 
-                case NumPadKey.NumPad8:
+                case NumPadKey.Num8:
                     return VirtualKeyCode.NUMPAD8;
 
-                case NumPadKey.NumPad9:
+                case NumPadKey.Num9:
                     return VirtualKeyCode.NUMPAD9;
 
-                case NumPadKey.Multiply:
+                case NumPadKey.Prev:
                     return VirtualKeyCode.MEDIA_PREV_TRACK;
 
-                case NumPadKey.Divide:
+                case NumPadKey.Skip:
                     return VirtualKeyCode.NEXT;
 
                 case NumPadKey.Add:
                     return VirtualKeyCode.ADD;
 
-                case NumPadKey.Subtract:
+                case NumPadKey.Remove:
                     return VirtualKeyCode.SUBTRACT;
 
                 case NumPadKey.Enter:
@@ -415,7 +415,7 @@ namespace Secretariat.WPF.Views
                 case NumPadKey.Next:
                     return VirtualKeyCode.NEXT;
 
-                case NumPadKey.Backspace:
+                case NumPadKey.BackSpace:
                     return VirtualKeyCode.BACK;
 
                 case NumPadKey.Custom1:

@@ -83,22 +83,11 @@ namespace Secretariat.WPF.Views
                 switch (numPadKey)
                 {
                     // Increment and decrement are left unhandled, so they reach the text box.
-                    case NumPadKey.Increment:
-                    case NumPadKey.Decrement:
+                    case NumPadKey.Add:
+                    case NumPadKey.Remove:
                         return;
-                    case NumPadKey.PageUp:
-                    case NumPadKey.Up:
-                    case NumPadKey.Down:
-                    case NumPadKey.PageDown:
-                    case NumPadKey.Select:
-                    case NumPadKey.Escape:
-                    case NumPadKey.Print:
-                        // Marked handled only when the trait's handler consumes the key; otherwise
-                        // the box still processes it.
-                        e.Handled = trait.TraitData.HandleNumPadKey(numPadKey.Value);
-                        break;
-                    case NumPadKey.Left:
-                    case NumPadKey.Right:
+                    case NumPadKey.Prev:
+                    case NumPadKey.Next:
                         // An editable box keeps left and right for caret movement; only a
                         // read-only box passes them on.
                         if (sender is TextBox textBox && textBox.IsReadOnly)

@@ -311,7 +311,7 @@ public sealed class CylefenConfig
     /// </summary>
     private void PublishLockedValues()
     {
-        if (!Plugin.IsReady || Plugin.Session.Role == SessionRole.Client)
+        if (!Cyribex.Crucible.Plugin.IsReady || Cyribex.Crucible.Plugin.Session.Role == SessionRole.RemoteClient)
         {
             return;
         }
@@ -374,14 +374,14 @@ public sealed class CylefenConfig
     /// </summary>
     private bool ServerBinds()
     {
-        if (!Plugin.IsReady)
+        if (!Cyribex.Crucible.Plugin.IsReady)
         {
             return false;
         }
 
-        SessionSnapshot session = Plugin.Session;
+        SessionSnapshot session = Cyribex.Crucible.Plugin.Session;
         syncedGeneration = syncReceipt.CurrentGeneration;
-        return session.Role == SessionRole.Client
+        return session.Role == SessionRole.RemoteClient
             && syncedGeneration == session.Generation
             && CyribexAuthority.Decide(Product, ConfigScope.ServerAuthoritative).Source == ConfigValueSource.RemoteHost;
     }
@@ -395,7 +395,7 @@ public sealed class CylefenConfig
     {
         if (args.UpdatedPluginGUIDs == null
             || !args.UpdatedPluginGUIDs.Contains(Product)
-            || !Plugin.IsReady)
+            || !Cyribex.Crucible.Plugin.IsReady)
         {
             return;
         }

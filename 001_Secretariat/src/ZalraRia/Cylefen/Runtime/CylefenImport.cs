@@ -126,7 +126,7 @@ public sealed class CylefenImport : IDisposable
     private void Admission(ImportPlan plan, Snapshot snapshot)
     {
         var now = ZalraRia.Cyribex.Crucible.Plugin.Session;
-        if (disposed || snapshot.Consumed || !ZalraRia.Cyribex.Crucible.Plugin.IsReady || Imported(plan.Source) || now.Role == SessionRole.Client
+        if (disposed || snapshot.Consumed || !ZalraRia.Cyribex.Crucible.Plugin.IsReady || Imported(plan.Source) || now.Role == SessionRole.RemoteClient
             || now.Role != snapshot.Role || now.Generation != snapshot.Generation || snapshot.TargetHash != TargetHash())
         {
             throw new InvalidOperationException("Import source, target or session changed, or this is a remote client; preview on the authority again.");

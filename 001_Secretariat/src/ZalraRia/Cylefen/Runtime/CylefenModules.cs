@@ -59,6 +59,7 @@ public static class CylefenModules
             CylefenModule.Sleep => settings.Get(CylefenSettings.Sleep.Enabled) && !settings.Get(CylefenSettings.Sleep.UseVanillaSleepWindow),
             CylefenModule.Torches => settings.Get(CylefenSettings.Torches.Enabled),
             CylefenModule.Doors => ZalraRia.Cyribex.Crucible.CyribexHeadless.AllowsUi && settings.Get(CylefenSettings.Doors.AutoDoorsAllowed),
+            CylefenModule.Seasons => Active(CylefenModule.Sleep),
             _ => false
         };
     }

@@ -42,13 +42,13 @@ internal sealed class CylefenPresetRuntime : IDisposable {
   }
 
   private bool Remote =>
-    Plugin.IsReady && Plugin.Session.Role == SessionRole.RemoteClient;
+    Cyribex.Crucible.Plugin.IsReady && Cyribex.Crucible.Plugin.Session.Role == SessionRole.RemoteClient;
 
   private object Read(CylefenSetting setting) => config.Entry(setting).BoxedValue;
 
   private void RememberSession() {
-    generation = Plugin.IsReady ? Plugin.Session.Generation : -1;
-    role = Plugin.IsReady ? Plugin.Session.Role : SessionRole.Offline;
+    generation = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Generation : -1;
+    role = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Role : SessionRole.Offline;
   }
 
   private void Changed(object sender, SettingChangedEventArgs args) {
@@ -56,7 +56,7 @@ internal sealed class CylefenPresetRuntime : IDisposable {
     if (writing) return;
     foreach (var group in CylefenPresets.All) {
       // On a remote client only shared groups are handled here.
-      if (Remote && group.Selector.Scope != SettingScope.Shared) continue;
+      if (Remote && group.Selector.Scope != SettingScope.Local) continue;
       // A selector change asks for the preset to be applied. A member change only marks the group
       // custom.
       if (args.ChangedSetting == config.Entry(group.Selector)) pending[group].Observe(true);
@@ -74,7 +74,7 @@ internal sealed class CylefenPresetRuntime : IDisposable {
 
   private void Reconcile() {
     foreach (var group in CylefenPresets.All) {
-      if (Remote && group.Selector.Scope != SettingScope.Shared) continue;
+      if (Remote && group.Selector.Scope != SettingScope.Local) continue;
       var selector = (ConfigEntry<SettingsPreset>)config.Entry(group.Selector);
       var repaired = group.Reconcile(selector.Value, Read);
       if (repaired != selector.Value)
@@ -99,10 +99,10 @@ internal sealed class CylefenPresetRuntime : IDisposable {
       var apply = edit.ApplySelection;
       // Cleared before applying, so a failed apply is not retried on the next tick.
       edit.Clear();
-      if (Remote && group.Selector.Scope != SettingScope.Shared) continue;
+      if (Remote && group.Selector.Scope != SettingScope.Local) continue;
       // A lock on the selector or on any member blocks the whole group, so no partial preset is
       // ever written.
-      if (group.Selector.Scope == SettingScope.Shared &&
+      if (group.Selector.Scope == SettingScope.Local &&
           (config.IsLocked(group.Selector) || group.Members.Any(config.IsLocked))) {
         RestoreSelection(group);
         continue;

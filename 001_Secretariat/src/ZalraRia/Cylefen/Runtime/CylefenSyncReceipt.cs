@@ -18,8 +18,8 @@ internal sealed class CylefenSyncReceipt {
     server = network != null && !network.IsServer() ? network.GetServerRPC() : null;
     epoch = "";
     world = 0;
-    if (server != null && server.IsConnected() && Plugin.IsReady) {
-      var session = Plugin.Session;
+    if (server != null && server.IsConnected() && Cyribex.Crucible.Plugin.IsReady) {
+      var session = Cyribex.Crucible.Plugin.Session;
       if (session.Role == SessionRole.RemoteClient && !string.IsNullOrEmpty(session.SessionId)) {
         epoch = session.SessionId;
         world = session.WorldId;
@@ -29,10 +29,10 @@ internal sealed class CylefenSyncReceipt {
 
   internal long CurrentGeneration {
     get {
-      if (!Plugin.IsReady || network == null || server == null || !server.IsConnected() ||
+      if (!Cyribex.Crucible.Plugin.IsReady || network == null || server == null || !server.IsConnected() ||
           !ReferenceEquals(network, ZNet.instance) || network.IsServer() ||
           !ReferenceEquals(server, network.GetServerRPC())) return -1;
-      var session = Plugin.Session;
+      var session = Cyribex.Crucible.Plugin.Session;
       if (session.Role != SessionRole.RemoteClient || !session.AuthorityReady ||
           session.WorldId == 0 || string.IsNullOrEmpty(session.SessionId)) return -1;
       // If Observe ran before the session id was known, the first valid read of the session fixes

@@ -213,10 +213,10 @@ public static class DoorManager
             var kind = settings.Door(tracked.Kind);
             var automation = kind.Item1;
             var mechanic = DoorRules.AutomationEnabled(automation, tracked.Kind.HasCheckForKey, kind.Item4,
-                new DoorFacts(Enabled: true, IsGhostRaised: door.gameObject.layer == Piece.s_ghostLayer,
-                    CanInteract: door.CanInteract(), Owner: tracked.Piece != null ? tracked.Piece.GetCreator() : 0L,
-                    Player: player.GetPlayerID(), HasKey: door.m_keyItem != null,
-                    HaveKey: door!.m_keyItem != null && door.HaveKey(player, false)));
+                new DoorFacts(masterEnabled: true, isGhost: door.gameObject.layer == Piece.s_ghostLayer,
+                    canInteract: door.CanInteract(), creatorId: tracked.Piece != null ? tracked.Piece.GetCreator() : 0L,
+                    localPlayerId: player.GetPlayerID(), hasKeyItem: door.m_keyItem != null,
+                    playerHasKey: door!.m_keyItem != null && door.HaveKey(player, false)));
 
             // Others count as near using the close range, so a door held open for them only closes
             // once all are past it.
@@ -224,18 +224,18 @@ public static class DoorManager
                 Distance(door, tracked, o.transform.position) <= kind.Item3);
 
             var action = tracked.Tracker.Step(new DoorTick(
-                Distance: Distance(door, tracked, position),
-                OpenRange: kind.Item2,
-                CloseRange: kind.Item3,
-                AutomationEnabled: mechanic,
-                State: zdo.GetInt(ZDOVars.s_state),
-                InvertedOpenClosed: door.m_invertedOpenClosedText,
-                KeepOpenAnyClose: keepOpen,
-                SomeoneOtherNear: someoneOtherNear));
+                distance: Distance(door, tracked, position),
+                openDistance: kind.Item2,
+                closeDistance: kind.Item3,
+                automationEnabled: mechanic,
+                state: zdo.GetInt(ZDOVars.s_state),
+                invertedText: door.m_invertedOpenClosedText,
+                keepOpenWhileOthersNear: keepOpen,
+                otherPlayerWithinClose: someoneOtherNear));
 
             switch (action)
             {
-                case DoorAction.Interact:
+                case DoorAction.Open:
                     try
                     {
                         door.Interact(player, false, false);
@@ -246,7 +246,7 @@ public static class DoorManager
                     }
 
                     break;
-                case DoorAction.ForceState:
+                case DoorAction.Close:
                     // ForceState sends the door RPC with a fixed argument of true instead of going
                     // through Interact.
                     door.m_nview.InvokeRPC("UseDoor", true);

@@ -4,10 +4,10 @@ using System.Linq;
 using ZalraRia.Cylefen.Config;
 using ZalraRia.Cylefen.Integration;
 using ZalraRia.Cylefen.Torches;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Cylefen.Runtime
 {
@@ -245,7 +245,7 @@ namespace ZalraRia.Cylefen.Runtime
         {
             if (!task.IsCompleted) return OperationExecution<string>.Pending(() => Poll(task));
             // A failed or faulted owner call asks for recovery instead of reporting a refusal.
-            if (task.Status != System.Threading.Tasks.TaskStatus.RanToCompletion || task.Result.State != OperationState.Success)
+            if (task.Status != System.Threading.Tasks.TaskStatus.RanToCompletion || task.Result.State != OperationState.Succeeded)
                 return OperationExecution<string>.RecoveryRequired();
             return OperationExecution<string>.Success(task.Result.Reply);
         }
@@ -328,7 +328,7 @@ namespace ZalraRia.Cylefen.Runtime
                 if (player && pendingActor == player && pendingSession == CruciblePlugin.Session.Generation)
                 {
                     // Any failure or unknown reply shows as refused.
-                    string key = pending.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && pending.Result.State == OperationState.Success
+                    string key = pending.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && pending.Result.State == OperationState.Succeeded
                         ? pending.Result.Reply == "kept" ? "torch_kept" : pending.Result.Reply == "scheduled" ? "torch_scheduled" : "torch_refused"
                         : "torch_refused";
                     player.Message(MessageHud.MessageType.Center, CylefenText.Text(key), 0, null, false);
@@ -338,7 +338,7 @@ namespace ZalraRia.Cylefen.Runtime
             // Input is read only while the player takes input, so typing in chat or menus does not
             // trigger a switch.
             if (!player || !TorchScheduleRuntime.Enabled || Plugin.Settings == null || !player.TakeInput() ||
-                !MeadworksInput.Pressed(Plugin.Settings.Shortcut(CylefenSettings.Torches.TorchSwitchKey), default(InputContext))) return;
+                !CyribexInput.Pressed(Plugin.Settings.Shortcut(CylefenSettings.Torches.TorchSwitchKey))) return;
             GameObject hover = player.GetHoverObject();
             Fireplace fire = hover ? hover.GetComponentInParent<Fireplace>() : null;
             if (fire && TorchScheduleRuntime.Switchable(fire))

@@ -6,7 +6,7 @@ using BepInEx.Configuration;
 using ZalraRia.Cylefen.Config;
 using ZalraRia.Cylefen.Integration;
 using ZalraRia.Cylefen.Torches;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
 
@@ -160,10 +160,10 @@ public static class TorchScheduleRuntime
         {
             reportedSource = present;
             if (present)
-                MeadworksStepAside.ReportModule("com.meadworks.cylefen", "torch_schedule",
+                CyribexStepAside.ReportModule("com.meadworks.cylefen", "torch_schedule",
                     new SourceMod(SourceGuid, "OpenKeep"));
             else
-                MeadworksStepAside.WithdrawModule("com.meadworks.cylefen", "torch_schedule");
+                CyribexStepAside.WithdrawModule("com.meadworks.cylefen", "torch_schedule");
         }
         TorchKeepCommands.Tick();
     }
@@ -189,8 +189,8 @@ public static class TorchScheduleRuntime
         listed.Clear();
         reportedSource = null;
         // Only while the loader is still there to hear it.
-        if (ZalraRia.Meadworks.Crucible.Plugin.IsReady)
-            MeadworksStepAside.WithdrawModule("com.meadworks.cylefen", "torch_schedule");
+        if (ZalraRia.Cyribex.Crucible.Plugin.IsReady)
+            CyribexStepAside.WithdrawModule("com.meadworks.cylefen", "torch_schedule");
     }
 }
 

@@ -129,7 +129,7 @@ public sealed class Plugin : BaseUnityPlugin
         started = false;
         // Unpatching first stops patched game code from calling into runtimes that are about to be
         // torn down.
-        try { harmony?.UnpatchSelf(); } catch (Exception exception) { log?.Warning("Cylefen unpatch: " + exception.GetType().Name); }
+        try { harmony?.UnpatchAll(Guid); } catch (Exception exception) { log?.Warning("Cylefen unpatch: " + exception.GetType().Name); }
         harmony = null;
         foreach (var action in new Action[] { OwnedBedChoice.Close, OwnedBedPins.Clear, QuickRespawn.Reset,
             OwnedBedRespawn.Reset, CylefenSleepHud.Shutdown,

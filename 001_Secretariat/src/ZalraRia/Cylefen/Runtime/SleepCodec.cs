@@ -1,6 +1,6 @@
 using System;
 using ZalraRia.Cylefen.Sleep;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Cylefen.Runtime;
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using BepInEx;
 using ZalraRia.Cylefen.Config;
 using ZalraRia.Cylefen.Sleep;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace ZalraRia.Cylefen.Runtime
@@ -27,7 +27,7 @@ namespace ZalraRia.Cylefen.Runtime
         private static long polledSession = -1L;
         private static long authorityGeneration = -1L;
 
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static double tickTimer;
         private static double pollTimer;
         private static Task<OperationResult<SleepState>> poll;
@@ -86,7 +86,7 @@ namespace ZalraRia.Cylefen.Runtime
         {
             ZNet znet = ZNet.instance;
             EnvMan env = EnvMan.instance;
-            SessionSnapshot session = Meadworks.Crucible.Plugin.Session;
+            SessionSnapshot session = Cyribex.Crucible.Plugin.Session;
 
             // The loaded world is judged against the generation it holds: every owner keeps running
             // between worlds, and authority only becomes claimable once the join prelude has loaded it.
@@ -143,8 +143,8 @@ namespace ZalraRia.Cylefen.Runtime
         {
             Player player = Player.m_localPlayer;
             ZNet znet = ZNet.instance;
-            SessionSnapshot session = Meadworks.Crucible.Plugin.Session;
-            if (!MeadworksHeadless.AllowsUi || !Active || player == null || znet == null ||
+            SessionSnapshot session = Cyribex.Crucible.Plugin.Session;
+            if (!CyribexHeadless.AllowsUi || !Active || player == null || znet == null ||
                 player.m_nview == null || !player.m_nview.IsValid() || !player.m_nview.IsOwner() ||
                 // Only a session whose world has loaded owns the client.
                 !session.AuthorityReady || session.WorldId == 0L || ZNet.m_world == null ||
@@ -168,10 +168,10 @@ namespace ZalraRia.Cylefen.Runtime
             return true;
         }
 
-        public static void Initialize(ProductRegistration registration, MeadworksLog logger)
+        public static void Initialize(ProductRegistration registration, CyribexLog logger)
         {
             log = logger;
-            ProductRegistry services = Meadworks.Crucible.Plugin.Services;
+            ProductRegistry services = Cyribex.Crucible.Plugin.Services;
 
             // The bed is Cylefen's signal.
             operations.Add(services.Operations.Register(registration,
@@ -280,8 +280,8 @@ namespace ZalraRia.Cylefen.Runtime
                     // An edge is the one moment a gating change has to publish: the authority owns the window.
                     Recount(force: true);
                     break;
-                case WindowEdge.Closed:
-                case WindowEdge.Skipped:
+                case WindowEdge.ClosedWake:
+                case WindowEdge.ClosedDuringSkip:
                     // Clearing the gate after a close or skip lets the next state publish even if
                     // it equals the last one published.
                     published.Reset();
@@ -536,7 +536,7 @@ namespace ZalraRia.Cylefen.Runtime
             {
                 case SkipAction.Vanilla:
                     return true;
-                case SkipAction.Start:
+                case SkipAction.StartSkip:
                     game.m_sleeping = true;
                     ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "SleepStart");
                     try
@@ -550,7 +550,7 @@ namespace ZalraRia.Cylefen.Runtime
                     // Returning false skips the game's own UpdateSleeping so the two do not both
                     // drive the skip.
                     return false;
-                case SkipAction.Stop:
+                case SkipAction.StopSkip:
                     game.m_sleeping = false;
                     ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "SleepStop");
                     return false;
@@ -617,7 +617,7 @@ namespace ZalraRia.Cylefen.Runtime
 
             if (!hintWanted) return;
             hintWanted = false;
-            hint = Meadworks.Crucible.Plugin.RequestClient.InvokeAsync<SleepPing, SleepState>("meadworks.cylefen.sleep.bed_changed",
+            hint = Cyribex.Crucible.Plugin.RequestClient.InvokeAsync<SleepPing, SleepState>("meadworks.cylefen.sleep.bed_changed",
                 legacyAuthority ? SleepPing.Legacy : SleepPing.Instance, clientOwner.Cancellation.Token);
         }
 
@@ -631,7 +631,7 @@ namespace ZalraRia.Cylefen.Runtime
                 if (done.Status == TaskStatus.RanToCompletion) Accept(done.Result);
             }
 
-            long generation = Meadworks.Crucible.Plugin.Session.Generation;
+            long generation = Cyribex.Crucible.Plugin.Session.Generation;
             // A new session polls at once, regardless of timer or window.
             bool newSession = polledSession != generation;
             pollTimer += dt;
@@ -642,7 +642,7 @@ namespace ZalraRia.Cylefen.Runtime
 
             pollTimer = 0.0;
             polledSession = generation;
-            poll = Meadworks.Crucible.Plugin.RequestClient.InvokeAsync<SleepPing, SleepState>("meadworks.cylefen.sleep.state",
+            poll = Cyribex.Crucible.Plugin.RequestClient.InvokeAsync<SleepPing, SleepState>("meadworks.cylefen.sleep.state",
                 legacyAuthority ? SleepPing.Legacy : SleepPing.Instance, clientOwner.Cancellation.Token);
         }
 
@@ -695,7 +695,7 @@ namespace ZalraRia.Cylefen.Runtime
             {
                 this.network = network;
                 this.actor = actor;
-                SessionSnapshot snapshot = Meadworks.Crucible.Plugin.Session;
+                SessionSnapshot snapshot = Cyribex.Crucible.Plugin.Session;
                 generation = snapshot.Generation;
                 world = snapshot.WorldId;
                 session = snapshot.SessionId;
@@ -703,7 +703,7 @@ namespace ZalraRia.Cylefen.Runtime
 
             internal bool IsCurrent()
             {
-                SessionSnapshot snapshot = Meadworks.Crucible.Plugin.Session;
+                SessionSnapshot snapshot = Cyribex.Crucible.Plugin.Session;
                 return !Cancellation.IsCancellationRequested && network != null && actor != null &&
                     ReferenceEquals(network, ZNet.instance) && ZNet.m_world != null && network.GetWorldUID() == world &&
                     ReferenceEquals(actor, Player.m_localPlayer) && actor.m_nview != null && actor.m_nview.IsValid() &&

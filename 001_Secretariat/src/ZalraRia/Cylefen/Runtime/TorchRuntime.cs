@@ -3,7 +3,7 @@ using System.Linq;
 using ZalraRia.Cylefen.Config;
 using ZalraRia.Cylefen.Integration;
 using ZalraRia.Cylefen.Torches;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
 
@@ -21,7 +21,7 @@ public static class TorchRuntime
     /// </summary>
     private const float RefreshSeconds = 0.5f;
 
-    private static MeadworksLog log;
+    private static CyribexLog log;
     private static readonly HashSet<Fireplace> fireplaces = new HashSet<Fireplace>();
 
     /// <summary>The Torch 2.0 schedule walks these too: one registry, one place a fire is found.</summary>
@@ -41,7 +41,7 @@ public static class TorchRuntime
     private static string listText;
     private static HashSet<string> listed = new HashSet<string>(System.StringComparer.Ordinal);
 
-    public static void Initialize(ProductRegistration registration, MeadworksLog logger)
+    public static void Initialize(ProductRegistration registration, CyribexLog logger)
     {
         log = logger;
         TorchScheduleRuntime.Initialize(registration);
@@ -55,7 +55,7 @@ public static class TorchRuntime
         fireplaces.Clear();
         originalInfiniteFuel.Clear();
         foreach (var player in Player.GetAllPlayers())
-            if (player) SetCarrierArea(player, false, CarriedHand.Neither);
+            if (player) SetCarrierArea(player, false, CarriedHand.None);
         areaType = null;
     }
 

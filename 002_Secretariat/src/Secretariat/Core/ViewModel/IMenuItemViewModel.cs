@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using LorroMex.Core;
+using System;
 
 namespace Secretariat.Core.ViewModel
 {

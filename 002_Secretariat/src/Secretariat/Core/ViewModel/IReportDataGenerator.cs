@@ -6,7 +6,7 @@ namespace Secretariat.Core.ViewModel
     /// <summary>
     /// The cardinality of the primary and secondary data in a report.
     /// </summary>
-    public enum ReportGenerationPath
+    public enum ReportCardinality
     { 
         OneToOne,
         OneToMany,

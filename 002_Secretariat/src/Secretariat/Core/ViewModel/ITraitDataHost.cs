@@ -11,7 +11,7 @@ namespace Secretariat.Core.ViewModel
     {
         ILogger Logger { get; }
 
-        LorroMex.Core.IApplication App { get; }
+        System.IApplication App { get; }
 
         IDataStorage Storage { get; }
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using LorroMex.Core;
+using System;
 using LorroMex.Logging;
 using Secretariat.Core.Model;
 

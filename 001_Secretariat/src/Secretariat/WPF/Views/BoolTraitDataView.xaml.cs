@@ -1,0 +1,10 @@
+namespace Secretariat.WPF.Views
+{
+    public partial class BoolTraitDataView
+    {
+        public BoolTraitDataView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Secretariat.WPF.Views
+{
+    public partial class FormTraitDataView
+    {
+        public FormTraitDataView()
+        {
+            InitializeComponent();
+        }
+    }
+}

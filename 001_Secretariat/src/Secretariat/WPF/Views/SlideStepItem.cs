@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Secretariat.WPF.Views
+{
+    public class SlideStepItem : ContentControl
+    {
+    }
+}
