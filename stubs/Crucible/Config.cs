@@ -53,10 +53,9 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class ConfigMetadata
     {
-        internal ConfigMetadata(string productId, ConfigScope scope, bool hidden) { ProductId = productId; Scope = scope; Hidden = hidden; }
+        internal ConfigMetadata(string productId, ConfigScope scope) { ProductId = productId; Scope = scope; }
         public string ProductId { get; }
         public ConfigScope Scope { get; }
-        public bool Hidden { get; }
         public ConfigDecision Decision => CyribexAuthority.Decide(ProductId, Scope);
     }
 
@@ -83,16 +82,16 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static ConfigEntry<T> Bind<T>(ConfigFile file, string section, string key, T defaultValue,
             ConfigDescription description, ConfigScope scope)
-            => Record(file.Bind(new ConfigDefinition(section, key), defaultValue, description), file, scope, false);
+            => Record(file.Bind(new ConfigDefinition(section, key), defaultValue, description), file, scope);
 
         public static ConfigEntry<T> BindCheat<T>(ConfigFile file, string section, string key, T safeValue,
             string description, AcceptableValueBase acceptable)
             => Record(file.Bind(new ConfigDefinition(section, key), safeValue, new ConfigDescription(description, acceptable)),
-                file, ConfigScope.Cheat, false);
+                file, ConfigScope.Cheat);
 
         public static ConfigEntry<T> BindHidden<T>(ConfigFile file, string section, string key, T defaultValue,
             string description, ConfigScope scope = ConfigScope.Local)
-            => Record(file.Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description)), file, scope, true);
+            => Record(file.Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description)), file, scope);
 
         public static bool TryGetMetadata(ConfigEntryBase entry, out ConfigMetadata meta)
             => metadata.TryGetValue(entry, out meta);
@@ -133,10 +132,10 @@ namespace ZalraRia.Cyribex.Crucible
             return new ConfigAmendResult(true, ConfigBlockReason.None, null);
         }
 
-        static ConfigEntry<T> Record<T>(ConfigEntry<T> entry, ConfigFile file, ConfigScope scope, bool hidden)
+        static ConfigEntry<T> Record<T>(ConfigEntry<T> entry, ConfigFile file, ConfigScope scope)
         {
             var owner = Chainloader.PluginInfos.Values.FirstOrDefault(i => i.Instance != null && ReferenceEquals(i.Instance.Config, file));
-            metadata[entry] = new ConfigMetadata(owner?.Metadata.GUID, scope, hidden);
+            metadata[entry] = new ConfigMetadata(owner?.Metadata.GUID, scope);
             return entry;
         }
     }

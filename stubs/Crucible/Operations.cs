@@ -75,8 +75,7 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class OperationIdentity
     {
-        internal OperationIdentity(string operation, string requestId) { Operation = operation; RequestId = requestId; }
-        public string Operation { get; }
+        internal OperationIdentity(string requestId) => RequestId = requestId;
         public string RequestId { get; }
     }
 
@@ -157,7 +156,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (!Handlers.TryGetValue(name ?? "", out var entry) || !entry.Owner.IsActive)
                 return new OperationResult<TReply>(OperationState.Failed, "UnknownOperation", default);
             object result;
-            try { result = await entry.Run(context(new OperationIdentity(name, Guid.NewGuid().ToString("N"))), request, cancellation); }
+            try { result = await entry.Run(context(new OperationIdentity(Guid.NewGuid().ToString("N"))), request, cancellation); }
             catch (InvalidCastException) { return new OperationResult<TReply>(OperationState.Failed, "ContractMismatch", default); }
             return result as OperationResult<TReply> ?? new OperationResult<TReply>(OperationState.Failed, "ContractMismatch", default);
         }
@@ -199,6 +198,6 @@ namespace ZalraRia.Cyribex.Crucible
         public Task<OperationResult<TReply>> SendAsync<TRequest, TReply>(string peerId, string command, string requestId,
             TRequest request, CancellationToken cancellation)
             => Plugin.Services.PeerCommands.Invoke<TRequest, TReply>(command, request,
-                identity => new PeerCommandContext(new OperationIdentity(command, requestId ?? identity.RequestId), true, true), cancellation);
+                identity => new PeerCommandContext(new OperationIdentity(requestId ?? identity.RequestId), true, true), cancellation);
     }
 }

@@ -29,7 +29,7 @@ namespace ZalraRia.Cyribex.Crucible
     /// <summary>A process started in batch mode or without graphics (a dedicated server) shows no UI.</summary>
     public static class CyribexHeadless
     {
-        public static bool AllowsUi => !Environment.GetCommandLineArgs()
+        public static bool AllowsUi { get; } = !Environment.GetCommandLineArgs()
             .Any(a => a.Equals("-batchmode", StringComparison.OrdinalIgnoreCase) || a.Equals("-nographics", StringComparison.OrdinalIgnoreCase));
     }
 

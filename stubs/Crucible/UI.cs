@@ -106,19 +106,17 @@ namespace ZalraRia.Cyribex.Crucible.UI
         internal static readonly List<KitHudPanel> Live = new();
         readonly CanvasGroup group;
 
-        KitHudPanel(RectTransform root, RectTransform content, string productId, string layoutKey)
+        KitHudPanel(RectTransform root, RectTransform content, string productId)
         {
-            Root = root; Content = content; ProductId = productId; LayoutKey = layoutKey;
+            Root = root; Content = content; ProductId = productId;
             group = root.GetComponent<CanvasGroup>();
         }
 
         public RectTransform Root { get; }
         public RectTransform Content { get; }
         public string ProductId { get; }
-        public string LayoutKey { get; }
         public Vector2 Position { get; private set; }
         public bool Visible { get; private set; }
-        public bool Interactive { get; private set; }
 
         public static KitHudPanel Create(RectTransform parent, string name, Vector2 size, Vector2 position, string productId, string layoutKey)
         {
@@ -133,7 +131,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             content.anchorMax = Vector2.one;
             content.pivot = new Vector2(0f, 1f);
             content.sizeDelta = Vector2.zero;
-            var panel = new KitHudPanel(root, content, productId, layoutKey);
+            var panel = new KitHudPanel(root, content, productId);
             panel.SetPosition(position);
             Live.Add(panel);
             return panel;
@@ -149,7 +147,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             if (Root == null) { Visible = false; return; }
             Visible = visible;
-            Interactive = visible && interactive;
             if (Root.gameObject.activeSelf != visible) Root.gameObject.SetActive(visible);
             if (group != null) group.alpha = Mathf.Max(0f, Mathf.Min(1f, opacity));
             Root.localScale = Vector3.one * scale;

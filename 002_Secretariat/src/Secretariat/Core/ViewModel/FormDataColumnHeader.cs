@@ -56,7 +56,7 @@ namespace Secretariat.Core.ViewModel
 		public bool IsToggled
 		{
 			get => this._isToggled;
-			set => Set(field: ref this._isToggled, value: value);
+			set => Set(field: ref this._isToggled, newValue: value);
 		}
 
 		public bool Equals(FormDataColumnHeader other)
@@ -106,7 +106,7 @@ namespace Secretariat.Core.ViewModel
 			if(args.Handled)
 				return;
 
-			ToastNotification.SendNormal(message: this.Key?.Description, title: this.Key?.Name ?? this.Text);
+			ToastNotification.SendNormal(message: this.Key?.Description, caption: this.Key?.Name ?? this.Text);
 			this.IsToggled = !this.IsToggled;
 		}
 
@@ -156,7 +156,7 @@ namespace Secretariat.Core.ViewModel
 			while(path != null)
 			{
 				trait = path.Trait;
-				data = await storage.GetTraitData(trait: trait, parent: relFormData);
+				data = await storage.GetTraitData(trait: trait, formData: relFormData);
 				if(data == null)
 					return null;
 
@@ -346,7 +346,7 @@ namespace Secretariat.Core.ViewModel
 		/// </summary>
 		public static async Task<FormDataColumnPath> ToColumnPath(string traitPathString, IDataStorage storage)
 		{
-			var pathsIds = new System.Collections.Generic.Queue<string>(collection: FormDataColumnPath.GetTraitIdsFromPathString(pathString: traitPathString));
+			var pathsIds = new System.Collections.Generic.Queue<string>(collection: FormDataColumnPath.GetTraitIdsFromPathString(columnItem2: traitPathString));
 			FormDataColumnPath root = null;
 			FormDataColumnPath path = null;
 			do
@@ -355,12 +355,11 @@ namespace Secretariat.Core.ViewModel
 				Trait trait = await storage.LookupAsync<Trait>(id: traitId);
 
 				if(root == null)
-					root = new FormDataColumnPath(trait: trait, next: null, parentIcon: null);
+					root = new FormDataColumnPath(trait: trait);
 				else
 				{
 					path = new FormDataColumnPath(trait: trait,
-													next: path,
-													parentIcon: null);
+													previous: root.Last);
 					// Appends the new link after the current last link, keeping root as the head.
 					root.Last.Next = path;
 				}
@@ -376,10 +375,10 @@ namespace Secretariat.Core.ViewModel
 			foreach(Trait trait in traits)
 			{
 				if(root == null)
-					root = new FormDataColumnPath(trait: trait, next: null, parentIcon: null);
+					root = new FormDataColumnPath(trait: trait);
 				else
 				{
-					path = new FormDataColumnPath(trait: trait, next: path, parentIcon: null);
+					path = new FormDataColumnPath(trait: trait, previous: root.Last);
 					root.Last.Next = path;
 				}
 			}

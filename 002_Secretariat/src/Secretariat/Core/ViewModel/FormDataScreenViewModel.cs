@@ -363,7 +363,7 @@ namespace Secretariat.Core.ViewModel
             ProgressSpinner = new ProgressMessage();
             App.BeginInvokeOnUI(() =>
             {
-                ProgressSpinner.Show();
+                ((ScreenChangeMessage)ProgressSpinner).Show();
             });
 
             var duplicatStatus = await EditFormDataViewModel.CheckIsDuplicateEntry();

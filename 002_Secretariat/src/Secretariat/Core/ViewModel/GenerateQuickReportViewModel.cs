@@ -230,7 +230,7 @@ namespace Secretariat.Core.ViewModel
                 DataType = DataType.FormData,
                 MetaData = ReservedMetaData.AddFormId
                 (
-                    metaData: new MetaData(),
+                    meta: new MetaData(),
                     formId: form.Id
                 ),
                 Name = form.Name

@@ -496,7 +496,7 @@ namespace Secretariat.Core.ViewModel
 
                 // One required trait that cannot be imported disqualifies the form itself, and its
                 // children are not examined.
-                if (formTrait.Required && !formTraiCsvImporter.IsImportable(t.Trait))
+                if (formTrait.Required && !CsvImporter.IsImportable(formTrait.Trait))
                 {
                     isImportable = false;
                     break;
@@ -550,7 +550,7 @@ namespace Secretariat.Core.ViewModel
                             localRef.Trait = await _dataStorage.LookupAsync<Trait>(formTrait.TraitId);
                         }
 
-                        var isImportable = formTraiCsvImporter.IsImportable(t.Trait);
+                        var isImportable = CsvImporter.IsImportable(formTrait.Trait);
                         if (formTrait.Required && !isImportable)
                         {
                             // A required trait that cannot be imported makes the form unusable, so

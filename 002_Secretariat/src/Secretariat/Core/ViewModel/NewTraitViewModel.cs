@@ -747,7 +747,7 @@ namespace Secretariat.Core.ViewModel
                     Logger.Info($"Adding '{TraitName}' to all {forms.Count} '{FormName}' forms");
                     foreach (var form in forms)
                     {
-                        var cft = FormTrait.New(Trait, form, false, false, metadata: FormTrait.MetaData);
+                        var cft = FormTrait.New(Trait, form, false, false, metaData: FormTrait.MetaData);
                         await TraitDataTypeViewModel.SaveNewFormTrait(form, Trait, cft, Storage);
                     }
                 }

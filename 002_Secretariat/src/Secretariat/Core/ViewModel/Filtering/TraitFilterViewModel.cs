@@ -165,8 +165,8 @@ namespace Secretariat.Core.ViewModel.Filtering
 			switch( valueType )
 			{
 			case null:
-			case FormDataValueTypes.ChildForm:
-			case FormDataValueTypes.ChildFormList:
+			case FormDataValueTypes.Default:
+			case FormDataValueTypes.List:
 				return new FormDataTraitFilterControl( this );
 
 			default:
@@ -185,10 +185,10 @@ namespace Secretariat.Core.ViewModel.Filtering
 			switch( valueType )
 			{
 			case null:
-			case DateValueTypes.Date:
-			case DateValueTypes.Time:
-			case DateValueTypes.DateTime:
-			case DateValueTypes.Week:
+			case DateValueTypes.Default:
+			case DateValueTypes.Timespan:
+			case DateValueTypes.DatePicker:
+			case DateValueTypes.DateRange:
 				return new DateTraitFilterControl( this );
 			}
 
@@ -224,7 +224,7 @@ namespace Secretariat.Core.ViewModel.Filtering
 			switch( valueType )
 			{
 			case DecimalValueTypes.Default:
-			case DecimalValueTypes.Percentage:
+			case DecimalValueTypes.List:
 				return new NumberTraitFilterControl( this );
 			}
 
@@ -243,9 +243,9 @@ namespace Secretariat.Core.ViewModel.Filtering
 			{
 			case null:
 			case NumberValueTypes.Default:
-			case NumberValueTypes.Bar:
-			case NumberValueTypes.Integer:
-			case NumberValueTypes.Percentage:
+			case NumberValueTypes.Slider:
+			case NumberValueTypes.List:
+			case NumberValueTypes.Rating:
 				return new NumberTraitFilterControl( this );
 			}
 
