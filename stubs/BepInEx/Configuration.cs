@@ -142,9 +142,7 @@ namespace BepInEx.Configuration
         public event EventHandler ConfigReloaded;
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (entries) return entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public ICollection<ConfigDefinition> Keys { get { lock (entries) return entries.Keys.ToList(); } }
-        public int Count { get { lock (entries) return entries.Count; } }
         public bool ContainsKey(ConfigDefinition key) { lock (entries) return entries.ContainsKey(key); }
 
         public bool TryGetEntry<T>(ConfigDefinition definition, out ConfigEntry<T> entry)
@@ -170,12 +168,6 @@ namespace BepInEx.Configuration
                 return entry;
             }
         }
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        public bool Remove(ConfigDefinition key) { lock (entries) return entries.Remove(key); }
 
         public void Reload()
         {
@@ -261,8 +253,6 @@ namespace BepInEx.Configuration
 
         bool ModifiersHeld() => Modifiers.All(Input.GetKey);
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
         public override bool Equals(object obj) => obj is KeyboardShortcut other && other.Serialize() == Serialize();
         public override int GetHashCode() => Serialize().GetHashCode();
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Concat(new[] { MainKey }));
@@ -283,7 +273,6 @@ namespace BepInEx.Configuration
             throw new InvalidOperationException("Cannot convert from type " + valueType);
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
         public static object ConvertToValue(string value, Type valueType)
         {
             if (valueType == typeof(string)) return Unescape(value);

@@ -131,8 +131,6 @@ public sealed class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : objects.TryGetValue(id, out var zdo) ? zdo : null;
 
-    public void DestroyZDO(ZDO zdo) { zdo.m_valid = false; objects.Remove(zdo.m_uid); }
-
     public void FindSectorObjects(Vector2i sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
     {
         foreach (var zdo in objects.Values)

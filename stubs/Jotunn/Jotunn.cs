@@ -10,12 +10,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforcement, VersionStrictness versionStrictness)
-        {
-            EnforceModOnClients = enforcement; EnforceSameVersion = versionStrictness;
-        }
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforcement, VersionStrictness versionStrictness) { }
     }
 }
 
@@ -23,7 +18,6 @@ namespace Jotunn.Managers
 {
     public sealed class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
         public HashSet<string> UpdatedPluginGUIDs { get; set; }
     }
 
@@ -33,9 +27,8 @@ namespace Jotunn.Managers
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
 
         // Raised when the server's configuration for these plug-ins has been applied here.
-        public static void Synchronized(bool initial, params string[] pluginGuids) =>
-            OnConfigurationSynchronized?.Invoke(Instance, new ConfigurationSynchronizationEventArgs
-            { InitialSynchronization = initial, UpdatedPluginGUIDs = new HashSet<string>(pluginGuids) });
+        public static void Synchronized(params string[] pluginGuids) =>
+            OnConfigurationSynchronized?.Invoke(Instance, new ConfigurationSynchronizationEventArgs { UpdatedPluginGUIDs = new HashSet<string>(pluginGuids) });
     }
 }
 

@@ -14,12 +14,6 @@ namespace UnityEngine
         public override Bounds bounds => new(transform.position, Vector3.one * (radius * 2f));
     }
 
-    public sealed class BoxCollider : Collider
-    {
-        public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new(transform.position, size);
-    }
-
     public sealed class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
@@ -29,10 +23,8 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         bool emitting = true;
-        public int particleCount { get; private set; }
         public EmissionModule emission => new(this);
-        public void Emit(int count) { if (emitting) particleCount += count; }
-        public void Clear(bool withChildren = true) => particleCount = 0;
+        public void Clear(bool withChildren = true) { }
 
         public struct EmissionModule
         {

@@ -37,21 +37,13 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static event Action<string> Logged;
-        public static void Log(object message) => Write("Info", message);
-        public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error", message);
-        static void Write(string level, object message)
-        {
-            var text = "[" + level + "] " + message;
-            Console.WriteLine(text);
-            Logged?.Invoke(text);
-        }
+        public static void Log(object message) => Console.WriteLine("[Info] " + message);
+        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
     }
 
     public enum CursorLockMode { None, Locked, Confined }
 
-    // Keys held by the host; a press counts as "down" until the next frame.
+    // Keys held by the host; a press counts as "down" during the next frame.
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new(), down = new(), up = new();

@@ -209,7 +209,6 @@ namespace UnityEngine
             set => localPosition = parentTransform is null ? value : value - parentTransform.position;
         }
         public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
-        public int childCount => children.Count;
 
         public void SetParent(Transform value) => SetParent(value, true);
         public void SetParent(Transform value, bool worldPositionStays)
@@ -222,7 +221,6 @@ namespace UnityEngine
         }
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
-        public Transform GetChild(int index) => children[index];
         public bool IsChildOf(Transform other)
         {
             for (var t = this; t != null; t = t.parentTransform) if (t == other) return true;

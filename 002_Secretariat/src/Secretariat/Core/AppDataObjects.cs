@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Secretariat.Core.Model;
+using Secretariat.Core.ViewModel;
 
 namespace Secretariat.Core
 {

@@ -14,3 +14,15 @@ namespace Secretariat.Core.Logs { }
 namespace Secretariat.Core.Expressions { }
 namespace Secretariat.Shared.Messaging { }
 namespace Secretariat.Model { }
+namespace LorroMex.ViewModel { }
+namespace LorroMex.Util { }
+namespace LorroMex.Core.Extensions { }
+namespace LorroMex.Core.Utility { }
+namespace LorroMex.Core.Helpers { }
+namespace LorroMex.Core.Log { }
+namespace LorroMex.Core.State { }
+namespace Mvvm.Core.Observable { }
+namespace Mvvm.Core.Messaging { }
+namespace Mvvm.Core.Extensions { }
+namespace JS { }
+namespace JS.Mvvm.Core { }

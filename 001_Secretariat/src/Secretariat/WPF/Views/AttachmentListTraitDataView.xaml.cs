@@ -1,3 +1,7 @@
+using System.Windows;
+using Microsoft.Win32;
+using Secretariat.Core.ViewModel;
+
 namespace Secretariat.WPF.Views
 {
     public partial class AttachmentListTraitDataView
@@ -5,6 +9,13 @@ namespace Secretariat.WPF.Views
         public AttachmentListTraitDataView()
         {
             InitializeComponent();
+        }
+
+        private void OnAddClick(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog();
+            if (DataContext is AttachmentListTraitDataViewModel vm && dialog.ShowDialog() == true)
+                vm.AddCommand.Execute(dialog.FileName);
         }
     }
 }

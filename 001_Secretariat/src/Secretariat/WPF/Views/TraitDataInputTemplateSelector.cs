@@ -86,7 +86,7 @@ namespace Secretariat.WPF.Views
                     viewType = typeof(ZenbeviaUltrasoundImageTraitDataView);
                     break;
                 case AttachmentTraitDataViewModel attachmentTraitDataViewModel:
-                    viewType = typeof(DateTraitDataView);
+                    viewType = typeof(AttachmentListTraitDataView);
                     break;
                 case MultiSelectTraitDataViewModel multiSelectTraitDataViewModel:
                     viewType = typeof(CheckboxTraitDataView);

@@ -160,10 +160,10 @@ public static class TorchScheduleRuntime
         {
             reportedSource = present;
             if (present)
-                CyribexStepAside.ReportModule("com.meadworks.cylefen", "torch_schedule",
+                CyribexStepAside.ReportModule(Plugin.Guid, "torch_schedule",
                     new SourceMod(SourceGuid, "OpenKeep"));
             else
-                CyribexStepAside.WithdrawModule("com.meadworks.cylefen", "torch_schedule");
+                CyribexStepAside.WithdrawModule(Plugin.Guid, "torch_schedule");
         }
         TorchKeepCommands.Tick();
     }
@@ -190,7 +190,7 @@ public static class TorchScheduleRuntime
         reportedSource = null;
         // Only while the loader is still there to hear it.
         if (ZalraRia.Cyribex.Crucible.Plugin.IsReady)
-            CyribexStepAside.WithdrawModule("com.meadworks.cylefen", "torch_schedule");
+            CyribexStepAside.WithdrawModule(Plugin.Guid, "torch_schedule");
     }
 }
 

@@ -105,8 +105,9 @@ namespace Secretariat.Core.Data
                 foreach (var column in mapping.ColumnIndices)
                 {
                     // Blank cells are skipped, so a later mapped column can supply the value; the
-                    // first column that parses wins and the rest are ignored.
-                    if (string.IsNullOrEmpty(row[column])) continue;
+                    // first column that parses wins and the rest are ignored. A row ending in blank
+                    // cells is read shorter than the header.
+                    if (column >= row.Count || string.IsNullOrEmpty(row[column])) continue;
 
                     try
                     {
@@ -229,16 +230,16 @@ namespace Secretariat.Core.Data
         {
             switch (type ?? 0)
             {
-                case DateValueTypes.Date:
+                case DateValueTypes.Default:
                     // Only plain dates are imported, parsed with the current culture; the other
                     // date kinds throw and are logged as warnings.
                     return new[] { DateTimeTraitData.New(DateTimeOffset.Parse(val)) }.CreateEnumerable();
-                case DateValueTypes.Time:
-                case DateValueTypes.DateTime:
+                case DateValueTypes.List:
+                case DateValueTypes.DatePicker:
                 case DateValueTypes.DateRange:
-                case DateValueTypes.DateTimeRange:
-                case DateValueTypes.YearMonth:
-                case DateValueTypes.YearMonthRange:
+                case DateValueTypes.Timespan:
+                case DateValueTypes.Stopwatch:
+                case DateValueTypes.Alarm:
                     throw new NotSupportedException();
                 default:
                     throw new ArgumentOutOfRangeException(nameof(type), type, null);

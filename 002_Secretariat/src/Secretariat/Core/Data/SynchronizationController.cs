@@ -118,7 +118,7 @@ namespace Secretariat.Core.Data {
 						// Keeps at most one version notice open. A new one is sent only after the
 						// previous one is dismissed.
 						if (_cloudVersionNotice == null || _cloudVersionNotice.IsDismissed) {
-							_cloudVersionNotice = new UserNotification("You are using an outdated version of Cylefen which is not compatible with Cylefen Cloud. You may continue to use Cylefen in Offline-only mode, but data created in Offline-only mode will not be synchronized to Cylefen Cloud. Please upgrade to the latest version of Cylefen.", "Cylefen Update Required", NotificationSeverity.Warning, priority: NotificationPriority.High, checkboxText: "Don't show this message again");
+							_cloudVersionNotice = new UserNotification("You are using an outdated version of Cylefen which is not compatible with Cylefen Cloud. You may continue to use Cylefen in Offline-only mode, but data created in Offline-only mode will not be synchronized to Cylefen Cloud. Please upgrade to the latest version of Cylefen.", "Cylefen Update Required", NotificationSeverity.Warning, priority: NotificationPriority.High, checkboxMessage: "Don't show this message again");
 							_cloudVersionNotice.SetUserActions(UserNotificationAction.ForAction(() => {
 								if (_cloudVersionNotice!.CheckBoxIsChecked) {
 									_appSettings.HideCloudVersionNotice = true;

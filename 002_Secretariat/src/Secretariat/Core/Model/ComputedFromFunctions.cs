@@ -89,7 +89,7 @@ namespace Secretariat.Core.Model
 
         private static async Task<bool> ComputeGestationLength(DateRangeTraitDataViewModel vm, FormData horse)
         {
-            var forms = await vm.Storage.SearchFormData(horse, form: ReservedForms.IxriVan.ReproExam);
+            var forms = await vm.Storage.SearchFormData(horse, forms: ReservedForms.IxriVan.ReproExam);
             var computedDate = await GetFirstExamWithPregnancy(forms, ReservedTraits.IxriVan.Ovulation.Id);
             
             // The eleven-month filter below already excludes older exams; this check also rejects

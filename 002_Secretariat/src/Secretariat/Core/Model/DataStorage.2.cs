@@ -11,6 +11,7 @@ using LorroMex.Core.Configurations;
 using LorroMex.Core.Logging;
 using Microsoft.WindowsAzure.MobileServices;
 using Microsoft.WindowsAzure.MobileServices.Sync;
+using Microsoft.WindowsAzure.MobileServices.SQLiteStore;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -63,7 +64,7 @@ namespace Secretariat.Core.Model
                     case Comparison.IsNullOrEmpty:
                         // form trait is not set
                         return
-                            $"{logic} not exists (select * from {traitDataTable} where {traitDataTable}.{nameof(TraitFilter.TraitId)} = '{filter.TraitId}' and FormData.id = {traitDataTable}.{nameof(TraitDataString.FormDataId)})";
+                            $"{logic} not exists (select * from {traitDataTable} where {traitDataTable}.{nameof(TraitFilter.TraitId)} = '{filter.TraitId}' and FormData.id = {traitDataTable}.{nameof(StringTraitData.FormDataId)})";
                     case Comparison.IsNotNullOrEmpty:
                         // Pairs with GetComparisonOperator, whose text for this case already holds
                         // the full right side, so no value follows it.
@@ -98,10 +99,10 @@ namespace Secretariat.Core.Model
             switch (filter.TraitDataType)
             {
                 case DataType.FormData:
-                    traitValueColumn = nameof(TraitFormData.ValueId);
+                    traitValueColumn = nameof(FormDataTraitData.ValueId);
                     break;
                 default:
-                    traitValueColumn = nameof(TraitDataString.Value);
+                    traitValueColumn = nameof(StringTraitData.Value);
                     break;
             }
 
@@ -221,10 +222,11 @@ namespace Secretariat.Core.Model
             return result.ToString().Trim().Trim(',');
         }
 
+#if MOBILE
         private async Task<string> CreateStringSearchWhereClause(IReadOnlyCollection<string> searchStrings, IReadOnlyCollection<Form> formFilters, bool includeStringTraitData)
         {
-            var whereClause = $"{nameof(FormData)}.{nameof(FormData.Id)} in (select distinct {nameof(FormData)}.{nameof(FormData.Id)} from {nameof(FormData)} inner join {nameof(TraitDataString)} on {nameof(FormData)}.{nameof(FormData.Id)} = {nameof(TraitDataString)}.{nameof(TraitDataString.FormDataId)} ";
-            whereClause += $" inner join {nameof(FormTrait)} ft on {nameof(TraitDataString)}.{nameof(TraitDataString.TraitId)} = ft.{nameof(FormTrait.TraitId)}  ";
+            var whereClause = $"{nameof(FormData)}.{nameof(FormData.Id)} in (select distinct {nameof(FormData)}.{nameof(FormData.Id)} from {nameof(FormData)} inner join {nameof(StringTraitData)} on {nameof(FormData)}.{nameof(FormData.Id)} = {nameof(StringTraitData)}.{nameof(StringTraitData.FormDataId)} ";
+            whereClause += $" inner join {nameof(FormTrait)} ft on {nameof(StringTraitData)}.{nameof(StringTraitData.TraitId)} = ft.{nameof(FormTrait.TraitId)}  ";
 
             if (includeStringTraitData)
             {
@@ -255,19 +257,20 @@ namespace Secretariat.Core.Model
                 // clause then depends on a where already being present.
                 whereClause += $" and ft.{nameof(FormTrait.IsSearchable)} = 1";
 
-                whereClause = AppendWhereMatchesStringClause(searchStrings, whereClause, nameof(TraitDataString), nameof(TraitDataString.Value));
+                whereClause = AppendWhereMatchesStringClause(searchStrings, whereClause, nameof(StringTraitData), nameof(StringTraitData.Value));
             }
             else
             {
                 whereClause += $" where ft.{nameof(FormTrait.IsSearchable)} = 1 ";
 
-                whereClause = AppendWhereMatchesStringClause(searchStrings, whereClause, nameof(TraitDataString), nameof(TraitDataString.Value));
+                whereClause = AppendWhereMatchesStringClause(searchStrings, whereClause, nameof(StringTraitData), nameof(StringTraitData.Value));
             }
 
             whereClause += ") ";
 
             return whereClause;
         }
+#endif
 
         /// <summary>
         /// With several terms, every term must match (and). The first term must match at the start
@@ -306,6 +309,7 @@ namespace Secretariat.Core.Model
             return whereClause;
         }   
 
+#if MOBILE
         private async Task<string> GetFormFilterWhereClause(IReadOnlyCollection<Form> formFilters, string formId = null)
         {
             // note: form is not dependent on the searchString - i.e. do not apply results from string filter
@@ -411,13 +415,14 @@ namespace Secretariat.Core.Model
                     throw new ArgumentOutOfRangeException(nameof(sort), sort, null);
             }
         }
+#endif
 
         #endregion
 
         protected async Task InitLocalStoreAsync(bool reinitialize = false)
         {
             if (reinitialize)
-                MobileServiceClient.CreateTableDefinition<TraitDataString>();
+                MobileServiceClient.CreateTableDefinition<StringTraitData>();
             var path = System.IO.Path.Combine(Locations.LocalUserAppDataRoot, OfflineDbName + DbExtension);
 
             var store = _sqlitestore = new MobileServiceSQLiteStore(path);  
@@ -432,7 +437,9 @@ namespace Secretariat.Core.Model
 
             Logger.Info($"local data store uses db version {await store.GetStoreVersionAsync()}");
 
+#if MOBILE
             await CreateIndices();
+#endif
 
             var syncTypes = GetSynchronizableTypes();
             foreach (var syncType in syncTypes) 
@@ -453,15 +460,22 @@ namespace Secretariat.Core.Model
             return l.LongCount();
         }
 
+#if MOBILE
         private async Task CreateIndices()
         {
             await StoreIndices();
             IndexPathWhenOpened(FormsMetaDataBlobName);
         }
+#endif
+
+        private void Store_InitializationFailed(object sender, System.IO.ErrorEventArgs e)
+        {
+            Logger.Error("Failed to initialize the local store", e.GetException());
+        }
 
         public async Task<List<FormTrait>> GetSummaryFormTraits(string formId)
         {
-            var summaryTraits = await GetFormTraits(IncludeInFormSummaryTraitsQuery, formId);
+            var summaryTraits = (await GetFormTraits(formId)).Where(t => t.IsSummaryItem).ToList();
 
             return summaryTraits;
         }
@@ -513,7 +527,9 @@ namespace Secretariat.Core.Model
                 // Local changes are pushed before anything is pulled. Pulling a table that still
                 // has pending local operations would otherwise force an implicit push.
                 await Client.SyncContext.PushAsync();
+#if MOBILE
                 await ApplyMetaDataAsync();
+#endif
 
                 foreach (var syncType in GetSynchronizableTypes())
                 {

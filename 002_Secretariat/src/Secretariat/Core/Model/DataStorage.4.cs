@@ -63,6 +63,8 @@ namespace Secretariat.Core.Model
             // Cleared after a successful await so a later reinitialize can start a new task; on
             // failure the faulted task stays in place.
             _initTask = null;
+            _reinitialize = false;
+            _initializedTenant = _authController.ActiveTenant;
 
             Logger.Debug("Completing DB init");
             return initializing;

@@ -351,6 +351,7 @@ namespace Secretariat.Core.Model
             // For all traits that could pertain to this form data...
             var firstTasks = traits.Select(trait => GetTraitData(trait, formData));
             var traitDatas = (await Task.WhenAll(firstTasks)).Where(t => t != null).ToList();
+#if MULTI_DATABASE
 
             // When the reads found as many items as the form data already holds, those reads are
             // returned directly.
@@ -368,6 +369,7 @@ namespace Secretariat.Core.Model
             {
                 traitDatas.Add(td); //defaults that arent considered a true trait are only the formtraits
             }
+#endif
 
             return traitDatas;
         }
@@ -380,12 +382,12 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task<TraitData> GetTraitData(Trait trait, FormData formData)
         {
-            var query = BuildTraitDataQuery(trait, formData, trait.TraitDataType);
-            var tableIdx = await GetTable(trait.TraitDataType).ReadAsync(query);
+            var query = BuildTraitDataQuery(trait, formData, trait.DataType.GetTableType());
+            var tableIdx = await GetTable(trait.DataType.GetTableType()).ReadAsync(query);
             // If we can't find data, don't create it yet, as it will be created when user fills out a trait
             var token = (JObject) tableIdx.FirstOrDefault();
             if (token == null) return null;
-            return ToTypedTraitData(trait, token);
+            return (TraitData)token.ToObject(trait.DataType.GetTableType());
         }
 
         /// <summary>
@@ -414,7 +416,7 @@ namespace Secretariat.Core.Model
 
             // Get the ID from their Name.
             var query = GetTable<T>().CreateQuery()
-                .Where(o => o.Name == reservedName);
+                .Where(o => o.ReservedName == reservedName);
             var enumerable = await query.ToEnumerableAsync();
             var id = enumerable.FirstOrDefault()?.Id;
             if (id == null)
@@ -683,9 +685,7 @@ namespace Secretariat.Core.Model
         {
             // Get the table and check if count is > 1
             // Slightly more efficient way to check for any data available
-            var formData = await LookupAsync<FormData>(formTrait.FormDataId);
-
-            return await HasData(formTrait.Trait, formData.FormId, formTrait.Id);
+            return await HasData(formTrait.Trait, formTrait.FormId);
         }
 
         /// <summary>
@@ -710,23 +710,19 @@ namespace Secretariat.Core.Model
         {
             // Only leaf traits hold data here; a null trait or a non-leaf trait always reports no
             // data.
-            if (trait?.IsLeafTrait != true)
+            if (trait == null)
                 return false;
 
             // Get the table and check if count is > 1
             // Slightly more efficient way to check for any data available
             //  - IMPORTANT - formTraitId is used in before/after scenarios, multiple results can exist.
-            var table = trait.TraitDataType;
-            // Parameter order must match the placeholders: trait id, then the form trait id only
-            // when given, then the form id.
-            var args = formTraitId == null
-                ? new object[] { trait.Id, formId }
-                : new object[] { trait.Id, formTraitId, formId };
-            var result = Connection.Query(
-                table,
-                $"select * from {table.Name} where {nameof(TraitData.TraitId)} = ? "
-                + (formTraitId == null ? null : $"and {nameof(TraitData.FormTraitId)} = ? "  )
-                + $"and {nameof(TraitData.FormDataId)} = (SELECT _id from {typeof(FormData).Name} where FormId = ? limit 1)",
+            var table = trait.DataType.GetTableType();
+            var args = new Dictionary<string, object> { ["@traitId"] = trait.Id, ["@formTraitId"] = formTraitId, ["@formId"] = formId };
+            var result = await _sqlitestore.ExecuteQueryAsync(
+                table.Name,
+                $"select * from {table.Name} where {nameof(TraitData.TraitId)} = @traitId "
+                + (formTraitId == null ? null : $"and FormTraitId = @formTraitId "  )
+                + $"and {nameof(TraitData.FormDataId)} = (SELECT id from {typeof(FormData).Name} where FormId = @formId limit 1)",
                 args
             );
             return result.Any();
@@ -741,7 +737,7 @@ namespace Secretariat.Core.Model
             var result = await GetTable<Form>()
                 .CreateQuery()
                 .Where(t => t.ParentId == null)
-                .OrderBy(t => t.Sequence)
+                .OrderBy(t => t.SortOrder)
                 .ToListAsync();
             return result;
         }
@@ -856,7 +852,7 @@ namespace Secretariat.Core.Model
             // nothing at all instead of every saved entry.
             if (string.IsNullOrEmpty(queryData.SearchString) &&
                 !queryData.Forms.Any() &&
-                queryData.FormData == null &&
+                queryData.FormDataId == null &&
                 !queryData.Users.Any() &&
                 !queryData.StartDate.HasValue &&
                 !queryData.EndDate.HasValue)
@@ -872,11 +868,11 @@ namespace Secretariat.Core.Model
                 query += $"\nLIMIT {queryData.Limit}";
 
             // Open the database
-            var database = queryData.FormData?.Database ?? queryData.FormFilters.FirstOrDefault()?.Database ?? this;
-            var pc = database.Connection;
+            var database = this;
 
             // Query all form data objects that match our query
-            IEnumerable<FormData> searchQuery = database.Connection.Query<FormData>(query);
+            IEnumerable<FormData> searchQuery = (await database._sqlitestore.ExecuteQueryAsync(nameof(FormData), query)).Select(j => j.ToObject<FormData>());
+#if MULTI_DATABASE
             // Filter the results
             var filterResults = queryData.Filters.Where(f => f.Trait.FilterFunc != null).ToList();
             if (filterResults.Any())
@@ -895,6 +891,7 @@ namespace Secretariat.Core.Model
                     return res;
                 });
             }
+#endif
 
 
             // Iterate through FormData objects to filter them and gather appropriate props for the result sets
@@ -908,18 +905,19 @@ namespace Secretariat.Core.Model
                 token.ThrowIfCancellationRequested();
 
                 // Check to see if the form is a child form, if so grab the actual root form to grab form data from
-                var form = formData.Form;
+                var form = formData.Form ?? (formData.Form = LookupAsync<Form>(formData.FormId).Result);
                 if (form == null)
                     return null;
 
                 // For a child form the parent is fetched, and only used when it is found.
                 if (form.ParentId != null)
                 {
-                    var parent = pc.GetDataObject<Form>(form.ParentId);
+                    var parent = LookupAsync<Form>(form.ParentId).Result;
                     if (parent != null)
                         form = parent;
                 }
 
+#if MULTI_DATABASE
                 // If a form store is found, get all form data that is summary viewable
                 var summaryDictionary = new Dictionary<string, string>();
                 // Only trait data whose trait has SummaryViewable above zero goes into the
@@ -928,14 +926,10 @@ namespace Secretariat.Core.Model
                 {
                     summaryDictionary[td.TraitId] = FormatterFactory.Create(formData, td)?.Format();
                 }
+#endif
 
                 token.ThrowIfCancellationRequested();
-                return new FormDataSearchResult()
-                {
-                    FormData = formData,
-                    CreatedBy = formData.User?.FusionAuthUserName,
-                    SummaryDictionary = summaryDictionary,
-                };
+                return FormDataSearchResult.Create(formData.Form, formData, this);
             }).Where(r => r != null);
 
             return results.ToArray();
@@ -1072,26 +1066,24 @@ where {nameof(TraitData.FormDataId)} = '{EscapeSql(formData.Id)}'";
             // Initial query data
             // All forms
             var traitFilterTables = queryData.Filters
-                .Where(f => Connection.GetTable(f.Trait.Name + "_" + f.Trait.Database.Id) != null)
-                .ToDictionary(f => f, f => f.Trait.Name + "_" + f.Trait.Database.Id);
+                .Where(f => GetTable(f.TraitDataType.GetTableType()) != null)
+                .ToDictionary(f => f, f => f.TraitDataType.GetTableType().Name);
             var query = await BuildFormDataSummaryQueryAsync(queryData, traitFilterTables);
             // Add appropriate where clause to the query
             var baseTable = typeof(FormData).Name;
             var whereStr = await BuildFormDataSearchWhereClause(queryData, traitFilterTables, false);
-            if (whereStr != null)
-                query += $"\nwhere {whereStr}";
+            query += whereStr;
             // If only one form id is specified, append it to the where clause or create where clause for it.
             if (queryData.Forms.Length == 1)
             {
                 query += $@"
-{(whereStr == null ? "where" : "and")} {baseTable}.FormId = '{EscapeSql(queryData.Forms.First().Id)}'";
+{(string.IsNullOrEmpty(whereStr) ? "where" : "and")} {baseTable}.FormId = '{EscapeSql(queryData.Forms.First().Id)}'";
             }
             // Sort the search for the appropriate columns
-            if (queryData.SortOption.HasValue)
             {
                 // Set the sort column based of the sort option
                 var sortColumn = null as string;
-                switch (queryData.SortOption.Value)
+                switch (queryData.SortOption)
                 {
                     case SortOption.Name:
                         // Sorting by name sorts by the concatenated summary column produced by the
@@ -1104,12 +1096,14 @@ where {nameof(TraitData.FormDataId)} = '{EscapeSql(formData.Id)}'";
                     case SortOption.Updated:
                         sortColumn = $"{baseTable}.LocalUpdated";
                         break;
+#if MULTI_DATABASE
                     case SortOption.LocationName:
                         sortColumn = "LocationName";
                         break;
                     case SortOption.CreatedBy:
                         sortColumn = $"{nameof(FormData)}.{nameof(FormData.TenantFormDataId)}";
                         break;
+#endif
 
                 }
 
@@ -1127,17 +1121,35 @@ ORDER BY {sortColumn} COLLATE NOCASE {(queryData.Descending == true ? "DESC" : "
 
         }
 
+        private async Task<string> BuildFormDataSummaryQueryAsync(FormDataQuery queryData, Dictionary<ITraitFilter, string> traitFilterTables)
+        {
+            var baseTable = nameof(FormData);
+            var query = $@"select {baseTable}.*, {baseTable}.{nameof(FormData.Name)} as SummaryFormItemsConcatenated, {baseTable}.{nameof(FormData.Name)} as SummaryFormItemNamesConcatenated,
+(select group_concat(s.{nameof(StringTraitData.Value)}, ' ') from {nameof(StringTraitData)} s inner join {nameof(FormTrait)} ft on ft.{nameof(FormTrait.TraitId)} = s.{nameof(TraitData.TraitId)} and ft.{nameof(FormTrait.FormId)} = {baseTable}.{nameof(FormData.FormId)}
+ where s.{nameof(TraitData.FormDataId)} = {baseTable}.id and ft.{nameof(FormTrait.IsSummaryItem)} = 1) as SummaryFormItemValuesConcatenated
+from {baseTable}";
+            var filters = string.Empty;
+            foreach (var pair in traitFilterTables)
+            {
+                var exists = $"exists (select 1 from {pair.Value} where {pair.Value}.{nameof(TraitData.FormDataId)} = {baseTable}.id{GetFilterWhereClause((TraitFilter)pair.Key, pair.Value, " and ")})";
+                filters += filters.Length == 0 ? exists : (pair.Key.ChainLogic == LogicOperator.And ? " and " : " or ") + exists;
+            }
+            if (filters.Length > 0)
+                query += $"\ninner join (select id as FilteredId from {baseTable} where {filters}) Filtered on Filtered.FilteredId = {baseTable}.id";
+            return query;
+        }
+
         private async Task<string> BuildFormDataSearchWhereClause(FormDataQuery queryData, Dictionary<ITraitFilter, string> traitFilterTables, bool includeStringTraitData)
         {
             var whereStr = "";
             var baseTable = nameof(FormData);
 
             // Add the global where clauses
-            if (queryData.FormData != null)
+            if (queryData.FormDataId != null)
             {
                 // The selected FormData's Id is compared against the FormId column, not the row
                 // Id.
-                whereStr += $"\n{baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.FormData.Id)}'";
+                whereStr += $"\nwhere {baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.FormDataId)}'";
             }
 
             // If no forms are specified, just join with global forms. If only one form is specified, we will
@@ -1146,9 +1158,9 @@ ORDER BY {sortColumn} COLLATE NOCASE {(queryData.Descending == true ? "DESC" : "
             {
                 // With a FormData already in the clause the first form's term is left out, and
                 // each later form term starts with "and".
-                if (queryData.FormData == null)
+                if (queryData.FormDataId == null)
                     whereStr +=
-                        $"\n({baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.Forms.First().Id)}' or {baseTable}.FormId == '{EscapeSql(queryData.Forms.First().ParentId)}')";
+                        $"\nwhere ({baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.Forms.First().Id)}' or {baseTable}.FormId == '{EscapeSql(queryData.Forms.First().ParentId)}')";
 
                 // Each form matches either its own id or its parent id; terms for different forms
                 // are AND-ed, so a row must satisfy every listed form.
@@ -1165,11 +1177,10 @@ ORDER BY {sortColumn} COLLATE NOCASE {(queryData.Descending == true ? "DESC" : "
             {
                 if (!includeStringTraitData)
                 {
-                    // An empty clause still gets a leading "where" at this point, while the caller
-                    // adds another "where" before the whole clause.
                     whereStr += (whereStr.Length == 0 ? "\nwhere" : "\nand") +
                                 $"(SummaryFormItemValuesConcatenated {likeSearchStr} or SummaryFormItemNamesConcatenated {likeSearchStr})";
                 }
+#if MULTI_DATABASE
                 else
                 {
                     whereStr += (whereStr.Length == 0 ? "\nwhere" : "\nand") +
@@ -1178,6 +1189,7 @@ ORDER BY {sortColumn} COLLATE NOCASE {(queryData.Descending == true ? "DESC" : "
                                 $" or (StringValuesConcatenated {likeSearchStr}) or (StringTraitNamesConcatenated {likeSearchStr}))";
 
                 }
+#endif
             }
             // If specific user id is set, filter with where clause.
             var userFilters = queryData.Users;
@@ -1186,9 +1198,7 @@ ORDER BY {sortColumn} COLLATE NOCASE {(queryData.Descending == true ? "DESC" : "
             // Append start and end in the where clause if they are set
             if (queryData.StartDate.HasValue || queryData.EndDate.HasValue)
             {
-                // A missing sort option falls back to Created, so a date-bounded search with no
-                // sort compares LocalCreated.
-                whereStr = AppendDateRangeWhereClause(queryData.SortOption ?? SortOption.Created, queryData.StartDate, queryData.EndDate, whereStr);
+                whereStr = AppendDateRangeWhereClause(queryData.SortOption, queryData.StartDate, queryData.EndDate, whereStr);
             }
 
             return whereStr;
@@ -1225,8 +1235,7 @@ ORDER BY {sortColumn} COLLATE NOCASE {(queryData.Descending == true ? "DESC" : "
         private static string AppendDateRangeWhereClause(SortOption  sortOption, DateTimeOffset? startDate, DateTimeOffset? endDate, string query)
         {
             // The date range follows the sort option: only Created compares LocalCreated, every
-            // other option (including a null sort, which defaults to Created upstream) compares
-            // LocalUpdated.
+            // other option compares LocalUpdated.
             var dateColumn = sortOption == SortOption.Created ? "LocalCreated" : "LocalUpdated";
             if (startDate.HasValue)
             {

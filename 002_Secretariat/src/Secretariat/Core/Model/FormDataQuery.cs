@@ -83,6 +83,20 @@ namespace Secretariat.Core.Model
         /// </summary>
         public bool FormDataNameSearch { get; set; }
 
+        [JsonIgnore]
+        public Form[] Forms => FormFilters ?? new Form[0];
+
+        [JsonIgnore]
+        public User[] Users => UserFilters ?? new User[0];
+
+        [JsonIgnore]
+        public ITraitFilter[] Filters => TraitFilters ?? new TraitFilter[0];
+
+        public bool Matches(FormDataQuery other)
+        {
+            return JsonConvert.SerializeObject(this) == JsonConvert.SerializeObject(other);
+        }
+
         /// <summary>
         /// Execute the query defined in this object
         /// </summary>

@@ -17,7 +17,7 @@ namespace Secretariat.Core.Model
         /// Uses only the first answer for each form trait; a trait with no answers contributes a
         /// null answer.
         /// </summary>
-        public static string GetFormDataName(Form form,
+        public static string GetFormDataName(this Form form,
             IEnumerable<(FormTrait, IEnumerable<TraitData>)> traitPairs, IApplication application) =>
             GetFormDataName(traitPairs.Select(item => (item.Item1.Trait, item.Item2.FirstOrDefault())).ToList(),
                 form.Name, application);

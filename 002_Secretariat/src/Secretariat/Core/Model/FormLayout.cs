@@ -7,6 +7,7 @@ namespace Secretariat.Core.Model
     {
         Default,
         SingleEntrySpreadsheet,
-        MultiEntrySpreadsheet
+        MultiEntrySpreadsheet,
+        Complex
     }
 }

@@ -1,8 +1,8 @@
 namespace Secretariat.WPF.Views
 {
-    public partial class LightboxView
+    public partial class SearchPanel
     {
-        public LightboxView()
+        public SearchPanel()
         {
             InitializeComponent();
         }
