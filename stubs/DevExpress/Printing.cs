@@ -22,6 +22,8 @@ namespace DevExpress.XtraReports.UI
     {
         public bool Landscape { get; set; }
 
+        public object DataSource { get; set; }
+
         public void CreateDocument(bool buildPagesInBackground)
         {
         }

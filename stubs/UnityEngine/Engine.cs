@@ -24,8 +24,8 @@ namespace UnityEngine
             realtimeSinceStartup += dt;
             time += deltaTime;
             frameCount++;
-            Input.NextFrame();
             MonoBehaviour.RunFrame();
+            Input.NextFrame();
         }
     }
 

@@ -9,7 +9,7 @@ namespace Cylefen.Tests;
 
 public class TorchTests
 {
-    static void Set(ZalraRia.Cylefen.Config.CylefenSetting setting, object value) => Plugin.Settings.Entry(setting).BoxedValue = value;
+    static void Set(CylefenSetting setting, object value) => Plugin.Settings.Entry(setting).BoxedValue = value;
 
     // The prefabs the runtime looks up: the campfire (its heat area), the torch piece and the player.
     static void Scene(PluginHost host)

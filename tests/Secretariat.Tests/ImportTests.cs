@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Mvvm.Core;
 using Secretariat.Core.Data;
@@ -26,25 +25,18 @@ public class ImportTests
     public ImportTests(ProgramFixture program)
     {
         _program = program;
-        var views = program.Ioc.Get<IViewPresenter>().ViewAssemblies;
-        if (!views.Contains(GetType().Assembly.GetName().Name)) views.Add(GetType().Assembly.GetName().Name);
+        program.UseTestViews();
     }
 
     async Task<(Form, FormTrait[])> NewForm()
     {
-        var form = Form.New("Owner " + Guid.NewGuid().ToString("N").Substring(0, 6));
+        var form = Form.New(Screens.Unique("Owner"));
         var traits = new[] { Trait.New("Name", DataType.String), Trait.New("Age", DataType.Number), Trait.New("Notes", DataType.String, (int)StringValueTypes.MultilineText) };
         var fields = traits.Select((t, i) => FormTrait.New(t, form, required: i == 0, isSummaryItem: i == 0, sortOrder: i)).ToArray();
         await _program.Storage.Insert(form);
         foreach (var t in traits) await _program.Storage.Insert(t);
         foreach (var f in fields) await _program.Storage.Insert(f);
         return (form, fields);
-    }
-
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
     }
 
     [Fact]
@@ -66,11 +58,11 @@ public class ImportTests
             var import = new ImportMessage();
             import.Show();
             var vm = import.ViewModel;
-            await Until(() => vm.FormName == form.Name);
+            await Screens.Until(() => vm.FormName == form.Name);
             vm.FilePath = file;
-            await Until(() => vm.CanImport);
+            await Screens.Until(() => vm.CanImport);
             vm.ImportCommand.Execute(null);
-            await Until(() => progress?.ViewModel?.CloseCommand.CanExecute(null) == true);
+            await Screens.Until(() => progress?.ViewModel?.CloseCommand.CanExecute(null) == true);
         }
         finally
         {
@@ -85,8 +77,10 @@ public class ImportTests
         Assert.Equal(42, ((NumberTraitData)await storage.GetTraitData(fields[1].Trait, records[2])).Value);
         Assert.Null(await storage.GetTraitData(fields[1].Trait, records[1]));
         Assert.Equal($"Row 2 (Warning): Failed to parse Age trait data with value 'old'{Environment.NewLine}", progress.ViewModel.Log);
+        var closed = false;
+        progress.Hidden += (s, e) => closed = true;
         progress.ViewModel.CloseCommand.Execute(null);
-        Assert.True(progress.IsHideRequested);
+        Assert.True(closed);
     }
 
     [Fact]

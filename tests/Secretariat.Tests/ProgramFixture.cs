@@ -29,7 +29,8 @@ public sealed class ProgramFixture : IDisposable
         DataFolder = Directory.CreateTempSubdirectory("secretariat-tests").FullName;
         var port = FreePort();
         ServerUrl = $"http://127.0.0.1:{port}/";
-        _backend = StartBackend(port);
+        TokenFile = Path.Combine(DataFolder, "reset-token.txt");
+        _backend = StartBackend(port, TokenFile);
 
         MainModule.PreviewLoadServices += OnPreviewLoadServices;
         MainModule.LoadServices += OnLoadServices;
@@ -57,6 +58,7 @@ public sealed class ProgramFixture : IDisposable
 
     public string DataFolder { get; }
     public string ServerUrl { get; }
+    public string TokenFile { get; }
     public IAppServiceContainer Ioc { get; }
     public MainModule Module { get; }
     public IDataStorage Storage { get; }
@@ -87,7 +89,7 @@ public sealed class ProgramFixture : IDisposable
         container.RegisterInstance<System.IApplication>(app);
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -96,14 +98,14 @@ public sealed class ProgramFixture : IDisposable
         return port;
     }
 
-    static Process StartBackend(int port)
+    static Process StartBackend(int port, string tokenFile)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "CloudBackend")))
             dir = dir.Parent;
         var dll = Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "CloudBackend", "bin"), "CloudBackend.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} --token-file \"{tokenFile}\"") { UseShellExecute = false, RedirectStandardOutput = true });
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
@@ -136,7 +138,7 @@ class TestLocations : ILocations
 
     public string AllUsersAppDataRoot { get; }
     public string LocalUserAppDataRoot { get; }
-    public string LicenseServerUrl => "http://127.0.0.1:9/license";
+    public string LicenseServerUrl { get; set; } = "http://127.0.0.1:9/license";
     public string ServerUrl { get; }
     public List<string> Started { get; } = new List<string>();
     public void StartProcess(string filepath) => Started.Add(filepath);

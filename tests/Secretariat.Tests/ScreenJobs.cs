@@ -20,6 +20,11 @@ namespace ScreenJobViews
     public class NewTraitView : IView { public object DataContext { get; set; } }
     public class EditFormTraitScreenView : IView { public object DataContext { get; set; } }
     public class NewFormView : IView { public object DataContext { get; set; } }
+    public class NewFormDataView : IView { public object DataContext { get; set; } }
+    public class SearchDialogView : IView { public object DataContext { get; set; } }
+    public class FormDataScreenView : IView { public object DataContext { get; set; } }
+    public class StartScreenView : IView { public object DataContext { get; set; } }
+    public class ExamHistoryView : IView { public object DataContext { get; set; } }
 }
 
 // Shared steps for the screen jobs: views by name, the licence gate, waiting and notifications.
@@ -41,6 +46,75 @@ static class Screens
         Assert.True(licence.IsValid);
     }
 
+    public static async Task<Form> FormWith(this IDataStorage storage, string name, params (Trait Trait, bool Required)[] fields)
+    {
+        var form = Form.New(Unique(name));
+        await storage.Insert(form);
+        var order = 0;
+        foreach (var (trait, required) in fields)
+        {
+            await storage.Insert(trait);
+            await storage.Insert(FormTrait.New(trait, form, required, required, order++));
+        }
+        return form;
+    }
+
+    // A stored record whose trait values are given in the form's field order.
+    public static async Task<FormData> RecordWith(this IDataStorage storage, Form form, params TraitData[] values)
+    {
+        var traits = (await storage.GetFormTraits(form)).OrderBy(f => f.SortOrder).Select(f => f.Trait ?? storage.LookupAsync<Trait>(f.TraitId).Result).ToList();
+        var record = FormData.New(form, ((StringTraitData)values[0]).Value);
+        await storage.Insert(record);
+        for (var i = 0; i < values.Length; i++)
+        {
+            values[i].Trait = traits[i];
+            values[i].FormData = record;
+            await storage.Insert(values[i]);
+        }
+        return record;
+    }
+
+    public static async Task<Form> ChildForm(this IDataStorage storage, Form parent, string name)
+    {
+        var child = Form.New(name, parentId: parent.Id);
+        await storage.Insert(child);
+        foreach (var field in await storage.GetFormTraits(parent))
+        {
+            var copy = FormTrait.Copy(field);
+            copy.Form = child;
+            copy.InitializeNew();
+            await storage.Insert(copy);
+        }
+        return child;
+    }
+
+    // Owner <- Horse <- Exam (types Dental, Lameness); Adams owns Comet, whose teeth were floated.
+    public static async Task<(Form Owner, Form Horse, Form Exam, Form Dental, Form Lameness, FormData Adams, FormData Comet)> Herd(this IDataStorage storage)
+    {
+        var owner = await storage.FormWith("Owner", (Trait.New("Name", DataType.String), true));
+        var horse = await storage.FormWith("Horse", (Trait.New("Name", DataType.String), true),
+            (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
+        var exam = await storage.FormWith("Exam", (Trait.New("Findings", DataType.String), true),
+            (Trait.New("Horse", DataType.FormData, metaData: new MetaData().AddFormId(horse.Id)), false));
+        var dental = await storage.ChildForm(exam, "Dental");
+        var lameness = await storage.ChildForm(exam, "Lameness");
+        var adams = await storage.RecordWith(owner, StringTraitData.New("Adams"));
+        var comet = await storage.RecordWith(horse, StringTraitData.New("Comet"), new FormDataTraitData { Value = adams });
+        await storage.RecordWith(dental, StringTraitData.New("Floated"), new FormDataTraitData { Value = comet });
+        return (owner, horse, exam, dental, lameness, adams, comet);
+    }
+
+    // Taps the form in the newest form picker; a form with sub-types is tapped again to accept it.
+    public static async Task Pick(this ShownScreens shown, Form form)
+    {
+        FormTypeSelectorMessage picker = null;
+        await Until(() => (picker = shown.Last<FormTypeSelectorMessage>())?.ViewModel?.ChildForms?.Any(i => i.Key.Id == form.Id) == true && !picker.IsHideRequested);
+        picker.ViewModel.ChildForms.First(i => i.Key.Id == form.Id).SelectedCommand.Execute(null);
+        await Task.Delay(200);
+        if (!picker.IsHideRequested && picker.ViewModel.ChildForms.FirstOrDefault(i => i.Key.Id == form.Id) is { } again)
+            again.SelectedCommand.Execute(null);
+    }
+
     public static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
 
     public static async Task Until(Func<bool> condition)
@@ -58,20 +132,22 @@ static class Screens
         public void Dispose() => ScreenChangerHub.ShowScreenRequested -= OnShow;
     }
 
-    // Records user notifications and answers each with the first action whose text is in `answers`.
+    // Records user notifications; each answer (in order of preference) is given once, to the first notification offering it.
     public sealed class Notifications : List<UserNotification>, IDisposable
     {
-        readonly string[] _answers;
+        readonly List<string> _answers;
         public Notifications(params string[] answers)
         {
-            _answers = answers;
+            _answers = answers.ToList();
             NotificationHub.UserNotificationRequest += OnNotification;
         }
         void OnNotification(object sender, NotificationEventArgs<UserNotification> e)
         {
             Add(e.Notification);
-            var action = e.Notification.Actions.FirstOrDefault(a => _answers.Contains(a.ActionMessage));
-            if (action != null) Task.Run(() => action.Action.Execute(null));
+            var answer = _answers.FirstOrDefault(a => e.Notification.Actions.Any(n => n.ActionMessage == a));
+            if (answer == null) return;
+            _answers.Remove(answer);
+            Task.Run(() => e.Notification.Actions.First(n => n.ActionMessage == answer).Action.Execute(null));
         }
         public void Dispose() => NotificationHub.UserNotificationRequest -= OnNotification;
     }
@@ -162,11 +238,10 @@ public class FormDesignTests
         fieldSettings.Name = "Age (years)";
         fieldSettings.EditControls.OfType<NumericMetaDataBase>().Single(c => c.Type == NumericMetaDataBase.MetaType.Max).Value = 40;
         fieldSettings.SaveCommand.Execute(null);
+        await Screens.Until(() => edit.FormTraits.Any(r => r.Name == "Age (years)"));
+        age = edit.FormTraits.Single(r => r.Name == "Age (years)");
         age.MenuItems.First(m => m.Text == "Make required").SelectedCommand.Execute(null);
         age.MenuItems.First(m => m.Text == "Move Top").SelectedCommand.Execute(null);
-        await Task.Delay(2000);
-        Console.WriteLine("DBG " + string.Join(",", edit.FormTraits.Select(r => r.Name + ":" + r.FormTrait.SortOrder + ":" + r.FormTrait.FormId + ":" + r.FormTrait.Required)));
-        try { await edit.SortFormTraits(); } catch (Exception e) { Console.WriteLine("DBG " + e); }
         await Screens.Until(() => edit.FormTraits[0] == age);
         FormTrait Stored() => storage.GetFormTraits(form).Result.Single(f => f.TraitId == age.Trait.Id);
         await Screens.Until(() => Stored().Required && Stored().GetTraitName() == "Age (years)" && Stored().SortOrder == 0);
@@ -190,5 +265,185 @@ public class FormDesignTests
         rename.SelectOkCommand.Execute(null);
         await Screens.Until(() => edit.Name == "Brood mare");
         Assert.Equal("Brood mare", (await storage.LookupAsync<Form>(form.Id)).Name);
+    }
+}
+
+[Collection("Program")]
+public class NewRecordTests
+{
+    readonly ProgramFixture _program;
+
+    public NewRecordTests(ProgramFixture program)
+    {
+        _program = program;
+        program.UseTestViews();
+    }
+
+    static T Field<T>(NewFormDataViewModel vm, string name) where T : TraitDataViewModel
+        => (T)vm.FormTraits.Single(t => t.Trait.Name == name).TraitData;
+
+    [Fact]
+    public async Task NewRecord_EachFieldTypeSaved_SaveAndClear_DuplicateWarned()
+    {
+        await _program.PassLicenceGate();
+        var storage = _program.Storage;
+        var owner = await storage.FormWith("Owner", (Trait.New("Name", DataType.String), true));
+        var ownerRecord = await storage.RecordWith(owner, StringTraitData.New("Smith"));
+        var form = await storage.FormWith("Horse",
+            (Trait.New("Name", DataType.String), true),
+            (Trait.New("Notes", DataType.String, (int)StringValueTypes.MultilineText), false),
+            (Trait.New("Age", DataType.Number), false),
+            (Trait.New("Weight", DataType.Decimal), false),
+            (Trait.New("Gelding", DataType.Bool), false),
+            (Trait.New("Foaled", DataType.DateTime), false),
+            (Trait.New("Colour", DataType.String, (int)StringValueTypes.PickList).SetSelectableValues(new[] { "Bay", "Grey" }), false),
+            (Trait.New("Temper", DataType.Number, (int)NumberValueTypes.Rating), false),
+            (Trait.New("Checks", DataType.String, (int)StringValueTypes.Checkboxes).SetSelectableValues(new[] { "Teeth", "Hooves" }), false),
+            (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
+        using var shown = new Screens.ShownScreens();
+        using var answers = new Screens.Notifications("No");
+        var main = _program.Ioc.Get<MainViewModel>();
+
+        main.Menu.First(m => m.Key == MenuItems.New).SelectedCommand.Execute(null);
+        await Screens.Until(() => shown.Last<FormTypeSelectorMessage>()?.ViewModel?.ChildForms?.Any(f => f.Key.Id == form.Id) == true);
+        shown.Last<FormTypeSelectorMessage>().ViewModel.ChildForms.First(f => f.Key.Id == form.Id).SelectedCommand.Execute(null);
+        await Screens.Until(() => shown.Last<NewFormDataMessage>()?.ViewModel?.FormTraits?.Count == 10);
+        var vm = shown.Last<NewFormDataMessage>().ViewModel;
+        async Task Fill()
+        {
+            Field<TraitDataViewModel>(vm, "Name").DisplayValue = "Flicka";
+            Field<TraitDataViewModel>(vm, "Notes").DisplayValue = "line one";
+            Field<NumberTraitDataViewModel>(vm, "Age").Value = 7;
+            Field<DecimalTraitDataViewModel>(vm, "Weight").Value = 450.5;
+            Field<BoolTraitDataViewModel>(vm, "Gelding").IsTrue = true;
+            Field<DateTimeTraitDataViewModel>(vm, "Foaled").Value = new DateTimeOffset(2018, 4, 2, 0, 0, 0, TimeSpan.Zero);
+            Field<PickListTraitDataViewModel>(vm, "Colour").Values.First(v => v.Value == "Grey").IsSelected = true;
+            Field<RatingTraitDataViewModel>(vm, "Temper").RatingCommand.Execute(4);
+            Field<MultiSelectTraitDataViewModel>(vm, "Checks").SelectableValues.First(v => v.Value == "Hooves").IsSelected = true;
+            var link = Field<FormDataTraitDataViewModel>(vm, "Owner");
+            link.ShowSearchDialogCommand.Execute(null);
+            var dialog = shown.Last<SearchDialogMessage>().ViewModel;
+            dialog.SearchText = "Smith";
+            await Screens.Until(() => dialog.Search.SearchResults?.Any(r => r.FormDataId == ownerRecord.Id) == true);
+            dialog.Search.Selected = dialog.Search.SearchResults.First(r => r.FormDataId == ownerRecord.Id);
+        }
+        await Fill();
+
+        vm.SaveAndClearCommand.Execute(null);
+        await Screens.Until(() => vm.FormTraits?.Count == 10 && string.IsNullOrEmpty(Field<TraitDataViewModel>(vm, "Name").DisplayValue));
+        var saved = Assert.Single(await storage.GetFormData(form));
+        Assert.Equal("Flicka", saved.Name);
+        object Stored(string name) => storage.GetTraitData(vm.FormTraits.Single(t => t.Trait.Name == name).Trait, saved).Result switch
+        {
+            StringTraitData d => d.Value, NumberTraitData d => d.Value, DecimalTraitData d => d.Value,
+            BoolTraitData d => d.Value, DateTimeTraitData d => d.Value?.Date, FormDataTraitData d => d.ValueId, var d => d
+        };
+        Assert.Equal(new object[] { "Flicka", "line one", 7L, 450.5, true, new DateTime(2018, 4, 2), "Grey", 4L, "Hooves", ownerRecord.Id },
+            new[] { "Name", "Notes", "Age", "Weight", "Gelding", "Foaled", "Colour", "Temper", "Checks", "Owner" }.Select(Stored));
+
+        await Fill();
+        vm.SaveCommand.Execute(null);
+        await Screens.Until(() => answers.Any(n => n.Caption == "Duplicate Entry Found"));
+        await Task.Delay(300);
+        Assert.Single(await storage.GetFormData(form));
+        vm.CancelCommand.Execute(null);
+        shown.Last<FormTypeSelectorMessage>().Hide();
+        main.Cleanup();
+    }
+}
+
+[Collection("Program")]
+public class RecordScreenTests
+{
+    readonly ProgramFixture _program;
+
+    public RecordScreenTests(ProgramFixture program)
+    {
+        _program = program;
+        program.UseTestViews();
+    }
+
+    [Fact]
+    public async Task RecordScreen_EditSaved_DeleteRefusedWhileRelatedDataExists()
+    {
+        await _program.PassLicenceGate();
+        var storage = _program.Storage;
+        var owner = await storage.FormWith("Owner", (Trait.New("Name", DataType.String), true));
+        var record = await storage.RecordWith(owner, StringTraitData.New("Jones"));
+        var horse = await storage.FormWith("Horse", (Trait.New("Name", DataType.String), true),
+            (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
+        await storage.RecordWith(horse, StringTraitData.New("Blaze"), new FormDataTraitData { Value = record });
+        using var answers = new Screens.Notifications("Delete");
+        record.Form = owner;
+
+        var screen = new FormDataMessage(record);
+        screen.Show();
+        var vm = screen.ViewModel;
+        vm.ShowEdit = true;
+        await Screens.Until(() => vm.EditFormDataViewModel.FormTraits?.Count == 1 && vm.EditFormDataViewModel.FormTraits[0].TraitData.DisplayValue == "Jones");
+        vm.EditFormDataViewModel.FormTraits.Single(t => t.Trait.Name == "Name").TraitData.DisplayValue = "Jones Jr";
+        vm.SaveCommand.Execute(null);
+        await Screens.Until(() => storage.LookupAsync<FormData>(record.Id).Result.Name == "Jones Jr");
+        Assert.False(vm.ShowEdit);
+
+        vm.DeleteCommand.Execute(null);
+        await Screens.Until(() => answers.Any(n => n.Caption == "Cannot Delete"));
+        Assert.NotNull(await storage.LookupAsync<FormData>(record.Id));
+        Assert.False(screen.Deleted);
+        screen.Hide();
+    }
+}
+
+[Collection("Program")]
+public class StartScreenTests
+{
+    readonly ProgramFixture _program;
+
+    public StartScreenTests(ProgramFixture program)
+    {
+        _program = program;
+        program.UseTestViews();
+    }
+
+    [Fact]
+    public async Task StartScreen_WorkflowPicked_DrillsDownToExamHistory_NewRecordPrefilled()
+    {
+        await _program.PassLicenceGate();
+        var herd = await _program.Storage.Herd();
+        using var shown = new Screens.ShownScreens();
+        using var answers = new Screens.Notifications("Add workflow form", "Complete Workflow");
+        var main = _program.Ioc.Get<MainViewModel>();
+
+        main.Menu.First(m => m.Key == MenuItems.Start).SelectedCommand.Execute(null);
+        var start = shown.Last<StartScreenMessage>().ViewModel;
+        await Task.Delay(2000);
+        Console.WriteLine($"DBG wf={start.Workflow?.Count} shown={string.Join(",", shown.Select(m => m.GetType().Name + (m is FormTypeSelectorMessage f ? ":" + f.Header + ":" + f.ViewModel?.ChildForms?.Count : "")))} cur={Secretariat.Core.AppDataObjects.Current?.AppName} ids={string.Join(",", shown.Last<FormTypeSelectorMessage>()?.ViewModel?.ChildForms?.Select(c => c.Key.Id + "/" + c.Key.Name) ?? new string[0])} owner={herd.Owner.Id} hide={shown.Last<FormTypeSelectorMessage>()?.IsHideRequested}");
+        if (start.Workflow?.First.Value.Id != herd.Owner.Id)
+        {
+            await shown.Pick(herd.Owner);
+            await shown.Pick(herd.Horse);
+            await Task.Delay(2000);
+            Console.WriteLine($"DBG2 shown={string.Join(",", shown.Select(m => m.GetType().Name + (m is FormTypeSelectorMessage f ? ":" + f.Header + ":" + string.Join("/", f.ViewModel?.ChildForms?.Select(c => c.Text) ?? new string[0]) : "")))} n={string.Join("|", answers.Select(n => n.Caption))} rel={string.Join(",", (await _program.Storage.GetRelatedForms(herd.Horse)).Select(f => f.Name))}");
+            await shown.Pick(herd.Exam);
+        }
+        await Screens.Until(() => start.Items?.Any(i => i.Result.FormDataId == herd.Adams.Id) == true);
+        Assert.Equal(new[] { herd.Owner.Id, herd.Horse.Id, herd.Exam.Id }, start.Workflow.Select(f => f.Id));
+
+        start.SelectItem(start.Items.First(i => i.Result.FormDataId == herd.Adams.Id));
+        await Screens.Until(() => start.CurrentScreen?.Value.Id == herd.Horse.Id && start.Items?.Any(i => i.Result.FormDataId == herd.Comet.Id) == true);
+        Assert.Single(start.Items);
+        start.ActionButtonCommand.Execute(null);
+        var newHorse = shown.Last<NewFormDataMessage>();
+        await Screens.Until(() => newHorse.ViewModel?.FormTraits?.Count == 2);
+        var owner = (FormDataTraitDataViewModel)newHorse.ViewModel.FormTraits.Single(t => t.Trait.Name == "Owner").TraitData;
+        Assert.Equal(herd.Adams.Id, owner.SelectedFormData?.FormDataId);
+        newHorse.ViewModel.CancelCommand.Execute(null);
+
+        start.SelectItem(start.Items.Single());
+        var history = shown.Last<ExamHistoryMessage>();
+        Assert.Equal(herd.Comet.Id, history.SelectedAnimal.FormDataId);
+        await Screens.Until(() => history.ViewModel?.ExamItems.Count == 1);
+        history.Hide();
+        main.Cleanup();
     }
 }

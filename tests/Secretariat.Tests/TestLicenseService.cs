@@ -21,6 +21,7 @@ public class TestLicenseService : ILicenseService
     {
         if (_attributes == null)
         {
+            data.Errors.Clear(); // a fresh refusal, as the server's reply replaces the licence
             data.Errors.Add("invalid_key", "refused");
             return Task.FromResult(data);
         }

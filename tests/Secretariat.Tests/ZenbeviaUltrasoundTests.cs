@@ -71,7 +71,6 @@ public class ZenbeviaUltrasoundTests
         zenbevia.Send(second);
         Assert.True(first.Handled && second.Handled);
         Assert.Equal("2", exam.DisplayValue);
-        foreach (var i in exam.UltrasoundImages) i.Image = i.Key.Image; // TEMP
         await exam.Save();
 
         var cache = _program.Ioc.Get<ICloudCacheManager>().GetCache(ReservedCaches.UltrasoundImages);
@@ -81,7 +80,7 @@ public class ZenbeviaUltrasoundTests
 
         async Task<ZenbeviaUltrasoundTraitDataViewModel> Show()
         {
-            var head = await _program.Storage.LookupAsync<StringTraitData>(exam.TraitData.Id);
+            var head = (StringTraitData)await _program.Storage.GetTraitData(trait, formData);
             var shown = (ZenbeviaUltrasoundTraitDataViewModel)TraitDataViewModel.Create(trait, head, app, formTrait, formData, false);
             await shown.LoadAsync();
             await shown.ImageTask;
@@ -104,7 +103,7 @@ public class ZenbeviaUltrasoundTests
         await _program.Ioc.Get<ICloudCacheManager>().Push();
 
         Assert.False(await cache.HasCache(ids[1]));
-        Assert.Equal(new[] { ids[0] }, (await _program.Storage.GetTraitData(formData)).Select(t => t.Id));
+        Assert.Equal(new[] { ids[0] }, (await _program.Storage.FetchAll<StringTraitData>()).Where(t => t.FormDataId == formData.Id).Select(t => t.Id));
         Assert.Equal(new[] { first.Image }, (await Show()).UltrasoundImages.Select(i => i.Image));
     }
 }

@@ -713,7 +713,7 @@ namespace Secretariat.WPF
 
 		void CloseWindowExecuted(object sender, ExecutedRoutedEventArgs e)
 		{
-			var sdsAuth = App.Ioc.Get<DataStorage>();
+			var sdsAuth = App.Ioc.Get<IDataStorage>() as DataStorage;
 			var auth = App.Ioc.Get<IAuthenticationController>();
 			var syncManager = App.Ioc.Get<ISynchronizationController>();
 			// The sync warning appears only when work is pending and the user could actually sync.

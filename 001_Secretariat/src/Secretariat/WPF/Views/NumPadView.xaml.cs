@@ -260,7 +260,7 @@ namespace Secretariat.WPF.Views
             Application.Current.BeginInvokeOnUI(() =>
             {
                 // A null DisabledKeys means no key is disabled, so every button is re-enabled.
-                IList<NumPadKey> disabled = DisabledKeys ?? new List<NumPadKey>();
+                IList<NumPadKey> disabled = DisabledKeys ?? (IList<NumPadKey>)new List<NumPadKey>();
 
                 // The state is rebuilt from the whole list each time, so adding, removing,
                 // replacing the list or changing the text all end the same way.

@@ -7,7 +7,7 @@ namespace Secretariat.WPF.Views
     /// </summary>
     public class TouchKeyboardAwareDecorator : Decorator
     {
-        public static bool IsMesa2 { get; set; }
+        public static bool IsMesa2 { get; }
 
         public bool KeyboardShowing { get; private set; }
 

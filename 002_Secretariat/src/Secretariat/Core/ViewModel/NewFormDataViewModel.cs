@@ -256,7 +256,7 @@ namespace Secretariat.Core.ViewModel
                 // one just saved. Load then rebuilds the traits against it.
                 FormData = new FormData();
 
-                await Load(Message);
+                await FinishLoad(FinalForm);
 
                 msg.Hide();
             });

@@ -1,0 +1,3 @@
+namespace LorroMex.Core.Log
+{
+}
