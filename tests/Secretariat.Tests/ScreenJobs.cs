@@ -108,11 +108,13 @@ static class Screens
     public static async Task Pick(this ShownScreens shown, Form form)
     {
         FormTypeSelectorMessage picker = null;
-        await Until(() => (picker = shown.Last<FormTypeSelectorMessage>())?.ViewModel?.ChildForms?.Any(i => i.Key.Id == form.Id) == true && !picker.IsHideRequested);
+        await Until(() => (picker = shown.Open<FormTypeSelectorMessage>())?.ViewModel?.ChildForms?.Any(i => i.Key.Id == form.Id) == true);
+        var hidden = false;
+        picker.Hidden += (s, e) => hidden = true;
         picker.ViewModel.ChildForms.First(i => i.Key.Id == form.Id).SelectedCommand.Execute(null);
-        await Task.Delay(200);
-        if (!picker.IsHideRequested && picker.ViewModel.ChildForms.FirstOrDefault(i => i.Key.Id == form.Id) is { } again)
-            again.SelectedCommand.Execute(null);
+        await Task.Delay(300);
+        if (!hidden) picker.ViewModel.ChildForms.First(i => i.Key.Id == form.Id).SelectedCommand.Execute(null);
+        await Until(() => hidden);
     }
 
     public static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -126,10 +128,21 @@ static class Screens
     // Records every screen shown while the returned list is alive (dispose to stop).
     public sealed class ShownScreens : List<ScreenChangeMessage>, IDisposable
     {
-        public ShownScreens() => ScreenChangerHub.ShowScreenRequested += OnShow;
-        void OnShow(object sender, ScreenRequest e) => Add(e.Message);
+        readonly HashSet<ScreenChangeMessage> _hidden = new HashSet<ScreenChangeMessage>();
+        public ShownScreens()
+        {
+            ScreenChangerHub.ShowScreenRequested += OnShow;
+            ScreenChangerHub.HideScreenRequested += OnHide;
+        }
+        void OnShow(object sender, ScreenRequest e) { Add(e.Message); _hidden.Remove(e.Message); }
+        void OnHide(object sender, ScreenRequest e) => _hidden.Add(e.Message);
         public T Last<T>() => this.OfType<T>().LastOrDefault();
-        public void Dispose() => ScreenChangerHub.ShowScreenRequested -= OnShow;
+        public T Open<T>() where T : ScreenChangeMessage => this.OfType<T>().LastOrDefault(m => !_hidden.Contains(m));
+        public void Dispose()
+        {
+            ScreenChangerHub.ShowScreenRequested -= OnShow;
+            ScreenChangerHub.HideScreenRequested -= OnHide;
+        }
     }
 
     // Records user notifications; each answer (in order of preference) is given once, to the first notification offering it.
@@ -416,20 +429,18 @@ public class StartScreenTests
 
         main.Menu.First(m => m.Key == MenuItems.Start).SelectedCommand.Execute(null);
         var start = shown.Last<StartScreenMessage>().ViewModel;
-        await Task.Delay(2000);
-        Console.WriteLine($"DBG wf={start.Workflow?.Count} shown={string.Join(",", shown.Select(m => m.GetType().Name + (m is FormTypeSelectorMessage f ? ":" + f.Header + ":" + f.ViewModel?.ChildForms?.Count : "")))} cur={Secretariat.Core.AppDataObjects.Current?.AppName} ids={string.Join(",", shown.Last<FormTypeSelectorMessage>()?.ViewModel?.ChildForms?.Select(c => c.Key.Id + "/" + c.Key.Name) ?? new string[0])} owner={herd.Owner.Id} hide={shown.Last<FormTypeSelectorMessage>()?.IsHideRequested}");
         if (start.Workflow?.First.Value.Id != herd.Owner.Id)
         {
             await shown.Pick(herd.Owner);
             await shown.Pick(herd.Horse);
-            await Task.Delay(2000);
-            Console.WriteLine($"DBG2 shown={string.Join(",", shown.Select(m => m.GetType().Name + (m is FormTypeSelectorMessage f ? ":" + f.Header + ":" + string.Join("/", f.ViewModel?.ChildForms?.Select(c => c.Text) ?? new string[0]) : "")))} n={string.Join("|", answers.Select(n => n.Caption))} rel={string.Join(",", (await _program.Storage.GetRelatedForms(herd.Horse)).Select(f => f.Name))}");
             await shown.Pick(herd.Exam);
         }
         await Screens.Until(() => start.Items?.Any(i => i.Result.FormDataId == herd.Adams.Id) == true);
         Assert.Equal(new[] { herd.Owner.Id, herd.Horse.Id, herd.Exam.Id }, start.Workflow.Select(f => f.Id));
 
         start.SelectItem(start.Items.First(i => i.Result.FormDataId == herd.Adams.Id));
+        await Task.Delay(3000);
+        Console.WriteLine($"DBG4 cur={start.CurrentScreen?.Value.Name} items={string.Join(",", start.Items?.Select(i => i.FormDataName + "/" + i.Result.FormName) ?? new string[0])} rel={string.Join(",", (await _program.Storage.SearchFormData(new FormDataQuery { FormDataId = herd.Adams.Id })).Select(r => r.FormDataName + "/" + r.FormName))}");
         await Screens.Until(() => start.CurrentScreen?.Value.Id == herd.Horse.Id && start.Items?.Any(i => i.Result.FormDataId == herd.Comet.Id) == true);
         Assert.Single(start.Items);
         start.ActionButtonCommand.Execute(null);

@@ -469,6 +469,8 @@ namespace Secretariat.Core.ViewModel
         public override void OnLoad(StartScreenMessage message)
         {
             Logger.Debug(string.Format("Loading start screen. Reshow: {0}", message.IsReshow));
+            if (message.IsReshow && Workflow == null)
+                return;
             // On reshow, the view returns to the last selected entry's level rather than the chain
             // start.
             Load(message.IsReshow && SelectedItem != null).DoNotAwait(Logger);
