@@ -6,6 +6,7 @@ using Mvvm.Core;
 using Mvvm.Core.Notification;
 using Secretariat.Core.Model;
 using Secretariat.Core.ViewModel;
+using Secretariat.Core.ViewModel.Filtering;
 using Xunit;
 
 namespace ScreenJobViews
@@ -25,6 +26,11 @@ namespace ScreenJobViews
     public class FormDataScreenView : IView { public object DataContext { get; set; } }
     public class StartScreenView : IView { public object DataContext { get; set; } }
     public class ExamHistoryView : IView { public object DataContext { get; set; } }
+    public class SearchScreenView : IView { public object DataContext { get; set; } }
+    public class FilterOptionsView : IView { public object DataContext { get; set; } }
+    public class TraitFilterView : IView { public object DataContext { get; set; } }
+    public class SaveFilterView : IView { public object DataContext { get; set; } }
+    public class GenerateQuickReportView : IView { public object DataContext { get; set; } }
 }
 
 // Shared steps for the screen jobs: views by name, the licence gate, waiting and notifications.
@@ -49,6 +55,7 @@ static class Screens
     public static async Task<Form> FormWith(this IDataStorage storage, string name, params (Trait Trait, bool Required)[] fields)
     {
         var form = Form.New(Unique(name));
+        form.Color = "#3F51B5";
         await storage.Insert(form);
         var order = 0;
         foreach (var (trait, required) in fields)
@@ -69,7 +76,7 @@ static class Screens
         {
             values[i].Trait = traits[i];
             values[i].FormData = record;
-            await storage.Insert(values[i]);
+            await (Task)typeof(IDataStorage).GetMethod(nameof(IDataStorage.Insert)).MakeGenericMethod(values[i].GetType()).Invoke(storage, new object[] { values[i] });
         }
         return record;
     }
@@ -88,16 +95,16 @@ static class Screens
         return child;
     }
 
-    // Owner <- Horse <- Exam (types Dental, Lameness); Adams owns Comet, whose teeth were floated.
-    public static async Task<(Form Owner, Form Horse, Form Exam, Form Dental, Form Lameness, FormData Adams, FormData Comet)> Herd(this IDataStorage storage)
+    // Owner <- Horse <- Exam (types Dental, Lameness, or none); Adams owns Comet, whose teeth were floated.
+    public static async Task<(Form Owner, Form Horse, Form Exam, Form Dental, Form Lameness, FormData Adams, FormData Comet)> Herd(this IDataStorage storage, bool examTypes = true)
     {
         var owner = await storage.FormWith("Owner", (Trait.New("Name", DataType.String), true));
         var horse = await storage.FormWith("Horse", (Trait.New("Name", DataType.String), true),
             (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
         var exam = await storage.FormWith("Exam", (Trait.New("Findings", DataType.String), true),
             (Trait.New("Horse", DataType.FormData, metaData: new MetaData().AddFormId(horse.Id)), false));
-        var dental = await storage.ChildForm(exam, "Dental");
-        var lameness = await storage.ChildForm(exam, "Lameness");
+        var dental = examTypes ? await storage.ChildForm(exam, "Dental") : exam;
+        var lameness = examTypes ? await storage.ChildForm(exam, "Lameness") : null;
         var adams = await storage.RecordWith(owner, StringTraitData.New("Adams"));
         var comet = await storage.RecordWith(horse, StringTraitData.New("Comet"), new FormDataTraitData { Value = adams });
         await storage.RecordWith(dental, StringTraitData.New("Floated"), new FormDataTraitData { Value = comet });
@@ -115,6 +122,31 @@ static class Screens
         await Task.Delay(300);
         if (!hidden) picker.ViewModel.ChildForms.First(i => i.Key.Id == form.Id).SelectedCommand.Execute(null);
         await Until(() => hidden);
+    }
+
+    // Opens Start from the menu rail with Owner -> Horse -> Exam as its workflow: designed with the form
+    // pickers when the program asks for one, otherwise set on the app data and the screen reopened.
+    public static async Task<StartScreenViewModel> StartWithWorkflow(this MainViewModel main, ShownScreens shown,
+        (Form Owner, Form Horse, Form Exam, Form Dental, Form Lameness, FormData Adams, FormData Comet) herd)
+    {
+        main.Menu.First(m => m.Key == MenuItems.Start).SelectedCommand.Execute(null);
+        var start = shown.Last<StartScreenMessage>();
+        await Until(() => shown.Open<FormTypeSelectorMessage>() != null || start.ViewModel.Workflow != null);
+        if (start.ViewModel.Workflow == null)
+        {
+            await shown.Pick(herd.Owner);
+            await shown.Pick(herd.Horse);
+            await shown.Pick(herd.Exam);
+        }
+        else if (start.ViewModel.Workflow.First.Value.Id != herd.Owner.Id)
+        {
+            Secretariat.Core.AppDataObjects.Current.StartScreenWorkflow = new[] { herd.Owner.Id, herd.Horse.Id, herd.Exam.Id };
+            start.Hide();
+            main.Menu.First(m => m.Key == MenuItems.Start).SelectedCommand.Execute(null);
+            start = shown.Last<StartScreenMessage>();
+        }
+        await Until(() => start.ViewModel.Items?.Any(i => i.Result.FormDataId == herd.Adams.Id) == true);
+        return start.ViewModel;
     }
 
     public static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -250,8 +282,9 @@ public class FormDesignTests
         var fieldSettings = shown.Last<EditFormTraitMessage>().ViewModel;
         fieldSettings.Name = "Age (years)";
         fieldSettings.EditControls.OfType<NumericMetaDataBase>().Single(c => c.Type == NumericMetaDataBase.MetaType.Max).Value = 40;
+        var rows = edit.FormTraits;
         fieldSettings.SaveCommand.Execute(null);
-        await Screens.Until(() => edit.FormTraits.Any(r => r.Name == "Age (years)"));
+        await Screens.Until(() => edit.FormTraits != rows && edit.FormTraits.Count == 2 && edit.FormTraits.Any(r => r.Name == "Age (years)"));
         age = edit.FormTraits.Single(r => r.Name == "Age (years)");
         age.MenuItems.First(m => m.Text == "Make required").SelectedCommand.Execute(null);
         age.MenuItems.First(m => m.Text == "Move Top").SelectedCommand.Execute(null);
@@ -427,20 +460,10 @@ public class StartScreenTests
         using var answers = new Screens.Notifications("Add workflow form", "Complete Workflow");
         var main = _program.Ioc.Get<MainViewModel>();
 
-        main.Menu.First(m => m.Key == MenuItems.Start).SelectedCommand.Execute(null);
-        var start = shown.Last<StartScreenMessage>().ViewModel;
-        if (start.Workflow?.First.Value.Id != herd.Owner.Id)
-        {
-            await shown.Pick(herd.Owner);
-            await shown.Pick(herd.Horse);
-            await shown.Pick(herd.Exam);
-        }
-        await Screens.Until(() => start.Items?.Any(i => i.Result.FormDataId == herd.Adams.Id) == true);
+        var start = await main.StartWithWorkflow(shown, herd);
         Assert.Equal(new[] { herd.Owner.Id, herd.Horse.Id, herd.Exam.Id }, start.Workflow.Select(f => f.Id));
 
         start.SelectItem(start.Items.First(i => i.Result.FormDataId == herd.Adams.Id));
-        await Task.Delay(3000);
-        Console.WriteLine($"DBG4 cur={start.CurrentScreen?.Value.Name} items={string.Join(",", start.Items?.Select(i => i.FormDataName + "/" + i.Result.FormName) ?? new string[0])} rel={string.Join(",", (await _program.Storage.SearchFormData(new FormDataQuery { FormDataId = herd.Adams.Id })).Select(r => r.FormDataName + "/" + r.FormName))}");
         await Screens.Until(() => start.CurrentScreen?.Value.Id == herd.Horse.Id && start.Items?.Any(i => i.Result.FormDataId == herd.Comet.Id) == true);
         Assert.Single(start.Items);
         start.ActionButtonCommand.Execute(null);
@@ -450,11 +473,179 @@ public class StartScreenTests
         Assert.Equal(herd.Adams.Id, owner.SelectedFormData?.FormDataId);
         newHorse.ViewModel.CancelCommand.Execute(null);
 
+        await Screens.Until(() => start.Items?.Count() == 1);
         start.SelectItem(start.Items.Single());
         var history = shown.Last<ExamHistoryMessage>();
         Assert.Equal(herd.Comet.Id, history.SelectedAnimal.FormDataId);
         await Screens.Until(() => history.ViewModel?.ExamItems.Count == 1);
         history.Hide();
+        main.Cleanup();
+    }
+}
+
+[Collection("Program")]
+public class SearchTests
+{
+    readonly ProgramFixture _program;
+
+    public SearchTests(ProgramFixture program)
+    {
+        _program = program;
+        program.UseTestViews();
+    }
+
+    static string[] Names(SearchViewModel search) => search.SearchResults?.Select(r => r.FormDataName).ToArray() ?? new string[0];
+
+    [Fact]
+    public async Task Search_FieldFilterSortSavedFilter_MultiSelectDelete()
+    {
+        await _program.PassLicenceGate();
+        var storage = _program.Storage;
+        var age = Trait.New("Age", DataType.Number);
+        var form = await storage.FormWith("Mare", (Trait.New("Name", DataType.String), true), (age, false));
+        var day = 0;
+        foreach (var (name, years) in new[] { ("Alpha", 3L), ("Bravo", 9L), ("Charlie", 12L) })
+        {
+            var record = await storage.RecordWith(form, StringTraitData.New(name), new NumberTraitData { Value = years });
+            record.LocalCreated = DateTimeOffset.Now.AddDays(++day - 10);
+            await storage.Update(record);
+        }
+        using var shown = new Screens.ShownScreens();
+        using var answers = new Screens.Notifications("Delete");
+        var main = _program.Ioc.Get<MainViewModel>();
+
+        main.Menu.First(m => m.Key == MenuItems.Search).SelectedCommand.Execute(null);
+        var search = shown.Last<SearchScreenMessage>().ViewModel.Search;
+        search.ShowFilterOptionsCommand.Execute(null);
+        var filters = search.FilterOptions;
+        await Screens.Until(() => filters.FormFilterOptions?.Any(f => f.Form.Id == form.Id) == true);
+        await filters.FormFilterOptions.First(f => f.Form.Id == form.Id).SelectAsync();
+        await Screens.Until(() => Names(search).OrderBy(n => n).SequenceEqual(new[] { "Alpha", "Bravo", "Charlie" }));
+
+        var fields = filters.FilterOptions.OfType<TraitFilterGroup>().Single(g => g.Form.Id == form.Id);
+        fields.SelectedCommand.Execute(null);
+        await Screens.Until(() => fields.Children?.Count == 2);
+        fields.Children.OfType<TraitFilterOption>().Single(t => t.FormTrait.TraitId == age.Id).SelectedCommand.Execute(null);
+        var editor = shown.Last<TraitFilterMessage>().ViewModel;
+        ((NumberTraitFilterControl)editor.FilterControl).MinValue = 5;
+        editor.ApplyCommand.Execute(null);
+        await Screens.Until(() => Names(search).OrderBy(n => n).SequenceEqual(new[] { "Bravo", "Charlie" }));
+
+        search.SelectSortOption(SortOption.Created);
+        search.SortOptions.Single(o => o.Key == SortOption.Created).SelectedCommand.Execute(null);
+        await Screens.Until(() => Names(search).SequenceEqual(new[] { "Charlie", "Bravo" }));
+
+        filters.SaveFilterCommand.Execute(null);
+        var save = shown.Last<SaveFilterMessage>().ViewModel;
+        save.FilterName = Screens.Unique("Older mares");
+        save.SaveCommand.Execute(null);
+        await Screens.Until(() => search.QuickFilters.Any(q => q.Text == save.FilterName));
+
+        var again = new SearchScreenMessage();
+        again.Show();
+        var reopened = again.ViewModel.Search;
+        reopened.RunSearchAsync().Wait();
+        await Screens.Until(() => reopened.QuickFilters.Any(q => q.Text == save.FilterName));
+        reopened.QuickFilters.First(q => q.Text == save.FilterName).SelectedCommand.Execute(null);
+        await Screens.Until(() => Names(reopened).SequenceEqual(new[] { "Charlie", "Bravo" }));
+
+        foreach (var result in reopened.SearchResults) result.IsSelected = true;
+        reopened.SelectionViewModel.SelectedMenuItems.First(m => m.Key == FormDataMultiSelectViewModel.MenuItems.Delete).SelectedCommand.Execute(null);
+        await Screens.Until(() => !Names(reopened).Any());
+        Assert.Equal(new[] { "Alpha" }, (await storage.GetFormData(form)).Select(r => r.Name));
+        again.Hide();
+        main.Cleanup();
+    }
+}
+
+[Collection("Program")]
+public class ExamHistoryTests
+{
+    readonly ProgramFixture _program;
+
+    public ExamHistoryTests(ProgramFixture program)
+    {
+        _program = program;
+        program.UseTestViews();
+    }
+
+    [Fact]
+    public async Task ExamHistory_TableForExamType_NewExamSaved_ExamOpened()
+    {
+        await _program.PassLicenceGate();
+        var storage = _program.Storage;
+        var herd = await storage.Herd(examTypes: false);
+        if (Secretariat.Core.AppDataObjects.Current != null)
+            Secretariat.Core.AppDataObjects.Current.StartScreenWorkflow = new[] { herd.Owner.Id, herd.Horse.Id, herd.Exam.Id };
+        using var shown = new Screens.ShownScreens();
+
+        var history = new ExamHistoryMessage(FormDataSearchResult.Create(herd.Horse, herd.Comet, storage));
+        history.Show();
+        var vm = history.ViewModel;
+        await Screens.Until(() => vm.ExamItems.Count == 1);
+        Assert.Equal(herd.Exam.Id, Assert.Single(vm.ExamTypes).Key.Id);
+        Assert.Equal("Comet History", vm.Header);
+        Assert.Contains("Floated", vm.ExamItems[0].Row);
+
+        vm.CreateNewExamCommand.Execute(null);
+        await Screens.Until(() => shown.Last<NewFormDataMessage>()?.ViewModel?.FormTraits?.Count == 2);
+        var exam = shown.Last<NewFormDataMessage>().ViewModel;
+        Assert.Equal(herd.Comet.Id, ((FormDataTraitDataViewModel)exam.FormTraits.Single(t => t.Trait.Name == "Horse").TraitData).SelectedFormData?.FormDataId);
+        exam.FormTraits.Single(t => t.Trait.Name == "Findings").TraitData.DisplayValue = "Sound";
+        exam.SaveCommand.Execute(null);
+        await Screens.Until(() => vm.ExamItems.Count == 2 && vm.ExamItems[0].Result.FormData.Name == "Sound");
+
+        vm.SelectExam(vm.ExamItems[0]);
+        await Screens.Until(() => shown.Last<NewFormDataMessage>() is { IsEdit: true } edit
+            && edit.ViewModel?.FormTraits?.Any(t => t.TraitData.DisplayValue == "Sound") == true);
+        shown.Last<NewFormDataMessage>().ViewModel.CancelCommand.Execute(null);
+        history.Hide();
+    }
+}
+
+[Collection("Program")]
+public class QuickReportTests
+{
+    readonly ProgramFixture _program;
+
+    public QuickReportTests(ProgramFixture program)
+    {
+        _program = program;
+        program.UseTestViews();
+    }
+
+    [Fact]
+    public async Task QuickReport_OneRecordTable_AndCombinedTableForSeveral()
+    {
+        await _program.PassLicenceGate();
+        var storage = _program.Storage;
+        var herd = await storage.Herd();
+        var blaze = await storage.RecordWith(herd.Horse, StringTraitData.New("Blaze"), new FormDataTraitData { Value = herd.Adams });
+        await storage.RecordWith(herd.Lameness, StringTraitData.New("Lame left fore"), new FormDataTraitData { Value = blaze });
+        using var shown = new Screens.ShownScreens();
+        var main = _program.Ioc.Get<MainViewModel>();
+
+        main.Menu.First(m => m.Key == MenuItems.Reports).SelectedCommand.Execute(null);
+        await shown.Pick(herd.Horse);
+        await Screens.Until(() => shown.Last<GenerateQuickReportMessage>()?.ViewModel?.FormDataSelectorViewModel?.TraitData != null);
+        var report = shown.Last<GenerateQuickReportMessage>().ViewModel;
+        ((FormDataTraitDataViewModel)report.FormDataSelectorViewModel.TraitData).SelectedFormData = FormDataSearchResult.Create(herd.Horse, herd.Comet, storage);
+        var single = report.GetReportGenerator();
+        Assert.IsType<ReportDataGenerator>(single);
+        var table = Assert.Single(await single.FetchData());
+        Assert.Equal(herd.Dental.Id, table.TableType.Id);
+        Assert.Contains("Floated", Assert.Single(table.RowData).Row);
+
+        var several = new GenerateQuickReportMessage(new[] { herd.Comet, blaze }.Select(h => FormDataSearchResult.Create(herd.Horse, h, storage)).ToList(),
+            ReportGenerationPath.CreateDefaultReport(herd.Horse)) { ReportType = herd.Horse };
+        several.Show();
+        var combined = several.ViewModel.GetReportGenerator();
+        Assert.IsType<CombinedReportDataGenerator>(combined);
+        var rows = (await combined.FetchData()).ToDictionary(t => t.TableType.Id, t => t.RowData.Select(r => r.Result.FormDataName).ToArray());
+        Assert.Equal(new[] { "Floated" }, rows[herd.Dental.Id]);
+        Assert.Equal(new[] { "Lame left fore" }, rows[herd.Lameness.Id]);
+        several.Hide();
+        shown.Last<GenerateQuickReportMessage>().Hide();
         main.Cleanup();
     }
 }

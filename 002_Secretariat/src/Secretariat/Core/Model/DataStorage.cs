@@ -347,7 +347,7 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         async public Task<ICollection<TraitData>> GetTraitData(FormData formData)
         {
-            var traits = await GetFormDataTraits();
+            var traits = await GetTraits(formData.FormId);
             // For all traits that could pertain to this form data...
             var firstTasks = traits.Select(trait => GetTraitData(trait, formData));
             var traitDatas = (await Task.WhenAll(firstTasks)).Where(t => t != null).ToList();
@@ -535,6 +535,11 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task Delete<T>(T dataobject) where T : DataObject
         {
+            if (dataobject.GetType() != typeof(T))
+            {
+                await (Task)typeof(DataStorage).GetMethod(nameof(Delete)).MakeGenericMethod(dataobject.GetType()).Invoke(this, new object[] { dataobject });
+                return;
+            }
             await GetTable<T>().DeleteAsync(dataobject);
             await Client.SyncContext.PushAsync();
         }
@@ -1147,9 +1152,7 @@ from {baseTable}";
             // Add the global where clauses
             if (queryData.FormDataId != null)
             {
-                // The selected FormData's Id is compared against the FormId column, not the row
-                // Id.
-                whereStr += $"\nwhere {baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.FormDataId)}'";
+                whereStr += $"\nwhere exists (select 1 from {nameof(FormDataTraitData)} l where l.{nameof(TraitData.FormDataId)} = {baseTable}.id and l.{nameof(FormDataTraitData.ValueId)} == '{EscapeSql(queryData.FormDataId)}')";
             }
 
             // If no forms are specified, just join with global forms. If only one form is specified, we will

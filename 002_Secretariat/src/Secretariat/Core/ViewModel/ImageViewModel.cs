@@ -26,6 +26,8 @@ namespace Secretariat.Core.ViewModel
         {
             TraitData = traitData;
             _additionalAction = additionalAction;
+            if (key?.Image?.Length > 0)
+                _image = key.Image;
         }
 
         public Action<ImageViewModel> AdditionalAction

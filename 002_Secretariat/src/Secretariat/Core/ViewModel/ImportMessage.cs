@@ -29,8 +29,8 @@ namespace Secretariat.Core.ViewModel
 		{
 			base.OnShow(viewHost, viewModel, isReshow);
 			// Runs after the base show so the view model is bound before the first import step
-			// starts; a reshow also restarts that step.
-			ViewModel.OnLoad(this);
+			// starts; a reshow (after the form selector closes) keeps the chosen form.
+			if (!isReshow) ViewModel.OnLoad(this);
 		}
 	}
 }

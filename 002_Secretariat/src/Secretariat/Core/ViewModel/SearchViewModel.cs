@@ -147,7 +147,7 @@ namespace Secretariat.Core.ViewModel
       {
          // The current collection is changed in place when it is a list; otherwise a copy is made.
          // Assigning it back raises ItemsChanged only when a new instance was set.
-         IList<FormDataSearchResult> results = SearchResults as IList<FormDataSearchResult>
+         IList<FormDataSearchResult> results = SearchResults as List<FormDataSearchResult>
             ?? new List<FormDataSearchResult>(SearchResults);
          results.Remove(item);
          SearchResults = results;
