@@ -219,10 +219,10 @@ public class MainViewModelTests
         await main.LoadAsync();
 
         Assert.False(_program.Ioc.Get<ICylefenLicenseManager>().IsValid);
-        Assert.IsType<LicenseInfoScreenMessage>(shown.Last());
-        Assert.IsType<LicenseInfoViewModel>(_program.Ioc.Get<IViewHost>().CurrentRequest.ViewModel);
+        var activation = Assert.Single(shown.OfType<LicenseInfoScreenMessage>());
+        Assert.IsType<LicenseInfoViewModel>(activation.ViewModel);
         Assert.DoesNotContain(shown, m => m is LoginScreenMessage);
-        shown.Last().Hide();
+        activation.Hide();
         main.Cleanup();
     }
 }
