@@ -125,6 +125,7 @@ public sealed class ProgramFixture : IDisposable
         _backend.Kill();
         _backend.Dispose();
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        File.Delete(DataFolder + @"\cylefen.lic"); // the licence file path is built with a Windows separator
     }
 }
 
