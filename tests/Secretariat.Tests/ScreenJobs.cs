@@ -157,6 +157,11 @@ static class Screens
         Assert.True(condition());
     }
 
+    public static async Task Settled(Func<object> value)
+    {
+        for (object last = null; !ReferenceEquals(last, value());) { last = value(); await Task.Delay(300); }
+    }
+
     // Records every screen shown while the returned list is alive (dispose to stop).
     public sealed class ShownScreens : List<ScreenChangeMessage>, IDisposable
     {
@@ -285,11 +290,13 @@ public class FormDesignTests
         var rows = edit.FormTraits;
         fieldSettings.SaveCommand.Execute(null);
         await Screens.Until(() => edit.FormTraits != rows && edit.FormTraits.Count == 2 && edit.FormTraits.Any(r => r.Name == "Age (years)"));
+        await Screens.Settled(() => edit.FormTraits); // the edit screen reloads its rows when it is shown again
         age = edit.FormTraits.Single(r => r.Name == "Age (years)");
+        FormTrait Stored() => storage.GetFormTraits(form).Result.Single(f => f.TraitId == age.Trait.Id);
         age.MenuItems.First(m => m.Text == "Make required").SelectedCommand.Execute(null);
+        await Screens.Until(() => Stored().Required);
         age.MenuItems.First(m => m.Text == "Move Top").SelectedCommand.Execute(null);
         await Screens.Until(() => edit.FormTraits[0] == age);
-        FormTrait Stored() => storage.GetFormTraits(form).Result.Single(f => f.TraitId == age.Trait.Id);
         await Screens.Until(() => Stored().Required && Stored().GetTraitName() == "Age (years)" && Stored().SortOrder == 0);
         Assert.Equal(40, ReservedMetaData.GetNumericMetaData(Stored()).MaxValue);
 

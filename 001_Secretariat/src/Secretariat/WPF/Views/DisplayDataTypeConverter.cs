@@ -23,11 +23,9 @@ namespace Secretariat.WPF.Views
                         return "Numeric";
 
                     case NewTraitViewModel.TraitDataTypeFilters.Date: 
-                        // DateTime is labelled "Date".
                         return "Date";
 
                     case NewTraitViewModel.TraitDataTypeFilters.Advanced: 
-                        // The Enum filter is shown to users as "Advanced".
                         return "Advanced";
 
                     case NewTraitViewModel.TraitDataTypeFilters.Standard: 

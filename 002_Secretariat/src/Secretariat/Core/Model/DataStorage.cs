@@ -713,8 +713,7 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task<bool> HasData(Trait trait, string formId, string formTraitId)
         {
-            // Only leaf traits hold data here; a null trait or a non-leaf trait always reports no
-            // data.
+            // A null trait always reports no data.
             if (trait == null)
                 return false;
 

@@ -88,7 +88,7 @@ namespace Secretariat.Core.ViewModel
         {
             if (base.HandleNumPadKey(key)) return true;
 
-            // This relies on Zero through Nine being consecutive in NumPadKey, so the cast value
+            // This relies on Num0 through Num9 being consecutive in NumPadKey, so the cast value
             // is the digit itself.
             int value = (int)key;
             if (value >= (int)NumPadKey.Num0 && value <= (int)NumPadKey.Num9 )

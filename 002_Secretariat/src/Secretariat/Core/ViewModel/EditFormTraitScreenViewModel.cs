@@ -172,7 +172,7 @@ namespace Secretariat.Core.ViewModel
         }
 
 
-        void Save()
+        async void Save()
         {
             // The new name is stored as an override on this form's use of the trait, while
             // description and abbreviation go on the Trait itself.
@@ -189,8 +189,9 @@ namespace Secretariat.Core.ViewModel
                     control.Update();
                 }
             }
-            Storage.Update(Trait);
-            Storage.Update(FormTrait);
+            // Stored before the screen hides, so the edit form reloads the saved field.
+            await Storage.Update(Trait);
+            await Storage.Update(FormTrait);
             Message.Hide();
         }
 

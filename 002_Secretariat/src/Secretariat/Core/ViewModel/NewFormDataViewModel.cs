@@ -253,7 +253,7 @@ namespace Secretariat.Core.ViewModel
                 }
 
                 // A fresh FormData makes the next Save insert a new record instead of updating the
-                // one just saved. Load then rebuilds the traits against it.
+                // one just saved. FinishLoad then rebuilds the traits against it.
                 FormData = new FormData();
 
                 await FinishLoad(FinalForm);
