@@ -157,6 +157,9 @@ static class Screens
         Assert.True(condition());
     }
 
+    // The screen reloads behind a progress dialog (e.g. when shown again after a sub-screen hides); a user waits for it to close.
+    public static Task Loaded(this ShownScreens shown) => Until(() => shown.Open<Mvvm.Core.ViewModel.ProgressMessage>() == null);
+
     public static async Task Settled(Func<object> value)
     {
         for (object last = null; !ReferenceEquals(last, value());) { last = value(); await Task.Delay(300); }
@@ -279,6 +282,8 @@ public class FormDesignTests
         add.EditControls.OfType<NumericMetaDataBase>().Single(c => c.Type == NumericMetaDataBase.MetaType.Min).Value = 0;
         add.EditControls.OfType<NumericMetaDataBase>().Single(c => c.Type == NumericMetaDataBase.MetaType.Max).Value = 30;
         add.SelectOkCommand.Execute(null);
+        await Screens.Until(() => shown.Open<NewTraitMessage>() == null);
+        await shown.Loaded();
         await Screens.Until(() => edit.FormTraits.Count == 2);
         var age = edit.FormTraits.Single(r => r.Trait.Name == "Age");
         Assert.Equal(30, ReservedMetaData.GetNumericMetaData(age.FormTrait).MaxValue);
@@ -290,7 +295,8 @@ public class FormDesignTests
         var rows = edit.FormTraits;
         fieldSettings.SaveCommand.Execute(null);
         await Screens.Until(() => edit.FormTraits != rows && edit.FormTraits.Count == 2 && edit.FormTraits.Any(r => r.Name == "Age (years)"));
-        await Screens.Settled(() => edit.FormTraits); // the edit screen reloads its rows when it is shown again
+        await shown.Loaded(); // the edit screen reloads its rows when it is shown again
+        await Screens.Settled(() => edit.FormTraits);
         age = edit.FormTraits.Single(r => r.Name == "Age (years)");
         FormTrait Stored() => storage.GetFormTraits(form).Result.Single(f => f.TraitId == age.Trait.Id);
         age.MenuItems.First(m => m.Text == "Make required").SelectedCommand.Execute(null);
@@ -316,7 +322,7 @@ public class FormDesignTests
         var rename = shown.Last<NewFormMessage>().ViewModel;
         rename.FormName = "Brood mare";
         rename.SelectOkCommand.Execute(null);
-        await Screens.Until(() => edit.Name == "Brood mare");
+        await Screens.Until(() => edit.Name == "Brood mare" && shown.Open<NewFormMessage>() == null);
         Assert.Equal("Brood mare", (await storage.LookupAsync<Form>(form.Id)).Name);
     }
 }
@@ -427,6 +433,7 @@ public class RecordScreenTests
             (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
         await storage.RecordWith(horse, StringTraitData.New("Blaze"), new FormDataTraitData { Value = record });
         using var answers = new Screens.Notifications("Delete");
+        using var shown = new Screens.ShownScreens();
         record.Form = owner;
 
         var screen = new FormDataMessage(record);
@@ -436,6 +443,7 @@ public class RecordScreenTests
         await Screens.Until(() => vm.EditFormDataViewModel.FormTraits?.Count == 1 && vm.EditFormDataViewModel.FormTraits[0].TraitData.DisplayValue == "Jones");
         vm.EditFormDataViewModel.FormTraits.Single(t => t.Trait.Name == "Name").TraitData.DisplayValue = "Jones Jr";
         vm.SaveCommand.Execute(null);
+        await shown.Loaded(); // the save runs behind a progress dialog
         await Screens.Until(() => storage.LookupAsync<FormData>(record.Id).Result.Name == "Jones Jr");
         Assert.False(vm.ShowEdit);
 
@@ -539,6 +547,7 @@ public class SearchTests
         await Screens.Until(() => Names(search).OrderBy(n => n).SequenceEqual(new[] { "Bravo", "Charlie" }));
 
         search.SelectSortOption(SortOption.Created);
+        await Screens.Until(() => !search.Searching);
         search.SortOptions.Single(o => o.Key == SortOption.Created).SelectedCommand.Execute(null);
         await Screens.Until(() => Names(search).SequenceEqual(new[] { "Charlie", "Bravo" }));
 

@@ -539,10 +539,10 @@ namespace Secretariat.Core.ViewModel
                 await Task.Run(async () =>
                 {
                     // Enumerate traits for form
-                    _traits = (await _dataStorage.GetFormTraits(_form)).ToList();
+                    var traits = (await _dataStorage.GetFormTraits(_form)).ToList();
 
                     // Enumerate form traits and filter for importable ones
-                    foreach (var formTrait in _traits.ToArray())
+                    foreach (var formTrait in traits.ToArray())
                     {
                         if (formTrait.Trait == null)
                         {
@@ -565,9 +565,10 @@ namespace Secretariat.Core.ViewModel
                             Logger.Debug($"{formTrait.GetTraitName()} is not importable but not required. It will not be included in import mapping");
                             // Optional traits that cannot be imported are dropped, so they never
                             // get a mapping row.
-                            _traits.TryRemove(formTrait);
+                            traits.TryRemove(formTrait);
                         }
                     }
+                    _traits = traits;
                 });
             }
         }
