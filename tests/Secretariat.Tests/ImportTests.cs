@@ -18,15 +18,9 @@ namespace ImportJobViews
 }
 
 [Collection("Program")]
-public class ImportTests
+public class ImportTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public ImportTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public ImportTests(ProgramFixture program) : base(program) { }
 
     async Task<(Form, FormTrait[])> NewForm()
     {

@@ -76,7 +76,7 @@ static class Screens
         {
             values[i].Trait = traits[i];
             values[i].FormData = record;
-            await (Task)typeof(IDataStorage).GetMethod(nameof(IDataStorage.Insert)).MakeGenericMethod(values[i].GetType()).Invoke(storage, new object[] { values[i] });
+            await storage.Insert(values[i]);
         }
         return record;
     }
@@ -206,16 +206,22 @@ static class Screens
     }
 }
 
-[Collection("Program")]
-public class MainViewModelTests
+// A screen job runs on the program with the test views found by name.
+public abstract class ScreenJob
 {
-    readonly ProgramFixture _program;
+    protected readonly ProgramFixture _program;
 
-    public MainViewModelTests(ProgramFixture program)
+    protected ScreenJob(ProgramFixture program)
     {
         _program = program;
         program.UseTestViews();
     }
+}
+
+[Collection("Program")]
+public class MainViewModelTests : ScreenJob
+{
+    public MainViewModelTests(ProgramFixture program) : base(program) { }
 
     [Fact]
     public async Task LoadAsync_LicenceRefused_StopsAtActivationScreen()
@@ -236,15 +242,9 @@ public class MainViewModelTests
 }
 
 [Collection("Program")]
-public class FormDesignTests
+public class FormDesignTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public FormDesignTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public FormDesignTests(ProgramFixture program) : base(program) { }
 
     [Fact]
     public async Task EditForms_FieldAddedConfiguredMovedDeleted_ChildFormAndRename()
@@ -328,15 +328,9 @@ public class FormDesignTests
 }
 
 [Collection("Program")]
-public class NewRecordTests
+public class NewRecordTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public NewRecordTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public NewRecordTests(ProgramFixture program) : base(program) { }
 
     static T Field<T>(NewFormDataViewModel vm, string name) where T : TraitDataViewModel
         => (T)vm.FormTraits.Single(t => t.Trait.Name == name).TraitData;
@@ -412,15 +406,9 @@ public class NewRecordTests
 }
 
 [Collection("Program")]
-public class RecordScreenTests
+public class RecordScreenTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public RecordScreenTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public RecordScreenTests(ProgramFixture program) : base(program) { }
 
     [Fact]
     public async Task RecordScreen_EditSaved_DeleteRefusedWhileRelatedDataExists()
@@ -456,15 +444,9 @@ public class RecordScreenTests
 }
 
 [Collection("Program")]
-public class StartScreenTests
+public class StartScreenTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public StartScreenTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public StartScreenTests(ProgramFixture program) : base(program) { }
 
     [Fact]
     public async Task StartScreen_WorkflowPicked_DrillsDownToExamHistory_NewRecordPrefilled()
@@ -499,15 +481,9 @@ public class StartScreenTests
 }
 
 [Collection("Program")]
-public class SearchTests
+public class SearchTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public SearchTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public SearchTests(ProgramFixture program) : base(program) { }
 
     static string[] Names(SearchViewModel search) => search.SearchResults?.Select(r => r.FormDataName).ToArray() ?? new string[0];
 
@@ -575,15 +551,9 @@ public class SearchTests
 }
 
 [Collection("Program")]
-public class ExamHistoryTests
+public class ExamHistoryTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public ExamHistoryTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public ExamHistoryTests(ProgramFixture program) : base(program) { }
 
     [Fact]
     public async Task ExamHistory_TableForExamType_NewExamSaved_ExamOpened()
@@ -620,15 +590,9 @@ public class ExamHistoryTests
 }
 
 [Collection("Program")]
-public class QuickReportTests
+public class QuickReportTests : ScreenJob
 {
-    readonly ProgramFixture _program;
-
-    public QuickReportTests(ProgramFixture program)
-    {
-        _program = program;
-        program.UseTestViews();
-    }
+    public QuickReportTests(ProgramFixture program) : base(program) { }
 
     [Fact]
     public async Task QuickReport_OneRecordTable_AndCombinedTableForSeveral()

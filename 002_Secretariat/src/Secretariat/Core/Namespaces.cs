@@ -24,5 +24,4 @@ namespace LorroMex.Core.State { }
 namespace Mvvm.Core.Observable { }
 namespace Mvvm.Core.Messaging { }
 namespace Mvvm.Core.Extensions { }
-namespace JS { }
 namespace JS.Mvvm.Core { }

@@ -510,6 +510,11 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task Insert<T>(T dataobject) where T : DataObject
         {
+            if (dataobject.GetType() != typeof(T))
+            {
+                await AsRuntimeType(nameof(Insert), dataobject);
+                return;
+            }
             await GetTable<T>().InsertAsync(dataobject);
             // The push sends every pending change in the sync context, not only this insert.
             await Client.SyncContext.PushAsync();
@@ -537,12 +542,16 @@ namespace Secretariat.Core.Model
         {
             if (dataobject.GetType() != typeof(T))
             {
-                await (Task)typeof(DataStorage).GetMethod(nameof(Delete)).MakeGenericMethod(dataobject.GetType()).Invoke(this, new object[] { dataobject });
+                await AsRuntimeType(nameof(Delete), dataobject);
                 return;
             }
             await GetTable<T>().DeleteAsync(dataobject);
             await Client.SyncContext.PushAsync();
         }
+
+        // An object passed as a base type (e.g. TraitData) goes to the typed method of its own type, so its own table.
+        private Task AsRuntimeType(string method, DataObject dataobject) =>
+            (Task)typeof(DataStorage).GetMethod(method).MakeGenericMethod(dataobject.GetType()).Invoke(this, new object[] { dataobject });
 
         public void Save(string setting, string value)
         {

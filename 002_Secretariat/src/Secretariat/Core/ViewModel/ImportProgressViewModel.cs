@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Command;
 using LorroMex.Logging;
@@ -18,7 +17,6 @@ namespace Secretariat.Core.ViewModel
     /// </summary>
     public class ImportProgressViewModel : ScreenViewModel<ImportProgressMessage>
     {
-        private static readonly MethodInfo InsertMethod = typeof(IDataStorage).GetMethod(nameof(IDataStorage.Insert));
         private int _progress;
         private string _status;
         private string _log;
@@ -98,7 +96,7 @@ namespace Secretariat.Core.ViewModel
 
                         await Storage.Insert(formData);
                         foreach (var data in traitData.SelectMany(t => t.Data).ToList())
-                            await (Task)InsertMethod.MakeGenericMethod(data.GetType()).Invoke(Storage, new object[] { data });
+                            await Storage.Insert(data);
                         imported++;
                     }
                 }
