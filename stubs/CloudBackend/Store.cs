@@ -39,12 +39,14 @@ class Store
     public static void SetPassword(Account account, string password)
     {
         account.Salt = RandomNumberGenerator.GetBytes(16);
-        account.Hash = Rfc2898DeriveBytes.Pbkdf2(password, account.Salt, 100_000, HashAlgorithmName.SHA256, 32);
+        account.Hash = HashPassword(password, account.Salt);
     }
 
     public static bool CheckPassword(Account account, string password) =>
-        password != null && CryptographicOperations.FixedTimeEquals(account.Hash,
-            Rfc2898DeriveBytes.Pbkdf2(password, account.Salt, 100_000, HashAlgorithmName.SHA256, 32));
+        password != null && CryptographicOperations.FixedTimeEquals(account.Hash, HashPassword(password, account.Salt));
+
+    static byte[] HashPassword(string password, byte[] salt) =>
+        Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
     public Dictionary<string, JsonObject> Rows(string tenantId, string table)
     {
