@@ -14,10 +14,7 @@ public sealed class DoorKind
         DefaultMechanic = defaultMechanic;
         PreviousOpenDistance = previousOpenDistance;
         PreviousCloseDistance = previousCloseDistance;
-        DefaultOpenDistance = previousOpenDistance / 2f;
-        DefaultCloseDistance = previousCloseDistance / 2f;
         HasCheckForKey = hasCheckForKey;
-        DefaultCheckForKey = hasCheckForKey;
         GameName = gameName;
     }
 
@@ -25,10 +22,10 @@ public sealed class DoorKind
     public string Prefab { get; }
     public string GameName { get; }
     public AutomationMechanic DefaultMechanic { get; }
-    public float DefaultOpenDistance { get; }
-    public float DefaultCloseDistance { get; }
+    public float DefaultOpenDistance => PreviousOpenDistance / 2f;
+    public float DefaultCloseDistance => PreviousCloseDistance / 2f;
     public float PreviousOpenDistance { get; }
     public float PreviousCloseDistance { get; }
     public bool HasCheckForKey { get; }
-    public bool DefaultCheckForKey { get; }
+    public bool DefaultCheckForKey => HasCheckForKey;
 }

@@ -21,12 +21,9 @@ namespace ZalraRia.Cylefen.Sleep
         public double Pickables { get; }
 
         public StationBoostTotals Add(double applied, bool mead, bool crops, bool pickables)
-        {
-            if (!(applied > 0) || double.IsInfinity(applied)) return this;
-            return new StationBoostTotals(mead ? StationTimers.AddBoost(Mead, applied) : Mead,
+            => new StationBoostTotals(mead ? StationTimers.AddBoost(Mead, applied) : Mead,
                 crops ? StationTimers.AddBoost(Crops, applied) : Crops,
                 pickables ? StationTimers.AddBoost(Pickables, applied) : Pickables);
-        }
 
         /// <summary>The boost total first, then the three station totals.</summary>
         public string Save(double total) => string.Join(";", StationTimers.FormatTotal(total),
