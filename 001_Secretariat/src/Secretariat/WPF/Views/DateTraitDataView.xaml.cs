@@ -48,5 +48,15 @@ namespace Secretariat.WPF.Views
                 }
             }
         }
+
+        /// <summary>
+        /// A picked date goes to the view model's picker entry point. Calendar dates are DateTime,
+        /// which a binding cannot turn into the view model's DateTimeOffset.
+        /// </summary>
+        private void OnSelectedDatesChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (DataContext is DateTimeTraitDataViewModel vm)
+                vm.DateTimeValue = DateCalendar.SelectedDate;
+        }
     }
 }

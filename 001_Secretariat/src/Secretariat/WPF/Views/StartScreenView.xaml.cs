@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Mvvm.Core;
 using Secretariat.Core.ViewModel;
 
@@ -15,6 +16,28 @@ namespace Secretariat.WPF.Views
         }
 
         object IView.DataContext { get { return DataContext; } set { DataContext = value; } }
+
+        private object _selected;
+
+        /// <summary>
+        /// A tap drills into a row, as ExamHistoryView opens an exam: only when the row pressed is
+        /// still the selected row at mouse-up.
+        /// </summary>
+        private void OnLeftMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            if (ItemsListBox.SelectedItem == _selected && _selected is StartScreenItem item)
+            {
+                (DataContext as StartScreenViewModel)?.SelectItem(item);
+                // Clearing the selection lets a later tap on the same row select it anew.
+                ItemsListBox.SelectedIndex = -1;
+            }
+        }
+
+        private void OnLeftMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.OriginalSource is DependencyObject dependencyObject)
+                _selected = (ItemsControl.ContainerFromElement((ListBox)sender, dependencyObject) as ListBoxItem)?.DataContext;
+        }
 
         /// <summary>
         /// Fills the grid with one button per item, each selecting its item; customize places the
