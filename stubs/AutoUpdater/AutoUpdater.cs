@@ -1,7 +1,13 @@
-// Stand-in for the AutoUpdater.NET update service (static API before 1.6): there is no update server, so every
-// check reports the running version as the newest one and nothing is downloaded.
+// Stand-in for the AutoUpdater.NET update service (static API before 1.6), with only the members MainWindow uses.
+// Start reads an update description from an http address or a file path:
+// <item><version>2.0.0.0</version><url>download address</url><changelog>changes address</changelog><mandatory>false</mandatory></item>
+// (changelog and mandatory may be left out) and compares its version with the running program's.
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 using System.Reflection;
+using System.Xml.Linq;
 
 namespace AutoUpdaterDotNET
 {
@@ -18,22 +24,59 @@ namespace AutoUpdaterDotNET
 
     public static class AutoUpdater
     {
+        static string downloadURL;
+
         public static event CheckForUpdateEventHandler CheckForUpdateEvent;
 
+        // Raises CheckForUpdateEvent with what the description offers, or with null when it cannot be read.
         public static void Start(string appCast)
         {
-            var installed = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
-            CheckForUpdateEvent?.Invoke(new UpdateInfoEventArgs
+            UpdateInfoEventArgs args = null;
+            downloadURL = null;
+            try
             {
-                InstalledVersion = installed,
-                CurrentVersion = installed,
-                IsUpdateAvailable = false
-            });
+                var item = XDocument.Load(new MemoryStream(Fetch(appCast))).Element("item");
+                var installed = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
+                var current = Version.Parse(item.Element("version").Value);
+                var url = item.Element("url").Value;
+                args = new UpdateInfoEventArgs
+                {
+                    InstalledVersion = installed,
+                    CurrentVersion = current,
+                    IsUpdateAvailable = current > installed,
+                    ChangelogURL = (string)item.Element("changelog"),
+                    Mandatory = (bool?)item.Element("mandatory") ?? false
+                };
+                downloadURL = url;
+            }
+            catch (Exception)
+            {
+            }
+            CheckForUpdateEvent?.Invoke(args);
         }
 
+        // Fetches the offered download into the temporary folder and starts it; false when either fails.
         public static bool DownloadUpdate()
         {
-            return false;
+            try
+            {
+                var file = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(downloadURL).LocalPath));
+                File.WriteAllBytes(file, Fetch(downloadURL));
+                Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        static byte[] Fetch(string address)
+        {
+            if (!address.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !address.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                return File.ReadAllBytes(address);
+            using (var client = new HttpClient())
+                return client.GetByteArrayAsync(address).GetAwaiter().GetResult();
         }
     }
 }
