@@ -1,4 +1,5 @@
-// Stand-in for the clinic cloud backend's sync tables (the wire protocol in coord/PROTOCOL.md), rows kept per tenant.
+// Stand-in for the clinic cloud backend's sync tables, as stubs/MobileServices calls them: insert, update, delete,
+// and paged pull of the rows changed since a time (/tables/{table}), rows kept per tenant.
 using System.Globalization;
 using System.Text.Json.Nodes;
 

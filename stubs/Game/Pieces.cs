@@ -33,7 +33,6 @@ public class PrivateArea : MonoBehaviour
     void OnDestroy() => m_allAreas.Remove(this);
 
     public bool IsEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
-    public void SetEnabled(bool enabled) { if (m_nview && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled); }
     public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
     public bool IsInside(Vector3 point, float radius)
     {

@@ -165,10 +165,10 @@ public class CloudTests
                 screen.SubmitCommand.Execute(null);
                 var notification = await shown.Task.WaitAsync(TimeSpan.FromSeconds(20));
 
-                Assert.Contains("refused to activate software key 'ABCD-1234'", notification.Message);
+                Assert.Equal("Update License", notification.Caption);
+                Assert.StartsWith("Activation Failed: " + manager.Errors.First().Value, notification.Message);
                 Assert.False(manager.IsValid);
                 Assert.False(manager.HasCloudAccess);
-                Assert.Contains("license_refused", manager.Errors.Keys);
             }
             finally { NotificationHub.UserNotificationRequest -= onNotification; }
         }

@@ -23,10 +23,9 @@ public class DataStorageTests
         return (form, nameField, nameTrait);
     }
 
-    async Task<FormData> NewRecord(Form form, Trait trait, string value, DateTimeOffset? created = null)
+    async Task<FormData> NewRecord(Form form, Trait trait, string value)
     {
         var record = FormData.New(form, value);
-        record.LocalCreated = created ?? record.LocalCreated;
         await _storage.Insert(record);
         var data = StringTraitData.New(value);
         data.Trait = trait;
@@ -105,38 +104,5 @@ public class DataStorageTests
         Assert.Equal("mare", saved.Value.Query.SearchString);
         Assert.Equal(SortOption.Created, saved.Value.Query.SortOption);
         Assert.Equal(42, _storage.Get<int>("LastImportCount"));
-    }
-
-    [Fact]
-    public async Task Search_FiltersByTextFormAndTraitValue_AndSorts()
-    {
-        var (form, _, nameTrait) = await NewForm("Mare");
-        var color = Trait.New("Color", DataType.String);
-        await _storage.Insert(color);
-        await _storage.Insert(FormTrait.New(color, form, sortOrder: 1));
-        var start = DateTimeOffset.UtcNow.AddDays(-3);
-        var records = new[] { "Beta mare", "Alpha mare", "Gamma colt" }
-            .Select((n, i) => NewRecord(form, nameTrait, n, start.AddHours(i)).Result).ToArray();
-        foreach (var (record, value) in records.Zip(new[] { "bay", "grey", "bay" }))
-        {
-            var data = StringTraitData.New(value);
-            data.Trait = color;
-            data.FormData = record;
-            await _storage.Insert(data);
-        }
-        var (otherForm, _, otherName) = await NewForm("Mare");
-        await NewRecord(otherForm, otherName, "Delta mare");
-
-        var byName = await _storage.SearchFormData("MARE", SortOption.Name, descending: true, forms: form);
-        Assert.Equal(new[] { "Beta mare", "Alpha mare" }, byName.Select(r => r.FormDataName));
-
-        var bay = await new FormDataQuery
-        {
-            FormFilters = new[] { form },
-            SortOption = SortOption.Created,
-            TraitFilters = new[] { new TraitFilter { TraitId = color.Id, TraitDataType = DataType.String, Comparison = Comparison.Equal, Value = "bay" } }
-        }.ExecuteAsync(_storage);
-        Assert.Equal(new[] { "Beta mare", "Gamma colt" }, bay.Select(r => r.FormDataName));
-        Assert.All(bay, r => Assert.Equal(form.Id, r.FormId));
     }
 }

@@ -55,7 +55,7 @@ internal sealed class CylefenPresetRuntime : IDisposable {
     // Without this guard, every write would queue a new edit for the group being written.
     if (writing) return;
     foreach (var group in CylefenPresets.All) {
-      // On a remote client only shared groups are handled here.
+      // On a remote client only local groups are handled here.
       if (Remote && group.Selector.Scope != SettingScope.Local) continue;
       // A selector change asks for the preset to be applied. A member change only marks the group
       // custom.

@@ -247,7 +247,7 @@ public static class DoorManager
 
                     break;
                 case DoorAction.Close:
-                    // ForceState sends the door RPC with a fixed argument of true instead of going
+                    // Close sends the door RPC with a fixed argument of true instead of going
                     // through Interact.
                     door.m_nview.InvokeRPC("UseDoor", true);
                     break;
