@@ -5,7 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
+using System.Net;
 using System.Reflection;
 using System.Xml.Linq;
 
@@ -73,10 +73,8 @@ namespace AutoUpdaterDotNET
 
         static byte[] Fetch(string address)
         {
-            if (!address.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !address.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                return File.ReadAllBytes(address);
-            using (var client = new HttpClient())
-                return client.GetByteArrayAsync(address).GetAwaiter().GetResult();
+            using (var client = new WebClient())
+                return client.DownloadData(address);
         }
     }
 }
