@@ -112,8 +112,6 @@ namespace Secretariat.Core.ViewModel
 				{
 					File.WriteAllBytes(savePath, data);
 					ToastNotification.SendSuccess($"Attachment {Record.Name} download successfully to \"{savePath}\".", "Download Complete");
-					// Refreshes the cached flag, as fetching the file may have filled the cache.
-					IsDownloadedLocal = await _cache.HasCache(TraitData.Id);
 				}
 				else
 				{
@@ -128,6 +126,8 @@ namespace Secretariat.Core.ViewModel
 					File.WriteAllBytes(attPath, data);
 					localApp.StartProcess(attPath);
 				}
+				// Refreshes the cached flag, as fetching the file may have filled the cache.
+				IsDownloadedLocal = await _cache.HasCache(TraitData.Id);
 			}
 			catch (Exception e)
 			{
