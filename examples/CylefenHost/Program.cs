@@ -1,15 +1,20 @@
-// The mod loader's part for Cylefen outside the game: config folder, Crucible first, then the plug-in
+// The mod loader's part for Cylefen outside the game: config folder, Crucible and its UI first, then the plug-in
 // (constructed with Info, Config and Logger, then Awake), host frames on the stand-in clock (Start, then
-// Update) over a tiny hosted world at night, and OnDestroy at the end. Prints what the plug-in did.
+// Update) over a tiny hosted world at night, and OnDestroy at the end. Prints what the plug-in did, with its
+// notices and HUD caption.
 using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using HarmonyLib;
+using TMPro;
 using UnityEngine;
+using ZalraRia.Cylefen.Config;
 using ZalraRia.Cylefen.Runtime;
 using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using Plugin = ZalraRia.Cylefen.Runtime.Plugin;
 using Object = UnityEngine.Object;
@@ -21,6 +26,7 @@ Directory.CreateDirectory(Paths.ConfigPath);
 System.Console.WriteLine("config folder: " + Paths.ConfigPath);
 
 Chainloader.Load<CruciblePlugin>();
+Chainloader.Load<CrucibleUiPlugin>();
 var cylefen = Chainloader.Load<Plugin>();
 Time.Advance(0.1f); // the first frame runs Start: modules and patches
 System.Console.WriteLine($"started: ready={Plugin.Ready}, patched methods={Harmony.GetAllPatchedMethods().Count()}");
@@ -48,6 +54,9 @@ var znet = Spawn<ZNet>("_ZNet", 0, 0);
 znet.SetNetTime(1150);
 var env = Spawn<EnvMan>("_EnvMan", 0, 0);
 Spawn<Game>("_Game", 0, 0);
+var hud = Spawn<Hud>("_Hud", 0, 0);
+Spawn<MessageHud>("_MessageHud", 0, 0);
+Plugin.Settings.Entry(CylefenSettings.Doors.ToggleKey).BoxedValue = new KeyboardShortcut(KeyCode.K);
 var player = Spawn<Player>("Player", 0, -10);
 player.SetPlayerID(1);
 Player.m_localPlayer = player;
@@ -63,6 +72,8 @@ for (int frame = 1; frame <= 350; frame++)
     float t = frame * 0.1f;
     if (frame == 20) Say("the player walks up to the door", () => player.transform.position = new Vector3(0, 0, -1));
     if (frame == 50) Say("the player walks on past the door", () => player.transform.position = new Vector3(4, 0, 6));
+    if (frame == 60) Say("the player turns auto doors off with the toggle key", () => Input.Press(KeyCode.K));
+    if (frame == 61) Input.Release(KeyCode.K);
     if (frame == 80) Say("the player lies down in bed; the friend stays up", () =>
         player.AttachStart(bed.m_spawnPoint, bed.gameObject, true, true, false, "attach_bed", Vector3.zero, null));
     if (frame == 200) Say("the friend lies down too", () => friend.Set(ZDOVars.s_inBed, true));
@@ -70,7 +81,8 @@ for (int frame = 1; frame <= 350; frame++)
     var r = SleepCapability.Reading;
     var state = $"sleep window {(r.WindowOpen ? "open" : "shut")}, {r.Sleeping}/{r.Players} in bed, extra rate {r.ExtraRate:0.#}"
         + $"{(r.SkipRunning ? ", skipping to morning" : "")} | door {(door.m_nview.GetZDO().GetInt(ZDOVars.s_state) == 0 ? "closed" : "open")}"
-        + $" | torch {(fire.IsBurning() ? "lit" : "out")}, fuel {fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel):0.##}";
+        + $" | torch {(fire.IsBurning() ? "lit" : "out")}, fuel {fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel):0.##}"
+        + (hud.GetComponentsInChildren<TMP_Text>().FirstOrDefault(c => c.name == "Cylefen_SleepCaption") is { } caption ? $" | HUD \"{caption.text}\"" : "");
     if (frame % 50 == 0 || state != last)
         System.Console.WriteLine($"t={t,4:0.0}s net {znet.GetTimeSeconds(),6:0.0}s day {env.GetDay(znet.GetTimeSeconds())} "
             + $"fraction {env.GetDayFraction():0.000} | {state.Replace("to morning", $"to morning {r.SkipProgress:P0}")}");

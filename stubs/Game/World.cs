@@ -146,7 +146,8 @@ public class Game : MonoBehaviour
         if (profile.HaveCustomSpawnPoint())
         {
             var custom = profile.GetCustomSpawnPoint();
-            if (m_respawnWait < m_respawnLoadDuration) return false;
+            // Spawns only once the wait has passed the load time, so a load time set to the wait holds the spawn.
+            if (m_respawnWait <= m_respawnLoadDuration) return false;
             var bed = FindBedNearby(custom, 5f);
             if (bed) { point = bed.GetSpawnPoint(); return true; }
             RemoveCustomSpawnPoint(custom);

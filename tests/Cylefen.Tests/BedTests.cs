@@ -1,6 +1,8 @@
 using System.Linq;
+using TMPro;
 using UnityEngine;
 using Xunit;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cylefen.Beds;
 using ZalraRia.Cylefen.Config;
 using Plugin = ZalraRia.Cylefen.Runtime.Plugin;
@@ -68,6 +70,8 @@ public class BedTests
         Assert.Equal(far.GetSpawnPoint(), host.Game.GetPlayerProfile().GetCustomSpawnPoint());
         Assert.Equal(Minimap.MapMode.Large, map.m_mode);
         Assert.False(hud.m_loadingScreen.gameObject.activeSelf);
+        Assert.StartsWith("<size=180%>Respawn in 30 s</size>\n", map.m_mapImageLarge.GetComponentsInChildren<TMP_Text>()
+            .Single(t => t.name == "Cylefen.BedChoice.Label").text);
 
         var centre = map.ScreenToWorldPoint(new Vector3(960f, 540f));
         float perPixel = map.ScreenToWorldPoint(new Vector3(961f, 540f)).x - centre.x;
@@ -97,6 +101,25 @@ public class BedTests
         Assert.False(host.Player.IsDead());
         Assert.Equal(bed.GetSpawnPoint(), host.Player.transform.position);
         Assert.Equal(8f, host.Game.m_respawnLoadDuration);
+    }
+
+    [Fact]
+    public void AClientsQuickRespawnIsHeldWhileTheBedsAreaKeepsChanging()
+    {
+        using var host = new PluginHost().World();
+        Set(CylefenSettings.Sleep.QuickRespawn, true);
+        host.Add<ZoneSystem>("zones");
+        var bed = BedAt(host, 100f);
+        bed.Interact(host.Player, false, false);
+        PluginHost.Session(SessionRole.RemoteClient);
+        host.ZNet.m_isServer = false;
+        host.Player.OnDeath();
+
+        // Unheld, the player would be back after 1.5 + 1.2 s; the bed's area changes every frame for 5 s.
+        for (int frame = 0; frame < 50; frame++) { bed.m_nview.GetZDO().Set("stirred", frame); host.Frame(1, 0.1f); }
+        Assert.True(host.Player.IsDead());
+        host.Frame(10, 0.1f);
+        Assert.False(host.Player.IsDead());
     }
 
     [Fact]

@@ -24,10 +24,10 @@ public class DoorTests
             new[] { Walk(5f), Walk(1.4f), Walk(2f), Walk(2.5f), Walk(97.5f), Walk(96.5f), Walk(95.5f) });
 
         Input.Press(KeyCode.K); host.Frame(); Input.Release(KeyCode.K);
-        Assert.Equal(("doors_off", false), (hud.m_centerText, Plugin.Settings.Get(CylefenSettings.Doors.EnableAutoDoor)));
+        Assert.Equal(("Auto doors off", false), (hud.m_centerText, Plugin.Settings.Get(CylefenSettings.Doors.EnableAutoDoor)));
         Assert.Equal("00", Walk(1f));
         Input.Press(KeyCode.K); host.Frame(); Input.Release(KeyCode.K);
-        Assert.Equal("doors_on", hud.m_centerText);
+        Assert.Equal("Auto doors on", hud.m_centerText);
         Assert.Equal("10", Walk(1f));
     }
 

@@ -4,6 +4,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using CylefenPlugin = ZalraRia.Cylefen.Runtime.Plugin;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
@@ -19,6 +20,7 @@ public sealed class PluginHost : IDisposable
     public string ConfigDir { get; } = Path.Combine(Path.GetTempPath(), "cylefen-tests-" + Guid.NewGuid().ToString("N"));
     public CruciblePlugin Crucible { get; }
     public CylefenPlugin Plugin { get; private set; }
+    public CrucibleUiPlugin Ui { get; private set; }
     public StringWriter Log { get; } = new();
     readonly TextWriter console = System.Console.Out;
     readonly GameObject world = new("world");
@@ -39,6 +41,9 @@ public sealed class PluginHost : IDisposable
         Plugin = Chainloader.Load<CylefenPlugin>();
         if (start) Frame();
     }
+
+    /// <summary>Loads the Crucible UI plug-in, which kit notices and HUD panels need.</summary>
+    public PluginHost WithUi() { Ui = Chainloader.Load<CrucibleUiPlugin>(); return this; }
 
     /// <summary>Runs n host frames of dt real seconds each.</summary>
     public void Frame(int n = 1, float dt = 0.02f) { for (int i = 0; i < n; i++) Time.Advance(dt); }
@@ -89,6 +94,7 @@ public sealed class PluginHost : IDisposable
     public void Dispose()
     {
         if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
+        if (Ui) UnityEngine.Object.Destroy(Ui.gameObject);
         UnityEngine.Object.Destroy(world);
         UnityEngine.Object.Destroy(Crucible.gameObject);
         Player.m_localPlayer = null;

@@ -1,18 +1,21 @@
 using System;
 using System.IO;
 using System.Linq;
+using TMPro;
 using UnityEngine;
 using Xunit;
+using ZalraRia.Cylefen.Config;
 using ZalraRia.Cylefen.Sleep;
+using Plugin = ZalraRia.Cylefen.Runtime.Plugin;
 
 namespace Cylefen.Tests;
 
 public class SleepTests
 {
-    // Afternoon (scaled 0.6): the game's own window is shut, Cylefen's (from noon) is open. Morning is at 1380 s.
-    static PluginHost Afternoon(out ZDO sleeper, out ZDO awake)
+    // Afternoon (scaled 0.6) unless another time is given: the game's own window is shut, Cylefen's (from noon) is open. Morning is at 1380 s.
+    static PluginHost Afternoon(out ZDO sleeper, out ZDO awake, double netTime = 768)
     {
-        var host = new PluginHost().World(netTime: 768);
+        var host = new PluginHost().World(netTime);
         sleeper = host.AddPeer(2);
         awake = host.AddPeer(3);
         host.Frame(5);
@@ -28,9 +31,10 @@ public class SleepTests
     }
 
     [Fact] // job 19
-    public void PartialSleepBoostsTime_AllInBedSkipsToMorning_BoostTotalSavedWithWorld()
+    public void PartialSleepBoostsTime_HudCountsTheSleepers_AllInBedSkipsToMorning_BoostTotalSavedWithWorld()
     {
-        using var host = Afternoon(out var sleeper, out var awake);
+        using var host = Afternoon(out var sleeper, out var awake).WithUi();
+        var hud = host.Add<Hud>("hud");
         Assert.True(EnvMan.CanSleep());
 
         TwoOfThreeInBed(host, sleeper);
@@ -38,6 +42,8 @@ public class SleepTests
         host.Frame(50, 0.1f);
         double boost = host.ZNet.GetTimeSeconds() - start - 5.0;
         Assert.InRange(boost, 59.0, 61.0);
+        var caption = hud.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name == "Cylefen_SleepCaption");
+        Assert.Equal("2/3 in bed   +100%", caption.text);
 
         host.ZNet.SaveWorld(false);
         var saved = File.ReadAllText(Path.Combine(host.ConfigDir, "Meadworks", "cylefen", PluginHost.WorldId + ".boost"));
@@ -50,6 +56,24 @@ public class SleepTests
         Assert.Equal(new[] { "SleepStart", "SleepStop" }, sent);
         Assert.InRange(host.ZNet.GetTimeSeconds(), 1380.0, 1400.0);
         Assert.False(EnvMan.CanSleep());
+    }
+
+    [Theory] // with a fade the game's clock crosses morning; without one the boost lands on it
+    [InlineData(3f)]
+    [InlineData(0f)]
+    public void BoostAddsNoTimeOnceMorningHasCome(float fade)
+    {
+        using var host = Afternoon(out var sleeper, out _, netTime: 1300);
+        Plugin.Settings.Entry(CylefenSettings.Sleep.BoostFadeSeconds).BoxedValue = fade;
+        TwoOfThreeInBed(host, sleeper);
+        for (int frame = 0; frame < 150; frame++)
+        {
+            double before = host.ZNet.GetTimeSeconds();
+            host.Frame(1, 0.1f);
+            double after = host.ZNet.GetTimeSeconds();
+            if (after > 1380.0) Assert.True(after - before < 0.1001, $"{before:0.000} -> {after:0.000}");
+        }
+        Assert.InRange(host.ZNet.GetTimeSeconds(), 1380.0, 1400.0);
     }
 
     [Fact] // job 20

@@ -83,15 +83,15 @@ public class TorchTests
         bool Lit(double time) { host.ZNet.SetNetTime(time); host.Frame(30); return torch.IsBurning(); }
 
         Assert.False(Lit(600));
-        Assert.Equal("$piece_fire\n( $piece_fire_fuel 3/10 )\ntorch_nightfall\n[<color=yellow><b>O</b></color>] torch_keep", torch.GetHoverText());
+        Assert.Equal("$piece_fire\n( $piece_fire_fuel 3/10 )\nOut until nightfall\n[<color=yellow><b>O</b></color>] Keep lit", torch.GetHoverText());
         Assert.True(Lit(1150));
         Assert.False(Lit(600));
 
         Input.Press(KeyCode.O); host.Frame(); Input.Release(KeyCode.O);
         host.Frame();
-        Assert.Equal("torch_kept", hud.m_centerText);
+        Assert.Equal("This fire stays lit.", hud.m_centerText);
         Assert.True(Lit(600));
-        Assert.EndsWith("] torch_schedule", torch.GetHoverText());
+        Assert.EndsWith("] Light at night only", torch.GetHoverText());
     }
 
     [Fact]

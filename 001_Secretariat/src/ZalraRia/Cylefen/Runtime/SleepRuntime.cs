@@ -474,8 +474,9 @@ namespace ZalraRia.Cylefen.Runtime
             // own net-time update this runs after.
             if (!ReferenceEquals(znet, ZNet.instance) || !PrepareAuthority() || znet.GetNrOfPlayers() <= 0) return;
 
-            // During a seasonal night the boost only runs inside the sleep window.
-            if (CylefenSeasons.NightActive && !WindowOpen(EnvMan.instance))
+            // The boost only runs inside the sleep window: once morning has passed, the rate from
+            // the last recount no longer applies, and the morning cap has moved to the next day.
+            if (!WindowOpen(EnvMan.instance))
             {
                 timeSync.Reset();
                 return;
