@@ -53,6 +53,10 @@ public class ImportTests : ScreenJob
             import.Show();
             var vm = import.ViewModel;
             await Screens.Until(() => vm.FormName == form.Name);
+            var first = Path.Combine(_program.DataFolder, "colours.csv"); // chosen first, then another file
+            File.WriteAllText(first, "Colour,Height\nBay,15\n");
+            vm.FilePath = first;
+            await Screens.Until(() => vm.TraitMappingViewModels != null);
             vm.FilePath = file;
             await Screens.Until(() => vm.CanImport);
             vm.ImportCommand.Execute(null);

@@ -256,8 +256,9 @@ public class FormDesignTests : ScreenJob
         await storage.Insert(form);
         await storage.Insert(name);
         await storage.Insert(FormTrait.New(name, form, required: true, isSummaryItem: true, sortOrder: 0));
+        await storage.RecordWith(form, StringTraitData.New("Bella"));
         using var shown = new Screens.ShownScreens();
-        using var answers = new Screens.Notifications("Delete");
+        using var answers = new Screens.Notifications("Delete", "Delete");
 
         var settings = new SettingsMenuMessage();
         settings.Show();
@@ -305,6 +306,11 @@ public class FormDesignTests : ScreenJob
         await Screens.Until(() => edit.FormTraits[0] == age);
         await Screens.Until(() => Stored().Required && Stored().GetTraitName() == "Age (years)" && Stored().SortOrder == 0);
         Assert.Equal(40, ReservedMetaData.GetNumericMetaData(Stored()).MaxValue);
+
+        // The form's Name holds data, so deleting the form is refused and removes no field.
+        edit.DeleteFormCommand.Execute(null);
+        await Screens.Until(() => answers.Any(n => n.Caption == $"Cannot Delete {edit.Name} Form"));
+        Assert.Equal(2, (await storage.GetFormTraits(form)).Count());
 
         age.MenuItems.First(m => m.Text == "Delete").SelectedCommand.Execute(null);
         await Screens.Until(() => edit.FormTraits.Count == 1);
@@ -417,10 +423,13 @@ public class RecordScreenTests : ScreenJob
         var storage = _program.Storage;
         var owner = await storage.FormWith("Owner", (Trait.New("Name", DataType.String), true));
         var record = await storage.RecordWith(owner, StringTraitData.New("Jones"));
+        var other = await storage.RecordWith(owner, StringTraitData.New("Jones Jr"));
+        other.Hash = new[] { ((await storage.GetFormTraits(owner)).Single(), (TraitData)StringTraitData.New("Jones Jr")) }.GenerateFormDataHash(storage, owner.Name);
+        await storage.Update(other);
         var horse = await storage.FormWith("Horse", (Trait.New("Name", DataType.String), true),
             (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
         await storage.RecordWith(horse, StringTraitData.New("Blaze"), new FormDataTraitData { Value = record });
-        using var answers = new Screens.Notifications("Delete");
+        using var answers = new Screens.Notifications("Ok", "Delete");
         using var shown = new Screens.ShownScreens();
         record.Form = owner;
 
@@ -433,6 +442,7 @@ public class RecordScreenTests : ScreenJob
         vm.SaveCommand.Execute(null);
         await shown.Loaded(); // the save runs behind a progress dialog
         await Screens.Until(() => storage.LookupAsync<FormData>(record.Id).Result.Name == "Jones Jr");
+        Assert.Contains(answers, n => n.Caption == "Possible Duplicate Found"); // the edit equals the other Jones Jr
         Assert.False(vm.ShowEdit);
 
         vm.DeleteCommand.Execute(null);
@@ -476,6 +486,16 @@ public class StartScreenTests : ScreenJob
         Assert.Equal(herd.Comet.Id, history.SelectedAnimal.FormDataId);
         await Screens.Until(() => history.ViewModel?.ExamItems.Count == 1);
         history.Hide();
+
+        // At a new start the storage initialises again for the clinic, and Start keeps the designed workflow.
+        var auth = _program.Ioc.Get<Secretariat.Core.Auth.IAuthenticationController>();
+        await auth.LogoutAsync();
+        await auth.LoginAsync("Clinic", "vet", "secret");
+        await _program.Storage.EnsureInit();
+        main.Menu.First(m => m.Key == MenuItems.Start).SelectedCommand.Execute(null);
+        await Screens.Until(() => shown.Last<StartScreenMessage>().ViewModel?.Workflow?.Select(f => f.Id).SequenceEqual(start.Workflow.Select(f => f.Id)) == true);
+        Assert.Null(shown.Open<FormTypeSelectorMessage>());
+        shown.Last<StartScreenMessage>().Hide();
         main.Cleanup();
     }
 }
@@ -512,6 +532,13 @@ public class SearchTests : ScreenJob
         await Screens.Until(() => filters.FormFilterOptions?.Any(f => f.Form.Id == form.Id) == true);
         await filters.FormFilterOptions.First(f => f.Form.Id == form.Id).SelectAsync();
         await Screens.Until(() => Names(search).OrderBy(n => n).SequenceEqual(new[] { "Alpha", "Bravo", "Charlie" }));
+
+        // Jumping to "A" lists the names that start with it (Bravo and Charlie only hold an "a"); again clears it.
+        var jump = search.JumpToItems.First(j => j.Key == 'A');
+        jump.SelectedCommand.Execute(null);
+        await Screens.Until(() => Names(search).SequenceEqual(new[] { "Alpha" }));
+        jump.SelectedCommand.Execute(null);
+        await Screens.Until(() => Names(search).Length == 3);
 
         var fields = filters.FilterOptions.OfType<TraitFilterGroup>().Single(g => g.Form.Id == form.Id);
         fields.SelectedCommand.Execute(null);
@@ -609,6 +636,8 @@ public class QuickReportTests : ScreenJob
         await shown.Pick(herd.Horse);
         await Screens.Until(() => shown.Last<GenerateQuickReportMessage>()?.ViewModel?.FormDataSelectorViewModel?.TraitData != null);
         var report = shown.Last<GenerateQuickReportMessage>().ViewModel;
+        var all = Assert.Single(await report.GetReportGenerator().FetchData()); // no horse chosen: every horse
+        Assert.Equal(new[] { "Blaze", "Comet" }, all.RowData.Select(r => r.Result.FormDataName).OrderBy(n => n));
         ((FormDataTraitDataViewModel)report.FormDataSelectorViewModel.TraitData).SelectedFormData = FormDataSearchResult.Create(herd.Horse, herd.Comet, storage);
         var single = report.GetReportGenerator();
         Assert.IsType<ReportDataGenerator>(single);

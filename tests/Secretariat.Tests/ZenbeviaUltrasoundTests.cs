@@ -10,12 +10,15 @@ using Secretariat.Core.ViewModel;
 using Secretariat.Core.Zenbevia;
 using Xunit;
 
-[Collection("Program")]
-public class ZenbeviaUltrasoundTests
+namespace ZenbeviaJobViews
 {
-    readonly ProgramFixture _program;
+    public class ViewUltrasoundImageView : IView { public object DataContext { get; set; } }
+}
 
-    public ZenbeviaUltrasoundTests(ProgramFixture program) => _program = program;
+[Collection("Program")]
+public class ZenbeviaUltrasoundTests : ScreenJob
+{
+    public ZenbeviaUltrasoundTests(ProgramFixture program) : base(program) { }
 
     class Zenbevia : IZenbeviaCommunication
     {
@@ -58,10 +61,14 @@ public class ZenbeviaUltrasoundTests
     {
         var zenbevia = new Zenbevia();
         var app = new TestApplication(new Services(_program.Ioc, zenbevia));
+        var storage = _program.Storage;
         var trait = Trait.New("Images", DataType.String, (int)StringValueTypes.ImageAssetList, metaData: new MetaData().AddDataSource(TraitDatasource.ZenbeviaUltrasound));
-        var form = Form.New("Exam " + Guid.NewGuid().ToString("N"));
+        var horse = await storage.FormWith("Horse", (Trait.New("Name", DataType.String), true));
+        var comet = await storage.RecordWith(horse, StringTraitData.New("Comet"));
+        var link = Trait.New("Horse", DataType.FormData, metaData: new MetaData().AddFormId(horse.Id));
+        var form = await storage.FormWith("Exam", (Trait.New("Findings", DataType.String), true), (link, false), (trait, false));
         var formTrait = FormTrait.New(trait, form);
-        var formData = FormData.New(form, "Mare");
+        var formData = await storage.RecordWith(form, StringTraitData.New("Mare"));
         var exam = Assert.IsType<ZenbeviaUltrasoundTraitDataViewModel>(TraitDataViewModel.Create(new EntryHost(formTrait, formData, app), trait));
         await exam.LoadAsync();
 
@@ -90,6 +97,8 @@ public class ZenbeviaUltrasoundTests
         Assert.Equal(exam.UltrasoundImages, display.UltrasoundImages);
         Assert.Equal(new[] { first.Image, second.Image }, display.UltrasoundImages.Select(i => i.Image));
         Assert.Equal(new[] { first.ImageMeasurements, second.ImageMeasurements }, display.UltrasoundImages.Select(i => i.Key.ImageMeasurements));
+        // Compare on an exam linked to no horse offers the exam's own images, with their pictures.
+        Assert.Equal(new[] { second.Image, first.Image }, (await View(display.UltrasoundImages[0])).RelatedImages.Select(i => i.Image));
 
         EventHandler<NotificationEventArgs<UserNotification>> confirm = (s, e) =>
         {
@@ -103,7 +112,27 @@ public class ZenbeviaUltrasoundTests
         await _program.Ioc.Get<ICloudCacheManager>().Push();
 
         Assert.False(await cache.HasCache(ids[1]));
-        Assert.Equal(new[] { ids[0] }, (await _program.Storage.FetchAll<StringTraitData>()).Where(t => t.FormDataId == formData.Id).Select(t => t.Id));
+        Assert.Equal(new[] { ids[0] }, (await _program.Storage.FetchAll<StringTraitData>()).Where(t => t.FormDataId == formData.Id && t.TraitId == trait.Id).Select(t => t.Id));
         Assert.Equal(new[] { first.Image }, (await Show()).UltrasoundImages.Select(i => i.Image));
+
+        // With the exam linked to a horse, compare on a later exam of that horse offers this exam's scan.
+        await storage.Insert(new FormDataTraitData { Value = comet, Trait = link, FormData = formData });
+        exam.Cleanup();
+        var laterExam = await storage.RecordWith(form, StringTraitData.New("Later"), new FormDataTraitData { Value = comet });
+        var later = (ZenbeviaUltrasoundTraitDataViewModel)TraitDataViewModel.Create(new EntryHost(formTrait, laterExam, app), trait);
+        await later.LoadAsync();
+        zenbevia.Send(new ImageReceivedEventArgs(new byte[] { 0x89, 0x50, 0x4E, 0x47, 3 }, "<settings depth='60'/>", "9.8 mm", new DateTime(2024, 6, 1, 8, 0, 0)));
+        Assert.Contains(first.Image, (await View(later.UltrasoundImages[0])).RelatedImages.Select(i => i.Image));
+    }
+
+    // Opens the image as a tap does and waits for the viewer's related images.
+    static async Task<ViewUltrasoundImageViewModel> View(ImageViewModel image)
+    {
+        using var shown = new Screens.ShownScreens();
+        image.SelectedCommand.Execute(null);
+        var viewer = shown.Last<ViewUltrasoundImageMessage>();
+        await Screens.Until(() => viewer.ViewModel?.RelatedImages != null);
+        viewer.Hide();
+        return viewer.ViewModel;
     }
 }

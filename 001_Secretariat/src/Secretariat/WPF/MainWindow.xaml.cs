@@ -389,6 +389,7 @@ namespace Secretariat.WPF
 		{
 			if (!CanShutdownCylefen())
 			{
+				e.Cancel = true;
 				return;
 			}
 			SaveAccessPointSettings();

@@ -447,6 +447,9 @@ namespace Secretariat.Core.Model
                 // Each pull is started without being awaited, the same as in SynchronizeAsync.
                 GetPullMethod(syncType).Invoke(this, new object[] {});
             }
+
+            // The tenant's app data objects, kept by AppDataObjects.Save, are loaded for the next use.
+            AppDataObjects.UpdateCurrent(AppDataObjects.Deserialize((await GetSettingsAsync(nameof(AppDataObjects), null)).FirstOrDefault()?.StringValue));
         }
 
         public async Task<long> GetLocalCount<T>() where T : DataObject

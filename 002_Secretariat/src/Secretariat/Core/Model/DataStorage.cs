@@ -884,7 +884,8 @@ namespace Secretariat.Core.Model
             var database = this;
 
             // Query all form data objects that match our query
-            IEnumerable<FormData> searchQuery = (await database._sqlitestore.ExecuteQueryAsync(nameof(FormData), query)).Select(j => j.ToObject<FormData>());
+            var args = new Dictionary<string, object> { ["@formDataId"] = queryData.FormDataId, ["@searchString"] = queryData.SearchString };
+            IEnumerable<FormData> searchQuery = (await database._sqlitestore.ExecuteQueryAsync(nameof(FormData), query, args)).Select(j => j.ToObject<FormData>());
 #if MULTI_DATABASE
             // Filter the results
             var filterResults = queryData.Filters.Where(f => f.Trait.FilterFunc != null).ToList();
@@ -1160,7 +1161,7 @@ from {baseTable}";
             // Add the global where clauses
             if (queryData.FormDataId != null)
             {
-                whereStr += $"\nwhere exists (select 1 from {nameof(FormDataTraitData)} l where l.{nameof(TraitData.FormDataId)} = {baseTable}.id and l.{nameof(FormDataTraitData.ValueId)} == '{EscapeSql(queryData.FormDataId)}')";
+                whereStr += $"\nwhere exists (select 1 from {nameof(FormDataTraitData)} l where l.{nameof(TraitData.FormDataId)} = {baseTable}.id and l.{nameof(FormDataTraitData.ValueId)} == @formDataId)";
             }
 
             // If no forms are specified, just join with global forms. If only one form is specified, we will
@@ -1186,7 +1187,12 @@ from {baseTable}";
             var likeSearchStr = (queryData.SearchString == null) ? null : $"LIKE '%{EscapeSql(queryData.SearchString)}%' COLLATE NOCASE";
             if (likeSearchStr != null)
             {
-                if (!includeStringTraitData)
+                // A name search (jump to a letter) matches only names that start with the text.
+                if (queryData.FormDataNameSearch)
+                {
+                    whereStr += (whereStr.Length == 0 ? "\nwhere" : "\nand") + "(SummaryFormItemNamesConcatenated LIKE @searchString || '%')";
+                }
+                else if (!includeStringTraitData)
                 {
                     whereStr += (whereStr.Length == 0 ? "\nwhere" : "\nand") +
                                 $"(SummaryFormItemValuesConcatenated {likeSearchStr} or SummaryFormItemNamesConcatenated {likeSearchStr})";

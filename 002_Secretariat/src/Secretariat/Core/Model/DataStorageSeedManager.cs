@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 
 namespace Secretariat.Core.Model
 {
@@ -22,6 +24,16 @@ namespace Secretariat.Core.Model
                             await Save(formTrait, storage);
                             break;
                     }
+                }
+                // The object itself is kept as one tenant setting, updated in place, as its own
+                // serialized text; DataStorage loads it into AppDataObjects.Current when it initialises.
+                var setting = (await storage.GetSettingsAsync<JRaw>(nameof(AppDataObjects))).FirstOrDefault();
+                if (setting == null)
+                    await storage.SaveSettingAsync(nameof(AppDataObjects), null, new JRaw(seedData.Serialize()));
+                else
+                {
+                    setting.Value = new JRaw(seedData.Serialize());
+                    await storage.SaveSettingAsync(setting);
                 }
             }).Wait();
         }

@@ -144,9 +144,8 @@ namespace Secretariat.Core.ViewModel
         }
 
         /// <summary>
-        /// async void because it is invoked as a notification action. Traits are checked and
-        /// deleted one at a time. If a later trait has data, the earlier traits are already deleted
-        /// and the form itself is kept.
+        /// async void because it is invoked as a notification action. Every trait is checked for
+        /// data before any is deleted, so a refused delete removes nothing.
         /// </summary>
         private async void ConfirmDelete()
         {
@@ -163,7 +162,9 @@ namespace Secretariat.Core.ViewModel
 
                         return;
                     }
-
+                }
+                foreach (var trait in FormTraits)
+                {
                     Logger.Info("Deleting form trait: " + trait.Name);
 
                     await Storage.Delete(trait.FormTrait);

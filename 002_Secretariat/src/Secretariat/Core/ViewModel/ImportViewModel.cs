@@ -246,9 +246,8 @@ namespace Secretariat.Core.ViewModel
             {
                 try
                 {
-                    // The header is read only while _header is null. Once read, it is reused for
-                    // any later file path.
-                    _header = _header ?? (await AsyncCsvImporter.ReadHeaderAsync(FilePath)).ToArray();
+                    // Each file path reads its own header.
+                    _header = (await AsyncCsvImporter.ReadHeaderAsync(FilePath)).ToArray();
                     if (_header.Length == 0)
                         throw new Exception("Invalid header.");
 

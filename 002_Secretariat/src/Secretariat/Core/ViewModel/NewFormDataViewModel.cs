@@ -470,11 +470,11 @@ namespace Secretariat.Core.ViewModel
             if (!matches.Any())
                 return DuplicateEntryStatus.NoDuplicate;
 
-            // When editing, the stored record itself usually matches its own hash. Only a second
-            // match means the edit collides with another record.
+            // When editing, the stored record itself may match its own hash, so it is left out.
+            // Any other match means the edit collides with another record.
             if (IsEdit)
             {
-                if (matches.Count > 1)
+                if (matches.Any(m => m.Id != FormData.Id))
                 {
                     return DuplicateEntryStatus.Edit;
                 }

@@ -140,6 +140,11 @@ namespace Secretariat.Core.ViewModel
                     found = true;
                 }
             }
+            // With no entry and no form in the query, the report covers the path's filter form.
+            else if (query.Forms.Length == 0 && Path.FilterForm != null)
+            {
+                query.FormFilters = new[] { Path.FilterForm };
+            }
 
             var items = await Storage.SearchFormData(query);
             foreach( var i in items )

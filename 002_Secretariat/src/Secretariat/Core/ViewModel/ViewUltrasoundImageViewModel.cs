@@ -169,8 +169,9 @@ namespace Secretariat.Core.ViewModel
                         if (!croppedImages.Contains(image))
                         {
                             // Images carried on the opened image go to the front, rebuilt so that
-                            // clicking them opens the comparison like the found images do.
-                            croppedImages.Insert(0, new ImageViewModel(image.Key, image.TraitData, OnRelatedImageClick));
+                            // clicking them opens the comparison like the found images do, showing
+                            // the picture they were rebuilt from.
+                            croppedImages.Insert(0, new ImageViewModel(image.Key, image.TraitData, OnRelatedImageClick) { Image = image.Image });
                         }
                     }
                 }
@@ -220,7 +221,7 @@ namespace Secretariat.Core.ViewModel
                     {
                         continue;
                     }
-                    var ultrasoundTraitData = TraitDataViewModel.Create(ImageViewModel.TraitData.Trait, trait, App, null, form.FormData) as ZenbeviaUltrasoundTraitDataViewModel;
+                    var ultrasoundTraitData = TraitDataViewModel.Create(ImageViewModel.TraitData.Trait, trait, App, null, form.FormData, false) as ZenbeviaUltrasoundTraitDataViewModel;
                     if (ultrasoundTraitData == null)
                     {
                         continue;
