@@ -164,7 +164,8 @@ namespace Secretariat.WPF
                 {
                     Logger.Error(configurationErrorsException.Message, configurationErrorsException);
                 }
-                System.IO.File.Delete(filename);
+                if (!string.IsNullOrEmpty(filename))
+                    System.IO.File.Delete(filename);
                 // Deleting the file and resetting drops the corrupted values, so settings fall
                 // back to their defaults.
                 Secretariat.WPF.Properties.Settings.Default.Reset();
