@@ -579,7 +579,7 @@ namespace Secretariat.WPF.Views
         private void OnSelect()
         {
             var date = (DateTimeOffset)GetValue(SelectedDateProperty);
-            SetValue(SelectedDateProperty, date);
+            SetCurrentValue(SelectedDateProperty, date);
             if (SelectCommand != null) SelectCommand.Execute(null);
         }
 
