@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -117,6 +118,7 @@ namespace Secretariat.WPF.Views
             // Cleared before the null check, so missing headers leave an empty header row.
             ExamHistoryHeader.ColumnDefinitions.Clear();
             ExamHistoryHeader.Children.Clear();
+            ColumnHeaderFreeze.Children.Clear();
 
             if (_viewModel?.Headers == null)
                 return;
@@ -188,6 +190,23 @@ namespace Secretariat.WPF.Views
 
         private readonly SelectedForegroundBrushConverter _selectedBrushConverter;
         private static readonly ExamDateConverter DateConverter = new ExamDateConverter();
+        private readonly Dictionary<Grid, Action> _rowHandlerCleanup = new Dictionary<Grid, Action>();
+
+        private void DetachRowHandlers(Grid rowGrid)
+        {
+            if (_rowHandlerCleanup.TryGetValue(rowGrid, out var detach))
+            {
+                _rowHandlerCleanup.Remove(rowGrid);
+                detach?.Invoke();
+            }
+        }
+
+        private void OnGridRowUnloaded(object sender, RoutedEventArgs e)
+        {
+            var rowGrid = (Grid) sender;
+            rowGrid.Unloaded -= OnGridRowUnloaded;
+            DetachRowHandlers(rowGrid);
+        }
 
         /// <summary>
         /// Builds a row's cells so that each column follows the width of the matching header
@@ -198,6 +217,7 @@ namespace Secretariat.WPF.Views
             var rowGrid = ((Grid) sender);
             var result = rowGrid.DataContext as FormDataRowData;
 
+            DetachRowHandlers(rowGrid);
             rowGrid.ColumnDefinitions.Clear();
             rowGrid.Children.Clear();
 
@@ -205,6 +225,7 @@ namespace Secretariat.WPF.Views
                 return;
 
             var i = 0;
+            Action detach = null;
             foreach (var item in result.Headers)
             {
                 var border = CreateRowCell(i, item, null, 20, result);
@@ -217,10 +238,12 @@ namespace Secretariat.WPF.Views
                 {
 
                     var header = (FrameworkElement) ExamHistoryHeader.Children[i];
-                    header.SizeChanged += (o, args) =>
+                    SizeChangedEventHandler onHeaderSizeChanged = (o, args) =>
                     {
                         cd.Width = new GridLength(args.NewSize.Width);
                     };
+                    header.SizeChanged += onHeaderSizeChanged;
+                    detach += () => header.SizeChanged -= onHeaderSizeChanged;
 
                     // SizeChanged fires only on later changes, so the current width is copied once
                     // here. It is 0 if the header has not been laid out yet.
@@ -241,11 +264,16 @@ namespace Secretariat.WPF.Views
 
             // Keeps the frozen-column row as tall as this row. ContainerFromItem returns null for
             // items with no generated container, and those are skipped.
-            rowGrid.SizeChanged += (s, args) =>
+            SizeChangedEventHandler onRowSizeChanged = (s, args) =>
             {
                 if (ColumnFreezeListBox.ItemContainerGenerator.ContainerFromItem(result) is FrameworkElement fe)
                     fe.Height = rowGrid.ActualHeight;
             };
+            rowGrid.SizeChanged += onRowSizeChanged;
+            detach += () => rowGrid.SizeChanged -= onRowSizeChanged;
+            _rowHandlerCleanup[rowGrid] = detach;
+            rowGrid.Unloaded -= OnGridRowUnloaded;
+            rowGrid.Unloaded += OnGridRowUnloaded;
         }
 
         public static System.Windows.Controls.Border CreateRowCell(int headerIndex, FormDataColumnHeader item, Brush alternateColor = null, int fontSize = 20, FormDataRowData row = null)
