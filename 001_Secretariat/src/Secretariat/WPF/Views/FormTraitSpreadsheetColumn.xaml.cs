@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -20,6 +21,8 @@ namespace Secretariat.WPF.Views {
 
         private FormTraitViewModel _vm;
 
+        private static readonly ConditionalWeakTable<TextBox, FocusRequestTarget> FocusTargets = new();
+
         public FormTraitSpreadsheetColumn() {
             InitializeComponent();
             DataContextChanged += OnDataContextChanged;
@@ -37,7 +40,7 @@ namespace Secretariat.WPF.Views {
             
             // A frozen display skips the initial focus request; later selection changes still
             // trigger it.
-            if (_vm.FormTrait.GetDisplayFrozen() == true) {
+            if (_vm is null || _vm.FormTrait.GetDisplayFrozen() == true) {
                 return;
             }
 
@@ -126,24 +129,34 @@ namespace Secretariat.WPF.Views {
         private void InvalidateDataContext(TextBox textBox) {
             // Tag records the value this box subscribed to, because item containers can be rebound
             // to other values.
+            FocusRequestTarget target = FocusTargets.GetValue(textBox, tb => new FocusRequestTarget(tb));
             if (textBox.Tag is TraitDataDisplayValue oldValue) {
-                oldValue.FocusRequested -= DisplayValueFocusRequested;
+                oldValue.FocusRequested -= target.DisplayValueFocusRequested;
             }
 
             if (textBox.DataContext is TraitDataDisplayValue newValue) {
                 textBox.Tag = newValue;
-                newValue.FocusRequested += DisplayValueFocusRequested;
+                newValue.FocusRequested += target.DisplayValueFocusRequested;
                 // A request raised before this box was bound is served now and then cleared.
                 if (newValue.PendingFocusRequest) {
-                    DisplayValueFocusRequested(this, EventArgs.Empty);
+                    target.DisplayValueFocusRequested(this, EventArgs.Empty);
                     newValue.PendingFocusRequest = false;
                 }
             }
+        }
 
-            void DisplayValueFocusRequested(object sender, EventArgs args) {
+        private sealed class FocusRequestTarget {
+            private readonly TextBox _textBox;
+
+            public FocusRequestTarget(TextBox textBox) {
+                _textBox = textBox;
+            }
+
+            public void DisplayValueFocusRequested(object sender, EventArgs args) {
                 // Focus runs later on the UI dispatcher. A read-only box shows its caret only
                 // while empty. If focus fails, keyboard focus is cleared rather than left
                 // elsewhere.
+                TextBox textBox = _textBox;
                 Application.Current.BeginInvokeOnUI(() => {
                     if (textBox.IsReadOnly) {
                         textBox.IsReadOnlyCaretVisible = string.IsNullOrWhiteSpace(textBox.Text);
