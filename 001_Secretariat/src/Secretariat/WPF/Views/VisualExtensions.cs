@@ -36,10 +36,9 @@ namespace Secretariat.WPF.Views {
             
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++) {
                 var child = VisualTreeHelper.GetChild(element, i) as Visual;
-                currentDepth++;
                 // A child that is not a Visual is passed as null and returns null at the first
                 // check, so the loop moves on.
-                foundElement = child.GetDescendantByType<T>(currentDepth, maxDepth);
+                foundElement = child.GetDescendantByType<T>(currentDepth + 1, maxDepth);
                 if (foundElement != null) break;
             }
 
@@ -56,7 +55,7 @@ namespace Secretariat.WPF.Views {
             if (element == null) return descendants;
 
             try {
-                if (element.GetType().IsAssignableFrom(typeof(T)))
+                if (element is T)
                     descendants.Add((T) (object) element);
                 (element as FrameworkElement)?.ApplyTemplate();
             } catch (Exception) {
