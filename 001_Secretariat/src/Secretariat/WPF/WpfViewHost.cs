@@ -383,13 +383,15 @@ namespace Secretariat.WPF
                         break;
                 }
                 // Removes the view and notifies before clearing AnimatingOut. The fresh transform
-                // lets the view start from a zero offset if it is shown again.
+                // and the cleared opacity animation let the view start from a zero offset, fully
+                // visible, if it is shown again.
                 animation.Completed += delegate (object sender, System.EventArgs args)
                 {
                     this.MainGrid.Children.Remove(lastView);
                     this.RaiseViewChanged();
                     this.AnimatingOut = false;
                     lastView.RenderTransform = new System.Windows.Media.TranslateTransform();
+                    lastView.BeginAnimation(System.Windows.UIElement.OpacityProperty, null);
                 };
                 this.MainGrid.Children.Add(lastView);
                 // A new transform drops any value held on the old one by an earlier animation.
