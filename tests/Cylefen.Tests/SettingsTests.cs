@@ -110,4 +110,23 @@ public class SettingsTests
         Assert.True(Saved(host, CylefenSettings.Doors.EnableAutoDoor));
         Assert.Equal("Doors.Enable Auto Door=false", host.Plugin.Config[served].BoxedValue);
     }
+
+    [Fact] // job 29
+    public void HostsValueAppliesWhenTheWorldIdArrivesAfterTheSync()
+    {
+        using var host = new PluginHost().World();
+        Entry(CylefenSettings.Server.LockedPlayerSettings).BoxedValue = "Doors.Enable Auto Door";
+        Entry(CylefenSettings.Doors.EnableAutoDoor).BoxedValue = false;
+        host.Frame(30);
+        host.ZNet.m_isServer = false;
+        host.ZNet.m_serverRpc = new ZRpc();
+        ZalraRia.Cyribex.Crucible.Plugin.Session = new SessionSnapshot
+            { Role = SessionRole.RemoteClient, SessionId = "session", Generation = 1, AuthorityReady = true };
+        Entry(CylefenSettings.Doors.EnableAutoDoor).BoxedValue = true;
+
+        SynchronizationManager.Synchronized(Plugin.Guid);
+        PluginHost.Session(SessionRole.RemoteClient);
+        host.Frame(30);
+        Assert.False(Plugin.Settings.Get(CylefenSettings.Doors.EnableAutoDoor));
+    }
 }

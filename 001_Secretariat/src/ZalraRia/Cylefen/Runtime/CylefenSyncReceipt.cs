@@ -20,7 +20,8 @@ internal sealed class CylefenSyncReceipt {
     world = 0;
     if (server != null && server.IsConnected() && Cyribex.Crucible.Plugin.IsReady) {
       var session = Cyribex.Crucible.Plugin.Session;
-      if (session.Role == SessionRole.RemoteClient && !string.IsNullOrEmpty(session.SessionId)) {
+      if (session.Role == SessionRole.RemoteClient && !string.IsNullOrEmpty(session.SessionId) &&
+          session.WorldId != 0) {
         epoch = session.SessionId;
         world = session.WorldId;
       }
