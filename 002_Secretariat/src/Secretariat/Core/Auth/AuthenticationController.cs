@@ -187,13 +187,14 @@ namespace Secretariat.Core.Auth
 		}
 
 		/// <summary>
-		/// Clears only local state and settings; _client.CurrentUser is left as it was.
+		/// Clears local state and settings, and the user held by _client.
 		/// </summary>
 		public Task LogoutAsync()
 		{
 			ActiveTenant = null;
 			ActiveUser = null;
 			Token = null;
+			_client.CurrentUser = null;
 
 			Logger.Warn("TODO - logout server side");
 
