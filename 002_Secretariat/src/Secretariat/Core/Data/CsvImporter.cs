@@ -28,6 +28,7 @@ namespace Secretariat.Core.Data
         public IEnumerable<(FormTrait Trait, int[] ColumnIndices)> ColumnMapping { get; }
         public IReadOnlyCollection<CsvImportLog> Log => LogEntries;
         private ObservableCollection<CsvImportLog> LogEntries { get; }
+        private readonly object rowLock = new object();
 
         public long ImportCount { get; private set; }
         private void AddLog(CsvImportLog log)
@@ -52,7 +53,10 @@ namespace Secretariat.Core.Data
             return AsyncCsvImporter.ReadRecordsAsync(stream).Select(task => task.ContinueWith(rowTask =>
              {
                  var row = rowTask.Result;
-                 return importer.CreateFormDataFromRow(form, row, importer.App);
+                 lock (importer.rowLock)
+                 {
+                     return importer.CreateFormDataFromRow(form, row, importer.App);
+                 }
              }));
         }
 
