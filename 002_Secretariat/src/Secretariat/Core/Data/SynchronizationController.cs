@@ -231,6 +231,7 @@ namespace Secretariat.Core.Data {
 			catch (TimeoutException ex) {
 				_logger.Warn("Sync is taking longer than expected");
 				_logger.Warn(ex.Message);
+				StartTimer(RetrySynchronizationInterval);
 			}
 			catch (Exception ex) {
                 HandleUnknownSyncError(ex);
@@ -260,6 +261,7 @@ namespace Secretariat.Core.Data {
 				if (ex is HttpRequestException) {
 					_networkFailCount += 1;
 					if (_networkFailCount != 2) {// If it's the second attempt 
+						StartTimer(RetrySynchronizationInterval);
 						return;
 					}
 				}
