@@ -50,9 +50,9 @@ namespace Secretariat.Core.Model
 
         public override int GetHashCode()
         {
-            // Hashes only the identifier, so objects equal through reserved names can land in
-            // different buckets of a hashed collection.
-            return Id is null ? 0 : Id.GetHashCode();
+            // Objects may be equal through either identifier or reserved name, so no single
+            // field can be hashed consistently; all objects share one bucket.
+            return 0;
         }
 
         public static bool operator ==(DataObject left, DataObject right)
