@@ -139,11 +139,13 @@ namespace Secretariat.Core.Model {
 		/// Invalidates the entire cache.
 		/// </summary>
 		public void InvalidateAll() {
-			// Holding only the dictionary lock means a per-type cache can be cleared while another
-			// thread holds that cache's own lock.
+			// Each per-type cache is cleared under its own lock, taken while the dictionary lock
+			// is held.
 			lock (_dataCaches) {
 				foreach (KeyValuePair<Type, LruCache<string, WeakReference<DataObject>>> pair in _dataCaches) {
-					pair.Value.InvalidateAll();
+					lock (pair.Value) {
+						pair.Value.InvalidateAll();
+					}
 				}
 			}
 		}
