@@ -247,7 +247,7 @@ namespace Secretariat.Core.Model
                         }
 
                         formTraitFilterClause +=
-                            $" ft.{nameof(FormTrait.FormId)} in ({formFilter.Id}{FetchAncestorIdString(formDescendents)}){Environment.NewLine}";
+                            $" ft.{nameof(FormTrait.FormId)} in ('{formFilter.Id}'{FetchAncestorIdString(formDescendents)}){Environment.NewLine}";
                     }
 
                     whereClause += $"{Environment.NewLine} where({formTraitFilterClause}) ";
@@ -255,13 +255,13 @@ namespace Secretariat.Core.Model
 
                 // When there are no form filters there is no "where" before this "and". The whole
                 // clause then depends on a where already being present.
-                whereClause += $" and ft.{nameof(FormTrait.IsSearchable)} = 1";
+                whereClause += $" and ft.{nameof(FormTrait.IsSearchable)} = 1 and";
 
                 whereClause = AppendWhereMatchesStringClause(searchStrings, whereClause, nameof(StringTraitData), nameof(StringTraitData.Value));
             }
             else
             {
-                whereClause += $" where ft.{nameof(FormTrait.IsSearchable)} = 1 ";
+                whereClause += $" where ft.{nameof(FormTrait.IsSearchable)} = 1 and ";
 
                 whereClause = AppendWhereMatchesStringClause(searchStrings, whereClause, nameof(StringTraitData), nameof(StringTraitData.Value));
             }
@@ -334,7 +334,7 @@ namespace Secretariat.Core.Model
                     ids += $"'{id}'";
                 }
 
-                whereClause += $"{Environment.NewLine}or ({nameof(FormData)}.{nameof(FormData.FormId)} is '{formFilter.Id}'{FetchAncestorIdString(formAncestors)})";
+                whereClause += $"{Environment.NewLine}or ({nameof(FormData)}.{nameof(FormData.FormId)} in ({ids}))";
             }
             return whereClause;
         }
@@ -401,11 +401,11 @@ namespace Secretariat.Core.Model
                     sortableResults.Sort();
                     return sortableResults;
                 case SortOption.Created:
-                    // The sort here is ascending, while the SQL order by for Created and Updated
-                    // is reversed.
-                    return results.Values.OrderBy(r => r.FormData.LocalCreated).ToList();
+                    // The SQL order by for Created and Updated already sets the direction, so
+                    // the row order is kept here.
+                    return results.Values.ToList();
                 case SortOption.Updated:
-                    return results.Values.OrderBy(r => r.FormData.LocalUpdated).ToList();
+                    return results.Values.ToList();
                 case SortOption.Name:
                     // For Name, SortKey is set to the form name before the default Sort.
                     var nameSortable = results.Values.Select(r => { r.SortKey = r.FormName; return r; }).ToList();
@@ -444,7 +444,7 @@ namespace Secretariat.Core.Model
             var syncTypes = GetSynchronizableTypes();
             foreach (var syncType in syncTypes) 
             {
-                // Each pull is started without being awaited, the same as in SynchronizeAsync.
+                // Each pull is started without being awaited.
                 GetPullMethod(syncType).Invoke(this, new object[] {});
             }
 
@@ -536,10 +536,9 @@ namespace Secretariat.Core.Model
 
                 foreach (var syncType in GetSynchronizableTypes())
                 {
-                    // Invoke returns the pull Task without awaiting it. Pulls start in the sorted
-                    // order, but the loop does not wait for each one to finish, and their
-                    // exceptions do not reach the catch below.
-                    GetPullMethod(syncType).Invoke(this, new object[] {});
+                    // Invoke returns the pull Task, which is awaited so pulls run one at a
+                    // time in the sorted order and their exceptions reach the catch below.
+                    await (Task)GetPullMethod(syncType).Invoke(this, new object[] {});
                 }
             }
             catch (Exception e)
