@@ -57,11 +57,20 @@ namespace Secretariat.Core.Model
             {
                 Logger.Error(ex.Message, ex);
                 Logger.Error("Failed to initialize database");
+
+                lock (_lock)
+                {
+                    if (_initTask == task)
+                    {
+                        _initTask = null;
+                    }
+                }
+
                 throw;
             }
 
             // Cleared after a successful await so a later reinitialize can start a new task; on
-            // failure the faulted task stays in place.
+            // failure it is cleared in the catch so a later call can retry.
             _initTask = null;
             _reinitialize = false;
             _initializedTenant = _authController.ActiveTenant;
