@@ -20,7 +20,7 @@ namespace Secretariat.Core.Model
         public string FormId => Form?.Id;
         public DateTimeOffset? LocalCreated => FormData?.LocalCreated;
         public DateTimeOffset? LocalUpdated => FormData?.LocalUpdated;
-        private enum ParseState { TraitData, Trait, FormData, Form, FormTrait }
+        private enum ParseState { TraitData, FormTrait, Trait, FormData, Form }
 
         /// <summary>
         /// Tuple slots: Item1 trait (may be null until looked up), Item2 form trait, Item3 trait
@@ -594,9 +594,9 @@ namespace Secretariat.Core.Model
             if (_traitMap.ContainsKey(formTrait.TraitId))
             {
                 var mapValue = _traitMap[formTrait.TraitId];
-                // The update is written under formTrait.Trait.Id, so a null Trait throws here even
-                // though the next lines handle a null Trait.
-                _traitMap[formTrait.Trait.Id] =
+                // The update is written under the same key the entry was found by; a null Trait
+                // is handled by the next lines.
+                _traitMap[formTrait.TraitId] =
                     (mapValue.Item1 ?? formTrait.Trait,
                         formTrait, mapValue.Item3, mapValue.Item4 | isMatch, mapValue.Item5);
                 if (formTrait.Trait == null)
