@@ -139,7 +139,7 @@ namespace Secretariat.Core.Model
                 foreach ((Trait, TraitData, TraitDataViewModel) pair in traitPairs)
                 {
                     if (pair.Item3?.DisplayValue is not null 
-                        && (pair.Item3?.FormTrait?.IsSummaryItem == true || (!hasRequired && pair.Item3?.FormTrait.Required == true)))
+                        && (pair.Item3?.FormTrait?.IsSummaryItem == true || (!hasRequired && pair.Item3?.FormTrait?.Required == true)))
                     {
                         TraitDataViewModel dvm = pair.Item3;
                         // A date answer met before any text is held back and appended at the end
