@@ -355,7 +355,7 @@ public class NewRecordTests : ScreenJob
             (Trait.New("Weight", DataType.Decimal), false),
             (Trait.New("Gelding", DataType.Bool), false),
             (Trait.New("Foaled", DataType.DateTime), false),
-            (Trait.New("Colour", DataType.String, (int)StringValueTypes.PickList).SetSelectableValues(new[] { "Bay", "Grey" }), false),
+            (Trait.New("Colour", DataType.String, (int)StringValueTypes.PickList).SetSelectableValues(new[] { "Bay", "Grey", "Hnědák" }), false),
             (Trait.New("Temper", DataType.Number, (int)NumberValueTypes.Rating), false),
             (Trait.New("Checks", DataType.String, (int)StringValueTypes.Checkboxes).SetSelectableValues(new[] { "Teeth", "Hooves" }), false),
             (Trait.New("Owner", DataType.FormData, metaData: new MetaData().AddFormId(owner.Id)), false));
@@ -368,6 +368,7 @@ public class NewRecordTests : ScreenJob
         shown.Last<FormTypeSelectorMessage>().ViewModel.ChildForms.First(f => f.Key.Id == form.Id).SelectedCommand.Execute(null);
         await Screens.Until(() => shown.Last<NewFormDataMessage>()?.ViewModel?.FormTraits?.Count == 10);
         var vm = shown.Last<NewFormDataMessage>().ViewModel;
+        Assert.Contains(Field<PickListTraitDataViewModel>(vm, "Colour").Values, v => v.Value == "Hnědák"); // read back from storage
         async Task Fill()
         {
             Field<TraitDataViewModel>(vm, "Name").DisplayValue = "Flicka";

@@ -29,9 +29,10 @@ namespace Secretariat.Core.Model
             // is JsonIgnore. An empty dictionary is written as null.
             get
             {
-                // Each char is cut to its low byte before Base64, so only text in the 0–255 range
-                // survives the round trip. Higher characters are damaged.
-                return (Data == null || Data.Count == 0) ? null : Convert.ToBase64String(JsonConvert.SerializeObject(Data)
+                // Non-ASCII characters are escaped in the JSON, so each char fits in its low byte
+                // before Base64 and the text survives the round trip.
+                return (Data == null || Data.Count == 0) ? null : Convert.ToBase64String(JsonConvert.SerializeObject(Data,
+                                new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii })
                             .ToCharArray()
                             .Select(c => (byte) c).ToArray());
             }
