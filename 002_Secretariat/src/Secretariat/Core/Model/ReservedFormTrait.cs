@@ -135,15 +135,15 @@ namespace Secretariat.Core.Model
                 return -1;
             }
 
+            // if only the second one has a sortorder then it should go first
+            if (t2.SortOrder != null)
+                return 1;
+
             // if one is required and the other isn't then the required item should come first
             if (t1.Required && t2.Required == false)
                 return -1;
 
             if (t2.Required && t1.Required == false)
-                return 1;
-
-            // if only the second one has a sortorder then it should go first
-            if (t2.SortOrder != null)
                 return 1;
 
             // Last resort is the display name, ignoring case under the current culture, so the
@@ -210,7 +210,7 @@ namespace Secretariat.Core.Model
             formTraitData.Sort((t1, t2) => CompareTo(t1.Item1, t2.Item1, storage));
 
             // get list of trait data that is only a part of the identity
-            var tTypes = formTraitData.Where(p => p.Item2 != null && p.Item1.IsSummaryItem || p.Item1.Required).ToList();
+            var tTypes = formTraitData.Where(p => p.Item2 != null && (p.Item1.IsSummaryItem || p.Item1.Required)).ToList();
             // if there are no identity tags, or the only identity tags are form data, then the datetime should function as the identity.
             // Form Data is not created yet and the identity of data is in nested datatypes instead.
             // Lets make sure the datetime is a part of the summary.
@@ -226,7 +226,7 @@ namespace Secretariat.Core.Model
             {
                 // The filter is repeated from above; values with a null Hash add no bytes, so
                 // order and the form name still count.
-                return Convert.ToBase64String(FnvHash.Compute128(tTypes.Where(p => p.Item2 != null && p.Item1.IsSummaryItem || p.Item1.Required).SelectMany(p => p.Item2.Hash() ?? new byte[] { }).ToList()
+                return Convert.ToBase64String(FnvHash.Compute128(tTypes.Where(p => p.Item2 != null && (p.Item1.IsSummaryItem || p.Item1.Required)).SelectMany(p => p.Item2.Hash() ?? new byte[] { }).ToList()
                                          .Concat(HashString(formName)).ToList()));
             }
         }
