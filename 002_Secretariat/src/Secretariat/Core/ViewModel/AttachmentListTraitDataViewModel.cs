@@ -158,6 +158,7 @@ namespace Secretariat.Core.ViewModel
                 _deletedAttachments.Clear();
             }
 
+            Values.Clear();
             // Only linked data that has an Id is shown.
             foreach (var d in (await GetLinkedTraitData<BlobTraitData>(TraitData)).Where(d => d.Id != null))
             {
@@ -191,7 +192,7 @@ namespace Secretariat.Core.ViewModel
     }
 
     /// <summary>
-    /// Binary layout of an attachment's stored value: a little-endian Int32 taken from Name.Length,
+    /// Binary layout of an attachment's stored value: a little-endian Int32 UTF-8 byte count of Name,
     /// the UTF-8 name bytes, a little-endian Int32 thumbnail length, then the thumbnail bytes.
     /// </summary>
     public class AttachmentRecord
@@ -210,7 +211,7 @@ namespace Secretariat.Core.ViewModel
         {
             // A null thumbnail is written with length 0 and no bytes, so a record for "a.txt" with
             // no thumbnail is 4 + 5 + 4 = 13 bytes.
-            return EndianAwareBitConverter.GetBytes(Name.Length, Endianness.Little)
+            return EndianAwareBitConverter.GetBytes(System.Text.Encoding.UTF8.GetByteCount(Name), Endianness.Little)
                 .Concat(System.Text.Encoding.UTF8.GetBytes(Name))
                 .Concat(EndianAwareBitConverter.GetBytes(Thumbnail?.Length ?? 0, Endianness.Little))
                 .Concat(Thumbnail ?? new byte[0])
