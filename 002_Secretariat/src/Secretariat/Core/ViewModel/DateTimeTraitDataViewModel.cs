@@ -53,12 +53,12 @@ namespace Secretariat.Core.ViewModel
                     MaxDate = DateTimeOffset.Now;
                 }
 
-                // The twelve hour allowance lets a date entered as midnight today still pass the
-                // strict greater-than check in InvalidateDate. For example, at 09:00 the minimum
-                // becomes 21:00 yesterday, which is earlier than today at 00:00.
+                // The twelve hour allowance before the start of today lets a date entered as
+                // midnight today still pass the strict greater-than check in InvalidateDate. At any
+                // time of day the minimum becomes 12:00 yesterday, which is earlier than today at 00:00.
                 if (Meta.PreventPastDate == true)
                 {
-                    MinDate = DateTimeOffset.Now.Subtract(TimeSpan.FromHours(12));
+                    MinDate = new DateTimeOffset(DateTime.Today).Subtract(TimeSpan.FromHours(12));
                 }
             }
 
