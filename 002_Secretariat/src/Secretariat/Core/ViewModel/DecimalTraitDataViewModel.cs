@@ -73,7 +73,7 @@ namespace Secretariat.Core.ViewModel
             // Value as it was.
             if (double.TryParse(value, out double p))
             {
-                IsValid = true;
+                IsValid = !((p < Min) || (p > Max));
                 Value = p;
             }
             else
