@@ -265,7 +265,9 @@ namespace Secretariat.Core.ViewModel
                         formName, 
                         childChildren.ToArray());
 
-                    if (!deleteResult)
+                    // A sub-form with no sub-forms of its own returns false after a completed
+                    // delete, so only nested results count against the outcome.
+                    if (!deleteResult && childChildren.Any())
                     {
                         result = false;
                     }
