@@ -305,8 +305,8 @@ namespace Secretariat.Core.ViewModel
                 await viewModel.LoadAsync();
                 // A value already contained in the entry's Name is dropped so it is not shown
                 // twice. For example, a name of "Cow 42" hides a value of "42". A null
-                // DisplayValue makes Contains throw.
-                if (!formData.Name.Contains(viewModel.DisplayValue))
+                // DisplayValue is never contained in the name, so it is shown.
+                if (viewModel.DisplayValue == null || !formData.Name.Contains(viewModel.DisplayValue))
                 {
                     viewModels.Add(viewModel);                    
                 }
