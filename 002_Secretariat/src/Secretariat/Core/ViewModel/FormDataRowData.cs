@@ -12,6 +12,8 @@ namespace Secretariat.Core.ViewModel
         private readonly string             _examId;
 
         private List<string>  _examRowValues;
+        private Task<List<string>> _rowLoad;
+        private readonly object _rowLoadLock = new object();
         private readonly Dictionary<FormDataColumnHeader, TraitData> _traitData = new Dictionary<FormDataColumnHeader, TraitData>();
 
         public FormDataRowData(FormDataSearchResult result, IList<FormDataColumnHeader> headers) 
@@ -67,7 +69,7 @@ namespace Secretariat.Core.ViewModel
 
         public TraitData GetTraitData(FormDataColumnHeader header)
         {
-            if (!_traitData.ContainsKey(header))
+            if (header == null || !_traitData.ContainsKey(header))
                 return null;
 
             return _traitData[header];
@@ -148,11 +150,23 @@ namespace Secretariat.Core.ViewModel
             if (Headers == null)
                 return null;
 
+            Task<List<string>> load;
+            lock (_rowLoadLock)
+            {
+                if (_rowLoad == null || _rowLoad.IsFaulted)
+                    _rowLoad = LoadRowAsync();
+                load = _rowLoad;
+            }
+            return await load;
+        }
+
+        private async Task<List<string>> LoadRowAsync()
+        {
             var traitData = await Result.GetTraitData();
 
-            // The list is assigned before the loop, so a second call made while this one awaits
-            // sees IsRowLoaded as true and may return a partly filled row.
-            _examRowValues = new List<string>();
+            // The row is filled in a local list and published only when complete, so callers
+            // never see a partly filled row.
+            var rowValues = new List<string>();
             foreach (var header in Headers)
             {
                 try
@@ -193,7 +207,7 @@ namespace Secretariat.Core.ViewModel
                             }
 
 
-                            _examRowValues.Add(date?.ToString("d"));
+                            rowValues.Add(date?.ToString("d"));
                             // Only the first date column sets the sort key; later date columns
                             // never replace it, even when the first produced null.
                             if (SortDate == null)
@@ -216,12 +230,12 @@ namespace Secretariat.Core.ViewModel
                             }
 
                             //add the username
-                            _examRowValues.Add(Result.FormData.User?.Username);
+                            rowValues.Add(Result.FormData.User?.Username);
 
                             continue;
 
                         case FormDataColumnHeaderType.FormDataName:
-                            _examRowValues.Add(Result.FormDataName);
+                            rowValues.Add(Result.FormDataName);
 
                             continue;
 
@@ -241,18 +255,19 @@ namespace Secretariat.Core.ViewModel
                     var td = data != null ? await TraitDataViewModel.GetDisplayValue(header.Key, data, Result.Storage.App) : string.Empty;
 
                     //add the datavalue of our TraingData
-                    _examRowValues.Add(td);
+                    rowValues.Add(td);
                 }
                 catch (Exception ex)
                 {
                     Logger.Error(ex.Message, ex);
                     // A failed column still adds an empty cell, keeping each value aligned with
                     // its header index for the indexer below.
-                    _examRowValues.Add(string.Empty);
+                    rowValues.Add(string.Empty);
                 }
             }
 
-            return _examRowValues;
+            _examRowValues = rowValues;
+            return rowValues;
         }
 
         public string this[FormDataColumnHeader header]
