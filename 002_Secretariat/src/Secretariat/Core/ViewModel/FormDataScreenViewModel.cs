@@ -383,14 +383,23 @@ namespace Secretariat.Core.ViewModel
                     SaveAndLoad();
                     break;
                 case NewFormDataViewModel.DuplicateEntryStatus.Duplicate:
-                    EditFormDataViewModel.ShowDuplicateDialog(SaveAndLoad);
+                    App.BeginInvokeOnUI(() => { ProgressSpinner.Hide(); });
+                    EditFormDataViewModel.ShowDuplicateDialog(ShowSpinnerAndSave);
                     break;
                 case NewFormDataViewModel.DuplicateEntryStatus.Edit:
-                    EditFormDataViewModel.ShowEditDuplicatDialog(SaveAndLoad);
+                    App.BeginInvokeOnUI(() => { ProgressSpinner.Hide(); });
+                    EditFormDataViewModel.ShowEditDuplicatDialog(ShowSpinnerAndSave);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
             }
+        }
+
+        private void ShowSpinnerAndSave()
+        {
+            ProgressSpinner = new ProgressMessage();
+            App.BeginInvokeOnUI(() => { ((ScreenChangeMessage)ProgressSpinner).Show(); });
+            SaveAndLoad();
         }
 
         private void SaveAndLoad()
