@@ -31,7 +31,7 @@ namespace Secretariat.Core.ViewModel {
 				if (_summaryItems == null) {
 					// Blocks on the async load so the getter returns a filled dictionary;
 					// LoadSummaryItems assigns _summaryItems through the setter.
-					LoadSummaryItems()
+					Task.Run(() => LoadSummaryItems())
 						.Wait();
 				}
 
