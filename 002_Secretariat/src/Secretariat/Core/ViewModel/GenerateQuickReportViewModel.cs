@@ -125,6 +125,7 @@ namespace Secretariat.Core.ViewModel
             }
             if (Message.ReportItems == null || Message.ReportItems.Count == 0)
             {
+                ReportItems = null;
                 FormName = Path.FilterFormName ?? reportType.Name;
                 if (reportType == ReservedForms.UserReportForm)
                 {
@@ -145,7 +146,7 @@ namespace Secretariat.Core.ViewModel
                     else
                     {
                         ShowFormDataSelector = true;
-                        var dta = CreateTrait(reportType);
+                        var dta = CreateTrait(filterForm);
                         // The selector host is created once and reused if the screen loads again;
                         // only its trait data is replaced.
                         if (FormDataSelectorViewModel == null)
