@@ -97,9 +97,14 @@ public class HomeScreenViewModel :
                     // of being awaited.
                     Task.Run( async () =>
                     {
-                        await FormDataMultiSelectViewModel.ShowGenerateReport( selectedReportType, Storage, null );
-
-                        progress.Hide();
+                        try
+                        {
+                            await FormDataMultiSelectViewModel.ShowGenerateReport( selectedReportType, Storage, null );
+                        }
+                        finally
+                        {
+                            App.BeginInvokeOnUI( () => progress.Hide() );
+                        }
                         
                     }).DoNotAwait( Logger );
                 }
