@@ -106,10 +106,11 @@ namespace Secretariat.Core.ViewModel
         }
 
         /// <summary>
-        /// The hash uses TraitData alone, so images without trait data all hash to 0.
+        /// Equality can hold through trait data or through image data and timestamp, so all images
+        /// share one hash value.
         /// </summary>
         public override int GetHashCode() {
-            return TraitData == null ? 0 : TraitData.GetHashCode();
+            return 0;
         }
 
         public static bool operator ==(ImageViewModel left, ImageViewModel right) {
