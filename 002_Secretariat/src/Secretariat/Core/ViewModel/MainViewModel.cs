@@ -372,9 +372,20 @@ namespace Secretariat.Core.ViewModel
         {
             var loading = ProgressMessage.Show();
             // Root forms are loaded off the UI thread while the progress message is shown. If
-            // loading throws, the progress message stays visible.
-            var forms = await Task.Run(async () => await Storage.GetRootForms());
+            // loading throws, the error is logged and the progress message is hidden.
+            var formsTask = Task.Run(async () => await Storage.GetRootForms());
+            try
+            {
+                await formsTask;
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e.Message, e);
+            }
             loading.Hide();
+            if (formsTask.Status != TaskStatus.RanToCompletion)
+                return;
+            var forms = formsTask.Result;
             var msg = new FormTypeSelectorMessage(forms.ToList());
             msg.Hidden += (sender, args) =>
             {
@@ -791,9 +802,9 @@ namespace Secretariat.Core.ViewModel
             {
                 var checkTask = Storage.GetLocalCount<Form>();
 
-                // Blocks for up to one second. If the count is slower, it is taken as an unseeded
+                // Waits for up to one second. If the count is slower, it is taken as an unseeded
                 // database and a progress message is shown while the wait goes on.
-                if (!checkTask.Wait(1000))
+                if (await Task.WhenAny(checkTask, Task.Delay(1000)) != checkTask)
                 {
                     msg = new ProgressMessage("Synchronizing Data", true);
                     _logger.Debug("Initialization is taking longer than expected, DB is probably not seeded.");
@@ -817,10 +828,11 @@ namespace Secretariat.Core.ViewModel
             catch (MobileServiceInvalidOperationException e)
             {
                 _logger.Error(e.Message, e);
-                // An Unauthorized response sends the user back to login and leaves any progress
-                // message shown earlier on screen.
+                // An Unauthorized response sends the user back to login and hides any progress
+                // message shown earlier.
                 if (e.Response.StatusCode == HttpStatusCode.Unauthorized)
                 {
+                    msg?.Hide();
                     ShowLoginScreen();
                     return;
                 }
@@ -850,9 +862,16 @@ namespace Secretariat.Core.ViewModel
         private void LoadLocalDatabase()
         {
             _logger.Debug("Loading local Database");
-            // The returned value is not awaited, so SkipLogin is saved before local initialisation
-            // has finished.
-            Storage.EnsureInit();
+            // SkipLogin is saved only after local initialisation has finished successfully.
+            try
+            {
+                Storage.EnsureInit().GetAwaiter().GetResult();
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e.Message, e);
+                return;
+            }
             Settings.SkipLogin = true;
             Settings.Save();
         }
