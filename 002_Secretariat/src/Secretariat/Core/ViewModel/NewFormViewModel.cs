@@ -162,6 +162,8 @@ namespace Secretariat.Core.ViewModel
             var msg = ProgressMessage.Show();
             Task.Run(async () =>
                      {
+                         try
+                         {
                          Form f;
                          if (IsEdit)
                          {
@@ -208,7 +210,11 @@ namespace Secretariat.Core.ViewModel
                          // Set before Close so the caller can read it once the modal hides. It
                          // stays null if the screen is closed via CloseCommand.
                          Message.Result = f;
-                         msg.Hide();
+                         }
+                         finally
+                         {
+                             msg.Hide();
+                         }
                          Close();
                      }).DoNotAwait(Logger);
         }
