@@ -701,7 +701,7 @@ namespace Secretariat.Core.ViewModel
                 UserNotification.SendError("Could not save the configured field", "Add Field Failed");
                 return;
             }
-            if (EditControls != null)
+            if (EditControls != null && ShowConfiguration)
             {
                 // Any stops at the first invalid control, so controls after it are not validated
                 // on this pass.
