@@ -25,10 +25,9 @@ namespace Secretariat.Core.ViewModel
             {
                 foreach (var value in existingValue)
                 {
-                    Values.Add(new PickListItem(this)
-                    {
-                        DisplayValue = value
-                    });
+                    var item = new PickListItem(this);
+                    Values.Add(item);
+                    item.DisplayValue = value;
                 }
             }
             else
