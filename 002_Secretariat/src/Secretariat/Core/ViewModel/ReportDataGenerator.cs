@@ -121,7 +121,7 @@ namespace Secretariat.Core.ViewModel
             }
 
             // create the tables
-            _tables = new Dictionary<Form, ReportTableData>();
+            var tables = new Dictionary<Form, ReportTableData>();
 
             // The filter's own query object is changed below, so setting FormDataId also affects
             // anyone else holding Path.Filter.
@@ -152,17 +152,17 @@ namespace Secretariat.Core.ViewModel
                 bool isNew = false;
                 // create the table if we don't already have one for this
                 // set of columns.
-                if( !_tables.ContainsKey(i.Form))
+                if( !tables.ContainsKey(i.Form))
                 {
                     // The header is built once per Form, from the first item of that Form. When
                     // ShowFilteredColumn is true, no filter column is passed, so the filter column
                     // keeps its weight.
-                    _tables.Add(i.Form, new ReportTableData(i.Form, await CreateFormDataHeader( Path.AllRootFormTraits, Path.Filter.VisibleColumns, i.Form, Storage, ShowFilteredColumn ? null : Path.FilterColumnPath )));
+                    tables.Add(i.Form, new ReportTableData(i.Form, await CreateFormDataHeader( Path.AllRootFormTraits, Path.Filter.VisibleColumns, i.Form, Storage, ShowFilteredColumn ? null : Path.FilterColumnPath )));
                     isNew = true;
                 }
 
                 // retrieve the proper table data
-                IList<FormDataColumnHeader> tableHeader = _tables[i.Form].TableHeader;
+                IList<FormDataColumnHeader> tableHeader = tables[i.Form].TableHeader;
 
                 // create the row.
                 ReportRowData row = new ReportRowData(i,tableHeader);
@@ -229,7 +229,7 @@ namespace Secretariat.Core.ViewModel
                          (rowDate > Path.EndDate && Path.EndDate != null))
                     ) continue;
 
-                _tables[i.Form].AddRow(row);
+                tables[i.Form].AddRow(row);
             }
 
             
@@ -241,7 +241,8 @@ namespace Secretariat.Core.ViewModel
                 Storage.Logger.Error($"Failed to filter by generation point: {FilterColumnValue.Item1?.TraitPath}");
             }
 
-            return _tables.Values.ToList();
+            _tables = tables;
+            return tables.Values.ToList();
         }
 
         private bool MatchesFilterForm(FormData filterFormData, (FormDataColumnHeader, TraitData) columnData)
