@@ -81,8 +81,8 @@ namespace Secretariat.Core.ViewModel
 						case DateTimeTraitData dt1:
 							var value2 = ((DateTimeTraitData)td2).Value;
 							// Assumes both rows hold the same trait type in the first column; a
-							// missing second value counts as equal.
-							return (value2.HasValue ? value2.Value.CompareTo(dt1.Value ?? DateTimeOffset.MaxValue) : 0) * (descending ? -1 : 1);
+							// missing value counts as the latest date.
+							return (value2 ?? DateTimeOffset.MaxValue).CompareTo(dt1.Value ?? DateTimeOffset.MaxValue) * (descending ? -1 : 1);
 					}
 				}
 				if (firstHeader.Key == null)
