@@ -50,7 +50,17 @@ namespace Secretariat.Core.ViewModel
         public ViewState State
         {
             get => _state;
-            private set => Set(ref _state, value);
+            private set
+            {
+                if (Set(ref _state, value))
+                {
+                    RaisePropertyChanged(nameof(ShowEmailInput));
+                    RaisePropertyChanged(nameof(ShowTokenInput));
+                    RaisePropertyChanged(nameof(ShowPasswordInput));
+                    RaisePropertyChanged(nameof(HeaderMessage));
+                    RaisePropertyChanged(nameof(NextButtonText));
+                }
+            }
         }
 
         public string Token
@@ -231,16 +241,15 @@ namespace Secretariat.Core.ViewModel
                 case ViewState.ResetPassword:
                     try
                     {
-                        // A mismatch or a blank or short password is reported here as a mismatch.
-                        // The length check below is reached only by inputs that have already
-                        // passed this test.
-                        if (InvalidatePassword())
+                        // Only a mismatch is reported here as a mismatch. A blank or short
+                        // matching password is reported by the length check below.
+                        if (InvalidatePassword() && InvalidPassword)
                         {
                             ToastNotification.SendError("Passwords do not match", "Invalid Password");
                             break;
                         }
 
-                        if (String.IsNullOrEmpty(Password) || Password.Length < 8)
+                        if (String.IsNullOrWhiteSpace(Password) || Password.Length < 8)
                         {
                             ToastNotification.SendError("Must be at least 8 characters", "Invalid Password");
                             break;
