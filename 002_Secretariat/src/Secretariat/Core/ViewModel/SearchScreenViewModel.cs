@@ -62,8 +62,18 @@ namespace Secretariat.Core.ViewModel
         public async override void OnLoad(SearchScreenMessage message)
         {
             var progress = ProgressMessage.Show();
-            await Task.Run(async () => await Search.InvalidateSearchAsync(force: true));
-            progress.Hide();
+            try
+            {
+                await Task.Run(async () => await Search.InvalidateSearchAsync(force: true));
+            }
+            catch (Exception e)
+            {
+                Logger.Warn("Search failed on load: " + e);
+            }
+            finally
+            {
+                progress.Hide();
+            }
         }
 
         /// <summary>
