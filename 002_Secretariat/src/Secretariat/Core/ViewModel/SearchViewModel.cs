@@ -433,13 +433,13 @@ namespace Secretariat.Core.ViewModel
 
          bool cancelled = false;
          ICollection<FormDataSearchResult> results;
+         WorkingMessage working = null;
          try
          {
             try
             {
-               WorkingMessage working = WorkingMessage.Send("RunSearch");
+               working = WorkingMessage.Send("RunSearch");
                results = await searchTask;
-               working.Hide();
             }
             catch (OperationCanceledException)
             {
@@ -455,6 +455,7 @@ namespace Secretariat.Core.ViewModel
          }
          finally
          {
+            working?.Hide();
             // Cancellation is judged from the token, not from an exception, so a search that
             // finished but was superseded in the meantime still has its results discarded.
             if (tokenSource.IsCancellationRequested)
@@ -593,15 +594,26 @@ namespace Secretariat.Core.ViewModel
          IsQuickFilterMenuVisible = false;
          obj.IsSelected = false;
          ProgressMessage progress = ProgressMessage.Show(null, true);
-         await Task.Run(async () =>
+         try
          {
-            await LoadFilter(filter);
-            // LoadingFilter is cleared before searching so the search runs with the fully loaded
-            // filter.
+            await Task.Run(async () =>
+            {
+               await LoadFilter(filter);
+               // LoadingFilter is cleared before searching so the search runs with the fully loaded
+               // filter.
+               LoadingFilter = false;
+               await InvalidateSearchAsync();
+            });
+         }
+         catch (Exception ex)
+         {
+            Logger.Error(ex.Message, ex);
+         }
+         finally
+         {
             LoadingFilter = false;
-            await InvalidateSearchAsync();
-         });
-         progress.Hide();
+            progress.Hide();
+         }
       }
 
       public bool LoadingFilter { get; private set; }
@@ -682,7 +694,7 @@ namespace Secretariat.Core.ViewModel
             {
                // The end date gets the current local offset, while the start date uses its own
                // offset.
-               endDate = new DateTimeOffset(EndDate.Value, DateTimeOffset.Now.Offset);
+               endDate = new DateTimeOffset(DateTime.SpecifyKind(EndDate.Value, DateTimeKind.Unspecified), DateTimeOffset.Now.Offset);
             }
          }
          FormDataQuery query = new FormDataQuery
