@@ -145,10 +145,19 @@ namespace Secretariat.Core.ViewModel
             var working = WorkingMessage.Send("Load");
             // OnLoad does blocking waits inside a lock, so it runs on a pool thread rather than on
             // the caller's thread.
-            await Task.Run(() => OnLoad().Wait());
-            // The working message is hidden only after loading succeeds; if OnLoad throws, the
-            // exception surfaces from an async void method before this line.
-            working.Hide();
+            try
+            {
+                await Task.Run(() => OnLoad().Wait());
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex.Message, ex);
+            }
+            finally
+            {
+                // The working message is hidden whether or not loading succeeds.
+                working.Hide();
+            }
         }
         
         /// <summary>
