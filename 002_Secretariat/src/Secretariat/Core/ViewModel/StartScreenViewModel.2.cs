@@ -545,9 +545,9 @@ namespace Secretariat.Core.ViewModel
             // UI thread.
             var formData = workFlow.Select(id => Storage.LookupAsync<Form>(id).Result);
             var forms = formData as Form[] ?? formData.ToArray();
-            // Only the first ID is checked. Later IDs that are not found leave null forms in the
-            // chain.
-            if (forms.FirstOrDefault() == null)
+            // Every ID must map to a form. An empty chain or any ID that is not found restarts
+            // the chain design.
+            if (forms.FirstOrDefault() == null || forms.Any(f => f == null))
             {
                 Logger.Warn("Failed to map start screen workflow to actual forms in the database");
                 foreach (var w in workFlow)
