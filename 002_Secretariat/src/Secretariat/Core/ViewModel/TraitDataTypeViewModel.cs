@@ -59,7 +59,7 @@ namespace Secretariat.Core.ViewModel
             trait.DataType = DataType;
             // When ValueType is null this reads TraitTemplate, which is only set by the template
             // constructor.
-            trait.ValueType = ValueType ?? TraitTemplate.ValueType;
+            trait.ValueType = ValueType ?? TraitTemplate?.ValueType ?? trait.ValueType;
             if( TraitTemplate != null ) trait.Searchable = TraitTemplate.Searchable;
             if( ConfiguredMetaData != null )
             {
