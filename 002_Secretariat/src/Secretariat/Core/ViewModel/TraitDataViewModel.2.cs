@@ -462,6 +462,11 @@ namespace Secretariat.Core.ViewModel
         public static async Task<string> GetDisplayValue(Trait trait, TraitData data, IApplication app)
         {
             var vm = Create(trait, data, app);
+            if (vm == null)
+            {
+                return null;
+            }
+
             await Task.Run(async () => await vm.LoadAsync());
             var result = vm.DisplayValue;
             vm.Cleanup();
