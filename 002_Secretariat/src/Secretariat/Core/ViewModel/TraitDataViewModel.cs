@@ -164,12 +164,15 @@ namespace Secretariat.Core.ViewModel
             // log line even when the record is then removed.
             var changed = CommitSaveData();
             // Deletion applies only to stored records; a record marked for delete that was never
-            // saved falls through to the normal save path.
+            // saved is discarded without saving.
             if (MarkedForDelete && ExistsInDatabase)
             {
                 Logger.Warn($"Deleting '{Trait.Name}' ({GetType().Name}) ID: {TraitData.Id} Value: '{DisplayValue}' Save: {changed}");
                 return Storage.Delete(TraitData);
             }
+
+            if (MarkedForDelete)
+                return Task.Delay(0);
 
             // If we aren't saving, but this value wasn't skipped then stop here. 
             if (!changed && traitData.IsSkipped != true)
