@@ -164,8 +164,9 @@ namespace Secretariat.Core.ViewModel
 
 			if (ColumnMappings.LastOrDefault()?.SelectedColumn != null)
 			{
-				// A count of 1 means only "[ not mapped ]" is left, so nothing more can be mapped.
-				if (ColumnMappings.LastOrDefault()?.AvailableColumns?.Count <= 1) return false;
+				// A count of 2 means only "[ not mapped ]" and the chosen column are left, so nothing
+				// more can be mapped.
+				if (ColumnMappings.LastOrDefault()?.AvailableColumns?.Count <= 2) return false;
 
 				return true;
 			}
