@@ -159,6 +159,10 @@ namespace Secretariat.Core.ViewModel
                 }
                 else if (ImageViewModel.RelatedParent != null)
                 {
+                    if (ImageViewModel.TraitData.Trait == null)
+                    {
+                        ImageViewModel.TraitData.Trait = await Storage.LookupAsync<Trait>(ImageViewModel.TraitData.TraitId);
+                    }
                     await FindRelatedImages(ImageViewModel.RelatedParent.FormDataId, croppedImages);
                 }
 
