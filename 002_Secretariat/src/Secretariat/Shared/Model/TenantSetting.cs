@@ -52,12 +52,13 @@ namespace Secretariat.Shared.Model
             }
             set
             {
-                if (!Equals(_value, value))
+                if (!Equals(_value, value) || Equals(_value, default(T)))
                 {
                     _value = value;
-                    // The setter always writes JSON, so a string set here is stored with quotes
-                    // while the getter returns StringValue unparsed.
-                    StringValue = JsonConvert.SerializeObject(value);
+                    // Strings are written as plain text, matching the getter; other values are written as JSON.
+                    StringValue = typeof(T) == typeof(string)
+                        ? (string)(object)value
+                        : JsonConvert.SerializeObject(value);
                 }
             }
         }
