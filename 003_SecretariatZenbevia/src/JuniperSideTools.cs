@@ -61,7 +61,7 @@ namespace Secretariat.Zenbevia
                 "S-1-1-0").Translate(typeof(System.Security.Principal.NTAccount)).ToString();
 
             string parameter = string.Format(
-                @"http add urlacl url=http://+:{0}/{1} user=\" + username,
+                @"http add urlacl url=http://+:{0}/{1}/ user=\" + username,
                 GetPort(), GetNameURL());
             str = str + RunNetShCommand(parameter, true, false);
 
@@ -197,7 +197,10 @@ namespace Secretariat.Zenbevia
             {
                 _host.Faulted -= OnHostFault;
                 _host.UnknownMessageReceived -= OnUnknownMessageReceived;
-                _host.Close();
+                if (_host.State == CommunicationState.Faulted)
+                    _host.Abort();
+                else
+                    _host.Close();
             }
 
             _host = null;
