@@ -84,6 +84,7 @@ namespace LorroMex.Core.Csv
         private static async Task<IEnumerable<string>> ReadCsvLine(StreamReader reader, string delimiter)
         {
             var line = await reader.ReadLineAsync();
+            if (line == null) return new List<string>();
 
             async Task<string> ExtendLine()
             {
@@ -97,11 +98,12 @@ namespace LorroMex.Core.Csv
 
             var columns = new List<string>();
             // The loop bound is read each pass, so it covers the lengthened line after a quoted
-            // field spanned several lines. A line ending right after a delimiter yields no
+            // field spanned several lines. A line ending right after a delimiter yields a
             // trailing empty field.
-            for (var i = 0; i < line.Length; i = SkipWhitespace(line, i))
+            for (var i = 0; i < line.Length || (i == line.Length && i > 0); i = SkipWhitespace(line, i))
             {
-                var (value, next) = line[i] == '"' ?
+                var (value, next) = i == line.Length ? ("", i) :
+                    line[i] == '"' ?
                     await ReadQuotedValue(line, i, ExtendLine) :
                     ReadUnquotedValue(line, i, delimiter);
 
