@@ -217,12 +217,17 @@ namespace LorroMex
       /// <returns></returns>
       public static IEnumerable<T> Cleanup<T>(this IEnumerable<T> enumerable, Action cleanupAction)
       {
-         foreach (var item in enumerable)
-            yield return item;
-
-         // Runs only after every item has been yielded, and again on each complete enumeration of
-         // the result.
-         cleanupAction();
+         try
+         {
+            foreach (var item in enumerable)
+               yield return item;
+         }
+         finally
+         {
+            // Runs when the enumeration ends, whether it completes, stops early or throws, and
+            // again on each enumeration of the result.
+            cleanupAction();
+         }
       }
 
       /// <summary>
