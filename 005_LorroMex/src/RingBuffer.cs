@@ -51,7 +51,16 @@ namespace LorroMex
                case OverflowBehavior.Overwrite:
                   // Drops the oldest items by moving _tail forward. With capacity 8 and Count 6,
                   // adding 5 drops 3 and Count becomes 8 after the copy.
-                  var overflow = count + Count - Capacity; // cannot be less than 1, if we're here
+                  if (count > Capacity)
+                  {
+                     // Only the newest Capacity items can be kept.
+                     var kept = new T[Capacity];
+                     Array.Copy(data, count - Capacity, kept, 0, Capacity);
+                     data = kept;
+                     count = Capacity;
+                  }
+
+                  var overflow = count + Count - Capacity; // cannot be negative, if we're here
                   if (overflow > Count)
                      overflow = Count;
 
