@@ -166,7 +166,7 @@ namespace Mvvm.Core
                         // A prefix match is tried first across the whole assembly before any
                         // substring match, so LoginView wins over, say, MyLoginView; the first
                         // match in export order is taken.
-                        if (type.Name.StartsWith(viewTypeName))
+                        if (type != viewModelType && type.Name.StartsWith(viewTypeName))
                         {
                             viewType = type;
                             break;
@@ -178,7 +178,7 @@ namespace Mvvm.Core
                     {
                         foreach (var type in viewAssembly.ExportedTypes)
                         {
-                            if (type.Name.Contains(viewTypeName))
+                            if (type != viewModelType && type.Name.Contains(viewTypeName))
                             {
                                 viewType = type;
                                 break;
