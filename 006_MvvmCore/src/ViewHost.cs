@@ -332,6 +332,10 @@ namespace Mvvm.Core
                         {
                             HideView(message, true);
                         }
+                        else
+                        {
+                            InternalShowView(message, message.ViewModel, true);
+                        }
                     }
                     else
                     {
@@ -417,7 +421,7 @@ namespace Mvvm.Core
         public bool HasView => (Current != null) || (_currentDialog != null) || _notifications.IsVisible;
         
 
-        public bool HasDialog => (Current != null);
+        public bool HasDialog => (_currentDialog != null);
        
 
         public ScreenRequest CurrentRequest => _currentDialog ?? Current;
