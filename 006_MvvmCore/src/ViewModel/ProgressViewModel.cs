@@ -94,7 +94,10 @@ namespace Mvvm.Core.ViewModel
 
         private void WhenCancellationExecutionChanges(object sender, System.EventArgs e)
         {
-            _cancelCommand.RaiseCanExecuteChanged();
+            if (_cancelCommand != null)
+            {
+                _cancelCommand.RaiseCanExecuteChanged();
+            }
         }
 
         public override void Cleanup()
