@@ -320,6 +320,8 @@ namespace Mvvm.Core.ViewModel
                     }
 
 
+                    System.Mvvm.Current.InvokeOnUI(() =>
+                    {
                     // close panel if time has elapsed
                     if (notification == Current?.Notification || _lastToast == notification)
                     {
@@ -340,6 +342,7 @@ namespace Mvvm.Core.ViewModel
                             }
                         }
                     }
+                    });
                 });
             }
         }
