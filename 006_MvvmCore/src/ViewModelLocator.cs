@@ -122,11 +122,11 @@ namespace Mvvm.Core
                     throw new InvalidOperationException(
                     "If the ANY context is being used it must provide an on create action that returns the default view context.  The context is not assumed.");
 
-                key = new ViewModelKey(onCreateAction(instance), tokenValue, viewModelType);
+                key = new ViewModelKey(onCreateAction(instance), tokenValue, type);
             }
                 // Outside Any, the action runs for its side effects and its return value is
                 // ignored.
-                if(onCreateAction != null)
+                if(context != ViewContext.Any && onCreateAction != null)
                     onCreateAction(instance);
             _viewModels.Add(key, instance);
             return (instance);
