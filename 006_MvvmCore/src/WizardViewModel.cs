@@ -115,7 +115,7 @@ namespace Mvvm.Core
                 // neither re-registers it nor refreshes the content.
                 if (this.Set(ref _currentStep, value))
                 {
-                    if (_steps.Contains(value) == false)
+                    if (value != null && _steps.Contains(value) == false)
                     {
                         _steps.Add(value);
                     }
