@@ -75,8 +75,19 @@ public class HomeScreenViewModel :
         return Task.Run( async () =>
         {
             // Reuses the cached list when present, otherwise reads root forms from storage; the
-            // cache is only ever cleared here, never filled.
-            var forms = _rootForms?.ToList() ?? ( await Storage.GetRootForms() ).ToList();
+            // cache is only ever cleared here, never filled. A failed read is logged and hides the
+            // progress indicator.
+            List< Form > forms;
+            try
+            {
+                forms = _rootForms?.ToList() ?? ( await Storage.GetRootForms() ).ToList();
+            }
+            catch ( Exception e )
+            {
+                Logger.Error( e.Message, e );
+                App.BeginInvokeOnUI( () => p.Hide() );
+                return;
+            }
             // A form is dropped only when its reserved name is in the excluded list; with no
             // current app data, nothing is excluded.
             forms = forms.Where( f => (AppDataObjects.Current?.ExcludedReportForms.Contains( f.ReservedName ) != true ) ).ToList();
