@@ -56,6 +56,7 @@ namespace Secretariat.Core.ViewModel
             await base.LoadAsync();
 
             var linkedData = await GetLinkedTraitData(TraitData);
+            Values.Clear();
             foreach (var item in linkedData)
             {
                 Values.Add(CreateChild(item));
