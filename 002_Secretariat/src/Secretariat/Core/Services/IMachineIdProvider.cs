@@ -1,10 +1,19 @@
 namespace Secretariat.Core.Services
 {
-	/// <summary>
-	/// Supplies the id sent with login and tenant creation requests.
-	/// </summary>
-	public interface IMachineIdProvider
-	{
-		string GetMachineId();
-	}
+    /// <summary>
+    /// Scope: application
+    /// </summary>
+    public interface IMachineIdProvider
+    {
+        /// <summary>
+        /// Identifies this device.
+        /// Supplies the id sent with login and tenant creation requests.
+        /// </summary>
+        string GetMachineId();
+
+        /// <summary>
+        /// User name as known to this device.
+        /// </summary>
+        string GetUserName();
+    }
 }
