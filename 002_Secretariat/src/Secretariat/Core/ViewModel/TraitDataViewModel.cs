@@ -1,314 +1,624 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Secretariat.Core.Model;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using JetBrains.Annotations;
+using LorroMex;
+using LorroMex.Logging;
+using Mvvm.Core;
+using Mvvm.Core.Notification;
+using Newtonsoft.Json;
+using Secretariat.Core.Data;
+using Secretariat.Core.Model;
+using Secretariat.Core.Services;
 
 namespace Secretariat.Core.ViewModel
 {
-    public abstract class TraitDataViewModel<T> : TraitDataViewModel 
-        where T : TraitData<T>
+    public abstract class TraitDataViewModel : ViewModelBase, ITraitDataViewModel
     {
-        private CustomNumericKey[] _customKeys;
-        private string _numPadCustom1KeyText = "MSF";
-        private string _numPadCustom2KeyText = " CL";
+        public const string SkipDisplay = "Ø";
+        private bool _allowRawEdit;
+        private string _displayValue;
+        private TraitDataDisplayValue[] _displayValues;
+        private bool _hasChangesAfterLoad;
+        private InputScope? _inputScope;
+        private bool _readOnly;
+        private AppIcon? _traitIcon;
+        private IList<MenuItem> _keys;
+        private RelayCommand _skipCommand;
+        private RelayCommand _clearCommand;
+        private RelayCommand _backSpaceCommand;
+        private bool _isValid = true;
+        private bool _isFocused;
 
-        protected TraitDataViewModel([NotNull] ITraitDataHost parent, [NotNull] Trait trait, [NotNull] T traitData) 
-            : base(parent, trait, traitData)
+        public abstract Task Save();
+
+        protected internal abstract bool CommitSaveData();
+
+        protected TraitDataViewModel(ITraitDataHost parent, Trait trait, TraitData traitData)
         {
-            if (!string.IsNullOrEmpty(traitData.Id))
-                ExistsInDatabase = true;
+            // A parent host is mandatory, because storage, app, logger and navigation are all
+            // reached through it.
+            Parent = parent ?? throw new ArgumentNullException();
 
-            NumPadCommand = new RelayCommand<NumPadKey>(OnNumPadClick);
-
-            if (traitData.IsSkipped == true)
-                DisplayValue = "Ø";
-
-            DisabledKeys = new ObservableCollection<NumPadKey>
+            // Either the trait or the data must be supplied; both null is rejected.
+            if (trait == null && traitData == null)
             {
-                NumPadKey.Custom1,
-                NumPadKey.Custom2,
-                NumPadKey.Yes,
-                NumPadKey.No
-            };
+                throw new ArgumentNullException();
+            }
 
-            // ENSURE THESE METHODS ARE CALLED AFTER THE ABOVE VARIABLES HAVE BEEN INITIALIZED
+            Trait = trait;
+            TraitData = traitData;
 
-            var customKeys = ReservedMetaData.GetCustomNumericKeys(trait);
-            // Must run after DisabledKeys exists, since loading a key removes it from that
-            // collection; a null array leaves both custom keys disabled with their default labels.
-            LoadCustomKeys(customKeys);
+            NextCommand = new RelayCommand(GoNext, false);
+
+            InputScope = ReservedMetaData.GetInputScope(trait);
+            if (traitData.Trait == null && traitData.TraitId == null)
+            {
+                traitData.Trait = trait;
+            }
+
+            // Only a FormTraitViewModel parent reports IsSelected, so only then is its change
+            // forwarded to this view model.
+            if (Parent is FormTraitViewModel parentModel)
+            {
+                parentModel.PropertyChanged += OnParentPropertyChanged;
+            }
         }
 
-        protected void LoadCustomKeys(CustomNumericKey[] customKeys)
+        protected internal virtual void MarkForDelete()
         {
-            if (customKeys == null)
-                return;
-            CustomKeys = customKeys;
+            MarkForDelete(true);
+        }
 
-            // Index 0 maps to Custom1 and index 1 to Custom2; any further keys are logged and
-            // ignored, though they remain in CustomKeys.
-            for (var i = 0; i < customKeys.Length; i++)
+        protected internal virtual void MarkForDelete(bool delete)
+        {
+            MarkedForDelete = delete;
+        }
+
+        protected internal bool MarkedForDelete { get; private set; }
+
+        public bool ExistsInDatabase { get; protected internal set; }
+
+        public virtual bool IsValid
+        {
+            get { return _isValid; }
+            set { Set(ref _isValid, value); }
+        }
+
+        public bool HasChangesAfterLoad
+        {
+            // Reads false until the view model is loaded, so values set while loading never count
+            // as user changes.
+            get => IsLoaded && _hasChangesAfterLoad;
+            protected internal set => _hasChangesAfterLoad = value;
+        }
+
+        public bool IsLoaded { get; protected set; }
+
+        public bool IsEditable => !ReadOnly;
+
+        protected string CurrentDisplayValue => _displayValue;
+
+        /// <summary>
+        /// Required fields cannot be skipped through SkipCommand; a missing parent or form trait
+        /// counts as not required.
+        /// </summary>
+        private bool CanSkip()
+        {
+            if (Parent?.FormTrait?.Required == true)
             {
-                CustomNumericKey customKey = customKeys[i];
-                switch (i)
+                return false;
+            }
+
+            return true;
+        }
+
+        public RelayCommand NextCommand { get; }
+        public bool AutoComputed { get; set; }
+
+        public event EventHandler Focused;
+
+        public bool IsFocused
+        {
+            get => _isFocused;
+            set
+            {
+                Set(ref _isFocused, value);
+                if (value)
                 {
-                    case 0:
-                        NumPadCustom1KeyText = customKey.DisplayKey;
-                        DisabledKeys.Remove(NumPadKey.Custom1);
-                        break;
-                    case 1:
-                        NumPadCustom2KeyText = customKey.DisplayKey;
-                        DisabledKeys.Remove(NumPadKey.Custom2);
-                        break;
-                    default:
-                        Logger.Error("Currently only 2 custom numeric keys are supported");
-                        break;
+                    Focused?.Invoke(this, EventArgs.Empty);
                 }
             }
         }
 
-        public CustomNumericKey[] CustomKeys
+        public bool ReadOnly
         {
-            get => _customKeys;
-            private set => Set(ref _customKeys, value);
+            get => _readOnly;
+            set
+            {
+                if (Set(ref _readOnly, value))
+                {
+                    // IsEditable is derived from ReadOnly, so its change has to be raised by hand.
+                    this.RaisePropertyChanged(() => IsEditable);
+                }
+            }
         }
 
-        // If any custom key values are set in the trait then they will override this value
-        public string NumPadCustom1KeyText
+        public virtual bool IsMultiline => false;
+
+        public string InputScopeName => InputScope?.ToString();
+
+        public InputScope? InputScope
         {
-            get => _numPadCustom1KeyText;
-            set => Set(ref _numPadCustom1KeyText, value);
+            get => _inputScope;
+            set => Set(ref _inputScope, value);
         }
 
-        // If any custom key values are set in the trait then they will override this value
-        public string NumPadCustom2KeyText
+        public Trait Trait { get; }
+
+        public FormTrait FormTrait => Parent.FormTrait;
+        public TraitData TraitData { get; protected set; }
+
+
+        public IDataStorage Storage => Parent.Storage;
+        public IApplication App => Parent.App;
+
+        public string DisplayValue
         {
-            get => _numPadCustom2KeyText;
-            set => Set(ref _numPadCustom2KeyText, value);
+            // A subclass's custom text overrides the stored value on read, but the setter still
+            // stores into the backing field.
+            get { return GetCustomDisplayValue() ?? _displayValue; }
+            set
+            {
+                // Clearing a skipped field shows the skip marker instead of empty text.
+                if (value == null && TraitData.IsSkipped == true)
+                {
+                    value = SkipDisplay;
+                }
+
+                // The old value is captured before Set overwrites it, so OnDisplayValueChanged
+                // gets both values.
+                var previous = _displayValue;
+                if (Set(ref _displayValue, value))
+                {
+                    OnDisplayValueChanged(previous, value);
+                    Parent.Invalidate();
+
+                    // Only real changes made after loading mark the field as changed.
+                    if (IsLoaded)
+                    {
+                        HasChangesAfterLoad = true;
+                    }
+                }
+            }
+        }
+
+        public string InvalidDisplayValues { get; set; }
+
+        public ITraitDataHost Parent { get; }
+
+        public ILogger Logger => Parent?.Logger ?? new DebugLogger();
+
+        public virtual AppIcon TraitIcon
+        {
+            // The resolved icon is cached on first read; when metadata gives none, nothing is
+            // cached and Question is returned each time.
+            get { return _traitIcon ?? (_traitIcon = ReservedMetaData.GetIcon(Trait.MetaData)) ?? AppIcon.Question; }
+            set { Set(ref _traitIcon, value); }
         }
 
         /// <summary>
-        /// A record stored as skipped still counts as skipped while nothing has been typed, so
-        /// typing any value clears the skipped state without an explicit change.
+        /// Stays false until TraitIcon has been read once and resolved to an icon other than
+        /// Question.
         /// </summary>
-        public bool IsSkipped => DisplayValue == "Ø" || ((TraitData.IsSkipped == true) && string.IsNullOrEmpty(DisplayValue));
+        public virtual bool HasIcon => _traitIcon.HasValue && TraitIcon != AppIcon.Question;
 
-        #region Command Handlers
-
-        public RelayCommand<NumPadKey> NumPadCommand { get; }
-
-        #endregion
-
-        public ObservableCollection<NumPadKey> DisabledKeys { get; }
-
-        public new T TraitData => (T)base.TraitData;
-
-        public override bool HandleNumPadKey(NumPadKey key)
+        public bool AllowRawEdit
         {
-            if (base.HandleNumPadKey(key))
-                return true;
-
-            if (CustomKeys == null) 
-                return false;
-            
-            CustomNumericKey customKey = null;
-            // Custom2 reads CustomKeys[1], so a trait with only one custom key throws here if
-            // Custom2 is handled; that key stays disabled only because LoadCustomKeys never
-            // removes it from DisabledKeys.
-            if (key == NumPadKey.Custom1)
-                customKey = CustomKeys[0];
-            else if (key == NumPadKey.Custom2)
-                customKey = CustomKeys[1];
-
-            return customKey != null && HandleCustomKey(customKey);
+            get { return _allowRawEdit; }
+            set
+            {
+                if (Set(ref _allowRawEdit, value))
+                {
+                    RaisePropertyChanged(nameof(PreventDirectEdit));
+                }
+            }
         }
 
-        // Called when either of the custom keys is pressed
-        protected internal virtual bool HandleCustomKey(CustomNumericKey customKey)
+        public bool PreventDirectEdit
         {
+            get
+            {
+                // True when raw edits are off or the field is read-only; the setter only flips
+                // AllowRawEdit, so a read-only field still reads true.
+                return !AllowRawEdit || ReadOnly;
+            }
+            set
+            {
+                AllowRawEdit = !value;
+            }
+        }
+
+        /// <summary>
+        /// By default there is a single display entry, created on first access.
+        /// </summary>
+        public virtual IReadOnlyList<TraitDataDisplayValue> DisplayValues => _displayValues ?? (_displayValues = new[] { new TraitDataDisplayValue(this, null, null) });
+
+        public bool IsSelected
+        {
+            get
+            {
+                if (Parent is FormTraitViewModel formTraitViewModel)
+                {
+                    return formTraitViewModel.IsSelected;
+                }
+
+                return false;
+            }
+        }
+
+        public IList<MenuItem> Keys
+        {
+            get
+            {
+                return _keys;
+            }
+            set
+            {
+                Set(ref _keys, value);
+            }
+        }
+
+        public RelayCommand SkipCommand => _skipCommand ?? (_skipCommand = new RelayCommand(Skip, CanSkip, false));
+
+        public RelayCommand ClearCommand => _clearCommand ?? (_clearCommand = new RelayCommand(Clear));
+
+        public RelayCommand BackSpaceCommand => _backSpaceCommand ?? (_backSpaceCommand = new RelayCommand(BackSpace));
+
+        private void BackSpace()
+        {
+            OnBackSpace();
+        }
+
+        protected virtual void Clear()
+        {
+            OnDeleteKey();
+        }
+
+        public virtual bool HandleNumPadKey(NumPadKey key)
+        {
+            switch (key)
+            {
+                case NumPadKey.Prev:
+                    Parent.PreviousCommand?.Execute(null);
+
+                    return true;
+                case NumPadKey.Skip:
+                    Skip();
+                    return true;
+                case NumPadKey.Enter:
+                case NumPadKey.Next:
+                    Parent.NextCommand?.Execute(null);
+
+                    return true;
+                case NumPadKey.Delete:
+                    return OnDeleteKey();
+                case NumPadKey.BackSpace:
+                    return OnBackSpace();
+                default:
+                    return false;
+            }
+        }
+
+        protected virtual void Skip()
+        {
+            if (string.IsNullOrEmpty(DisplayValue))
+            {
+                DisplayValue = SkipDisplay;
+            }
+
+            Parent.NextCommand?.Execute(null);
+        }
+
+        private void OnParentPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName.Equals("IsSelected"))
+            {
+                RaisePropertyChanged("IsSelected");
+            }
+        }
+
+        public void SkipLoad()
+        {
+            IsLoaded = true;
+        }
+
+        public virtual async Task LoadAsync()
+        {
+            if (IsLoaded)
+            {
+                // A second load only logs a warning; computation and flag resets still run again.
+                Logger.Warn($"Trait data {Trait.Name} was already loaded previously");
+            }
+
+            // Compute functions run only for data with no Id yet, so stored values are never
+            // recomputed.
+            if (TraitData.Id == null)
+            {
+                AutoComputed = await ComputedFromFunctions.ExecuteComputeFromFunction(this);
+            }
+
+            // The flag is reset after IsLoaded is set, so edits made by compute functions during
+            // load are not reported as changes.
+            IsLoaded = true;
+            HasChangesAfterLoad = false;
+        }
+
+        protected virtual string GetCustomDisplayValue()
+        {
+            return null;
+        }
+
+        protected virtual void OnDisplayValueChanged(string previous, string value)
+        {
+        }
+
+        protected virtual bool OnBackSpace()
+        {
+            return OnBackSpace(this);
+        }
+
+        /// <summary>
+        /// Drops the last character and re-parses numeric models, e.g. "123" becomes "12" and Value
+        /// 12; empty or unparsable text sets Value to null.
+        /// </summary>
+        private static bool OnBackSpace(ITraitDataViewModel traitData)
+        {
+            string value = null;
+            if (!string.IsNullOrEmpty(traitData.DisplayValue))
+            {
+                value = traitData.DisplayValue =
+                    traitData.DisplayValue.Substring(0, traitData.DisplayValue.Length - 1);
+            }
+            switch (traitData)
+            {
+                case RatingTraitDataViewModel model when int.TryParse(value, out var number):
+                    model.Value = number;
+                    break;
+                case RatingTraitDataViewModel model:
+                    model.Value = null;
+                    break;
+                case NumberTraitDataViewModel model when int.TryParse(value, out var number):
+                    model.Value = number;
+                    break;
+                case NumberTraitDataViewModel model:
+                    model.Value = null;
+                    break;
+                case NumberListTraitDataViewModel model:
+                    // List models delegate backspace to their last entry.
+                    return OnBackSpace(model.Values.Last());
+                case StringListTraitDataViewModel model:
+                    return OnBackSpace(model.Values.Last());
+                default:
+                    // When the text was already empty, this writes null, which shows the skip
+                    // marker if the data is skipped.
+                    traitData.DisplayValue = value; 
+                    break;
+            }
+
+            return true;
+        }
+
+        protected virtual bool OnDeleteKey()
+        {
+            DisplayValue = null;
+            switch (this)
+            {
+                case RatingTraitDataViewModel model:
+                    model.Value = null;
+                    break;
+                case NumberTraitDataViewModel model:
+                    model.Value = null;
+                    break;
+                default:
+                    DisplayValue = null;
+                    break;
+            }
+
+            // The skip flag is cleared only after the value has been reset.
+            if (TraitData?.IsSkipped == true)
+            {
+                TraitData.IsSkipped = false;
+            }
+            return true;
+        }
+
+        protected virtual void GoNext()
+        {
+            if (Parent?.NextCommand == null)
+            {
+                Logger.Debug("No parent to advance next on " + Trait?.Name);
+                return;
+            }
+
+            // Advancing is ignored until the field has loaded.
+            if (!IsLoaded)
+            {
+                return;
+            }
+
+            Parent.NextCommand.Execute(null);
+        }
+
+        /// <summary>
+        /// Builds a throwaway view model on a standalone host, loads it on the thread pool, reads
+        /// its text and cleans it up.
+        /// </summary>
+        public static async Task<string> GetDisplayValue(Trait trait, TraitData data, IApplication app)
+        {
+            var vm = Create(trait, data, app);
+            if (vm == null)
+            {
+                return null;
+            }
+
+            await Task.Run(async () => await vm.LoadAsync());
+            var result = vm.DisplayValue;
+            vm.Cleanup();
+            return result;
+        }
+
+        public static TraitDataViewModel Create(Trait trait, TraitData data, IApplication app, FormTrait formTrait = null, FormData formData = null, bool loadDisplayTextOnly = true)
+        {
+            var host = CreateTraitDataHost(trait, data, app, formTrait, formData, loadDisplayTextOnly);
+
+            var result = Create(host, trait, data);
+            // The host is linked back after construction, since the view model needs the host in
+            // its constructor.
+            host.TraitData = result;
+
+            return result;
+        }
+
+        public static TraitDataHost CreateTraitDataHost(Trait trait, TraitData data, IApplication app, FormTrait formTrait = null, FormData formData = null,
+            bool loadDisplayTextOnly = true)
+        {
+            // Without a form trait, one is built from the data's form data and the trait.
+            var ft = formTrait ?? new FormTrait
+            {
+                Form = data.FormData?.Form,
+                FormId = data.FormData?.FormId,
+                Trait = trait,
+                TraitId = trait.Id
+            };
+            // Without form data, a stub carrying only the data's FormDataId is used.
+            var fd = formData ?? new FormData
+            {
+                Id = data.FormDataId
+            };
+            var host = new TraitDataHost(ft, fd, app, loadDisplayTextOnly);
+            return host;
+        }
+
+        /// <summary>
+        /// Blob traits that are not attachments and TraitGroup return null after a warning toast,
+        /// so callers must handle null; unknown types throw. A data object of another subtype fails
+        /// its cast.
+        /// </summary>
+        public static TraitDataViewModel Create(ITraitDataHost parent, Trait trait, TraitData data = null)
+        {
+
+            switch (trait.DataType)
+            {
+                case DataType.String:
+                    return StringTraitDataViewModel.Create(parent, trait, (StringTraitData)data ?? CreateTraitData(new StringTraitData(), parent, trait));
+                case DataType.Number:
+                    return NumberTraitDataViewModel.Create(parent, trait, (NumberTraitData)data ?? CreateTraitData(new NumberTraitData(), parent, trait));
+
+                case DataType.Decimal:
+                    return DecimalTraitDataViewModel.Create(parent, trait, (DecimalTraitData)data ?? CreateTraitData(new DecimalTraitData(), parent, trait));
+                case DataType.Bool:
+                    return new BoolTraitDataViewModel(parent, trait, (BoolTraitData)data ?? CreateTraitData(new BoolTraitData(), parent, trait));
+                case DataType.DateTime:
+                    return DateTimeTraitDataViewModel.Create(parent, trait, (DateTimeTraitData)data ?? CreateTraitData(new DateTimeTraitData(), parent, trait));
+                case DataType.Form:
+                    return FormTraitDataViewModel.Create(parent, trait, (FormTraitData)data ?? CreateTraitData(new FormTraitData(), parent, trait));
+                case DataType.FormData:
+                    return FormDataTraitDataViewModel.Create(parent, trait, (FormDataTraitData)data ?? CreateTraitData(new FormDataTraitData(), parent, trait));
+                case DataType.Blob when (BlobValueTypes?)trait.ValueType == BlobValueTypes.Attachment:
+                    return new AttachmentListTraitDataViewModel(parent, trait, (BlobTraitData)data ?? CreateTraitData(new BlobTraitData(), parent, trait), parent.App.Ioc.Get<ICloudCacheManager>(), parent.App.Ioc.Get<IThumbnailService>());
+                case DataType.Blob:
+                case DataType.TraitGroup:
+                    ToastNotification.SendWarning(
+                        $"TODO - data view model for {trait.Name} - {trait.DataType}",
+                        $"TODO - {trait.Name} {trait.DataType}");
+                    return null;
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
+
+        /// <summary>
+        /// A null host leaves FormData unset on the new data.
+        /// </summary>
+        private static T CreateTraitData<T>(T traitData, ITraitDataHost host, Trait trait) where T : TraitData
+        {
+            traitData.FormData = host?.FormData;
+            traitData.Trait = trait;
+            return traitData;
+        }
+
+        /// <summary>
+        /// The input text is not used here; false tells the caller there was nowhere to advance.
+        /// </summary>
+        public virtual bool OnAdvanceInput(string input)
+        {
+            if (Parent.NextCommand != null)
+            {
+                Parent.NextCommand.Execute(null);
+                return true;
+            }
+
+            return false;
+        }
+
+        public virtual bool OnMovePrevious(string type)
+        {
+            // Multiline fields return false so the previous-key stays inside the text editor.
+            if (IsMultiline)
+            {
+                return false;
+            }
+
+            if (Parent.PreviousCommand != null)
+            {
+                Parent.PreviousCommand.Execute(null);
+                return true;
+            }
+
             return false;
         }
 
         /// <summary>
-        /// This function must be called at the end of Load functions in classes that inherit this class
+        /// Selected is raised first; the parent's select command runs only when the parent is not
+        /// already selected.
         /// </summary>
-        protected internal virtual void UpdateTraitData(T traitData)
+        public virtual void OnSelected()
         {
-            base.TraitData = traitData;
-        }
-
-        protected virtual void OnNumPadClick(NumPadKey key)
-        {
-            HandleNumPadKey(key);
-        }
-
-        public override Task Save()
-        {
-            if (!IsLoaded)
-                Logger.Warn(
-                    $"'{Trait.Name}' ({GetType().Name}) trait data was not loaded prior to calling save");
-            var traitData = TraitData;
-            // Blank or whitespace display text leaves IsSkipped as stored, so clearing the field
-            // does not unskip a skipped record.
-            if (DisplayValue == "Ø")
-                traitData.IsSkipped = true;
-            else if (!string.IsNullOrWhiteSpace(DisplayValue))
-                traitData.IsSkipped = false;
-
-            // Commit runs before the delete check, so the returned flag is known for the delete
-            // log line even when the record is then removed.
-            var changed = CommitSaveData();
-            // Deletion applies only to stored records; a record marked for delete that was never
-            // saved is discarded without saving.
-            if (MarkedForDelete && ExistsInDatabase)
+            Selected?.Invoke(this, EventArgs.Empty);
+            if (IsSelected == false)
             {
-                Logger.Warn($"Deleting '{Trait.Name}' ({GetType().Name}) ID: {TraitData.Id} Value: '{DisplayValue}' Save: {changed}");
-                return Storage.Delete(TraitData);
-            }
-
-            if (MarkedForDelete)
-                return Task.Delay(0);
-
-            // If we aren't saving, but this value wasn't skipped then stop here. 
-            if (!changed && traitData.IsSkipped != true)
-            {
-                Logger.Info($"No {Trait.Name} data to save");
-                return Task.Delay(0);
-            }
-
-            // This should be uneccessary, but while we can still have pointers to unitialized data then
-            // ensure that it is initialized, and point our linked id field to it
-            if (traitData.LinkedDataId == null && traitData.LinkedData != null)
-            {
-                if (traitData.LinkedData.Id == null)
+                if (Parent is FormTraitViewModel parent)
                 {
-                    Logger.Warn("Linked trait data was not initialized with an ID when save was called");
-                    traitData.LinkedData.InitializeNew();
+                    parent.SelectedCommand.Execute(null);
                 }
-
-                traitData.LinkedDataId = traitData.LinkedData.Id;
-            }
-            return SaveTraitData(traitData);
-        }
-
-        protected async Task SaveTraitData([NotNull]T traitData)
-        {
-            try
-            {
-                // A record may belong to only one form; saving it under a different form throws,
-                // and the exception is caught and logged below rather than passed to the caller.
-                if (traitData.FormDataId != null && traitData.FormDataId != Parent.FormData.Id)
-                    throw new InvalidOperationException(
-                        $"Trait data has already been assigned the child of id {TraitData.FormDataId} and cannot be assigned to {Parent.FormData.Id}");
-                traitData.FormDataId = Parent.FormData.Id;
-                traitData.FormData = Parent.FormData;
-                traitData.TraitId = Parent.FormTrait.TraitId;
-                traitData.LocalUpdated = DateTimeOffset.Now;
-                if (traitData.FormDataId == null || traitData.TraitId == null)
-                    throw new InvalidOperationException("Trait and Form ids must be assigned before saving trait data");
-
-                // An id without a matching stored row is treated as downloaded data and inserted
-                // with that id rather than given a new one.
-                if (traitData.Id != null) // guid id and existing id means data was downloaded from server
-                {
-                    var existing = await Storage.LookupAsync<T>(traitData.Id);
-                    if (existing == null)
-                    {
-                        Logger.Debug(
-                            $"Trait data {Trait.Name}:{traitData.Id} did not exist in database even though ID was assigned previously");
-                        // ExistsInDatabase is set and Saved raised before the insert finishes,
-                        // then Saved is raised a second time after it completes.
-                        var t = Storage.Insert(traitData);
-                        ExistsInDatabase = true;
-                        Saved?.Invoke(this, EventArgs.Empty);
-                        await t;
-                    }
-                    else
-                    {
-                        if (!ExistsInDatabase)
-                            Logger.Warn(
-                                $"Failed to find {traitData.GetType().Name}:{Trait.Name}({traitData.Id}) but view model states it should exist");
-                        await Storage.Update(traitData);
-                    }
-                }
-                else
-                {
-                    // A record with no id is always inserted with a fresh id, even if the view
-                    // model believed it was already stored.
-                    if (ExistsInDatabase)
-                        Logger.Error($"{Trait.Name} exists in database but is missing an ID");
-
-                    traitData.InitializeNew();
-                    await Storage.Insert(traitData);
-                }
-
-                ExistsInDatabase = true;
-                Saved?.Invoke(this, EventArgs.Empty);
-            }
-            catch (Exception e)
-            {
-                Logger.Error($"Failed to save trait data {Trait.Name}", e);
             }
         }
 
-        [NotNull]
-        public new Secretariat.Core.Model.NumericTraitMetaData GetNumericMetaData()
+        public event EventHandler Selected;
+
+        public virtual bool CanSave(out string reason)
         {
-            var formTrait = FormTrait;
-            // Metadata on the form trait takes precedence; the trait's own metadata is used when
-            // the form trait is null or yields none.
-            return (formTrait == null ? null : ReservedMetaData.GetNumericMetaData(formTrait)) ?? ReservedMetaData.GetNumericMetaData(Trait);
-        }
-
-        public new event EventHandler Saved;
-
-        protected async Task<IList<T1>> GetLinkedTraitData<T1>([NotNull] T1 traitData)
-            where T1 : TraitData<T1>
-        {
-            // The list always starts with the given record, so the result is never empty.
-            var intList = new List<T1> { traitData };
-            if (traitData.IsFirst == false)
-                Logger.Warn("Linked trait data is not being searched from the 'IsFirst' trait data");
-
-            // Walks the chain, loading each missing link from storage; it stops at a missing
-            // target or at a record already in the list, which guards against cycles (for example
-            // A to B to A yields [A, B]).
-            while (traitData.LinkedDataId != null)
+            // Whitespace-only text counts as empty for a required field.
+            if (FormTrait.Required && string.IsNullOrWhiteSpace(DisplayValue))
             {
-                if (traitData.LinkedData == null)
-                {
-                    // Loaded links are cached on the records themselves, so later walks skip the
-                    // lookup.
-                    T1 t = traitData;
-                    t.LinkedData = await Storage.LookupAsync<T1>(t.LinkedDataId);
-                }
-
-                if (traitData.LinkedData == null)
-                {
-                    Logger.Debug($"Found {intList.Count} linked {traitData.GetType().Name}");
-                    if (traitData.LinkedDataId != null)
-                        Logger.Warn(
-                            $"{traitData.GetType().Name}{traitData.Id} stated it linked to {traitData.LinkedDataId} but data could not be found");
-                    break;
-                }
-
-                if (intList.Contains(traitData.LinkedData))
-                {
-                    Logger.Error(
-                        $"Linked trait data ({intList.Count}) already included {traitData.LinkedData}({traitData.LinkedDataId}). Possible circular reference");
-                    break;
-                }
-
-                intList.Add(traitData.LinkedData);
-                traitData = traitData.LinkedData;
+                reason = $"{Trait.Name} is required";
+                return false;
             }
 
-            return intList;
+            if (!IsValid)
+            {
+                reason = $"{Trait.Name} data '{DisplayValue}' is invalid";
+                return false;
+            }
+
+            reason = null;
+            return true;
         }
     }
 }
