@@ -13,10 +13,10 @@ public class ScreenViewTests
         while (!File.Exists(Path.Combine(root.FullName, "Secretariat.sln"))) root = root.Parent;
         string ReadAll(string dir, string pattern) => string.Join("\n", Directory
             .GetFiles(Path.Combine(root.FullName, dir), pattern, SearchOption.AllDirectories).Select(File.ReadAllText));
-        var wpf = "001_Secretariat/src/Secretariat/WPF";
+        var wpf = "src/Secretariat/WPF";
         var views = Regex.Matches(ReadAll(wpf, "*.xaml"), "x:Class=\"[\\w.]*?(\\w+)\"").Select(m => m.Groups[1].Value).ToList();
         var registered = Regex.Matches(ReadAll(wpf, "MainWindow.xaml.cs"), @"Register<(\w+), [\w.]*?(\w+)>").ToList();
-        var shown = Regex.Matches(ReadAll("002_Secretariat/src", "*.cs") + ReadAll("006_MvvmCore/src", "*.cs"), @"ScreenChangeMessage<(\w+ViewModel)>")
+        var shown = Regex.Matches(ReadAll("src/Secretariat/Core", "*.cs") + ReadAll("src/Secretariat/Shared", "*.cs") + ReadAll("src/Mvvm/Core", "*.cs"), @"ScreenChangeMessage<(\w+ViewModel)>")
             .Select(m => m.Groups[1].Value).Append("UserNotificationViewModel").Distinct()
             .Except(registered.Select(m => m.Groups[1].Value));
 
