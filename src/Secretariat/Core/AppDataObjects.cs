@@ -75,13 +75,13 @@ namespace Secretariat.Core
         /// </summary>
         private static void UpdateIds(AppDataObjects value)
         {
-            var dict = new Dictionary<string, DataObject>();
+            var idMap = new Dictionary<string, DataObject>();
             foreach (var item in value.AllSeedData)
             {
                 // A duplicate id throws here, because Dictionary.Add does not accept repeated
                 // keys.
                 if (item.Id != null)
-                    dict.Add(item.Id, item);
+                    idMap.Add(item.Id, item);
                 switch (item)
                 {
                     case FormTrait formTrait:
@@ -100,7 +100,7 @@ namespace Secretariat.Core
 
             foreach (var item in value.AllSeedData)
             {
-                ReinitReserved(item, dict);
+                ReinitReserved(item, idMap);
             }
 
             // Map any Ids that were in the StartScreenWorkflow list
@@ -111,7 +111,7 @@ namespace Secretariat.Core
                 {
                     // Each start-screen entry must be a seed id; an unknown id throws
                     // KeyNotFoundException.
-                    startScreenList[i] = dict[startScreenList[i]].Id;
+                    startScreenList[i] = idMap[startScreenList[i]].Id;
                 }
                 value.StartScreenWorkflow = startScreenList;
             }

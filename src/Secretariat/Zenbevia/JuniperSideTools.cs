@@ -86,7 +86,7 @@ namespace Secretariat.Zenbevia
             string firewallFilter = @"C:\program files (x86)\junipersystems\cylefen\cylefen.exe";
             string command = string.Format("advfirewall firewall add rule name=Cylefen dir=in action=allow program=\"{0}\" enable=yes", firewallFilter);
             var result = RunNetShCommand(command, true, false);
-            result += RunNetShCommand("advfirewall firewall add rule name=\"Open Port 8090\" dir=in action=allow protocol=TCP localport=8090");
+            result += RunNetShCommand($"advfirewall firewall add rule name=\"Open Port {GetPort()}\" dir=in action=allow protocol=TCP localport={GetPort()}");
 
             return result;
         }
@@ -96,7 +96,7 @@ namespace Secretariat.Zenbevia
             string firewallFilter = @"C:\program files (x86)\junipersystems\cylefen\cylefen.exe";
             string command = string.Format("advfirewall firewall delete rule name=Cylefen program=\"{0}\" ", firewallFilter);
             var result = RunNetShCommand(command);
-            result += RunNetShCommand("advfirewall firewall delete rule name=\"Open Port 8090\" protocol=TCP localport=8090");
+            result += RunNetShCommand($"advfirewall firewall delete rule name=\"Open Port {GetPort()}\" protocol=TCP localport={GetPort()}");
             return result;
         }
 
@@ -154,10 +154,10 @@ namespace Secretariat.Zenbevia
             _host.AddServiceEndpoint(typeof(IJuniperSideService), binding, baseAddress);
 
             // Explicitly allow metadata behaviors, and show help pages for our web service
-            ServiceMetadataBehavior mBehave = new ServiceMetadataBehavior();
-            mBehave.HttpGetEnabled = true;
-            mBehave.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-            _host.Description.Behaviors.Add(mBehave);
+            ServiceMetadataBehavior metadataBehavior = new ServiceMetadataBehavior();
+            metadataBehavior.HttpGetEnabled = true;
+            metadataBehavior.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
+            _host.Description.Behaviors.Add(metadataBehavior);
 
             //Start the Service
             _host.Open();

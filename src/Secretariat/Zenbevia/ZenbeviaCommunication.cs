@@ -364,14 +364,14 @@ namespace Secretariat.Zenbevia
             if (nextNumber > -1)
             {
                 _accessPointNameIndex = nextNumber;
-                var q = new BlockingUserNotification($"Found a duplicate WIFI access point named '{AccessPointName}'\r\nWould you like to change your access point name to avoid conflicts?",
+                var duplicateNameNotice = new BlockingUserNotification($"Found a duplicate WIFI access point named '{AccessPointName}'\r\nWould you like to change your access point name to avoid conflicts?",
                     "Duplicate Access Point Detected", NotificationSeverity.Warning);
-                q.SetUserActions(UserNotificationAction.ForAction(AutoNameApName,
+                duplicateNameNotice.SetUserActions(UserNotificationAction.ForAction(AutoNameApName,
                         $"Change to {AccessPointName}{_accessPointNameIndex}"),
                     UserNotificationAction.ForAction(ShowCustomNameForm, "Use Custom Name"),
                     UserNotificationAction.ForAction(LeaveSameApName, "Ignore"));
-                q.Send();
-                q.Wait();
+                duplicateNameNotice.Send();
+                duplicateNameNotice.Wait();
             }
         }
 
@@ -381,9 +381,8 @@ namespace Secretariat.Zenbevia
             ShowCustomNamePrompt?.Invoke(this, e);
             if (!e.Handled)
             {
-                var str = "Failed to customize access point name";
                 AutoNameApName();
-                UserNotification.SendWarning(str, "Custom Access Point Name");
+                UserNotification.SendWarning("Failed to customize access point name", "Custom Access Point Name");
             }
         }
 

@@ -49,13 +49,13 @@ namespace Secretariat.Core.Auth
 				{
 					// Read before any state is assigned, so a bad tenant payload throws here and
 					// nothing is half restored.
-					var t = JsonConvert.DeserializeObject<Tenant>(Settings.AuthenticatedTenant);
+					var tenant = JsonConvert.DeserializeObject<Tenant>(Settings.AuthenticatedTenant);
 					// The user part may be absent; a null setting yields a null user rather than
 					// an exception.
-					var u = ObjectExtensions.NullableFlatMap1<string, User>(Settings.AuthenticatedUser, JsonConvert.DeserializeObject<User>);
+					var user = ObjectExtensions.NullableFlatMap1<string, User>(Settings.AuthenticatedUser, JsonConvert.DeserializeObject<User>);
 
-					ActiveTenant = t;
-					ActiveUser = u;
+					ActiveTenant = tenant;
+					ActiveUser = user;
 					Token = Settings.AuthenticationToken;
 
 					// The client user id takes the form "tenantId:userId", with "Unknown" standing
@@ -136,7 +136,7 @@ namespace Secretariat.Core.Auth
 
 					// Only 401 means bad credentials to callers; every other failure comes back as
 					// HttpRequestException.
-					if ((int) httpResponseMsg.StatusCode == 401)
+					if (httpResponseMsg.StatusCode == System.Net.HttpStatusCode.Unauthorized)
 					{
 						throw new UnauthorizedAccessException($"Failed to login to '{tenantName}'. Ensure username and password are correct.");
 					}
@@ -249,8 +249,7 @@ namespace Secretariat.Core.Auth
 				}
 
 				var fetchResult = await httpResponseMsg.Content.ReadAsStringAsync();
-				var t = JsonConvert.DeserializeObject<Tenant>(fetchResult);
-				return t;
+				return JsonConvert.DeserializeObject<Tenant>(fetchResult);
 			}
 
 		}

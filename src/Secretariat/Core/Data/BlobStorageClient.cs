@@ -36,11 +36,11 @@ namespace Secretariat.Core.Data
         {
             using (var client = BuildApiClient())
             {
-                var deleteTask = await client.DeleteAsync($"{_locations.ServerUrl}{_endpoint}/{id}");
+                var response = await client.DeleteAsync($"{_locations.ServerUrl}{_endpoint}/{id}");
 
-                if (!deleteTask.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode)
                 {
-                    throw new IOException($"Failed to retrieve access token with status code {deleteTask.StatusCode}.");
+                    throw new IOException($"Failed to retrieve access token with status code {response.StatusCode}.");
                 }
             }
         }
@@ -76,14 +76,14 @@ namespace Secretariat.Core.Data
         {
             using (var client = BuildApiClient())
             {
-                var blobTask = await client.GetAsync($"{_locations.ServerUrl}{_endpoint}/{blobId}");
+                var response = await client.GetAsync($"{_locations.ServerUrl}{_endpoint}/{blobId}");
 
-                if (!blobTask.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode)
                 {
-                    throw new IOException($"Failed to retrieve access token with status code {blobTask.StatusCode}.");
+                    throw new IOException($"Failed to retrieve access token with status code {response.StatusCode}.");
                 }
 
-                var result = await blobTask.Content.ReadAsStringAsync();
+                var result = await response.Content.ReadAsStringAsync();
                 var sasToken = JsonConvert.DeserializeObject<SasTokenResult>(result);
 
                 // The token is appended straight onto the blob address, so the server must return
@@ -99,14 +99,14 @@ namespace Secretariat.Core.Data
             {
                 // A POST with no body asks the server for a write-enabled link, while a GET on the
                 // same path yields a read link.
-                var uriTask = await client.PostAsync($"{_locations.ServerUrl}{_endpoint}/{id}", null);
+                var response = await client.PostAsync($"{_locations.ServerUrl}{_endpoint}/{id}", null);
 
-                if (!uriTask.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode)
                 {
-                    throw new IOException($"Failed to get creation token with status code {uriTask.StatusCode}.");
+                    throw new IOException($"Failed to get creation token with status code {response.StatusCode}.");
                 }
 
-                var result = await uriTask.Content.ReadAsStringAsync();
+                var result = await response.Content.ReadAsStringAsync();
                 var sasToken = JsonConvert.DeserializeObject<SasTokenResult>(result);
 
                 var uri = new Uri($"{sasToken.BlobUri}{sasToken.SasToken}");

@@ -39,12 +39,12 @@ namespace Secretariat.Core.Data
 
         public event EventHandler<CsvImportLog> LogAdded;
 
-        public static IEnumerable<Task<(FormData FormData, IEnumerable<(FormTrait Form, IEnumerable<TraitData> Data)> TraitData)>> ImportData(Stream stream, Form form, IEnumerable<(FormTrait Trait, int[] ColumnIndices)> columnMapping, IApplication application)
+        public static IEnumerable<Task<(FormData FormData, IEnumerable<(FormTrait Trait, IEnumerable<TraitData> Data)> TraitData)>> ImportData(Stream stream, Form form, IEnumerable<(FormTrait Trait, int[] ColumnIndices)> columnMapping, IApplication application)
         {
             return ImportData(stream, form, new CsvImporter(application, columnMapping));
         }
 
-        public static IEnumerable<Task<(FormData FormData, IEnumerable<(FormTrait Form, IEnumerable<TraitData> Data)> TraitData)>> ImportData(Stream stream, Form form, CsvImporter importer)
+        public static IEnumerable<Task<(FormData FormData, IEnumerable<(FormTrait Trait, IEnumerable<TraitData> Data)> TraitData)>> ImportData(Stream stream, Form form, CsvImporter importer)
         {
 
             // Each row task is continued separately, and all continuations share this importer's
@@ -60,7 +60,7 @@ namespace Secretariat.Core.Data
              }));
         }
 
-        private (FormData FormData, IEnumerable<(FormTrait Form, IEnumerable<TraitData> Data)> TraitData) CreateFormDataFromRow(Form form, IEnumerable<string> row, IApplication app)
+        private (FormData FormData, IEnumerable<(FormTrait Trait, IEnumerable<TraitData> Data)> TraitData) CreateFormDataFromRow(Form form, IEnumerable<string> row, IApplication app)
         {
             // Incremented before parsing so every log entry for this row carries its 1-based row
             // number, even when parsing throws.
@@ -86,9 +86,9 @@ namespace Secretariat.Core.Data
                 }
                 // Deferred: FormData is assigned to each item only when the result is enumerated,
                 // and again on every enumeration.
-                var traitData = traitDataEnumerable.Select(traitPair => (traitPair.Trait, tData: traitPair.Data.Select(tD =>
+                var traitData = traitDataEnumerable.Select(traitPair => (traitPair.Trait, Data: traitPair.Data.Select(item =>
                 {
-                    tD.FormData = formData; return tD;
+                    item.FormData = formData; return item;
                 })));
 
                 return (formData, traitData);
@@ -280,7 +280,7 @@ namespace Secretariat.Core.Data
         }
 
 
-        public IEnumerable<Task<(FormData FormData, IEnumerable<(FormTrait Form, IEnumerable<TraitData> Data)> TraitData)>> ImportData(Stream stream, Form form)
+        public IEnumerable<Task<(FormData FormData, IEnumerable<(FormTrait Trait, IEnumerable<TraitData> Data)> TraitData)>> ImportData(Stream stream, Form form)
         {
             // The log is cleared once per import call, not per row; the static overloads keep any
             // existing entries.

@@ -225,14 +225,14 @@ namespace Secretariat.Core.Data
 
         private async Task<bool> CheckCache(string tenantId, string id)
         {
-            var key = await DbActionAsync(async c =>
+            var entryExists = await DbActionAsync(async c =>
             {
                 var cacheKey = GetCacheKey(tenantId, id);
                 // Matches the active tenant and this cache's name as well as the key, so entries
                 // of other caches sharing the table are not found.
                 return await c.FindAsync<CacheEntry>(e => e.Key == cacheKey && e.TenantId == this.TenantId && e.CacheName == _name) != null;
             });
-            if (!key) return false;
+            if (!entryExists) return false;
             return File.Exists(GetLocalPath(tenantId, id));
         }
 

@@ -28,7 +28,7 @@ namespace Secretariat.Core.Zenbevia
     /// but should not be stored on the device
     /// Currently (2016 AUG 04 9:24am) expected to be a rectangle measurement mm, mm
     /// </summary>
-    public string ImageMeasurements { get; } // new in feature #23 - Measurements
+    public string ImageMeasurements { get; }
 
     /// <summary>This is the <b>UTC</b> timestamp from the DataTransmittedTimeUtc field in the incoming XML - set to null if not found</summary>
     public DateTime? Timestamp { get; }
