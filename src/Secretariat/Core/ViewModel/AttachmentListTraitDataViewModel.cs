@@ -66,19 +66,16 @@ namespace Secretariat.Core.ViewModel
                 var newTraitData = DataObject.New<BlobTraitData>();
                 // Only the first attachment added to an empty list is flagged as first.
                 newTraitData.IsFirst = !Values.Any();
-                var td = newTraitData;
                 var fileName = Path.GetFileName(path);
                 byte[] record = new AttachmentRecord(fileName, await CreateThumbnailOrNull(path)).Serialize();
 
-                td.Value = record;
-                td = null;
+                newTraitData.Value = record;
 
                 var vm = new AttachmentTraitDataViewModel(Parent, Trait, newTraitData, false, _cache, OnDeleteRequested)
                 {
                     FilePath = path
                 };
                 Values.Add(vm);
-                newTraitData = null;
             }
             catch (Exception ex)
             {

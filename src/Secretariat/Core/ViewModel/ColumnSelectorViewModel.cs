@@ -198,7 +198,7 @@ namespace Secretariat.Core.ViewModel
                     c.FormTrait.Trait = Storage.LookupAsync<Trait>(c.FormTrait.TraitId).Result;
                 }
 
-                AppIcon? icn = null;
+                AppIcon? icon = null;
 
                 string color = null;
 
@@ -206,11 +206,11 @@ namespace Secretariat.Core.ViewModel
                 // If the trait is form data check if the form data trait has an assigned icon 
                 if (c.FormTrait.Trait.DataType == DataType.FormData)
                 {
-                    string fid = ReservedMetaData.GetFormDataTraitFormId(c.FormTrait);
-                    if(!string.IsNullOrWhiteSpace(fid))
+                    string formId = ReservedMetaData.GetFormDataTraitFormId(c.FormTrait);
+                    if(!string.IsNullOrWhiteSpace(formId))
                     {
-                        var form = Storage.LookupAsync<Form>(fid).Result;
-                        icn = ReservedForms.GetIcon(form);
+                        var form = Storage.LookupAsync<Form>(formId).Result;
+                        icon = ReservedForms.GetIcon(form);
                         color = form.Color;
                     }
                 }
@@ -219,8 +219,8 @@ namespace Secretariat.Core.ViewModel
                 // 1. Form Trait Icon (applies to form data only)
                 // 2. Trait/Form Data Reference Icon 
                 // 3. Parent Trait/Form Data Reference Icon 
-                if (icn == null)
-                    icn = ReservedMetaData.GetIcon(c.FormTrait.MetaData) ?? ReservedMetaData.GetIcon(c.FormTrait.Trait.MetaData);
+                if (icon == null)
+                    icon = ReservedMetaData.GetIcon(c.FormTrait.MetaData) ?? ReservedMetaData.GetIcon(c.FormTrait.Trait.MetaData);
 
 
 
@@ -228,12 +228,12 @@ namespace Secretariat.Core.ViewModel
                 var path = c.GetTraitPath();
                 if (path != null)
                 {
-                    if(icn == null)
+                    if(icon == null)
                     {
                         // The parent's icon and colour are used only when neither the form-data
                         // form, the FormTrait nor the Trait supplied an icon. A colour already
                         // taken from the form is replaced here.
-                        icn = path.Last.ParentIcon;
+                        icon = path.Last.ParentIcon;
                         color = path.Last.ParentColor;
                     }
                 }
@@ -244,7 +244,7 @@ namespace Secretariat.Core.ViewModel
                 var header = new FormDataColumnHeader(c.Parent == null ? FormDataColumnHeaderType.Trait : FormDataColumnHeaderType.RelatedTrait, 
                     c.FormTrait.Trait,
                     c.FormTrait.Trait.Abbreviation ?? ReservedFormTrait.GetTraitName(c.FormTrait),
-                    icn,
+                    icon,
                     path
                     );
 

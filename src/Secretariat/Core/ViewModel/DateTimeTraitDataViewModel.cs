@@ -367,8 +367,7 @@ namespace Secretariat.Core.ViewModel
 
         private void SetValue(DateTimeTraitData traitData)
         {
-            var value = traitData.Value;
-            this.SetValue(value);
+            this.SetValue(traitData.Value);
         }
 
         protected internal void SetValue(DateTimeOffset? value)

@@ -251,16 +251,14 @@ namespace Secretariat.Core.ViewModel
             var result = true;
             foreach (var child in children)
             {
-                var childForm = await GetFormTrait(trait, storage, child);
-                if (childForm != null)
+                var childFormTrait = await GetFormTrait(trait, storage, child);
+                if (childFormTrait != null)
                 {
-                    var storageChild = storage;
-                    var childChild = childForm;
                     var traitName = trait.Name;
                     var formName = child.Name;
                     // Sub-forms without this field are never queried for their children.
                     var childChildren = await storage.GetChildForms(child);
-                    var deleteResult = await DeleteFormTrait(storageChild, childChild, 
+                    var deleteResult = await DeleteFormTrait(storage, childFormTrait, 
                         traitName, 
                         formName, 
                         childChildren.ToArray());

@@ -241,9 +241,7 @@ namespace Secretariat.Core.ViewModel
 			Header = (SelectedHorse.FormDataName ?? "Animal") + " History";
 			if (ExamTypes == null)
 			{
-				var items = await LoadCompatibleExamTypes(SelectedHorse);
-
-				ExamTypes = items;
+				ExamTypes = await LoadCompatibleExamTypes(SelectedHorse);
 				if (ExamTypes.Count == 0)
 				{
 					var toast = new ToastNotification(
@@ -529,10 +527,10 @@ namespace Secretariat.Core.ViewModel
 				{
 					if (trait?.DataType == DataType.FormData && SelectedHorse != null)
 					{
-						var tdValue = ReservedMetaData.GetFormDataTraitFormId(trait);
+						var formId = ReservedMetaData.GetFormDataTraitFormId(trait);
 						// Columns that point at the animal's own form lineage are left out, since
 						// every row would repeat the animal.
-						if (storage.IsDescendent(SelectedHorse.Form, tdValue))
+						if (storage.IsDescendent(SelectedHorse.Form, formId))
 						{
 							continue;
 						}

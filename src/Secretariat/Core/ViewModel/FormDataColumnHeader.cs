@@ -241,15 +241,11 @@ namespace Secretariat.Core.ViewModel
 			if(formTrait.Trait == null)
 				formTrait.Trait = await storage.LookupAsync<Trait>(id: formTrait.TraitId);
 			string displayName = formTrait.Trait.Abbreviation ?? formTrait.Trait.Name;
-			FormDataColumnHeader formDataColumnHeader;
-#pragma warning disable CC0068 // Unnecessary variable assignment
-			formDataColumnHeader = new FormDataColumnHeader(type: FormDataColumnHeaderType.Trait, trait: formTrait.Trait, displayName: displayName,
+			return new FormDataColumnHeader(type: FormDataColumnHeaderType.Trait, trait: formTrait.Trait, displayName: displayName,
 															icon: formTrait.MetaData.GetIcon() ??
 																formTrait.Trait.MetaData.GetIcon(),
 															relatedTraitPath: null)
 									{ Weight = await GetWeight(formTrait: formTrait, storage: storage) };
-#pragma warning restore CC0068 // Unnecessary variable assignment
-			return formDataColumnHeader;
 		}
 
 		public static async Task<double> GetWeight(FormTrait formTrait, IDataStorage storage)
@@ -346,7 +342,7 @@ namespace Secretariat.Core.ViewModel
 		/// </summary>
 		public static async Task<FormDataColumnPath> ToColumnPath(string traitPathString, IDataStorage storage)
 		{
-			var pathsIds = new System.Collections.Generic.Queue<string>(collection: FormDataColumnPath.GetTraitIdsFromPathString(columnItem2: traitPathString));
+			var pathsIds = new System.Collections.Generic.Queue<string>(collection: FormDataColumnPath.GetTraitIdsFromPathString(traitPathString: traitPathString));
 			FormDataColumnPath root = null;
 			FormDataColumnPath path = null;
 			do

@@ -105,10 +105,10 @@ namespace Secretariat.Core.ViewModel
             return sb.ToString();
         }
 
-        public static string[] GetTraitIdsFromPathString(string columnItem2)
+        public static string[] GetTraitIdsFromPathString(string traitPathString)
         {
             // Empty segments are dropped, so "a||b" yields two ids, not three.
-            return columnItem2.Split(new[] {TraitPathSeparator},
+            return traitPathString.Split(new[] {TraitPathSeparator},
                 System.StringSplitOptions.RemoveEmptyEntries);
         }
 

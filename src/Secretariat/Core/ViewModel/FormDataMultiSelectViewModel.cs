@@ -114,11 +114,11 @@ namespace Secretariat.Core.ViewModel
             _selected = null;
             RaisePropertyChanged(nameof(SelectedItems));
             RaisePropertyChanged(nameof(HasSelectedItems));
-            var isEditVisible = SelectedMenuItems.First(i => i.Key == MenuItems.Edit);
+            var editItem = SelectedMenuItems.First(i => i.Key == MenuItems.Edit);
             // View and Edit act on a single record, so both are shown only when exactly one item
             // is selected; with no selection the count is zero and they stay visible.
             SelectedMenuItems.First(i => i.Key == MenuItems.View).IsVisible = 
-                isEditVisible.IsVisible = 
+                editItem.IsVisible = 
                     SelectedItems != null && !(SelectedItems.Count > 1);
             var first = SelectedItems?.FirstOrDefault();
             if (first != null)

@@ -241,8 +241,7 @@ namespace Secretariat.Core.ViewModel
                     // the FormData so it does not need to be fetched again.
                     if (FormData.User == null && FormData.UserId != null)
                     {
-                        var formData = FormData;
-                        formData.User = await Storage.LookupAsync<User>(FormData.UserId);
+                        FormData.User = await Storage.LookupAsync<User>(FormData.UserId);
                     }
 
                     if(FormData.User != null)
@@ -293,8 +292,7 @@ namespace Secretariat.Core.ViewModel
 
                 if (trait.Trait == null)
                 {
-                    var entity = trait;
-                    entity.Trait = await Storage.LookupAsync<Trait>(trait.TraitId);
+                    trait.Trait = await Storage.LookupAsync<Trait>(trait.TraitId);
                 }
 
                 var item = data.FirstOrDefault(t => t.TraitId == trait.TraitId);

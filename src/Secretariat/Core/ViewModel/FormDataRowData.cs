@@ -224,9 +224,7 @@ namespace Secretariat.Core.ViewModel
                             //this user should already have been loaded as we applied the filter to it, so it should be cached
                             if (Result.FormData.User == null)
                             {
-                                var ed = Result.FormData;
-                                ed.User = await Result.Storage.LookupAsync<User>(Result.FormData.UserId);
-                                ed = null;
+                                Result.FormData.User = await Result.Storage.LookupAsync<User>(Result.FormData.UserId);
                             }
 
                             //add the username
@@ -252,10 +250,10 @@ namespace Secretariat.Core.ViewModel
                     else
                         Logger.Warn($"Duplicate header: {header.Text}({header.Path?.TraitPath})");
 
-                    var td = data != null ? await TraitDataViewModel.GetDisplayValue(header.Key, data, Result.Storage.App) : string.Empty;
+                    var displayValue = data != null ? await TraitDataViewModel.GetDisplayValue(header.Key, data, Result.Storage.App) : string.Empty;
 
                     //add the datavalue of our TraingData
-                    rowValues.Add(td);
+                    rowValues.Add(displayValue);
                 }
                 catch (Exception ex)
                 {

@@ -543,8 +543,7 @@ namespace Secretariat.Core.ViewModel
             if (FormData.Form == null)
             {
                 // We need to preload the Form to give the graphical ProfileView enough information to render correctly.
-                var formData = FormData;
-                formData.Form = await Storage.LookupAsync<Form>(FormData.FormId);
+                FormData.Form = await Storage.LookupAsync<Form>(FormData.FormId);
                 RaisePropertyChanged(() => Form);
                 RaisePropertyChanged(() => Icon);
                 RaisePropertyChanged(() => Color);

@@ -68,15 +68,15 @@ namespace Secretariat.Core.ViewModel {
 		}
 
 		public void Invalidate() {
-			((IMenuItemViewModel<IMenuItem<FormTrait>>) Parent)?.Invalidate();
+			Parent?.Invalidate();
 		}
 
 		public virtual bool SupportsDataEntry => true;
 
 		public bool LoadDisplayTextOnly { get; set; }
 
-		public IAppServiceContainer Services => ((IMenuItemViewModel<IMenuItem<FormTrait>>) Parent).App.Ioc;
-		public IApplication App => ((IMenuItemViewModel<IMenuItem<FormTrait>>) Parent)?.App;
+		public IAppServiceContainer Services => Parent.App.Ioc;
+		public IApplication App => Parent?.App;
 		/// <summary>
 		/// Display abbreviation order: the trait abbreviation, then the name override from the
 		/// field metadata, then the trait name.
@@ -94,7 +94,7 @@ namespace Secretariat.Core.ViewModel {
 		/// Odd positions among the parent's fields get the alternate background; with no parent
 		/// this is false.
 		/// </summary>
-		public bool AlternateBackground => (Parent?.FormTraits?.IndexOf(((ITraitDataHost)this)) % 2) == 1;
+		public bool AlternateBackground => (Parent?.FormTraits?.IndexOf(this) % 2) == 1;
 
 		public FormTraitViewModel(FormTrait formTrait, FormData formData, IDataStorage storage, ILogger logger, IFormDataHost parent = null) : base(parent, formTrait, ReservedFormTrait.GetTraitName(formTrait)) {
 			Storage = storage;

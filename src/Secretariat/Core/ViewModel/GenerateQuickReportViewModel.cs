@@ -134,7 +134,6 @@ namespace Secretariat.Core.ViewModel
                     // The progress display stays up until the user list has loaded.
                     await Task.Run(() => LoadUsersAsync());
                     progress.Hide();
-                    progress = null;
                 }
                 else
                 {
@@ -146,20 +145,20 @@ namespace Secretariat.Core.ViewModel
                     else
                     {
                         ShowFormDataSelector = true;
-                        var dta = CreateTrait(filterForm);
+                        var filterTrait = CreateTrait(filterForm);
                         // The selector host is created once and reused if the screen loads again;
                         // only its trait data is replaced.
                         if (FormDataSelectorViewModel == null)
                         {
                             FormDataSelectorViewModel = new TraitDataHost
                             (
-                                formTrait: new FormTrait { Trait = dta },
+                                formTrait: new FormTrait { Trait = filterTrait },
                                 formData: new FormData(),
                                 app: App,
                                 loadDisplayValueOnly: true
                             );
                         }
-                        var vm = (FormDataTraitDataViewModel)TraitDataViewModel.Create(FormDataSelectorViewModel, dta);
+                        var vm = (FormDataTraitDataViewModel)TraitDataViewModel.Create(FormDataSelectorViewModel, filterTrait);
                         vm.Search.CanResultsBeSelected = false;
                         FormDataSelectorViewModel.TraitData = vm;
                         vm.CanCreateNew = false;
@@ -289,9 +288,9 @@ namespace Secretariat.Core.ViewModel
                 {
                     // This blocks on the task's Result until the related data for the single
                     // selected record is loaded.
-                    var incs = FormDataMultiSelectViewModel.GetRelatedData(ReportItems[0]).Result;
+                    var relatedData = FormDataMultiSelectViewModel.GetRelatedData(ReportItems[0]).Result;
                     // Related data already in the message is kept when nothing related is found.
-                    if (incs?.Length > 0) Message.RelatedData = incs;
+                    if (relatedData?.Length > 0) Message.RelatedData = relatedData;
                 }
             }
             // With no chosen items, the report covers all data matching the path; one item gives a

@@ -344,19 +344,19 @@ namespace Secretariat.Core.ViewModel
                                                     // The first match was already assigned above, so it
                                                     // is skipped in this loop. Empty column names are
                                                     // never added.
-                                                    var first = false;
-                                                    foreach (var @this in match.matches)
+                                                    var skippedFirst = false;
+                                                    foreach (var columnMatch in match.matches)
                                                     {
-                                                        if (!first)
+                                                        if (!skippedFirst)
                                                         {
-                                                            first = true;
+                                                            skippedFirst = true;
                                                             continue;
                                                         }
 
-                                                        if (string.IsNullOrEmpty(@this.Item2))
+                                                        if (string.IsNullOrEmpty(columnMatch.Item2))
                                                             continue;
 
-                                                        vm.AddMapping(@this.Item2);
+                                                        vm.AddMapping(columnMatch.Item2);
                                                     }
 
                                                     return match.score;
@@ -489,8 +489,7 @@ namespace Secretariat.Core.ViewModel
                 // checks see the loaded trait.
                 if (formTrait.Trait == null)
                 {
-                    var localRef = formTrait;
-                    localRef.Trait = await _dataStorage.LookupAsync<Trait>(formTrait.TraitId);
+                    formTrait.Trait = await _dataStorage.LookupAsync<Trait>(formTrait.TraitId);
                 }
 
                 // One required trait that cannot be imported disqualifies the form itself, and its
@@ -545,8 +544,7 @@ namespace Secretariat.Core.ViewModel
                     {
                         if (formTrait.Trait == null)
                         {
-                            var localRef = formTrait;
-                            localRef.Trait = await _dataStorage.LookupAsync<Trait>(formTrait.TraitId);
+                            formTrait.Trait = await _dataStorage.LookupAsync<Trait>(formTrait.TraitId);
                         }
 
                         var isImportable = CsvImporter.IsImportable(formTrait.Trait);

@@ -200,8 +200,8 @@ namespace Secretariat.Core.ViewModel
 
 				// A user name saved in settings takes precedence over the one from the machine id
 				// provider.
-				var machineId = !string.IsNullOrEmpty(_settings.UserName) ? _settings.UserName : _idProvider.GetUserName();
-                await _authController.LoginAsync(Username, machineId, Password);
+				var userName = !string.IsNullOrEmpty(_settings.UserName) ? _settings.UserName : _idProvider.GetUserName();
+                await _authController.LoginAsync(Username, userName, Password);
                 // Success is recorded before synchronising. If the sync then throws, the screen
                 // still closes as logged in, but SkipLogin is not cleared or saved.
                 success = true;

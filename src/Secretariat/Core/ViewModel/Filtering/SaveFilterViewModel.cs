@@ -153,7 +153,7 @@ namespace Secretariat.Core.ViewModel.Filtering
         /// </summary>
         private async Task ConfirmSave()
         {
-            var proc = ProgressMessage.Show("Saving", true);
+            var progress = ProgressMessage.Show("Saving", true);
             // ugly, but old junk is setup to be async and send messages to devex ui
             await Task.Run(async () =>
             {
@@ -186,7 +186,7 @@ namespace Secretariat.Core.ViewModel.Filtering
 
                 Message.SavedFilterName = FilterName;
             });
-            proc.Hide();
+            progress.Hide();
             Close();
         }
 

@@ -120,13 +120,13 @@ namespace Secretariat.Core.ViewModel.Filtering
                 comparison = this.SelectedComparison?.Comparison;
             }
 
-            var trait = ReservedFormTrait.GetTraitName(Host.FormTrait);
+            var traitName = ReservedFormTrait.GetTraitName(Host.FormTrait);
 
             // Example label: a text field "Name" with Contains and "ab" gives Name contains 'ab';
             // non-text values are shown unquoted, and empty checks show no value.
             if (string.IsNullOrEmpty(displayName))
             {
-                displayName = string.Format("{0} {1} {2}", trait,
+                displayName = string.Format("{0} {1} {2}", traitName,
                     comparison?.ToDisplayName() ?? Comparison.Equal.ToDisplayName(),
                     Host.Trait.DataType != DataType.String
                         ? value
@@ -151,7 +151,7 @@ namespace Secretariat.Core.ViewModel.Filtering
                 MetaData = new Dictionary<string, string>
                 {
                     {
-                        "t-name", trait
+                        "t-name", traitName
                     }
                 }
             };
