@@ -634,9 +634,7 @@ namespace Secretariat.Core.ViewModel
 
         public static string GetFormDataName(IFormDataHost host)
         {
-            var formTraits = host.FormTraits.Select(t => t.TraitData);
-
-            return formTraits.GetFormDataName();
+            return host.FormTraits.Select(t => t.TraitData).GetFormDataName();
         }
 
         public static Dictionary<string, string> BuildSummaryDictionary(
@@ -865,7 +863,7 @@ namespace Secretariat.Core.ViewModel
 
             // This blocks on the storage call. Task.Run moves the call off the caller's thread
             // before waiting on it.
-            var result = Task.Run(() =>
+            return Task.Run(() =>
             {
                 if (Storage.IsDescendent(form,
                     ReservedForms.IxriVan.Exam.Id))
@@ -875,8 +873,6 @@ namespace Secretariat.Core.ViewModel
 
                 return false;
             }).Result;
-
-            return result;
         }
 
         public void OnHidden(object sender, EventArgs e)
@@ -1164,11 +1160,11 @@ namespace Secretariat.Core.ViewModel
                             // The header date uses the record's update or creation date when
                             // editing, and today's date for a new record. For example, "Name: "
                             // followed by the month and day.
-                            var split = IsEdit ? ": " + 
+                            var dateSuffix = IsEdit ? ": " + 
                                 (formData.LocalUpdated?.ToString("M") ??
                                  formData.LocalCreated?.ToString("M"))
                                 : ": " + DateTime.Now.ToString("M");
-                            Header = match.FormDataName + split;
+                            Header = match.FormDataName + dateSuffix;
                         }
                         else
                         {

@@ -33,7 +33,7 @@ namespace Secretariat.Core.ViewModel
             InvalidateHelpText();
             // Every filter value is offered to the picker, All included, in enum declaration
             // order.
-            TypeFilterOptions = ((TraitDataTypeFilters[])Enum.GetValues(typeof(TraitDataTypeFilters))).Cast<TraitDataTypeFilters>().ToList();
+            TypeFilterOptions = ((TraitDataTypeFilters[])Enum.GetValues(typeof(TraitDataTypeFilters))).ToList();
             masterTraitDataTypes = LoadTraitDataTypes();
             TraitDataTypes = new ObservableCollection<TraitDataTypeViewModel>(masterTraitDataTypes);
             // Passing All as the previous filter makes the initial Standard view come from
@@ -361,7 +361,7 @@ namespace Secretariat.Core.ViewModel
         List<TraitDataTypeViewModel> LoadTraitDataTypes()
         {
             var list = new List<TraitDataTypeViewModel>();
-            foreach (var dataType in ((DataType[])Enum.GetValues(typeof(DataType))).Cast<DataType>())
+            foreach (var dataType in (DataType[])Enum.GetValues(typeof(DataType)))
             {
                 IList<TraitDataTypeViewModel> types;
                 switch (dataType)
@@ -622,7 +622,7 @@ namespace Secretariat.Core.ViewModel
         List<TraitDataTypeViewModel> ToTraitDataTypeViewModels<T>(Func<T, TraitDataTypeViewModel> addAction)
         {
             var list = new List<TraitDataTypeViewModel>();
-            foreach (var valueType in ((T[])Enum.GetValues(typeof(T))).Cast<T>())
+            foreach (var valueType in (T[])Enum.GetValues(typeof(T)))
             {
                 if (addAction(valueType) != null)
                 {
@@ -736,7 +736,6 @@ namespace Secretariat.Core.ViewModel
                 var currentMsg = Message;
                 var formTrait = await ConfiguredDataType.Save(Message.Form, Trait, FormTrait, Storage);
                 currentMsg.Result = formTrait;
-                currentMsg = null;
                 // The progress indicator is hidden once the parent form is saved, before the child
                 // forms are processed, so that slower step runs with no progress shown.
                 msg.Hide();
@@ -747,8 +746,8 @@ namespace Secretariat.Core.ViewModel
                     Logger.Info($"Adding '{TraitName}' to all {forms.Count} '{FormName}' forms");
                     foreach (var form in forms)
                     {
-                        var cft = FormTrait.New(Trait, form, false, false, metaData: FormTrait.MetaData);
-                        await TraitDataTypeViewModel.SaveNewFormTrait(form, Trait, cft, Storage);
+                        var childFormTrait = FormTrait.New(Trait, form, false, false, metaData: FormTrait.MetaData);
+                        await TraitDataTypeViewModel.SaveNewFormTrait(form, Trait, childFormTrait, Storage);
                     }
                 }
             });

@@ -318,8 +318,7 @@ namespace Secretariat.Core.ViewModel
                     {
                         if( form_trait.Trait == null )
                         {
-                            var ftrait = form_trait;
-                            ftrait.Trait = await storage.LookupAsync<Trait>(form_trait.TraitId);
+                            form_trait.Trait = await storage.LookupAsync<Trait>(form_trait.TraitId);
                         }
                         var column = await FormDataColumnHeader.FromFormTrait(form_trait,storage);
                         if( filterByColumn != null )

@@ -37,7 +37,7 @@ namespace Secretariat.Core.ViewModel
 				{
 					// Trait is looked up lazily from storage when not already loaded, and cached
 					// on the trait data for later calls.
-					var trait = traitData.Trait = await examData.Storage.LookupAsync<Trait>(traitData.TraitId);
+					traitData.Trait = await examData.Storage.LookupAsync<Trait>(traitData.TraitId);
 				}
 				// Only string traits whose value type is ImageAssetList yield an image; every
 				// other trait is skipped.

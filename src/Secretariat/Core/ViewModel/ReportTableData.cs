@@ -109,9 +109,8 @@ namespace Secretariat.Core.ViewModel
 				var header = kvp.Key;
 				if (!kvp.Value.HasData)
 				{
-					int weight = 0;
 					int i = TableHeader.IndexOf(header);
-					header.Weight = weight;
+					header.Weight = 0;
 					TableHeader[i] = header;
 				}
 			}

@@ -626,8 +626,7 @@ namespace Secretariat.Core.ViewModel
          {
             await FilterOptions.LoadFilterOptions();
          }
-         FormDataQuery query = filter.Query;
-         await FilterOptions.LoadFilter(query);
+         await FilterOptions.LoadFilter(filter.Query);
 
          SortOptionItem sortOption = SortOptions.FirstOrDefault(s => s.Key == filter.Query.SortOption);
          // The sort is changed without searching, since one search runs after the whole filter is
@@ -784,8 +783,8 @@ namespace Secretariat.Core.ViewModel
                         InvalidateJumpTo(alpha,ref jumpOptions);
                         foreach (var v in result.TraitDataDisplayMatches)
                         {
-                            var trait = v.Item2.ToUpper().FirstOrDefault();
-                            InvalidateJumpTo(trait, ref jumpOptions);
+                            var traitInitial = v.Item2.ToUpper().FirstOrDefault();
+                            InvalidateJumpTo(traitInitial, ref jumpOptions);
                         }
                     }
                     InvalidateSearchResultExternalProperties(result);

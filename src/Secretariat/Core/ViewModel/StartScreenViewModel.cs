@@ -289,8 +289,7 @@ namespace Secretariat.Core.ViewModel
             // A -> B -> C, picking an entry on B opens history, because B.Next.Next is null.
             if (CurrentScreen.Next?.Next == null)
             {
-                var super = value.Result;
-                _examHistoryMsg = new ExamHistoryMessage(super);
+                _examHistoryMsg = new ExamHistoryMessage(value.Result);
                 _examHistoryMsg.Hidden += (sender, args) =>
                 {
                     // Undoes the push above when the history closes, restoring the parent
@@ -543,8 +542,8 @@ namespace Secretariat.Core.ViewModel
 
             // Blocks on each lookup through .Result. This runs inside Task.Run from Load, off the
             // UI thread.
-            var formData = workFlow.Select(id => Storage.LookupAsync<Form>(id).Result);
-            var forms = formData as Form[] ?? formData.ToArray();
+            var lookedUpForms = workFlow.Select(id => Storage.LookupAsync<Form>(id).Result);
+            var forms = lookedUpForms as Form[] ?? lookedUpForms.ToArray();
             // Every ID must map to a form. An empty chain or any ID that is not found restarts
             // the chain design.
             if (forms.FirstOrDefault() == null || forms.Any(f => f == null))
@@ -684,8 +683,7 @@ namespace Secretariat.Core.ViewModel
             FormName = CurrentScreen?.Value.Name;
             if (FormName != null)
             {
-                var theName = GetProperFormName(FormName);
-                SubHeader = $"(select {theName})";
+                SubHeader = $"(select {GetProperFormName(FormName)})";
             }
             else
             {

@@ -212,16 +212,16 @@ namespace Secretariat.Core.ViewModel
                         }
                     }
 
-                    List<TraitColumnViewModel> otc;
-                    otc = new List<TraitColumnViewModel>();
+                    List<TraitColumnViewModel> childColumns;
+                    childColumns = new List<TraitColumnViewModel>();
                     // The list is assigned before the await so a second call sees children and
                     // returns instead of fetching twice; the change is raised once filling ends.
-                    _children = otc;
+                    _children = childColumns;
                     var childTraits = await Storage.GetFormTraits(Form);
 
                     if (childTraits != null)
                     {
-                        otc.AddRange(childTraits.Select(CreateAndSetColumn));
+                        childColumns.AddRange(childTraits.Select(CreateAndSetColumn));
                     }
 
                     RaisePropertyChanged(nameof(Children));

@@ -26,7 +26,7 @@ namespace Secretariat.Core.ViewModel
             NumPadCommand = new RelayCommand<NumPadKey>(OnNumPadClick);
 
             if (traitData.IsSkipped == true)
-                DisplayValue = "Ø";
+                DisplayValue = SkipDisplay;
 
             DisabledKeys = new ObservableCollection<NumPadKey>
             {
@@ -96,7 +96,7 @@ namespace Secretariat.Core.ViewModel
         /// A record stored as skipped still counts as skipped while nothing has been typed, so
         /// typing any value clears the skipped state without an explicit change.
         /// </summary>
-        public bool IsSkipped => DisplayValue == "Ø" || ((TraitData.IsSkipped == true) && string.IsNullOrEmpty(DisplayValue));
+        public bool IsSkipped => DisplayValue == SkipDisplay || ((TraitData.IsSkipped == true) && string.IsNullOrEmpty(DisplayValue));
 
         #region Command Handlers
 
@@ -155,7 +155,7 @@ namespace Secretariat.Core.ViewModel
             var traitData = TraitData;
             // Blank or whitespace display text leaves IsSkipped as stored, so clearing the field
             // does not unskip a skipped record.
-            if (DisplayValue == "Ø")
+            if (DisplayValue == SkipDisplay)
                 traitData.IsSkipped = true;
             else if (!string.IsNullOrWhiteSpace(DisplayValue))
                 traitData.IsSkipped = false;
@@ -271,7 +271,7 @@ namespace Secretariat.Core.ViewModel
             where T1 : TraitData<T1>
         {
             // The list always starts with the given record, so the result is never empty.
-            var intList = new List<T1> { traitData };
+            var chain = new List<T1> { traitData };
             if (traitData.IsFirst == false)
                 Logger.Warn("Linked trait data is not being searched from the 'IsFirst' trait data");
 
@@ -284,31 +284,30 @@ namespace Secretariat.Core.ViewModel
                 {
                     // Loaded links are cached on the records themselves, so later walks skip the
                     // lookup.
-                    T1 t = traitData;
-                    t.LinkedData = await Storage.LookupAsync<T1>(t.LinkedDataId);
+                    traitData.LinkedData = await Storage.LookupAsync<T1>(traitData.LinkedDataId);
                 }
 
                 if (traitData.LinkedData == null)
                 {
-                    Logger.Debug($"Found {intList.Count} linked {traitData.GetType().Name}");
+                    Logger.Debug($"Found {chain.Count} linked {traitData.GetType().Name}");
                     if (traitData.LinkedDataId != null)
                         Logger.Warn(
                             $"{traitData.GetType().Name}{traitData.Id} stated it linked to {traitData.LinkedDataId} but data could not be found");
                     break;
                 }
 
-                if (intList.Contains(traitData.LinkedData))
+                if (chain.Contains(traitData.LinkedData))
                 {
                     Logger.Error(
-                        $"Linked trait data ({intList.Count}) already included {traitData.LinkedData}({traitData.LinkedDataId}). Possible circular reference");
+                        $"Linked trait data ({chain.Count}) already included {traitData.LinkedData}({traitData.LinkedDataId}). Possible circular reference");
                     break;
                 }
 
-                intList.Add(traitData.LinkedData);
+                chain.Add(traitData.LinkedData);
                 traitData = traitData.LinkedData;
             }
 
-            return intList;
+            return chain;
         }
     }
 }

@@ -501,8 +501,7 @@ namespace Secretariat.Core.ViewModel
             {
                 Id = data.FormDataId
             };
-            var host = new TraitDataHost(ft, fd, app, loadDisplayTextOnly);
-            return host;
+            return new TraitDataHost(ft, fd, app, loadDisplayTextOnly);
         }
 
         /// <summary>

@@ -437,7 +437,7 @@ namespace Secretariat.Core.ViewModel
 				return;
 			}
 
-			// Wireup on form load #2575
+			// Wireup on form load
 			Logger.Debug($"Subscribing to ultra sound image events");
 			// Removing before adding keeps a handler from being attached twice when the form loads
 			// again.
@@ -452,14 +452,14 @@ namespace Secretariat.Core.ViewModel
 			// WiFi is started only when neither WiFi nor the web service is running.
 			if (!_zenbevia.IsWifiStarted && !_zenbevia.IsStarted)
 			{
-				// Start wifi on form trait load #2594
+				// Start wifi on form trait load
 				Logger.Info($"Starting WiFi because zenbevia form trait is loading");
 				_zenbevia.StartWifi();
 			}
 
 			if (!_zenbevia.IsStarted)
 			{
-				// Start web service on form trait load #2575
+				// Start web service on form trait load
 				Logger.Info($"Starting Zenbevia image server");
 				try
 				{
