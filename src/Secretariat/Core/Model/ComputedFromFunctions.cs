@@ -23,7 +23,7 @@ namespace Secretariat.Core.Model
 
             switch (computeFromFunctionId)
             {
-                case 1:
+                case ComputedFromFunctionIds.GestationLengthFunctionId:
                     // Function 1 assumes the trait is a date range; any other trait type throws an
                     // InvalidCastException here.
                     return await ComputeGestationLength((DateRangeTraitDataViewModel) vm);
@@ -116,8 +116,7 @@ namespace Secretariat.Core.Model
                 {
                     if (sender is FormDataTraitDataViewModel traitData && traitData.SelectedFormData?.FormData != null)
                     {
-                        var value = await ComputeGestationLength(vm, traitData.SelectedFormData.FormData);
-                        if (value)
+                        if (await ComputeGestationLength(vm, traitData.SelectedFormData.FormData))
                             animalTrait.TraitData.PropertyChanged -= WaitForSelection;
                     }
                 }
@@ -138,15 +137,15 @@ namespace Secretariat.Core.Model
                 !(existingExam.LocalCreated < DateTime.Now.AddMonths(-11))))
             {
                 var traitData = await existingExam.GetTraitData();
-                var pure = traitData.FirstOrDefault(x => x.TraitId == pregnantTraidId);
+                var pregnancyData = traitData.FirstOrDefault(x => x.TraitId == pregnantTraidId);
 
-                if (pure is BoolTraitData boolTrait && boolTrait.Value == true)
+                if (pregnancyData is BoolTraitData boolTrait && boolTrait.Value == true)
                 {
                     var examDate = traitData.FirstOrDefault(x => ReservedTraits.IxriVan.ExamDate.Id.Equals(x.TraitId));
                     // With no exam date trait, the record's creation time is used, falling back to
                     // the creation time of the ovulation trait itself.
                     if (examDate == null)
-                        return existingExam.LocalCreated?.ToLocalTime() ?? pure.LocalCreated?.ToLocalTime();
+                        return existingExam.LocalCreated?.ToLocalTime() ?? pregnancyData.LocalCreated?.ToLocalTime();
 
 
                     // An exam date trait that exists but holds no value does not end the search;

@@ -163,13 +163,13 @@ namespace Secretariat.Core.Model
             // before the pull.
             _cache.Invalidate(typeof(T));
 
-            IMobileServiceSyncTable<T> _table = Client.GetSyncTable<T>();
+            IMobileServiceSyncTable<T> table = Client.GetSyncTable<T>();
 
             try
             {
                 // The query id "inc_" plus the type name makes the pull incremental; renaming a
                 // type resets its pull state.
-                await _table.PullAsync($"inc_{typeof(T).Name}", _table.CreateQuery());
+                await table.PullAsync($"inc_{typeof(T).Name}", table.CreateQuery());
             }
             catch (Exception ex)
             {

@@ -52,26 +52,25 @@ namespace Secretariat.Core.Model
         public async Task<ICollection<TraitData>> GetTraitDatasForForm(FormData formData)
         {
             await EnsureInit();
-            List<TraitData> tds = new List<TraitData>();
+            List<TraitData> traitDataList = new List<TraitData>();
             // Trait values are spread over one table per data type, so every table is queried and
             // each row is converted to that table's type.
             foreach (var table in DataStorageExtensions.GetTraitDataTableTypes())
-                tds.AddRange((await _sqlitestore.ExecuteQueryAsync(table.Name, BuildTraitDataQuery(formData, table)))
-                             .Select(s => (TraitData)((JObject)s).ToObject(table)));
+                traitDataList.AddRange((await _sqlitestore.ExecuteQueryAsync(table.Name, BuildTraitDataQuery(formData, table)))
+                             .Select(s => (TraitData)s.ToObject(table)));
 
-            return tds;
+            return traitDataList;
         }
 
         public async Task<TraitData> GetTraitDatasForForm(Trait trait, FormData formData)
         {
             await EnsureInit();
-            List<TraitData> tds = new List<TraitData>();
+            List<TraitData> traitDataList = new List<TraitData>();
             var table = ReservedTraitData.GetTableType(trait.DataType);
-            tds.AddRange((await _sqlitestore.ExecuteQueryAsync(table.Name, BuildTraitDataQuery(trait, formData, table)))
-                         .Select(s => (TraitData)((JObject)s).ToObject(table)));
+            traitDataList.AddRange((await _sqlitestore.ExecuteQueryAsync(table.Name, BuildTraitDataQuery(trait, formData, table)))
+                         .Select(s => (TraitData)s.ToObject(table)));
             // Only the first matching row is returned; null when none exist.
-            var td = tds.FirstOrDefault();
-            return td;
+            return traitDataList.FirstOrDefault();
         }
         public async Task<T> GetReserved<T>(string reservedName)
             where T : DataObject

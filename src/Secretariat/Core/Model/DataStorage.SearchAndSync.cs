@@ -459,8 +459,8 @@ namespace Secretariat.Core.Model
 
             var table = GetTable<T>();
             // Loads every row just to count them, so the cost grows with the size of the table.
-            var l = await table.CreateQuery().ToListAsync();
-            return l.LongCount();
+            var rows = await table.CreateQuery().ToListAsync();
+            return rows.LongCount();
         }
 
 #if MOBILE
@@ -478,9 +478,7 @@ namespace Secretariat.Core.Model
 
         public async Task<List<FormTrait>> GetSummaryFormTraits(string formId)
         {
-            var summaryTraits = (await GetFormTraits(formId)).Where(t => t.IsSummaryItem).ToList();
-
-            return summaryTraits;
+            return (await GetFormTraits(formId)).Where(t => t.IsSummaryItem).ToList();
         }
 
         public Task<IEnumerable<T>> FetchAllAsync<T>()
@@ -646,13 +644,13 @@ namespace Secretariat.Core.Model
         {           
             await EnsureInit();
 
-            var formTrait =
+            var formTraits =
                 await GetTable<FormTrait>()
                     .CreateQuery()
                     .Where(f => f.TraitId == trait.Id && f.FormId == form.Id)
                     .ToEnumerableAsync();
 
-            return formTrait.FirstOrDefault();
+            return formTraits.FirstOrDefault();
         }
 
         async Task<IList<Form>> IDataStorage.GetRelatedForms(Form form)

@@ -141,11 +141,10 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task<IEnumerable<Trait>> GetFormDataTraits()
         {
-            var traits = (await GetTable<Trait>()
+            return await GetTable<Trait>()
                 .CreateQuery()
                 .Where(t => t.DataType == DataType.FormData)
-                .ToEnumerableAsync());
-            return traits;
+                .ToEnumerableAsync();
         }
 
         /// <summary>
@@ -227,11 +226,10 @@ namespace Secretariat.Core.Model
 
         public async Task<IEnumerable<FormTrait>> GetFormTraits(string formId, Form form, bool includeTraits = false)
         {
-            var formTraits = await GetTable<FormTrait>()
+            return await GetTable<FormTrait>()
                 .CreateQuery()
                 .Where(f => f.FormId == formId)
                 .ToEnumerableAsync();
-            return formTraits;
         }
 
 #if MULTI_DATABASE
@@ -383,9 +381,9 @@ namespace Secretariat.Core.Model
         public async Task<TraitData> GetTraitData(Trait trait, FormData formData)
         {
             var query = BuildTraitDataQuery(trait, formData, trait.DataType.GetTableType());
-            var tableIdx = await GetTable(trait.DataType.GetTableType()).ReadAsync(query);
+            var rows = await GetTable(trait.DataType.GetTableType()).ReadAsync(query);
             // If we can't find data, don't create it yet, as it will be created when user fills out a trait
-            var token = (JObject) tableIdx.FirstOrDefault();
+            var token = (JObject) rows.FirstOrDefault();
             if (token == null) return null;
             return (TraitData)token.ToObject(trait.DataType.GetTableType());
         }
@@ -492,14 +490,13 @@ namespace Secretariat.Core.Model
 
         public async Task<IEnumerable<Trait>> GetTraits(string formId)
         {
-            var traits = await GetTable<FormTrait>()
+            var formTraits = await GetTable<FormTrait>()
                 .CreateQuery()
                 .Where(f => f.FormId == formId)
                 .ToEnumerableAsync();
-            var task = traits.Select(t => GetTable<Trait>().LookupAsync(t.TraitId));
+            var lookupTasks = formTraits.Select(t => GetTable<Trait>().LookupAsync(t.TraitId));
 
-            var resultArray = await Task.WhenAll(task);
-            return resultArray;
+            return await Task.WhenAll(lookupTasks);
         }
 
         /// <summary>
@@ -574,26 +571,26 @@ namespace Secretariat.Core.Model
         {
             // Blocks on the async read; settings are matched by primary key alone, with no user or
             // tenant check.
-            var r = GetSettingsAsync(setting, null).Result?.ToArray();
-            if (r == null || r.Length == 0)
+            var settings = GetSettingsAsync(setting, null).Result?.ToArray();
+            if (settings == null || settings.Length == 0)
                 return null;
-            if( r.Length > 1)
+            if( settings.Length > 1)
             {
-                this.Logger.Error($"Multiple '{setting}' settings found ({r.Length}). Using first.");
+                this.Logger.Error($"Multiple '{setting}' settings found ({settings.Length}). Using first.");
             }
-            return r[0].StringValue;
+            return settings[0].StringValue;
         }
 
         public T Get<T>(string setting)
         {
-            var r = this.GetSettingsAsync<T>(setting).Result?.ToArray();
-            if (r == null || r.Length == 0)
+            var settings = this.GetSettingsAsync<T>(setting).Result?.ToArray();
+            if (settings == null || settings.Length == 0)
                 return default(T);
-            if( r.Length > 1)
+            if( settings.Length > 1)
             {
-                this.Logger.Error($"Multiple settings ({r.Length}) found matching {setting}. Using first.");
+                this.Logger.Error($"Multiple settings ({settings.Length}) found matching {setting}. Using first.");
             }
-            return r[0].Value;
+            return settings[0].Value;
         }
 
         public async Task SaveSettingAsync<T>(string primaryKey, string secondaryKey, T value)
@@ -641,8 +638,8 @@ namespace Secretariat.Core.Model
         public async Task<TenantSetting<T>> GetSettingAsync<T>(string primaryKey, string secondaryKey)
         {
             // Search for the setting with the same primarey key, belonging to same user (across any device they've logged into)
-            var evaltable = GetTable<TenantSetting<T>>();
-            var result = await evaltable
+            var settingsTable = GetTable<TenantSetting<T>>();
+            var result = await settingsTable
                 .CreateQuery()
                 .Where(t => t.PrimaryKey == primaryKey
                             && (t.SecondaryKey == secondaryKey || t.UserId == _authController.ActiveUser.Id))
@@ -662,16 +659,15 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task<IEnumerable<TenantSetting<T>>> GetSettingsAsync<T>(string primaryKey, string secondaryKey)
         {
-            var evaltable = GetTable<TenantSetting<T>>();
-            var query = evaltable
+            var settingsTable = GetTable<TenantSetting<T>>();
+            var query = settingsTable
                 .CreateQuery()
                 .Where(t => t.PrimaryKey == primaryKey); // might be too much without tying to user/device too :/
             // A null secondary key means no secondary-key filter, so rows with any secondary key
             // match.
             if (secondaryKey != null)
                 query = query.Where(t => t.SecondaryKey == secondaryKey);
-            var result = await query.ToListAsync();
-            return result;
+            return await query.ToListAsync();
         }
 
         /// <summary>
@@ -681,14 +677,13 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task<IEnumerable<TenantSetting>> GetSettingsAsync(string primaryKey, string secondaryKey)
         {
-            var evaltable = GetTable<TenantSetting>();
-            var query = evaltable
+            var settingsTable = GetTable<TenantSetting>();
+            var query = settingsTable
                 .CreateQuery()
                 .Where(t => t.PrimaryKey == primaryKey); // might be too much without tying to user/device too :/
             if (secondaryKey != null)
                 query = query.Where(t => t.SecondaryKey == secondaryKey);
-            var result = await query.ToListAsync();
-            return result;
+            return await query.ToListAsync();
         }
         /// <summary>
         /// Query the provided table for data with the provided formtrait / Form context
@@ -747,12 +742,11 @@ namespace Secretariat.Core.Model
         /// <returns></returns>
         public async Task<IEnumerable<Form>> GetRootForms()
         {
-            var result = await GetTable<Form>()
+            return await GetTable<Form>()
                 .CreateQuery()
                 .Where(t => t.ParentId == null)
                 .OrderBy(t => t.SortOrder)
                 .ToListAsync();
-            return result;
         }
 
         /// <summary>
@@ -962,9 +956,9 @@ namespace Secretariat.Core.Model
 
             if (formData.Form == null)
             {
-                var parentTask = LookupAsync<Form>(formData.FormId);
+                var formTask = LookupAsync<Form>(formData.FormId);
                 // Blocks on the lookup and stores the loaded form back on the FormData.
-                formData.Form = parentTask.Result;
+                formData.Form = formTask.Result;
             }
 
             return IsDescendent(formData.Form, formId);
@@ -1002,9 +996,7 @@ namespace Secretariat.Core.Model
         /// <inheritdoc />
         public Task<IEnumerable<FormData>> FindMatchingFormData(string formDataHash)
         {
-            var query = GetTable<FormData>().Where(f => f.Hash == formDataHash).ToEnumerableAsync();
-
-            return query;
+            return GetTable<FormData>().Where(f => f.Hash == formDataHash).ToEnumerableAsync();
         }
 
         public string TenantId => _authController.ActiveTenant?.Id;
@@ -1016,17 +1008,13 @@ namespace Secretariat.Core.Model
             // The cache is updated before the table write, so it holds the object even if the
             // write fails.
             _cache.Add(dataObject);
-            var t = GetTable<T>();
-            var result = t.UpdateAsync(dataObject);
-            return result;
+            return GetTable<T>().UpdateAsync(dataObject);
         }
 
         public Task InsertAsync<T>(T dataObject) where T : DataObject
         {
             _cache.Add(dataObject);
-            var t = GetTable<T>();
-            var result = t.InsertAsync(dataObject);
-            return result;
+            return GetTable<T>().InsertAsync(dataObject);
         }
 
         #region Private Methods
@@ -1209,8 +1197,7 @@ from {baseTable}";
 #endif
             }
             // If specific user id is set, filter with where clause.
-            var userFilters = queryData.Users;
-            whereStr = AppendUserFilters(userFilters, whereStr);
+            whereStr = AppendUserFilters(queryData.Users, whereStr);
 
             // Append start and end in the where clause if they are set
             if (queryData.StartDate.HasValue || queryData.EndDate.HasValue)
@@ -1238,8 +1225,7 @@ from {baseTable}";
             query += $"{filterStr} (";
             for (int i = 0; i < userFilters.Length; i++)
             {
-                var u = userFilters[i];
-                query += $"{nameof(FormData)}.{nameof(FormData.UserId)} == '{EscapeSql(u.Id)}'";
+                query += $"{nameof(FormData)}.{nameof(FormData.UserId)} == '{EscapeSql(userFilters[i].Id)}'";
 
                 // The separator goes after every entry except the last, so the group never ends in
                 // a dangling "or".

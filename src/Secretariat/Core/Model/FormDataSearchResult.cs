@@ -111,12 +111,12 @@ namespace Secretariat.Core.Model
         /// Only string fields with a known value type are screened here; image, asset list and file
         /// values are never matches, and any value type not listed throws.
         /// </summary>
-        private bool IsSearchStringMatch((Trait, FormTrait, ICollection<TraitData>, Boolean isMatch, string displayValue) i)
+        private bool IsSearchStringMatch((Trait, FormTrait, ICollection<TraitData>, Boolean isMatch, string displayValue) entry)
         {
             // do not include strings that are images, files, etc.
-            if (i.Item1?.DataType == DataType.String && i.Item1.ValueType.HasValue)
+            if (entry.Item1?.DataType == DataType.String && entry.Item1.ValueType.HasValue)
             {
-                switch ((StringValueTypes) i.Item1.ValueType.Value)
+                switch ((StringValueTypes) entry.Item1.ValueType.Value)
                 {
                     case StringValueTypes.Default:
                     case StringValueTypes.List:
@@ -143,7 +143,7 @@ namespace Secretariat.Core.Model
             {
                 // FormDataName is dereferenced without a null check, so a result whose record has
                 // no name throws here once it gets this far.
-                if (i.Item1 != null && i.Item4 && i.Item5 != null && !FormDataName.Contains(i.Item5) && i.Item5.ToLower().Contains(s.ToLower().Trim()))
+                if (entry.Item1 != null && entry.Item4 && entry.Item5 != null && !FormDataName.Contains(entry.Item5) && entry.Item5.ToLower().Contains(s.ToLower().Trim()))
                 {
                     return true;
                 }
@@ -286,14 +286,14 @@ namespace Secretariat.Core.Model
         public async Task<string> GetDisplayValue(string traitName)
         {
             await FetchTraitDataMap();
-            foreach (var map in _traitMap)
+            foreach (var entry in _traitMap)
             {
-                var item = map.Value;
+                var item = entry.Value;
                 if (item.Item1 == null)
                 {
                     // This lookup fills only the local copy of the tuple; the map entry keeps its
                     // null trait unless GetDisplayValue writes it back.
-                    item.Item1 = await Storage.LookupAsync<Trait>(map.Key);
+                    item.Item1 = await Storage.LookupAsync<Trait>(entry.Key);
                 }
                 if (item.Item1?.Name == traitName)
                 {
@@ -321,18 +321,18 @@ namespace Secretariat.Core.Model
             // demand.
             if (traitData == null) return result;
 
-            foreach (var trait in traitData)
+            foreach (var traitDataItem in traitData)
             {
                 // Trait data for another record is logged and dropped so one result never mixes
                 // values from two records.
-                if (trait.FormDataId == formData.Id)
+                if (traitDataItem.FormDataId == formData.Id)
                 {
-                    result.AddMatch(trait);
+                    result.AddMatch(traitDataItem);
                 }
                 else
                 {
                     storage.Logger.Warn(
-                        $"Trait data formID {trait.FormDataId} does not match form data '{formData.Name}': {formData.Id}");
+                        $"Trait data formID {traitDataItem.FormDataId} does not match form data '{formData.Name}': {formData.Id}");
                 }
             }
 
@@ -428,9 +428,9 @@ namespace Secretariat.Core.Model
             var result = new FormDataSearchResult();
             var parseStates = new List<ParseState>();
             Type currentDataType = null;
-            foreach (var jxt in item)
+            foreach (var column in item)
             {
-                var (parseState, cleanProperty, dataType) = CleanColumnName(jxt.Key);
+                var (parseState, cleanProperty, dataType) = CleanColumnName(column.Key);
                 var isSameParseStateDifferentType = state == parseState && dataType != currentDataType;
                 // The first type seen is kept so an untyped key at the start does not clear it.
                 currentDataType = currentDataType ?? dataType;
@@ -448,9 +448,9 @@ namespace Secretariat.Core.Model
                 }
 
                 // JSON nulls are skipped so they do not override defaults during deserialization.
-                if (jxt.Value != null && jxt.Value.Type != JTokenType.Null)
+                if (column.Value != null && column.Value.Type != JTokenType.Null)
                 {
-                    jsonProperty.Add(cleanProperty, jxt.Value);
+                    jsonProperty.Add(cleanProperty, column.Value);
                 }
 
                 if (dataType != null)
@@ -711,16 +711,16 @@ namespace Secretariat.Core.Model
             {
                 if (_traitMap.ContainsKey(pair.Key))
                 {
-                    var traitData = _traitMap[pair.Key];
-                    var rowDataTraitData = traitData.Item3.ToList();
+                    var existingEntry = _traitMap[pair.Key];
+                    var rowDataTraitData = existingEntry.Item3.ToList();
                     rowDataTraitData.AddRange(pair.Value.Item3);
                     // Distinct drops the same instance taken from both sides; separate instances
                     // with equal data stay.
                     rowDataTraitData = rowDataTraitData.Distinct().ToList();
                     // The merged entry always counts as a match and its display value is cleared
                     // so it is recomputed from the combined data.
-                    var combinedValue = (pair.Value.Item1 ?? traitData.Item1, 
-                        pair.Value.Item2 ?? traitData.Item2, 
+                    var combinedValue = (pair.Value.Item1 ?? existingEntry.Item1, 
+                        pair.Value.Item2 ?? existingEntry.Item2, 
                         (ICollection<TraitData>)rowDataTraitData, 
                         true, (string)null);
                     _traitMap[pair.Key] = combinedValue;

@@ -76,7 +76,7 @@ namespace Secretariat.Core.Model
             int count = 0;
             (Trait, TraitData, TraitDataViewModel) first = default;
             DateTimeTraitDataViewModel dateFirst = null;
-            bool hasRequired = false;
+            bool hasSummaryValue = false;
 
             foreach ((Trait, TraitData, TraitDataViewModel) pair in traitPairs)
             {
@@ -85,7 +85,7 @@ namespace Secretariat.Core.Model
                 if (pair.Item3?.FormTrait?.IsSummaryItem == true
                     && pair.Item3.DisplayValue != null)
                 {
-                    hasRequired = true;
+                    hasSummaryValue = true;
                 }
 
                 // The last matching form-data answer is kept in first; it is used only when
@@ -121,7 +121,7 @@ namespace Secretariat.Core.Model
             // date from the first date answer, then the creation time, then now.
             if (count == 1 && formName != null)
             {
-                if (first.Item3?.DisplayValue != null && !hasRequired)
+                if (first.Item3?.DisplayValue != null && !hasSummaryValue)
                 {
                     DateTimeOffset date = dateFirst?.Value ?? first.Item2.LocalCreated ?? DateTimeOffset.Now;
                     return
@@ -133,13 +133,13 @@ namespace Secretariat.Core.Model
 
             if (string.IsNullOrWhiteSpace(name))
             {
-                int limit = 0;
+                int partCount = 0;
 
                 // Joins summary values, or required ones when no summary value exists, with " - ".
                 foreach ((Trait, TraitData, TraitDataViewModel) pair in traitPairs)
                 {
                     if (pair.Item3?.DisplayValue is not null 
-                        && (pair.Item3?.FormTrait?.IsSummaryItem == true || (!hasRequired && pair.Item3?.FormTrait?.Required == true)))
+                        && (pair.Item3?.FormTrait?.IsSummaryItem == true || (!hasSummaryValue && pair.Item3?.FormTrait?.Required == true)))
                     {
                         TraitDataViewModel dvm = pair.Item3;
                         // A date answer met before any text is held back and appended at the end
@@ -157,11 +157,11 @@ namespace Secretariat.Core.Model
 
                         name += dvm.DisplayValue;
 
-                        ++limit;
+                        ++partCount;
 
                         // Stops after at least two parts once the name passes 12 characters,
                         // keeping it short.
-                        if (limit >= 2 && name.Length > 12)
+                        if (partCount >= 2 && name.Length > 12)
                         {
                             break;
                         }
@@ -183,7 +183,7 @@ namespace Secretariat.Core.Model
                 if (useDate && length < 20 && length > 0)
                 {
 
-                    if (limit <= 1)
+                    if (partCount <= 1)
                     {
                         if (count == 1)
                         {

@@ -13,9 +13,9 @@ namespace Secretariat.Core.Model
         /// The content is parsed a second time here, so an object token is read twice: once into a
         /// JObject and once from its text.
         /// </summary>
-        protected override MetaData Create(Type objectType, string jObject)
+        protected override MetaData Create(Type objectType, string serialized)
         {
-            return JsonConvert.DeserializeObject<MetaData>(jObject);
+            return JsonConvert.DeserializeObject<MetaData>(serialized);
         }
     }
 }

@@ -29,9 +29,9 @@ namespace Secretariat.Core.Model
         {
             // Sets the navigation property as well, so later fetches and comparisons need no
             // storage lookup for the form.
-            var sect = ToFormTrait(trait, form.Id, sortOrder, isSummaryItem, isRequired, groupNumber, meta);
-            sect.Form = form;
-            return sect;
+            var formTrait = ToFormTrait(trait, form.Id, sortOrder, isSummaryItem, isRequired, groupNumber, meta);
+            formTrait.Form = form;
+            return formTrait;
         }
 
 
@@ -210,11 +210,11 @@ namespace Secretariat.Core.Model
             formTraitData.Sort((t1, t2) => CompareTo(t1.Item1, t2.Item1, storage));
 
             // get list of trait data that is only a part of the identity
-            var tTypes = formTraitData.Where(p => p.Item2 != null && (p.Item1.IsSummaryItem || p.Item1.Required)).ToList();
+            var identityTraitData = formTraitData.Where(p => p.Item2 != null && (p.Item1.IsSummaryItem || p.Item1.Required)).ToList();
             // if there are no identity tags, or the only identity tags are form data, then the datetime should function as the identity.
             // Form Data is not created yet and the identity of data is in nested datatypes instead.
             // Lets make sure the datetime is a part of the summary.
-            if (!tTypes.Any() || tTypes.All(c => c.Item1.Trait?.DataType == DataType.FormData))
+            if (!identityTraitData.Any() || identityTraitData.All(c => c.Item1.Trait?.DataType == DataType.FormData))
             {
                 // Only whole seconds are hashed, so two records made in the same second with no
                 // identity fields get the same hash.
@@ -226,7 +226,7 @@ namespace Secretariat.Core.Model
             {
                 // The filter is repeated from above; values with a null Hash add no bytes, so
                 // order and the form name still count.
-                return Convert.ToBase64String(FnvHash.Compute128(tTypes.Where(p => p.Item2 != null && (p.Item1.IsSummaryItem || p.Item1.Required)).SelectMany(p => p.Item2.Hash() ?? new byte[] { }).ToList()
+                return Convert.ToBase64String(FnvHash.Compute128(identityTraitData.Where(p => p.Item2 != null && (p.Item1.IsSummaryItem || p.Item1.Required)).SelectMany(p => p.Item2.Hash() ?? new byte[] { }).ToList()
                                          .Concat(HashString(formName)).ToList()));
             }
         }

@@ -432,13 +432,13 @@ namespace Secretariat.Core.Model
                     Description = "Gestation length in days from last ovulation date",
                     Abbreviation = "Gl",
                     DataType = DataType.DateTime,
-                    ValueType = 3,
+                    ValueType = (int)DateValueTypes.DateRange,
                     MetaData = ReservedMetaData.AddComputedFromFunctionId(ReservedMetaData.AddInputScope(ReservedMetaData.AddDateMetaData(new MetaData(), new DateTraitMetaData
                     {
                         AllowFutureDate = false,
                         MinDate = new DateTimeOffset(DateTime.Now.Year - 1, 1, 1, 0, 0, 0, TimeSpan.Zero),
                         MaxDate = DateTimeOffset.MaxValue
-                    }), InputScope.Date), 1)
+                    }), InputScope.Date), ComputedFromFunctionIds.GestationLengthFunctionId)
                 }.InitReserved(this, "GestationLength", Forms.PregnancyExam, 1, false, false, null, null);
 
                 // ValueType 7 on a string trait selects the StringValueTypes member at that value,
@@ -447,7 +447,7 @@ namespace Secretariat.Core.Model
                 {
                     Name = "Notes",
                     DataType = DataType.String,
-                    ValueType = 7
+                    ValueType = (int)StringValueTypes.MultilineText
                 }.InitReserved(this, "Notes", 99, false, false, null, Forms.ExamForms);
 
                 // The custom numeric keys below let the numeric keyboard enter the MSF alias as -1
@@ -458,7 +458,7 @@ namespace Secretariat.Core.Model
                     Abbreviation = "Lo",
                     Description = "Left Ovary Measurements (mm)",
                     DataType = DataType.Number,
-                    ValueType = 1,
+                    ValueType = (int)NumberValueTypes.List,
                     MetaData = ReservedMetaData.AddCustomNumericKeys(ReservedMetaData.AddNumericMetaData(new MetaData(), TwoDigitMetaData), OvaryMeasurementCustomKeys)
                 }.InitReserved(this, "LeftOvaryMeasurement", Forms.ReproExam, 1, false, false, null, null);
 
@@ -467,7 +467,7 @@ namespace Secretariat.Core.Model
                     Name = "R Ovary",
                     Abbreviation = "Ro",
                     Description = "Right Ovary Measurements (mm)",
-                    ValueType = 1,
+                    ValueType = (int)NumberValueTypes.List,
                     DataType = DataType.Number,
                     MetaData = ReservedMetaData.AddCustomNumericKeys(ReservedMetaData.AddNumericMetaData(new MetaData(), TwoDigitMetaData), OvaryMeasurementCustomKeys)
                 }.InitReserved(this, "RightOvaryMeasurement", Forms.ReproExam, 2, false, false, null, null);
@@ -516,7 +516,7 @@ namespace Secretariat.Core.Model
                     Description = "Presence of hyperechoic images (0-4)",
                     Abbreviation = "Fl",
                     DataType = DataType.Number,
-                    ValueType = 2,
+                    ValueType = (int)NumberValueTypes.Rating,
                     MetaData = ReservedMetaData.AddNumericMetaData(new MetaData(), FourValueRating)
                 }.InitReserved(this, "Fluid", Forms.ReproExam, 7, false, false, null, null);
 
@@ -526,7 +526,7 @@ namespace Secretariat.Core.Model
                     Abbreviation = "Ed",
                     Description = "Visual uterine folds (0-4)",
                     DataType = DataType.Number,
-                    ValueType = 2,
+                    ValueType = (int)NumberValueTypes.Rating,
                     MetaData = ReservedMetaData.AddNumericMetaData(new MetaData(), FourValueRating)
                 }.InitReserved(this, "Edema", Forms.ReproExam, 6, false, false, null, null);
 
@@ -536,7 +536,7 @@ namespace Secretariat.Core.Model
                     Abbreviation = "Cx",
                     Description = "Softness rating of the cervix (0-4)",
                     DataType = DataType.Number,
-                    ValueType = 2,
+                    ValueType = (int)NumberValueTypes.Rating,
                     MetaData = ReservedMetaData.AddNumericMetaData(new MetaData(), FourValueRating)
                 }.InitReserved(this, "Cervix", Forms.ReproExam, 5, false, false, null, null);
 
@@ -548,7 +548,7 @@ namespace Secretariat.Core.Model
                     Abbreviation = "Rct",
                     Description = "Right uterine cyst measurements",
                     DataType = DataType.Number,
-                    ValueType = 1,
+                    ValueType = (int)NumberValueTypes.List,
                     MetaData = ReservedMetaData.AddNumericMetaData(new MetaData(), TwoDigitMetaData)
                 }.InitReserved(this, "RightCyst", Forms.ReproExam, 4, false, false, null, null);
 
@@ -558,7 +558,7 @@ namespace Secretariat.Core.Model
                     Abbreviation = "Lct",
                     Description = "Left uterine cyst measurements",
                     DataType = DataType.Number,
-                    ValueType = 1,
+                    ValueType = (int)NumberValueTypes.List,
                     MetaData = ReservedMetaData.AddNumericMetaData(new MetaData(), TwoDigitMetaData)
                 }.InitReserved(this, "LeftCyst", Forms.ReproExam, 3, false, false, null, null);
 
@@ -571,7 +571,7 @@ namespace Secretariat.Core.Model
                     Description = "Images received from the 4VetJ Ultrasound device",
                     Abbreviation = "img",
                     DataType = DataType.String,
-                    ValueType = 3,
+                    ValueType = (int)StringValueTypes.ImageAssetList,
                     MetaData = ReservedMetaData.AddIcon(ReservedMetaData.AddDataSource(new MetaData(), TraitDatasource.ZenbeviaUltrasound), AppIcon.Probe)
                 }.InitReserved(this, "UltrasoundImages", Forms.ReproExam, int.MaxValue, false, false, null, ReservedMetaData.AddDisplayFrozen(new MetaData(), true));
                 // The trait itself was already registered on the ReproExam form by the
@@ -665,7 +665,7 @@ namespace Secretariat.Core.Model
                     Name = "Secondary Names",
                     Description = "Optional secondary names/ids for the animal",
                     DataType = DataType.String,
-                    ValueType = 1,
+                    ValueType = (int)StringValueTypes.List,
                     Searchable = true
                 }.InitReserved(this, "SecondaryNames", 5, false, false, null, Forms.AnimalForms);
 
@@ -774,7 +774,7 @@ namespace Secretariat.Core.Model
                     Name = "Reason",
                     Description = "Reason for the next event",
                     DataType = DataType.String,
-                    ValueType = 5,
+                    ValueType = (int)StringValueTypes.PickList,
                     MetaData = ReservedMetaData.AddSelectableValues(new MetaData(), new[] { "Embryo flush", "Ultrasound control", "AI - Shipped Semen", "Preg Check", "Twins", "Caslicks" }),
                     Searchable = true
                 }.InitReserved(this, "EventReason", Forms.Event, 1, true, false, null, null);
@@ -791,7 +791,7 @@ namespace Secretariat.Core.Model
                 {
                     Name = "Notes",
                     DataType = DataType.String,
-                    ValueType = 7
+                    ValueType = (int)StringValueTypes.MultilineText
                 }.InitReserved(this, "EventNotes", Forms.Event, 99, false, false, null, null);
 
                 // NewFormDataOnly set on the Event form link means a new event is entered here;
