@@ -284,7 +284,7 @@ namespace Secretariat.WPF
             var exception = e.ExceptionObject as Exception;
             if (exception != null)
             {
-                WriteExceptionToLog(e.ExceptionObject as Exception);
+                WriteExceptionToLog(exception);
                 GetMoreInfoFromException(sender, exception);
             }
             DisplayErrorAndExit();
@@ -386,11 +386,9 @@ namespace Secretariat.WPF
             };
             if (args != null)
             {
-                var arguments = string.Empty;
                 // Arguments are joined with single spaces and no quoting. For example, {"a", "b
                 // c"} becomes " a b c", so the new process sees three arguments.
-                arguments = args.Aggregate(arguments, (current, item) => current + " " + item);
-                start.Arguments = arguments;
+                start.Arguments = args.Aggregate(string.Empty, (current, item) => current + " " + item);
             }
             try
             {
@@ -456,12 +454,12 @@ namespace Secretariat.WPF
             var scrollViewer = sender as System.Windows.Controls.ScrollViewer;
             if (scrollViewer != null && scrollViewer.VerticalScrollBarVisibility == System.Windows.Controls.ScrollBarVisibility.Auto && scrollViewer.HorizontalScrollBarVisibility != System.Windows.Controls.ScrollBarVisibility.Auto && scrollViewer.HorizontalScrollBarVisibility != System.Windows.Controls.ScrollBarVisibility.Visible)
             {
-                var action = (scrollViewer.ComputedVerticalScrollBarVisibility == System.Windows.Visibility.Visible) ? System.Windows.Controls.PanningMode.VerticalOnly : System.Windows.Controls.PanningMode.None;
-                if (scrollViewer.PanningMode != action)
+                var panningMode = (scrollViewer.ComputedVerticalScrollBarVisibility == System.Windows.Visibility.Visible) ? System.Windows.Controls.PanningMode.VerticalOnly : System.Windows.Controls.PanningMode.None;
+                if (scrollViewer.PanningMode != panningMode)
                 {
                     // SetCurrentValue keeps any binding or style on PanningMode instead of
                     // overwriting it with a local value.
-                    scrollViewer.SetCurrentValue(System.Windows.Controls.ScrollViewer.PanningModeProperty, action);
+                    scrollViewer.SetCurrentValue(System.Windows.Controls.ScrollViewer.PanningModeProperty, panningMode);
                 }
             }
         }

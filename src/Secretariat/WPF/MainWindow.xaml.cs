@@ -662,7 +662,7 @@ namespace Secretariat.WPF
 			{
 				return;
 			}
-			if (e.Key == Key.F4 || (int)e.Key == 150 || (int)e.Key == 146)
+			if (e.Key == Key.F4 || e.Key == Key.Oem5 || e.Key == Key.Oem3)
 			{
 				App.Logger.InfoFormatted("Opening Local App root {0} after {1} key pressed", Locations.CommonAppDataRoot, e.Key);
 				Process.Start(Locations.CommonAppDataRoot);
@@ -714,12 +714,12 @@ namespace Secretariat.WPF
 
 		void CloseWindowExecuted(object sender, ExecutedRoutedEventArgs e)
 		{
-			var sdsAuth = App.Ioc.Get<IDataStorage>() as DataStorage;
+			var dataStorage = App.Ioc.Get<IDataStorage>() as DataStorage;
 			var auth = App.Ioc.Get<IAuthenticationController>();
 			var syncManager = App.Ioc.Get<ISynchronizationController>();
 			// The sync warning appears only when work is pending and the user could actually sync.
 			// Otherwise the plain exit prompt is shown.
-			if (sdsAuth != null && (sdsAuth.PendingSyncOperations > 0 || sdsAuth.SyncInProgress) ||
+			if (dataStorage != null && (dataStorage.PendingSyncOperations > 0 || dataStorage.SyncInProgress) ||
 			    syncManager.SyncInProgress)
 			{
 				if (auth.IsAuthenticated && LicenseManager.HasCloudAccess)

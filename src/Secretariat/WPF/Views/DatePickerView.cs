@@ -557,7 +557,7 @@ namespace Secretariat.WPF.Views
             DependencyProperty.Register("SelectedDate", typeof(DateTimeOffset), typeof(DatePickerView),
                 new FrameworkPropertyMetadata(DateTimeOffset.Now,
                 FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.AffectsRender,
-                OnDevicePropertyChanged));
+                OnSelectedDatePropertyChanged));
 
         #endregion
 
@@ -692,7 +692,7 @@ namespace Secretariat.WPF.Views
         /// The property system calls this only when SelectedDate really changes, so dates set from
         /// outside, for example by a binding, refresh the labels too.
         /// </summary>
-        private static void OnDevicePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnSelectedDatePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             DatePickerView control = (DatePickerView)d;
             if (e.Property == SelectedDateProperty)
@@ -782,7 +782,7 @@ namespace Secretariat.WPF.Views
 
             // SetCurrentValue keeps any binding on SelectedDate, so a two-way binding receives the
             // date. An equal value raises no change callback. A date replaced by the guard above
-            // re-enters this method once through OnDevicePropertyChanged.
+            // re-enters this method once through OnSelectedDatePropertyChanged.
             SetCurrentValue(SelectedDateProperty, selectedDate);
 
             // The neighbour labels use the same Add calls as the move commands, so each shows what

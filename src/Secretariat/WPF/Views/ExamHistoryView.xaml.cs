@@ -130,9 +130,9 @@ namespace Secretariat.WPF.Views
                 var button = CreateColumnHeader(item, i);
                 if (i == 0)
                 {
-                    var button2 = CreateColumnHeader(item, i);
-                    button2.Width = MinFreezeWidth;
-                    ColumnHeaderFreeze.Children.Add(button2);
+                    var frozenHeaderButton = CreateColumnHeader(item, i);
+                    frozenHeaderButton.Width = MinFreezeWidth;
+                    ColumnHeaderFreeze.Children.Add(frozenHeaderButton);
                 }
 
                 // Every column gets at least 40 pixels. InvalidateFreezeColumnVisibility treats a
@@ -473,12 +473,11 @@ namespace Secretariat.WPF.Views
         {
             var grid = (Grid) sender;
 
-            // Runs once per grid, because columns already present mean the cell was built. The
-            // 65-pixel width matches MinFreezeWidth.
+            // Runs once per grid, because columns already present mean the cell was built.
             if (grid.ColumnDefinitions.Count != 0 || _viewModel.Headers.Count <= 0)
                 return;
 
-            grid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(65)});
+            grid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(MinFreezeWidth)});
             var border = CreateRowCell(0, _viewModel.Headers[0], null, 20, grid.DataContext as FormDataRowData);
             border.HorizontalAlignment = HorizontalAlignment.Left;
             grid.Children.Add(border);

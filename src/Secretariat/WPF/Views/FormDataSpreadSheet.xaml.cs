@@ -24,7 +24,7 @@ namespace Secretariat.WPF.Views
             "HorizontalScrollOffset",
             typeof(double),
             typeof(FormDataSpreadSheet),
-            new PropertyMetadata(0.0, OnDevicePropertyChanged));
+            new PropertyMetadata(0.0, OnHorizontalScrollOffsetPropertyChanged));
 
         private NewFormDataViewModel _vm;
         private FrameworkElement _selectedColumn;
@@ -215,7 +215,7 @@ namespace Secretariat.WPF.Views
             new DoubleAnimation(ListScrollViewer.HorizontalOffset - 100, new Duration(TimeSpan.FromMilliseconds(280))));
         }
 
-        private static void OnDevicePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnHorizontalScrollOffsetPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ((FormDataSpreadSheet)d).ListScrollViewer.ScrollToHorizontalOffset((double)e.NewValue);
         }

@@ -94,8 +94,8 @@ namespace Secretariat.WPF.Views {
                 // decimal value and goes no further.
                 if (_vm.Trait.DataType is DataType.Decimal or DataType.Number) {
                     if (e.Key is Key.Subtract or Key.OemMinus) {
-                        if (tb.DataContext is TraitDataDisplayValue { TraitData: DecimalTraitDataViewModel value2 }) {
-                            value2.HandleNegateKey();
+                        if (tb.DataContext is TraitDataDisplayValue { TraitData: DecimalTraitDataViewModel decimalTraitData }) {
+                            decimalTraitData.HandleNegateKey();
                             e.Handled = true;
                             return;
                         }

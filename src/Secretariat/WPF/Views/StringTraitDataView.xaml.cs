@@ -77,7 +77,7 @@ namespace Secretariat.WPF.Views
 
         private void OnStringTextBoxDataChange(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (sender as TextBox is TextBox t)
+            if (sender is TextBox t)
                 if (t.IsVisible) {
                     Focus(t);
                     // One-shot: the new item's text may arrive after this, so its first change

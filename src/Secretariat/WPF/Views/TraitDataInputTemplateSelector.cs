@@ -104,12 +104,10 @@ namespace Secretariat.WPF.Views
 
             // The template is keyed to the runtime type, and its visual tree only creates the
             // chosen view, which inherits the item as DataContext.
-            DataTemplate dataTemplate = new DataTemplate(viewModel.GetType())
+            template = new DataTemplate(viewModel.GetType())
             {
                 VisualTree = new FrameworkElementFactory(viewType)
             };
-
-            template = dataTemplate;
 
             return true;
         }

@@ -14,17 +14,16 @@ namespace Secretariat.WPF.Views
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            object result = value;
-            if (result != null)
+            if (value != null)
             {
-                if (result is bool b)
+                if (value is bool b)
                 {
                     if (b)
                     {
                         return new TextDecorationCollection(new[] {new TextDecoration() {PenOffset = 2d, Location = TextDecorationLocation.Underline}});
                     }
                 }
-                else if (result is string s)
+                else if (value is string s)
                 {
                     if (parameter is string p && s == p)
                     {
