@@ -20,7 +20,7 @@ namespace ZalraRia.Cylefen.Beds
         public static float Seconds(double metres, float nativeLoadDuration)
         {
             // Example: with a load of 5, far is 15 s. At 500 m the wait is 1 + 14 × 0.5 = 8 s.
-            var far = 10d + nativeLoadDuration;
+            var far = (double)DeathSeconds + nativeLoadDuration;
             if (!Valid(metres, nativeLoadDuration))
             {
                 return (float)far;
@@ -39,12 +39,12 @@ namespace ZalraRia.Cylefen.Beds
         {
             // A negative or non-finite elapsed time counts as zero.
             var elapsed = Finite(elapsedSinceDeath) ? Math.Max(0d, elapsedSinceDeath) : 0d;
-            var budget = 10d;
+            double budget = DeathSeconds;
             if (Valid(metres, nativeLoadDuration) && Finite(elapsedSinceDeath) && elapsedSinceDeath >= 0d)
             {
                 // This uses the same factor as the wait. Example: 8/15 at 500 m with load 5 gives
                 // a budget of about 5.33 s. Invalid input keeps the full 10 s.
-                budget *= Seconds(metres, nativeLoadDuration) / (10d + nativeLoadDuration);
+                budget *= Seconds(metres, nativeLoadDuration) / ((double)DeathSeconds + nativeLoadDuration);
             }
             return (float)Math.Max(0d, budget - elapsed);
         }
@@ -60,7 +60,7 @@ namespace ZalraRia.Cylefen.Beds
             }
             // The divisor is at least 10, so it is never zero. Example: load 5 at 500 m gives 5 ×
             // 8/15 ≈ 2.67 s.
-            return (float)((double)nativeLoadDuration * Seconds(metres, nativeLoadDuration) / (10d + nativeLoadDuration));
+            return (float)((double)nativeLoadDuration * Seconds(metres, nativeLoadDuration) / ((double)DeathSeconds + nativeLoadDuration));
         }
 
         private static bool Valid(double metres, float duration) =>

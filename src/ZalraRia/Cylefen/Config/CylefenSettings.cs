@@ -119,7 +119,7 @@ namespace ZalraRia.Cylefen.Config
             /// at 13x. With 2 of 5 in bed, 0.6 x 2 / 4 x 20 = 6, so time runs at 7x.
             /// </summary>
             public static readonly CylefenSetting<float> BonusMultiplier =
-                CylefenSetting.Number(Section, "Bonus Multiplier", 0.6f, 0f, 1f, SettingScope.ServerAuthoritative,
+                CylefenSetting.Number(Section, "Bonus Multiplier", BoostSettings.DefaultBonusMultiplier, 0f, BoostSettings.MaxBonusMultiplier, SettingScope.ServerAuthoritative,
                     "Extra rate = Bonus Multiplier x sleeping / (players - 1) x Bonus Increment Scale. "
                     + "Defaults give 12 (13x speed) with all but one in bed.");
             /// <summary>
@@ -127,7 +127,7 @@ namespace ZalraRia.Cylefen.Config
             /// partial boost. With both at their maximums the factor is 1 x 30 = 30.
             /// </summary>
             public static readonly CylefenSetting<float> BonusIncrementScale =
-                CylefenSetting.Number(Section, "Bonus Increment Scale", 20f, 0f, 30f, SettingScope.ServerAuthoritative,
+                CylefenSetting.Number(Section, "Bonus Increment Scale", BoostSettings.DefaultBonusIncrementScale, 0f, BoostSettings.MaxBonusIncrementScale, SettingScope.ServerAuthoritative,
                     "Scales how much each sleeping player speeds up the night while others stay awake. "
                     + "Multiplied with Bonus Multiplier; 0 turns the partial-sleep speedup off.");
             /// <summary>
@@ -192,10 +192,10 @@ namespace ZalraRia.Cylefen.Config
             /// The range is 0 to 80. These players are added only while Testing Mode is in force.
             /// </summary>
             public static readonly CylefenSetting<int> FakeTotalPlayers =
-                CylefenSetting.Integer(Section, "Fake Total Players", 10, 0, 80,
+                CylefenSetting.Integer(Section, "Fake Total Players", TestingOffsets.DefaultFakeTotalPlayers, 0, TestingOffsets.MaxFake,
                     SettingScope.ServerAuthoritative, "Players added to the count while Testing Mode is on.");
             public static readonly CylefenSetting<int> SimulatePlayersInBed =
-                CylefenSetting.Integer(Section, "Simulate Players In Bed", 1, 0, 80,
+                CylefenSetting.Integer(Section, "Simulate Players In Bed", TestingOffsets.DefaultSimulatePlayersInBed, 0, TestingOffsets.MaxFake,
                     SettingScope.ServerAuthoritative, "Sleepers added while Testing Mode is on (at most Fake Total Players).");
         }
 
@@ -212,7 +212,7 @@ namespace ZalraRia.Cylefen.Config
             /// single pillow and a count.
             /// </summary>
             public static readonly CylefenSetting<int> CompactAbove =
-                CylefenSetting.Integer(Section, "Compact Above", 5, 1, 20, SettingScope.Local,
+                CylefenSetting.Integer(Section, "Compact Above", SleepHud.DefaultCompactAbove, SleepHud.MinCompactAbove, SleepHud.MaxCompactAbove, SettingScope.Local,
                     "With more players than this, one pillow and a count are shown.");
         }
 
@@ -298,7 +298,7 @@ namespace ZalraRia.Cylefen.Config
             /// real minute while rain or cold applies.
             /// </summary>
             public static readonly CylefenSetting<float> BurnRate =
-                CylefenSetting.Number(Section, "Burn Rate", 0.5f, 0f, 1f, SettingScope.ServerAuthoritative,
+                CylefenSetting.Number(Section, "Burn Rate", TorchBurn.DefaultBurnRate, 0f, 1f, SettingScope.ServerAuthoritative,
                     "Durability a held torch loses per second under the two rules above.");
             /// <summary>
             /// With safe: false, blocking cheats turns this off even if the player saved it as on.
@@ -336,7 +336,7 @@ namespace ZalraRia.Cylefen.Config
             /// nightfall and stay lit an hour past daybreak.
             /// </summary>
             public static readonly CylefenSetting<float> TorchMargin =
-                CylefenSetting.Number(Section, "Torch Margin", 1f, 0f, 4f, SettingScope.ServerAuthoritative,
+                CylefenSetting.Number(Section, "Torch Margin", 1f, 0f, TorchSchedule.MaxMargin, SettingScope.ServerAuthoritative,
                     "In-game hours to light before nightfall and remain lit after daybreak. Zero follows the "
                     + "native night exactly.");
             /// <summary>

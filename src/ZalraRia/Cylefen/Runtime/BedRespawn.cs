@@ -92,7 +92,7 @@ namespace ZalraRia.Cylefen.Runtime {
       // candidates leaves nothing to choose.
       if (open || !dead || dead != Player.m_localPlayer || !dead.IsDead() || !owner || !owner.m_hasGenerated ||
           !owner.m_mapImageLarge || !owner.m_biomeNameLarge || owner.m_visibleIconTypes == null ||
-          owner.m_visibleIconTypes.Length <= 12 || Game.m_noMap || ZInput.VirtualKeyboardOpen || !Utils.GetMainCamera() ||
+          owner.m_visibleIconTypes.Length <= (int)Minimap.PinType.Ping || Game.m_noMap || ZInput.VirtualKeyboardOpen || !Utils.GetMainCamera() ||
           ForeignPicker(owner) || candidates.Count < 2) return false;
       // Non-finite positions and duplicates are dropped, so two copies of the same bed do not open
       // the picker.
@@ -109,8 +109,8 @@ namespace ZalraRia.Cylefen.Runtime {
         deadline = remaining;
         deathPoint = at;
         // Filters, zoom and offset are saved before being overwritten so Cleanup can restore them.
-        oldBedFilter = owner.m_visibleIconTypes[5];
-        oldPingFilter = owner.m_visibleIconTypes[12];
+        oldBedFilter = owner.m_visibleIconTypes[(int)Minimap.PinType.Bed];
+        oldPingFilter = owner.m_visibleIconTypes[(int)Minimap.PinType.Ping];
         oldZoom = owner.LargeZoom;
         oldLastZoom = owner.m_lastLargeZoom;
         oldOffset = owner.m_mapOffset;
@@ -119,8 +119,8 @@ namespace ZalraRia.Cylefen.Runtime {
         open = true;
         pending = null;
         closeFrame = -1;
-        owner.m_visibleIconTypes[5] = true;
-        owner.m_visibleIconTypes[12] = true;
+        owner.m_visibleIconTypes[(int)Minimap.PinType.Bed] = true;
+        owner.m_visibleIconTypes[(int)Minimap.PinType.Ping] = true;
         owner.SetMapMode(Minimap.MapMode.Large);
         owner.m_mapOffset = Vector3.zero;
         double span = 0;
@@ -255,8 +255,8 @@ namespace ZalraRia.Cylefen.Runtime {
         if (owner) {
           // Restores a filter only if it is still on, leaving alone a filter the player has turned
           // off since.
-          if (owner.m_visibleIconTypes[5]) owner.m_visibleIconTypes[5] = oldBedFilter;
-          if (owner.m_visibleIconTypes[12]) owner.m_visibleIconTypes[12] = oldPingFilter;
+          if (owner.m_visibleIconTypes[(int)Minimap.PinType.Bed]) owner.m_visibleIconTypes[(int)Minimap.PinType.Bed] = oldBedFilter;
+          if (owner.m_visibleIconTypes[(int)Minimap.PinType.Ping]) owner.m_visibleIconTypes[(int)Minimap.PinType.Ping] = oldPingFilter;
           // Zoom, offset and mode are restored only while this map is current and no other picker
           // has taken it over.
           if (owner == Minimap.instance && !ForeignPicker(owner)) {

@@ -42,8 +42,8 @@ public sealed class CylefenConfig
 
         return new HashSet<CylefenSetting>
         {
-            (CylefenSetting)CylefenSettings.Doors.ToggleKey,
-            (CylefenSetting)CylefenSettings.Torches.TorchSwitchKey
+            CylefenSettings.Doors.ToggleKey,
+            CylefenSettings.Torches.TorchSwitchKey
         };
     }
     private string lockListText;
@@ -169,8 +169,8 @@ public sealed class CylefenConfig
 
             default:
             {
-                PlayerLock lk = Lock(setting);
-                if (lk.Locked && TryConvert(lk.ServerText, out T served))
+                PlayerLock playerLock = Lock(setting);
+                if (playerLock.Locked && TryConvert(playerLock.ServerText, out T served))
                 {
                     return setting.Normalize(served);
                 }
@@ -187,13 +187,13 @@ public sealed class CylefenConfig
         }
 
         ConfigEntry<KeyboardShortcut> entry = (ConfigEntry<KeyboardShortcut>)Entry(setting);
-        PlayerLock lk = Lock(setting);
+        PlayerLock playerLock = Lock(setting);
 
-        if (lk.Locked)
+        if (playerLock.Locked)
         {
             try
             {
-                return KeyboardShortcut.Deserialize(lk.ServerText);
+                return KeyboardShortcut.Deserialize(playerLock.ServerText);
             }
             catch (Exception)
             {
@@ -415,11 +415,11 @@ public sealed class CylefenConfig
         }
         else
         {
-            switch ((object)setting)
+            switch (setting)
             {
                 case CylefenSetting<bool> b: entry = Bind(b, null); break;
-                case CylefenSetting<int> n: entry = Bind(n, new AcceptableValueRange<int>((int)((CylefenSetting)n).Minimum, (int)((CylefenSetting)n).Maximum)); break;
-                case CylefenSetting<float> f: entry = Bind(f, new AcceptableValueRange<float>((float)((CylefenSetting)f).Minimum, (float)((CylefenSetting)f).Maximum)); break;
+                case CylefenSetting<int> n: entry = Bind(n, new AcceptableValueRange<int>((int)n.Minimum, (int)n.Maximum)); break;
+                case CylefenSetting<float> f: entry = Bind(f, new AcceptableValueRange<float>((float)f.Minimum, (float)f.Maximum)); break;
                 case CylefenSetting<string> s: entry = Bind(s, null); break;
                 case CylefenSetting<AutomationMechanic> m: entry = Bind(m, null); break;
                 case CylefenSetting<SettingsPreset> p: entry = Bind(p, null); break;

@@ -189,8 +189,8 @@ public sealed class CylefenImport : IDisposable
         var count = entries.Count;
         // The marker update is written in the same batch; Distinct keeps a source from being
         // listed twice.
-        values.Add(((BepInEx.Configuration.ConfigEntryBase)marker).Definition.Section + "."
-            + ((BepInEx.Configuration.ConfigEntryBase)marker).Definition.Key,
+        values.Add(marker.Definition.Section + "."
+            + marker.Definition.Key,
             string.Join(",", marker.Value.Split(',').Where(p => p.Length > 0).Append(plan.Source.ToString()).Distinct()));
         entries.Add(marker);
         var target = CyribexConversion.Target(config);

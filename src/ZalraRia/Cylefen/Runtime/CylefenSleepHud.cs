@@ -65,15 +65,15 @@ public static class CylefenSleepHud
         if (panel is null && !Build(root)) return;
         bool compact = SleepHud.Compact(reading.Players, settings.Get<int>(CylefenSettings.Hud.CompactAbove));
         // Width grows 20 per pillow past a minimum of 260: 10 pillows give 116 + 200 = 316.
-        int shown = compact ? 1 : Math.Min(20, reading.Players), width = Mathf.Max(260, 116 + shown * 20);
+        int shown = compact ? 1 : Math.Min(pillows.Length, reading.Players), width = Mathf.Max(260, 116 + shown * 20);
         panel.Root.sizeDelta = new Vector2(width, Height);
         // The actor is left out of the count: 2 of 3 other players sleeping among 4 gives 2/3,
         // capped at 1.
-        double actorCount = reading.Players > 1
+        double othersAsleepShare = reading.Players > 1
             ? Math.Min(1, (double)reading.Sleeping / (reading.Players - 1)) : 0;
         // The extra rate is scaled up by the share of others asleep, and is 0 when nobody else
         // sleeps.
-        double boostRate = actorCount > 0 && reading.ExtraRate > 0 ? reading.ExtraRate / actorCount : 0;
+        double boostRate = othersAsleepShare > 0 && reading.ExtraRate > 0 ? reading.ExtraRate / othersAsleepShare : 0;
         double fraction = SleepHud.BoostFraction(reading.ExtraRate, boostRate);
         caption.text = captionCache.Text(CylefenText.Text("hud_sleeping"),
             reading.Sleeping, reading.Players, 100 * fraction);

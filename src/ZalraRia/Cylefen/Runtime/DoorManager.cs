@@ -210,9 +210,9 @@ public static class DoorManager
             {
                 continue;
             }
-            var kind = settings.Door(tracked.Kind);
-            var automation = kind.Item1;
-            var mechanic = DoorRules.AutomationEnabled(automation, tracked.Kind.HasCheckForKey, kind.Item4,
+            var doorSettings = settings.Door(tracked.Kind);
+            var mechanic = doorSettings.Item1;
+            var automationEnabled = DoorRules.AutomationEnabled(mechanic, tracked.Kind.HasCheckForKey, doorSettings.Item4,
                 new DoorFacts(masterEnabled: true, isGhost: door.gameObject.layer == Piece.s_ghostLayer,
                     canInteract: door.CanInteract(), creatorId: tracked.Piece != null ? tracked.Piece.GetCreator() : 0L,
                     localPlayerId: player.GetPlayerID(), hasKeyItem: door.m_keyItem != null,
@@ -221,13 +221,13 @@ public static class DoorManager
             // Others count as near using the close range, so a door held open for them only closes
             // once all are past it.
             var someoneOtherNear = keepOpen && othersPool.Any(o =>
-                Distance(door, tracked, o.transform.position) <= kind.Item3);
+                Distance(door, tracked, o.transform.position) <= doorSettings.Item3);
 
             var action = tracked.Tracker.Step(new DoorTick(
                 distance: Distance(door, tracked, position),
-                openDistance: kind.Item2,
-                closeDistance: kind.Item3,
-                automationEnabled: mechanic,
+                openDistance: doorSettings.Item2,
+                closeDistance: doorSettings.Item3,
+                automationEnabled: automationEnabled,
                 state: zdo.GetInt(ZDOVars.s_state),
                 invertedText: door.m_invertedOpenClosedText,
                 keepOpenWhileOthersNear: keepOpen,

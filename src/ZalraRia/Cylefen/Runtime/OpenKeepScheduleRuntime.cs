@@ -94,7 +94,7 @@ public static class TorchScheduleRuntime
         var env = EnvMan.instance;
         // Null means the caller must leave the fire as it is, not treat it as day.
         if (!env || !ZNet.instance || Plugin.Settings == null) return null;
-        var now = (float)env.GetDayFraction();
+        var now = env.GetDayFraction();
         if (!env.m_debugTimeOfDay)
         {
             var length = env.m_dayLengthSec;
@@ -131,7 +131,7 @@ public static class TorchScheduleRuntime
         var keep = zdo.GetBool(KeepKey);
         var phase = zdo.GetInt(PhaseKey);
         // With the schedule off there is no night reading, so Step gets null.
-        var night = !Enabled ? (bool?)null : NightNow();
+        var night = !Enabled ? null : NightNow();
         var change = TorchSchedule.Step(enabled, inList, keep, phase, night);
         // The ZDO is left untouched unless Step asks for a write, so unchanged fires cause no
         // network traffic.
@@ -181,7 +181,7 @@ public static class TorchScheduleRuntime
             if (zdo == null) continue;
             // Relights only what the schedule itself put out. A fire the player doused keeps phase
             // 0 and stays out.
-            if (zdo.GetInt(PhaseKey) == 1) SetOn(fire, true);
+            if (zdo.GetInt(PhaseKey) == TorchSchedule.Day) SetOn(fire, true);
             if (zdo.GetInt(PhaseKey) != 0) zdo.Set(PhaseKey, 0);
         }
         // Clearing the cached text forces the list to be parsed again after a restart.
@@ -211,7 +211,7 @@ internal static class TorchScheduleHover
         if (zdo == null) return;
 
         // A fire the schedule put out for the night says so.
-        if (zdo.GetInt(TorchScheduleRuntime.PhaseKey) == 1
+        if (zdo.GetInt(TorchScheduleRuntime.PhaseKey) == TorchSchedule.Day
             && zdo.GetInt(ZDOVars.s_state, 1) != 1)
             __result += "\n" + CylefenText.Text("torch_nightfall");
 

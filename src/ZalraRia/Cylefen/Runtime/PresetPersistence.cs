@@ -16,9 +16,8 @@ internal static class PresetPersistence {
   internal static void Save(IReadOnlyList<ConfigEntryBase> entries) {
     if (entries == null) throw new ArgumentNullException(nameof(entries));
     if (entries.Count == 0) throw new ArgumentException("A preset save needs at least one entry.", nameof(entries));
-    var current = entries[0]?.ConfigFile;
-    if (current == null) throw new ArgumentException("A preset entry is missing.", nameof(entries));
-    var owner = current;
+    var owner = entries[0]?.ConfigFile;
+    if (owner == null) throw new ArgumentException("A preset entry is missing.", nameof(entries));
     var seen = new HashSet<ConfigEntryBase>();
     var values = new List<(ConfigEntryBase Entry, object Boxed, string Serialized)>();
     foreach (var entry in entries) {

@@ -112,13 +112,13 @@ namespace ZalraRia.Cylefen.Runtime
             if ((!Active && !OwnedBedRespawn.Active) || !ReferenceEquals(player, call.Actor) || !ReferenceEquals(player, Player.m_localPlayer) || !player.IsDead()
                 || !ReferenceEquals(call.Game, Game.instance) || call.Scope != OwnedBedRespawn.Scope() || call.Generation != ZalraRia.Cyribex.Crucible.Plugin.Session.Generation
                 || sequence != call.Sequence + 1L || attempts != call.Attempts + 1L || !ReferenceEquals(lastActor, player)
-                || !ReferenceEquals(lastGame, call.Game) || !lastAfterDeath || lastDelay != 10f || lastRequestFrame != Time.frameCount || !call.Game.IsInvoking("_RequestRespawn")
+                || !ReferenceEquals(lastGame, call.Game) || !lastAfterDeath || lastDelay != RespawnWait.DeathSeconds || lastRequestFrame != Time.frameCount || !call.Game.IsInvoking("_RequestRespawn")
                 || call.Game.WaitingForRespawn()) return;
             BedPoint dead = Point(player.transform.position);
-            float base10 = call.Game.m_respawnLoadDuration;
+            float baseLoadDuration = call.Game.m_respawnLoadDuration;
             // A non-finite position or base duration would poison the distance and wait maths, so
             // the death is left fully native.
-            if (!BedPoints.Finite(dead) || !Finite(base10) || base10 < 0f || !TryTarget(call.Game, out BedPoint start)) return;
+            if (!BedPoints.Finite(dead) || !Finite(baseLoadDuration) || baseLoadDuration < 0f || !TryTarget(call.Game, out BedPoint start)) return;
             captured = true; game = call.Game; actor = player; scope = call.Scope; generation = call.Generation;
             deathPoint = dead; deathTime = lastTime; ownedAttempt = attempts;
             long choiceAttempt = attempts;
@@ -130,7 +130,7 @@ namespace ZalraRia.Cylefen.Runtime
             // Owned-bed choices alone keep the capture only through the prompt; without quick
             // respawn there is nothing left to schedule.
             if (!Active) { Reset(); return; }
-            Schedule(RespawnWait.DeathDelay(BedPoints.MapDistance(dead, start), base10, Time.time - deathTime));
+            Schedule(RespawnWait.DeathDelay(BedPoints.MapDistance(dead, start), baseLoadDuration, Time.time - deathTime));
         }
         private static bool Schedule(float delay)
         {
@@ -169,7 +169,7 @@ namespace ZalraRia.Cylefen.Runtime
             bool load = Active;
             // Without quick respawn the player still waits out the rest of the native ten seconds
             // from death, never less than zero.
-            float wait = load ? 0f : Math.Max(0f, deathTime + 10f - Time.time);
+            float wait = load ? 0f : Math.Max(0f, deathTime + RespawnWait.DeathSeconds - Time.time);
             if (!Schedule(wait)) return false;
             choicePending = false; chosenLoad = load;
             // A plain ten-second respawn needs no load handling, so nothing stays captured.
@@ -203,23 +203,23 @@ namespace ZalraRia.Cylefen.Runtime
             PlayerProfile profile = instance.GetPlayerProfile();
             if (profile is null || !profile.HaveCustomSpawnPoint()) return null;
             BedPoint point = Point(profile.GetCustomSpawnPoint());
-            float wait = instance.m_respawnLoadDuration, baseThreshold = instance.m_respawnWait;
-            if (!BedPoints.Finite(point) || !Finite(wait) || wait < 0f || !Finite(baseThreshold)) { segmentDisabled = true; return null; }
+            float loadDuration = instance.m_respawnLoadDuration, currentWait = instance.m_respawnWait;
+            if (!BedPoints.Finite(point) || !Finite(loadDuration) || loadDuration < 0f || !Finite(currentWait)) { segmentDisabled = true; return null; }
             // A zero or negative wait marks a fresh load segment; a wait that falls below the last
             // observed value means the native counter restarted mid-segment.
-            bool boundaryStart = !segmentStarted || baseThreshold <= 0f;
-            if (segmentStarted && baseThreshold > 0f && baseThreshold < lastWait)
+            bool boundaryStart = !segmentStarted || currentWait <= 0f;
+            if (segmentStarted && currentWait > 0f && currentWait < lastWait)
             { segmentDisabled = true; quiet.Reset(); }
             if (boundaryStart)
             {
-                target = point; baseDuration = wait; loadStartedAt = Time.time; segmentStarted = true;
+                target = point; baseDuration = loadDuration; loadStartedAt = Time.time; segmentStarted = true;
                 ResetQuiet();
             }
-            else if (target.X != point.X || target.Y != point.Y || target.Z != point.Z || wait != baseDuration)
+            else if (target.X != point.X || target.Y != point.Y || target.Z != point.Z || loadDuration != baseDuration)
             { segmentDisabled = true; quiet.Reset(); }
             if (segmentDisabled) return null;
-            loadCalls++; lastWaitBefore = baseThreshold; lastBaseThreshold = wait;
-            float effective = chosenLoad ? 0f : RespawnWait.LoadDuration(BedPoints.MapDistance(deathPoint, point), wait);
+            loadCalls++; lastWaitBefore = currentWait; lastBaseThreshold = loadDuration;
+            float effective = chosenLoad ? 0f : RespawnWait.LoadDuration(BedPoints.MapDistance(deathPoint, point), loadDuration);
             holding = false;
             holdReason = "local-authority";
             // Only clients hold the screen; a server or local authority already has the area's
@@ -237,12 +237,12 @@ namespace ZalraRia.Cylefen.Runtime
                 // native load duration measured from load start.
                 if (!ready && !deadline)
                 {
-                    effective = Math.Max(effective, baseThreshold + dt);
+                    effective = Math.Max(effective, currentWait + dt);
                     holding = true;
                 }
             }
             lastEffectiveThreshold = effective;
-            LoadCall call = new LoadCall { Game = instance, Before = wait, Applied = effective, Changed = effective != wait };
+            LoadCall call = new LoadCall { Game = instance, Before = loadDuration, Applied = effective, Changed = effective != loadDuration };
             if (call.Changed) { instance.m_respawnLoadDuration = effective; appliedCalls++; }
             return call;
         }

@@ -227,7 +227,7 @@ namespace ZalraRia.Cylefen.Runtime
             SleepCounts raw = SleepRate.Count(all?.Count ?? 0, znet.GetNrOfPlayers(), inBed, Plugin.Settings.Testing);
             // Both counts are capped at 1024, and sleepers never exceed the capped player count,
             // so a huge character list cannot produce more sleepers than players.
-            return new SleepCounts(Math.Min(raw.Players, 1024), Math.Min(raw.Sleeping, Math.Min(raw.Players, 1024)));
+            return new SleepCounts(Math.Min(raw.Players, SleepCommands.MaxPlayers), Math.Min(raw.Sleeping, Math.Min(raw.Players, SleepCommands.MaxPlayers)));
         }
 
         private static void Recount(bool force)
@@ -241,7 +241,7 @@ namespace ZalraRia.Cylefen.Runtime
             bool open = WindowOpen(EnvMan.instance);
             SleepCounts counts = CountBeds();
             // The extra rate is capped at 30, whatever the boost settings produce.
-            double rate = Math.Min(30.0, SleepRate.ExtraRate(counts, Boost(), open));
+            double rate = Math.Min(SleepCommands.MaxExtraRate, SleepRate.ExtraRate(counts, Boost(), open));
             bool skip = rate > 0.0;
 
             Current = new SleepState(open, counts.Players, counts.Sleeping, rate, skip, Game.instance != null && Game.instance.m_sleeping, 0.0);

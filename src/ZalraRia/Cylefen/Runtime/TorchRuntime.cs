@@ -190,7 +190,7 @@ public static class TorchRuntime
             sphere.isTrigger = true;
             // A Rigidbody marks a carried or moving owner. Those get a 2 m area; stationary pieces
             // get 6 m, matching the radius logged for the campfire.
-            sphere.radius = owner.GetComponent<Rigidbody>() != null ? 2f : 6f;
+            sphere.radius = owner.GetComponent<Rigidbody>() != null ? TorchFire.CarriedAreaRadius : TorchFire.AreaRadius;
             if (owner.GetComponent<Rigidbody>() != null)
             {
                 // A carried area gets a kinematic body of its own.
@@ -252,7 +252,7 @@ public static class TorchRuntime
         // dropped.
         areaType = area.m_type & (EffectArea.Type.Heat | EffectArea.Type.Fire);
         areaLayer = area.gameObject.layer;
-        log?.Verbose("Torch fire area: " + areaType + ", radius " + 6f + " m.");
+        log?.Verbose("Torch fire area: " + areaType + ", radius " + TorchFire.AreaRadius + " m.");
         return true;
     }
 

@@ -148,7 +148,7 @@ namespace ZalraRia.Cylefen.Sleep
             // The boosting flag must agree with the rate, both ways.
             if (s.Boosting != s.ExtraRate > 0) return "boosting must match a positive extra rate";
             if (double.IsNaN(s.BoostTotal) || double.IsInfinity(s.BoostTotal) || s.BoostTotal < 0 ||
-                s.BoostTotal > 1e12)
+                s.BoostTotal > StationTimers.MaxTotal)
                 return "boost total out of range";
             if (s.StationTotals is { } st)
                 if (!ValidStation(st.Mead, s.BoostTotal) || !ValidStation(st.Crops, s.BoostTotal) ||

@@ -78,7 +78,7 @@ namespace ZalraRia.Cylefen.Sleep
 
     public readonly struct SleepReading
     {
-        public const int MaximumPlayers = 1024;
+        public const int MaximumPlayers = SleepCommands.MaxPlayers;
         public const double MaximumExtraRate = SleepCommands.MaxExtraRate;
 
         /// <summary>
