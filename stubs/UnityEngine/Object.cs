@@ -184,10 +184,10 @@ namespace UnityEngine
             foreach (var b in behaviours.ToArray())
             {
                 if (b.destroyed || !b.enabled || !b.gameObject.activeInHierarchy) continue;
-                foreach (var (due, rate) in b.invokes.Where(p => p.Value.due <= Time.time).Select(p => (p.Key, p.Value.rate)).ToArray())
+                foreach (var (methodName, rate) in b.invokes.Where(p => p.Value.due <= Time.time).Select(p => (p.Key, p.Value.rate)).ToArray())
                 {
-                    if (rate > 0f) b.invokes[due] = (Time.time + rate, rate); else b.invokes.Remove(due);
-                    b.Call(due);
+                    if (rate > 0f) b.invokes[methodName] = (Time.time + rate, rate); else b.invokes.Remove(methodName);
+                    b.Call(methodName);
                 }
                 if (!b.started) { b.started = true; b.Call("Start"); }
                 if (!b.destroyed) b.Call("Update");

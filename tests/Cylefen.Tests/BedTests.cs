@@ -14,7 +14,7 @@ public class BedTests
     static void Set(CylefenSetting setting, object value) => Plugin.Settings.Entry(setting).BoxedValue = value;
     static Bed BedAt(PluginHost host, float x) => host.Add<Bed>("bed", new Vector3(x, 0f, 0f));
 
-    [Fact] // job 22
+    [Fact]
     public void SleepsInAnotherPlayersBed_StaleEnemyWarningIsIgnored()
     {
         using var host = new PluginHost().World();
@@ -42,7 +42,7 @@ public class BedTests
         Assert.Equal("$msg_bedenemiesnearby", hud.m_centerText);
     }
 
-    [Fact] // job 22
+    [Fact]
     public void DeathPicksNearestOwnedBed_MapChooserTakesAnother_OwnedBedsPinned_PlayerStandsUp()
     {
         using var host = new PluginHost().World();
@@ -85,7 +85,7 @@ public class BedTests
         Assert.Equal((-1f, false), (host.Player.m_wakeupTimer, host.Player.m_animator.GetBool("wakeup")));
     }
 
-    [Fact] // job 22
+    [Fact]
     public void QuickRespawnShortensTheWaitNearTheBed()
     {
         using var host = new PluginHost().World();

@@ -9,7 +9,7 @@ namespace Cylefen.Tests;
 
 public class DoorTests
 {
-    [Fact] // job 25
+    [Fact]
     public void DoorsOpenAsPlayerWalksUp_CloseAsHeWalksAway_PerKindDistances_ToggleKey()
     {
         using var host = new PluginHost().World();

@@ -19,7 +19,7 @@ public class LifeCycleTests
 
     static bool Offered() => CruciblePlugin.Services.Capabilities.TryResolve("meadworks.cylefen.sleep", CylefenSleepContract.ContractVersion, out Reading _);
 
-    [Fact] // job 18
+    [Fact]
     public void AwakeRegistersAndBinds_StartPatches_UpdateTicks_OnDestroyUnpatches()
     {
         using var host = new PluginHost(start: false).World();
@@ -38,7 +38,7 @@ public class LifeCycleTests
         Assert.False(Offered());
     }
 
-    [Fact] // issue 10
+    [Fact]
     public void PatchAllAppliesEveryPatchMethodOfEveryPatchClass()
     {
         using var host = new PluginHost();

@@ -5,7 +5,7 @@ namespace Cylefen.Tests;
 
 public class ReachTests
 {
-    [Fact] // job 23
+    [Fact]
     public void LocalPlayerReachesHalfAgainFarther()
     {
         using var host = new PluginHost().World();

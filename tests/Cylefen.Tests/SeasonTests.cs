@@ -9,7 +9,7 @@ namespace Cylefen.Tests;
 
 public class SeasonTests
 {
-    [Fact] // job 26
+    [Fact]
     public void SeasonFactsLengthenAndShortenNights_OnlyWhileTheSeasonsModuleIsOn()
     {
         using var host = new PluginHost().World();

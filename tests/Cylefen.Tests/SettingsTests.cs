@@ -27,7 +27,7 @@ public class SettingsTests
     static T Saved<T>(PluginHost host, CylefenSetting<T> setting) =>
         new ConfigFile(host.Plugin.Config.ConfigFilePath, false).Bind(new ConfigDefinition(setting.Section, setting.Key), setting.Default).Value;
 
-    [Fact] // job 27
+    [Fact]
     public void PresetSelectionSetsItsMembers_MemberEditSelectsCustom_BothSaved()
     {
         using var host = new PluginHost();
@@ -45,7 +45,7 @@ public class SettingsTests
         Assert.Equal(4f, Saved(host, CylefenSettings.Sleep.BoostFadeSeconds));
     }
 
-    [Fact] // job 28
+    [Fact]
     public void ImportsAnotherModsConfigWithPreviewAndBackup_AndStepsAsideForItAndOpenKeep()
     {
         using var host = new PluginHost(load: false);
@@ -84,7 +84,7 @@ public class SettingsTests
         }
     }
 
-    [Fact] // job 29
+    [Fact]
     public void HostLocksAPlayerSettingAndClientsUseTheHostsValue()
     {
         using var host = new PluginHost().World();
@@ -111,7 +111,7 @@ public class SettingsTests
         Assert.Equal("Doors.Enable Auto Door=false", host.Plugin.Config[served].BoxedValue);
     }
 
-    [Fact] // job 29
+    [Fact]
     public void HostsValueAppliesWhenTheWorldIdArrivesAfterTheSync()
     {
         using var host = new PluginHost().World();

@@ -30,7 +30,7 @@ public class SleepTests
         host.Player.AttachStart(bed.m_spawnPoint, bed.gameObject, true, true, false, "attach_bed", Vector3.zero, null);
     }
 
-    [Fact] // job 19
+    [Fact]
     public void PartialSleepBoostsTime_HudCountsTheSleepers_AllInBedSkipsToMorning_BoostTotalSavedWithWorld()
     {
         using var host = Afternoon(out var sleeper, out var awake).WithUi();
@@ -76,7 +76,7 @@ public class SleepTests
         Assert.InRange(host.ZNet.GetTimeSeconds(), 1380.0, 1400.0);
     }
 
-    [Fact] // job 20
+    [Fact]
     public void StationTimersKeepRealSpeedDuringBoost()
     {
         using var host = Afternoon(out var sleeper, out _);
@@ -101,7 +101,7 @@ public class SleepTests
         Assert.True(pickable.GetPicked());
     }
 
-    [Fact] // job 21
+    [Fact]
     public void OceanWavesKeepRealSpeed_SurfaceCalms_ShipTakesNoImpactDuringBoost()
     {
         using var host = Afternoon(out var sleeper, out _);

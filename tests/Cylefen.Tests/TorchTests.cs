@@ -37,7 +37,7 @@ public class TorchTests
         return torch;
     }
 
-    [Fact] // job 24
+    [Fact]
     public void TorchesActAsFires_FuelFree_Smokeless_HeldTorchBurnsByWeatherAndBiome()
     {
         using var host = new PluginHost().World();
@@ -72,7 +72,7 @@ public class TorchTests
         Assert.Equal(0f, Burn());
     }
 
-    [Fact] // job 24
+    [Fact]
     public void NightOnlyTorchesGoOutByDay_HoverSaysSo_KeepLitKeyIsDecidedByTheHost()
     {
         using var host = new PluginHost().World(netTime: 600);

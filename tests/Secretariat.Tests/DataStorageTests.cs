@@ -98,7 +98,7 @@ public class DataStorageTests
         var name = "Mares " + Guid.NewGuid().ToString("N");
         var filter = new QuickFilter { Query = new FormDataQuery { SearchString = "mare", SortOption = SortOption.Created } };
         await _storage.SaveSettingAsync("Filter", name, filter);
-        _storage.Save("LastImportCount", (object)42);
+        _storage.Save("LastImportCount", 42);
 
         var saved = (await _storage.GetSettingsAsync<QuickFilter>("Filter")).Single(s => s.SecondaryKey == name);
         Assert.Equal("mare", saved.Value.Query.SearchString);
