@@ -36,16 +36,16 @@ namespace Mvvm.Core
 
         private static void RaiseViewContextCleaning(object sender, ViewContext e)
         {
-            EventHandler<ViewContext> s = ViewContextCleaning;
-            s?.Invoke(sender, e);
+            EventHandler<ViewContext> handler = ViewContextCleaning;
+            handler?.Invoke(sender, e);
         }
 
         public static event EventHandler<ViewContext> ViewContextCleaned;
 
         private static void RaiseViewContextCleaned(object sender, ViewContext e)
         {
-            EventHandler<ViewContext> s = ViewContextCleaned;
-            s?.Invoke(sender, e);
+            EventHandler<ViewContext> handler = ViewContextCleaned;
+            handler?.Invoke(sender, e);
         }
 
         #endregion
@@ -73,17 +73,17 @@ namespace Mvvm.Core
             // did not change.
             var previous = _currentContext;
             _currentContext = context;
-            RaiseLastViewContextChanged(sender, new ViewContextChangedEventArgs(previous, _currentContext));
+            RaiseCurrentViewContextChanged(sender, new ViewContextChangedEventArgs(previous, _currentContext));
         }
 
         #endregion
 
         #region Methods
 
-        private static void RaiseLastViewContextChanged(object sender, ViewContextChangedEventArgs context)
+        private static void RaiseCurrentViewContextChanged(object sender, ViewContextChangedEventArgs args)
         {
             var handler = CurrentViewContextChanged;
-            handler?.Invoke(sender, context);
+            handler?.Invoke(sender, args);
         }
 
         #endregion

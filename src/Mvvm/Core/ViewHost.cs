@@ -576,17 +576,15 @@ namespace Mvvm.Core
         /// </summary>
         private ScreenRequest GetNextMessage()
         {
-            var message = (GetNextMessage(NotificationPriority.High) ??
-                           GetNextMessage(NotificationPriority.Normal)) ?? GetNextMessage(NotificationPriority.Low);
-            return message;
+            return (GetNextMessage(NotificationPriority.High) ??
+                    GetNextMessage(NotificationPriority.Normal)) ?? GetNextMessage(NotificationPriority.Low);
         }
 
         private ScreenRequest GetNextDialogMessage()
         {
-            var message = GetNextDialogMessage(NotificationPriority.High) ??
-                          GetNextDialogMessage(NotificationPriority.Normal)
-                          ?? GetNextDialogMessage(NotificationPriority.Low);
-            return message;
+            return GetNextDialogMessage(NotificationPriority.High) ??
+                   GetNextDialogMessage(NotificationPriority.Normal)
+                   ?? GetNextDialogMessage(NotificationPriority.Low);
         }
 
         private ScreenRequest GetNextDialogMessage(NotificationPriority priority)
@@ -627,9 +625,9 @@ namespace Mvvm.Core
                     {
                         // Only the first request with the same message is removed. If none
                         // matches, Remove gets null and returns false.
-                        var valueTuple = _dialogMessages[screenRequest.Message.Priority].FirstOrDefault(s => s.Message == screenRequest.Message);
+                        var matchingRequest = _dialogMessages[screenRequest.Message.Priority].FirstOrDefault(s => s.Message == screenRequest.Message);
                         _logger.Warn("Found matching screen request message that came via a different screen request");
-                        return _dialogMessages[screenRequest.Message.Priority].Remove(valueTuple);
+                        return _dialogMessages[screenRequest.Message.Priority].Remove(matchingRequest);
                     }
                     _logger.WarnFormatted(
                         "Received a hide message from {0}:{1}:{3} that wasn't found and isn't currently visible. {2} exist",

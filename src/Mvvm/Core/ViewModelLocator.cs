@@ -12,7 +12,7 @@ namespace Mvvm.Core
     /// </summary>
     public class ViewModelLocator : IDisposable, IViewModelLocator
     {
-       private IViewHost _viewFactory;
+       private IViewHost _viewHost;
 
         private readonly Dictionary<Type, Type> _mappings = new Dictionary<Type, Type>();
         private readonly Dictionary<ViewModelKey, ICleanup> _viewModels = new Dictionary<ViewModelKey, ICleanup>();
@@ -45,7 +45,7 @@ namespace Mvvm.Core
             get; private set;
         }
 
-        public IViewHost ViewHost => _viewFactory ?? (_viewFactory = Container.Get<IViewHost>());
+        public IViewHost ViewHost => _viewHost ?? (_viewHost = Container.Get<IViewHost>());
 
 
 
@@ -55,7 +55,7 @@ namespace Mvvm.Core
             ViewContextHub.ViewContextCleaning -= WhenViewContextIsCleaning;
             ScreenChangerHub.ShowScreenRequested -= WhenShowScreenRequested;
             ScreenChangerHub.HideScreenRequested -= WhenHideScreenRequested;
-            _viewFactory = null;
+            _viewHost = null;
             Cleanup();
             Container.Dispose();
         }
