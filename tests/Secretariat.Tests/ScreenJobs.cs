@@ -165,7 +165,8 @@ static class Screens
         for (object last = null; !ReferenceEquals(last, value());) { last = value(); await Task.Delay(300); }
     }
 
-    // Records every screen shown while the returned list is alive (dispose to stop).
+    // Records every screen shown while the returned list is alive (dispose to stop). Screens are shown from
+    // worker threads too, so the records are read and written under a lock.
     public sealed class ShownScreens : List<ScreenChangeMessage>, IDisposable
     {
         readonly HashSet<ScreenChangeMessage> _hidden = new HashSet<ScreenChangeMessage>();
@@ -174,10 +175,10 @@ static class Screens
             ScreenChangerHub.ShowScreenRequested += OnShow;
             ScreenChangerHub.HideScreenRequested += OnHide;
         }
-        void OnShow(object sender, ScreenRequest e) { Add(e.Message); _hidden.Remove(e.Message); }
-        void OnHide(object sender, ScreenRequest e) => _hidden.Add(e.Message);
-        public T Last<T>() => this.OfType<T>().LastOrDefault();
-        public T Open<T>() where T : ScreenChangeMessage => this.OfType<T>().LastOrDefault(m => !_hidden.Contains(m));
+        void OnShow(object sender, ScreenRequest e) { lock (_hidden) { Add(e.Message); _hidden.Remove(e.Message); } }
+        void OnHide(object sender, ScreenRequest e) { lock (_hidden) _hidden.Add(e.Message); }
+        public T Last<T>() { lock (_hidden) return this.OfType<T>().LastOrDefault(); }
+        public T Open<T>() where T : ScreenChangeMessage { lock (_hidden) return this.OfType<T>().LastOrDefault(m => !_hidden.Contains(m)); }
         public void Dispose()
         {
             ScreenChangerHub.ShowScreenRequested -= OnShow;
