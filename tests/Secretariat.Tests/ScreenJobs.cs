@@ -187,7 +187,8 @@ static class Screens
     }
 
     // Records user notifications; each answer (in order of preference) is given once, to the first notification offering it.
-    public sealed class Notifications : List<UserNotification>, IDisposable
+    // Notifications arrive from worker threads, so the record is a concurrent queue that reads as a snapshot.
+    public sealed class Notifications : System.Collections.Concurrent.ConcurrentQueue<UserNotification>, IDisposable
     {
         readonly List<string> _answers;
         public Notifications(params string[] answers)
@@ -197,10 +198,14 @@ static class Screens
         }
         void OnNotification(object sender, NotificationEventArgs<UserNotification> e)
         {
-            Add(e.Notification);
-            var answer = _answers.FirstOrDefault(a => e.Notification.Actions.Any(n => n.ActionMessage == a));
-            if (answer == null) return;
-            _answers.Remove(answer);
+            Enqueue(e.Notification);
+            string answer;
+            lock (_answers)
+            {
+                answer = _answers.FirstOrDefault(a => e.Notification.Actions.Any(n => n.ActionMessage == a));
+                if (answer == null) return;
+                _answers.Remove(answer);
+            }
             Task.Run(() => e.Notification.Actions.First(n => n.ActionMessage == answer).Action.Execute(null));
         }
         public void Dispose() => NotificationHub.UserNotificationRequest -= OnNotification;
