@@ -373,19 +373,20 @@ namespace Secretariat.Core.ViewModel
             var loading = ProgressMessage.Show();
             // Root forms are loaded off the UI thread while the progress message is shown. If
             // loading throws, the error is logged and the progress message is hidden.
-            var formsTask = Task.Run(async () => await Storage.GetRootForms());
+            IEnumerable<Form> forms;
             try
             {
-                await formsTask;
+                forms = await Task.Run(async () => await Storage.GetRootForms());
             }
             catch (Exception e)
             {
                 _logger.Error(e.Message, e);
-            }
-            loading.Hide();
-            if (formsTask.Status != TaskStatus.RanToCompletion)
                 return;
-            var forms = formsTask.Result;
+            }
+            finally
+            {
+                loading.Hide();
+            }
             var msg = new FormTypeSelectorMessage(forms.ToList());
             msg.Hidden += (sender, args) =>
             {
