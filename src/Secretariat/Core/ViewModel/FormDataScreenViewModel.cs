@@ -359,12 +359,7 @@ namespace Secretariat.Core.ViewModel
 
             ShowEdit = false;
 
-            // A new spinner is made for each save so SaveAndLoad hides the one this save showed.
-            ProgressSpinner = new ProgressMessage();
-            App.BeginInvokeOnUI(() =>
-            {
-                ((ScreenChangeMessage)ProgressSpinner).Show();
-            });
+            ShowSpinner();
 
             var duplicatStatus = await EditFormDataViewModel.CheckIsDuplicateEntry();
 
@@ -397,9 +392,18 @@ namespace Secretariat.Core.ViewModel
 
         private void ShowSpinnerAndSave()
         {
-            ProgressSpinner = new ProgressMessage();
-            App.BeginInvokeOnUI(() => { ((ScreenChangeMessage)ProgressSpinner).Show(); });
+            ShowSpinner();
             SaveAndLoad();
+        }
+
+        private void ShowSpinner()
+        {
+            // A new spinner is made for each save so SaveAndLoad hides the one this save showed.
+            ProgressSpinner = new ProgressMessage();
+            App.BeginInvokeOnUI(() =>
+            {
+                ((ScreenChangeMessage)ProgressSpinner).Show();
+            });
         }
 
         private void SaveAndLoad()
