@@ -7,6 +7,7 @@ namespace WindowsInput
         BACK = 0x08,
         RETURN = 0x0D,
         NONCONVERT = 0x1D,
+        PRIOR = 0x21,
         NEXT = 0x22,
         DELETE = 0x2E,
         VK_N = 0x4E,
@@ -23,13 +24,12 @@ namespace WindowsInput
         NUMPAD9 = 0x69,
         ADD = 0x6B,
         SUBTRACT = 0x6D,
-        DECIMAL = 0x6E,
-        MEDIA_PREV_TRACK = 0xB1
+        DECIMAL = 0x6E
     }
 
     public static class InputSimulator
     {
-        public static void SimulateKeyDown(VirtualKeyCode keyCode)
+        public static void SimulateKeyPress(VirtualKeyCode keyCode)
         {
         }
 

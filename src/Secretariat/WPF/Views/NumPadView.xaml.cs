@@ -315,10 +315,10 @@ namespace Secretariat.WPF.Views
             if (eventArgs.Handled)
                 return;
 
-            // When simulating, a single key-down is sent and Command is not executed.
+            // When simulating, a key press (down and up) is sent and Command is not executed.
             if (SimulateInput)
             {
-                InputSimulator.SimulateKeyDown(ToVirtualKey(key));
+                InputSimulator.SimulateKeyPress(ToVirtualKey(key));
                 e.Handled = true;
             }
             else
@@ -389,7 +389,7 @@ namespace Secretariat.WPF.Views
                     return VirtualKeyCode.NUMPAD9;
 
                 case NumPadKey.Prev:
-                    return VirtualKeyCode.MEDIA_PREV_TRACK;
+                    return VirtualKeyCode.PRIOR;
 
                 case NumPadKey.Skip:
                     return VirtualKeyCode.NEXT;
