@@ -262,9 +262,8 @@ namespace Secretariat.Core.Model
             if (trait == null) 
                 return formList; // no children
 
-            // Precedence - the information may or may not exist at the form stage,
-            // the info *could* be bound to the trait (the non-member portion).
-            if (trait.TraitName != null && _childFormIdCache.TryGetValue(trait.TraitName, out formIds))
+            // Child ids are cached per form.
+            if (_childFormIdCache.TryGetValue(form.Id, out formIds))
             {
                 foreach (var id in formIds)
                 {
@@ -327,10 +326,7 @@ namespace Secretariat.Core.Model
                         database.AddLocalRelationships(childform); // grandchild
                     }
                 }
-                if (trait.TraitName != null)
-                    _childFormIdCache[trait.TraitName] = formIds;
-                else
-                    _childFormIdCache[trait.Id] = formIds;
+                _childFormIdCache[form.Id] = formIds;
             }
             var duration = DateTimeOffset.Now - start;
             Logger.Debug($"GetChildForms({form.Id}) took {(int)duration.TotalMilliseconds}");
