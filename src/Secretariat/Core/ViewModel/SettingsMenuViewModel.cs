@@ -134,27 +134,36 @@ namespace Secretariat.Core.ViewModel
             var menu = new List<MenuItem>();
 
             // puts these in the stack in the order they should appear
-            await Task.Run(async () =>
+            try
             {
-                // A null cache means a first load or a tenant switch. Otherwise the cached forms
-                // are reused.
-                if (_rootForms == null)
-                    _rootForms = await Storage.GetRootForms();
-                
-                foreach(var form in _rootForms)
+                await Task.Run(async () =>
                 {
-                    var menuItem = new MenuItem<Form>(ShowEditForm, form, form.Name, ReservedForms.GetIcon(form)) { Description = form.Description };
-                    if (form.Color != null)
-                        menuItem.Color = form.Color;
-                    // Inserting at index 0 reverses storage order, so the last root form is shown
-                    // first.
-                    menu.Insert(0,menuItem);
-                }
-            });
-
-            // Runs after the background load. Any exception from GetRootForms escapes this async
-            // void method and the working message stays up.
-            working.Hide();
+                    // A null cache means a first load or a tenant switch. Otherwise the cached forms
+                    // are reused.
+                    if (_rootForms == null)
+                        _rootForms = await Storage.GetRootForms();
+                    
+                    foreach(var form in _rootForms)
+                    {
+                        var menuItem = new MenuItem<Form>(ShowEditForm, form, form.Name, ReservedForms.GetIcon(form)) { Description = form.Description };
+                        if (form.Color != null)
+                            menuItem.Color = form.Color;
+                        // Inserting at index 0 reverses storage order, so the last root form is shown
+                        // first.
+                        menu.Insert(0,menuItem);
+                    }
+                });
+            }
+            catch (Exception e)
+            {
+                // A failed read is logged and the menu stays as it was.
+                Logger.Error(e.Message, e);
+                return;
+            }
+            finally
+            {
+                working.Hide();
+            }
             HeaderText = "Edit Forms";
             Menu = menu;
         }
@@ -278,13 +287,21 @@ namespace Secretariat.Core.ViewModel
             if (LicenseManager.HasCloudAccess)
             {
                 var message = ProgressMessage.Show("Synchronizing Data", true);
-                await Task.Run(async () =>
+                try
                 {
-                    await _synchronizationController.SynchronizeAsync();
-                });
-                // If SynchronizeAsync throws, this line is never reached and the progress message
-                // stays open.
-                message.Hide();
+                    await Task.Run(async () =>
+                    {
+                        await _synchronizationController.SynchronizeAsync();
+                    });
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e.Message, e);
+                }
+                finally
+                {
+                    message.Hide();
+                }
                 message = null;
             }
         }
