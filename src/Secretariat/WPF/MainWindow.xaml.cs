@@ -695,11 +695,11 @@ namespace Secretariat.WPF
 			{
 				var sync = App.Ioc.Get<ISynchronizationController>();
 				var msg = ProgressMessage.Show("Manual Cloud Sync...", true);
-				await Task.Run(() =>
+				await Task.Run(async () =>
 				{
 					try
 					{
-						sync.SynchronizeAsync();
+						await sync.SynchronizeAsync();
 					}
 					catch (Exception ex)
 					{
