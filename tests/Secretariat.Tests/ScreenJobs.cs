@@ -17,7 +17,17 @@ namespace ScreenJobViews
     public class UserNotificationView : IView { public object DataContext { get; set; } }
     public class SettingsMenuView : IView { public object DataContext { get; set; } }
     public class LoginScreenView : IView { public object DataContext { get; set; } }
-    public class EditFormView : IView { public object DataContext { get; set; } }
+    // Reads the form's name as a binding does: when the view model says Name changed.
+    public class EditFormView : IView
+    {
+        object _context;
+        public string NameShown { get; private set; }
+        public object DataContext
+        {
+            get => _context;
+            set { _context = value; ((EditFormViewModel)value).PropertyChanged += (s, e) => { if (e.PropertyName == "Name") NameShown = ((EditFormViewModel)s).Name; }; }
+        }
+    }
     public class NewTraitView : IView { public object DataContext { get; set; } }
     public class EditFormTraitScreenView : IView { public object DataContext { get; set; } }
     public class NewFormView : IView { public object DataContext { get; set; } }
@@ -279,6 +289,7 @@ public class FormDesignTests : ScreenJob
         }
         await Screens.Until(() => shown.Last<EditFormMessage>()?.ViewModel?.FormTraits?.Count == 1);
         var edit = shown.Last<EditFormMessage>().ViewModel;
+        Assert.Equal(form.Name, ((ScreenJobViews.EditFormView)shown.Last<EditFormMessage>().View).NameShown);
 
         edit.AddFieldCommand.Execute(null);
         var add = shown.Last<NewTraitMessage>().ViewModel;

@@ -42,7 +42,7 @@ namespace Secretariat.Core.ViewModel
             private set
             {
                 // Form, Icon, Color, Name and Description are raised only when the message
-                // actually changes. Form itself is assigned separately in OnLoad.
+                // actually changes. OnLoad assigns Form first, so they read the new form.
                 if (Set(ref _message, value))
                 {
                     RaisePropertyChanged(() => Form);
@@ -262,9 +262,9 @@ namespace Secretariat.Core.ViewModel
 
         public override async void OnLoad(EditFormMessage message)
         {
+            // Form has to be set before Message and Title, because their changes read from Form.
+            Form = message.Form;
             Message = message;
-            // Form has to be set before Title, because Name reads from Form.
-            Form = Message.Form;
             Title = $"Edit {Name} Form";
 
             Logger.Info($"Loading edit {Name} form screen");
