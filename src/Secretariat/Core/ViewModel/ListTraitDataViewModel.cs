@@ -291,10 +291,9 @@ namespace Secretariat.Core.ViewModel
                 else
                 {
                     itemsToSave.Add(value);
+                    // Only a kept entry becomes lastAdded, so no entry links to a deleted one.
+                    lastAdded = value;
                 }
-                // A blank entry that was turned into a deletion still becomes lastAdded, so the
-                // entry before it may be linked to a deleted record.
-                lastAdded = value;
             }
 
             foreach (var value in itemsToSave)
