@@ -245,18 +245,26 @@ namespace Secretariat.Core.ViewModel
 
             Task.Run(async () =>
             {
-                var saved = await Save();
-                if (saved is false)
+                try
                 {
-                    msg.Hide();
-                    return;
+                    var saved = await Save();
+                    if (saved is false)
+                    {
+                        msg.Hide();
+                        return;
+                    }
+
+                    // A fresh FormData makes the next Save insert a new record instead of updating the
+                    // one just saved. FinishLoad then rebuilds the traits against it.
+                    FormData = new FormData();
+
+                    await FinishLoad(FinalForm);
                 }
-
-                // A fresh FormData makes the next Save insert a new record instead of updating the
-                // one just saved. FinishLoad then rebuilds the traits against it.
-                FormData = new FormData();
-
-                await FinishLoad(FinalForm);
+                catch (Exception e)
+                {
+                    Logger.Error(e.Message, e);
+                    UserNotification.SendError(e.Message, "Failed to save");
+                }
 
                 msg.Hide();
             });
@@ -532,6 +540,7 @@ namespace Secretariat.Core.ViewModel
                 {
                     Logger.Error(e.Message, e);
                     UserNotification.SendError(e.Message, "Failed to save");
+                    msg.Hide();
                 }
             });
         }
@@ -972,8 +981,7 @@ namespace Secretariat.Core.ViewModel
                         {
                             Logger.Error(e.Message, e);
                             UserNotification.SendError(e.Message, "Load Failed");
-                            // The rethrow ends the task before progress.Hide runs, so the progress
-                            // message stays up after a failure.
+                            progress.Hide();
                             throw;
                         }
 
