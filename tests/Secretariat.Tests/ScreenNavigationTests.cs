@@ -49,6 +49,11 @@ public class ScreenNavigationTests
         Assert.True(first.IsReshow);
         Assert.Same(first.ViewModel, firstPage.DataContext);
         Assert.Equal(below + 1, host.ViewStackCount);
+
+        var given = new SecondViewModel();
+        var shownWithGiven = ScreenChangeMessage.Show(ViewContext.Application, given);
+        Assert.Same(given, shownWithGiven.ViewModel);
+        shownWithGiven.Hide();
         first.Hide();
     }
 }

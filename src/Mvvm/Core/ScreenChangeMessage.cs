@@ -118,13 +118,12 @@ namespace Mvvm.Core
         }
 
         /// <summary>
-        /// The viewModel argument is not passed on; the message starts without a view model and
-        /// receives one in OnShow.
+        /// A given viewModel is the one shown; without one the locator supplies it.
         /// </summary>
         public static ScreenChangeMessage<T> Show<T>(ViewContext context, T viewModel = null)
             where T : ViewModelBase, IScreenViewModel
         {
-            var msg = new ScreenChangeMessage<T>(context);
+            var msg = new ScreenChangeMessage<T>(viewModel, context);
             msg.Show();
 
             return msg;
