@@ -201,7 +201,7 @@ namespace Secretariat.Core.ViewModel
             try
             {
                 // A record may belong to only one form; saving it under a different form throws,
-                // and the exception is caught and logged below rather than passed to the caller.
+                // and the exception is logged below and passed to the caller.
                 if (traitData.FormDataId != null && traitData.FormDataId != Parent.FormData.Id)
                     throw new InvalidOperationException(
                         $"Trait data has already been assigned the child of id {TraitData.FormDataId} and cannot be assigned to {Parent.FormData.Id}");
@@ -253,6 +253,7 @@ namespace Secretariat.Core.ViewModel
             catch (Exception e)
             {
                 Logger.Error($"Failed to save trait data {Trait.Name}", e);
+                throw;
             }
         }
 
