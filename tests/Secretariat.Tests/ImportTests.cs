@@ -82,10 +82,11 @@ public class ImportTests : ScreenJob
     }
 
     [Fact]
-    public async Task RowEndingInBlankCell_IsImportedWithoutIt()
+    public async Task BlankCells_RowIsImportedWithItsOtherValues()
     {
         var (form, fields) = await NewForm();
-        var importer = new CsvImporter(_program.Ioc.Get<IApplication>(), new[] { (fields[0], new[] { 0 }), (fields[2], new[] { 1 }) });
+        var app = _program.Ioc.Get<IApplication>();
+        var importer = new CsvImporter(app, new[] { (fields[0], new[] { 0 }), (fields[2], new[] { 1 }) });
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes("Name,Notes\nSmith,\n"));
 
         var (record, data) = await importer.ImportData(stream, form).Single();
@@ -93,5 +94,12 @@ public class ImportTests : ScreenJob
         Assert.Empty(importer.Log);
         Assert.Equal("Smith", record.Name);
         Assert.Equal("Smith", ((StringTraitData)data.First().Data.Single()).Value);
+
+        // The first mapped field is blank: the later value is still imported, linked to its record.
+        var notesFirst = new CsvImporter(app, new[] { (fields[2], new[] { 1 }), (fields[0], new[] { 0 }) });
+        using var again = new MemoryStream(Encoding.UTF8.GetBytes("Name,Notes\nJones,\n"));
+        var (other, otherData) = await notesFirst.ImportData(again, form).Single();
+        Assert.Empty(notesFirst.Log);
+        Assert.Same(other, otherData.Last().Data.Single().FormData);
     }
 }

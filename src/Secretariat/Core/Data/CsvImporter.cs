@@ -72,9 +72,8 @@ namespace Secretariat.Core.Data
                 var hash = ReservedFormTrait.GenerateFormDataHash(traitDataEnumerable.Select(p => (p.Trait, p.Data.FirstOrDefault())), app.Ioc.Get<IDataStorage>(), form.Name);
                 var formData = FormData.New(form, form.GetFormDataName(traitDataEnumerable, App), hash);
 
-                // Only the first mapped trait is checked, so a row whose first mapping is empty is
-                // reported as having no data even if later columns hold values.
-                if (!traitDataEnumerable.Any() || !traitDataEnumerable.FirstOrDefault().Data.Any())
+                // A row is reported as having no data only when no mapped trait holds a value.
+                if (!traitDataEnumerable.Any(p => p.Data.Any()))
                 {
                     var recString = new StringBuilder();
                     foreach (var cell in rowArray)

@@ -91,7 +91,7 @@ namespace Secretariat.Core.ViewModel
                         var (formData, traitData) = await row;
                         Progress = (int)(stream.Position * 100 / Math.Max(stream.Length, 1));
                         // Failed rows and rows without data are already in the log.
-                        if (formData == null || traitData.FirstOrDefault().Data?.Any() != true)
+                        if (formData == null || !traitData.Any(t => t.Data.Any()))
                             continue;
 
                         await Storage.Insert(formData);
