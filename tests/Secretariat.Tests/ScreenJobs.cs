@@ -459,7 +459,8 @@ public class RecordScreenTests : ScreenJob
         vm.EditFormDataViewModel.FormTraits.Single(t => t.Trait.Name == "Name").TraitData.DisplayValue = "Jones Jr";
         vm.SaveCommand.Execute(null);
         await shown.Loaded(); // the save runs behind a progress dialog
-        await Screens.Until(() => storage.LookupAsync<FormData>(record.Id).Result.Name == "Jones Jr");
+        // Read from the table: the lookup cache may still hold this test's own copy of the record.
+        await Screens.Until(() => storage.GetFormData(owner).Result.Any(r => r.Id == record.Id && r.Name == "Jones Jr"));
         Assert.Contains(answers, n => n.Caption == "Possible Duplicate Found"); // the edit equals the other Jones Jr
         Assert.False(vm.ShowEdit);
 
@@ -552,7 +553,8 @@ public class SearchTests : ScreenJob
         await Screens.Until(() => Names(search).OrderBy(n => n).SequenceEqual(new[] { "Alpha", "Bravo", "Charlie" }));
 
         // Jumping to "A" lists the names that start with it (Bravo and Charlie only hold an "a"); again clears it.
-        var jump = search.JumpToItems.First(j => j.Key == 'A');
+        MenuItem<char> jump = null;
+        await Screens.Until(() => (jump = search.JumpToItems.FirstOrDefault(j => j.Key == 'A')) != null); // the letters follow the results
         jump.SelectedCommand.Execute(null);
         await Screens.Until(() => Names(search).SequenceEqual(new[] { "Alpha" }));
         jump.SelectedCommand.Execute(null);
