@@ -250,7 +250,6 @@ namespace Secretariat.Core.ViewModel
                     var saved = await Save();
                     if (saved is false)
                     {
-                        msg.Hide();
                         return;
                     }
 
@@ -265,8 +264,10 @@ namespace Secretariat.Core.ViewModel
                     Logger.Error(e.Message, e);
                     UserNotification.SendError(e.Message, "Failed to save");
                 }
-
-                msg.Hide();
+                finally
+                {
+                    msg.Hide();
+                }
             });
         }
 
@@ -534,12 +535,14 @@ namespace Secretariat.Core.ViewModel
                     }
 
                     Cleanup();
-                    msg.Hide();
                 }
                 catch (Exception e)
                 {
                     Logger.Error(e.Message, e);
                     UserNotification.SendError(e.Message, "Failed to save");
+                }
+                finally
+                {
                     msg.Hide();
                 }
             });
@@ -981,11 +984,12 @@ namespace Secretariat.Core.ViewModel
                         {
                             Logger.Error(e.Message, e);
                             UserNotification.SendError(e.Message, "Load Failed");
-                            progress.Hide();
                             throw;
                         }
-
-                        progress.Hide();
+                        finally
+                        {
+                            progress.Hide();
+                        }
                     });
                 };
 
