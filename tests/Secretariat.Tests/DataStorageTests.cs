@@ -103,6 +103,8 @@ public class DataStorageTests
         var saved = (await _storage.GetSettingsAsync<QuickFilter>("Filter")).Single(s => s.SecondaryKey == name);
         Assert.Equal("mare", saved.Value.Query.SearchString);
         Assert.Equal(SortOption.Created, saved.Value.Query.SortOption);
+        Assert.Equal(name, (await _storage.GetSettingAsync<QuickFilter>("Filter", name)).SecondaryKey);
+        Assert.Null(await _storage.GetSettingAsync<QuickFilter>("Filter", "No such filter"));
         Assert.Equal(42, _storage.Get<int>("LastImportCount"));
     }
 }

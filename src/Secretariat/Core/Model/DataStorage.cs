@@ -638,7 +638,7 @@ namespace Secretariat.Core.Model
             var result = await settingsTable
                 .CreateQuery()
                 .Where(t => t.PrimaryKey == primaryKey
-                            && (t.SecondaryKey == secondaryKey || t.UserId == _authController.ActiveUser.Id))
+                            && t.SecondaryKey == secondaryKey && t.UserId == _authController.ActiveUser.Id)
                 .ToListAsync();
             return result.FirstOrDefault();
         }
