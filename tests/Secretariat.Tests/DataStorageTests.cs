@@ -88,6 +88,8 @@ public class DataStorageTests
         Assert.Equal(horse.Id, Assert.Single(await _storage.GetChildForms(animal)).Id);
         Assert.Empty(await _storage.GetChildForms(horse));
         Assert.Contains(await _storage.GetRelatedForms(horse), f => f.Id == exam.Id);
+        var both = await _storage.SearchFormData(new FormDataQuery { FormFilters = new[] { horse, exam } });
+        Assert.Equal(new[] { horseRecord.Id, examRecord.Id }.OrderBy(i => i), both.Select(r => r.FormDataId).OrderBy(i => i));
         var linked = Assert.IsType<FormDataTraitData>(Assert.Single(await _storage.GetTraitData(examRecord)));
         Assert.Equal(horseRecord.Id, linked.ValueId);
     }

@@ -1152,19 +1152,18 @@ from {baseTable}";
             // use it in and clause. If multiple forms are specified, we will do a join
             if (queryData.Forms.Length > 1)
             {
-                // With a FormData already in the clause the first form's term is left out, and
-                // each later form term starts with "and".
-                if (queryData.FormDataId == null)
-                    whereStr +=
-                        $"\nwhere ({baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.Forms.First().Id)}' or {baseTable}.FormId == '{EscapeSql(queryData.Forms.First().ParentId)}')";
+                // With a FormData already in the clause the form terms are joined to it with "and".
+                whereStr += (queryData.FormDataId == null ? "\nwhere" : "\nand") +
+                        $" (({baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.Forms.First().Id)}' or {baseTable}.FormId == '{EscapeSql(queryData.Forms.First().ParentId)}')";
 
                 // Each form matches either its own id or its parent id; terms for different forms
-                // are AND-ed, so a row must satisfy every listed form.
+                // are OR-ed in one group, so a row of any listed form matches.
                 for (var i = 1; i < queryData.Forms.Length; i++)
                 {
                     whereStr +=
-                        $"\nand ({baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.Forms[i].Id)}' or {baseTable}.FormId == '{EscapeSql(queryData.Forms[i].ParentId)}')";
+                        $"\nor ({baseTable}.{nameof(FormData.FormId)} == '{EscapeSql(queryData.Forms[i].Id)}' or {baseTable}.FormId == '{EscapeSql(queryData.Forms[i].ParentId)}')";
                 }
+                whereStr += ")";
             }
 
             // If search string is not null, do insensitive LIKE command on summary columns
