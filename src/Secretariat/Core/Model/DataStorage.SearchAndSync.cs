@@ -695,7 +695,7 @@ namespace Secretariat.Core.Model
                 }
             }
 
-            _relatedFormsCache.Add(form, relatedForms.Distinct().ToList());
+            _relatedFormsCache[form] = relatedForms.Distinct().ToList();
             return _relatedFormsCache[form].ToArray();
         }
         #endregion

@@ -191,8 +191,7 @@ namespace Secretariat.Core.Model
             }
             else formList = new List<Form>() { form };
 
-            // Add throws if the key got added while this method was awaiting.
-            _relatedFormsCache.Add(form, formList);
+            _relatedFormsCache[form] = formList;
 
             return _relatedFormsCache.TryGetValue(form, out formList) ? formList : null; //only way this is null is if the cache was concurrently cleared between the line before and this one
         }
