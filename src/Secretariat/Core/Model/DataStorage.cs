@@ -267,12 +267,12 @@ namespace Secretariat.Core.Model
                 foreach (var id in formIds)
                 {
                     var childform = await LookupAsync<Form>(id);
-                    // Cached children with no database are skipped.
-                    if (childform.Database == null) continue;
+                    // Cached children that are gone or have no database are skipped.
+                    if (childform?.Database == null) continue;
                     childform.Database = database;
                     if (recurse)
                     {
-                        foreach( var c in await GetChildForms( childform )) 
+                        foreach( var c in await GetChildForms( childform, recurse )) 
                             if( c != null && c.DatabaseId != null && c.Id != null ) 
                                 formList.Add( c );
                     }
@@ -292,7 +292,7 @@ namespace Secretariat.Core.Model
 
             var data = await GetTraitData(trait, form.FormData);
 
-            var ids = data.StringBlob;
+            var ids = data?.StringBlob;
             // The loaded data is appended to the form's data in memory, on every call that reaches
             // this point.
             form.FormData.TraitData.Add(data);
@@ -305,6 +305,7 @@ namespace Secretariat.Core.Model
                 foreach (var id in s)
                 {
                     var childform = await LookupAsync<Form>(id);
+                    if (childform == null) continue;
                     // Ids from other databases are kept in the cache even though those forms are
                     // left out of the result.
                     formIds.Add(childform.Id);
